@@ -1,0 +1,7 @@
+namespace EVMENIX.Civil3D.Common.Environments
+{
+    /// <summary>
+    /// Deployment environment the add-in runs against.
+    /// </summary>
+    public enum EnvironmentType { Development, Staging, Production }
+}

@@ -1,0 +1,15 @@
+namespace EVMENIX.Civil3D.Common.Helpers
+{
+    public enum CadWorkOutcome
+    {
+        Executed,
+        /// <summary>
+        /// Another work item replaced this one before it ran.
+        /// </summary>
+        Superseded,
+        DocumentChanged,
+        TimedOut,
+        Cancelled,
+        Failed
+    }
+}

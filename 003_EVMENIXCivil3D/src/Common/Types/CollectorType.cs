@@ -1,0 +1,7 @@
+namespace EVMENIX.Civil3D.Common.Types
+{
+    /// <summary>
+    /// Source kind for a collector.
+    /// </summary>
+    public enum CollectorType { Surface, TypedValues }
+}
