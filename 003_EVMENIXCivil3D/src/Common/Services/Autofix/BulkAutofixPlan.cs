@@ -6,17 +6,6 @@ using System.Linq;
 using EVMENIX.Civil3D.Common.Types;
 
 /// <summary>
-/// The outcome of one bulk-autofix item, reduced to what the progress tracker can count.
-/// </summary>
-public enum BulkAutofixItemOutcome
-{
-    Resolved,
-    Failed,
-    Skipped,
-    Dismissed
-}
-
-/// <summary>
 /// One flagged issue as seen by the bulk-autofix planner. Kept free of AutoCAD so the classification, the
 /// ordering and the chunking can be reasoned about and tested without a drawing.
 /// </summary>
