@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using EVMENIX.Civil3D.Common.Commands.Production;
 using EVMENIX.Civil3D.Common.Core.PreFileCheck;
 using EVMENIX.Civil3D.Common.Loggers;

@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Contracts;

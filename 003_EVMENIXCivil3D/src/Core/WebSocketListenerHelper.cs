@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using EVMENIX.Civil3D.Common.Loggers;
 
 namespace Core

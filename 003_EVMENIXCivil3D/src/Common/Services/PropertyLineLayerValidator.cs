@@ -9,6 +9,7 @@ using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Wrappers;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using System.Collections.Generic;
 
 namespace EVMENIX.Civil3D.Common.Services

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.GraphicsSystem;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.Commands;           // For DelegateCommand and DelegateCommandAsync
 using EVMENIX.Civil3D.Common.Wrappers;

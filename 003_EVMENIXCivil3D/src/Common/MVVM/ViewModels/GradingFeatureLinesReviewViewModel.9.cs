@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Internal;
 using Autodesk.Windows;
 using EVMENIX.Civil3D.Common.Commands;
 using EVMENIX.Civil3D.Common.Constants;

@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.Aec.Modeler;
 using EVMENIX.Civil3D.Common.Commands;
 using EVMENIX.Civil3D.Common.Core;
 using EVMENIX.Civil3D.Common.Dtos;

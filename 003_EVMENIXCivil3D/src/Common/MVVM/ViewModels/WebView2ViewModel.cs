@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.AutoCAD.Internal.Windows;
 using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json.Linq;
 using EVMENIX.Civil3D.Common.Dtos;

@@ -1,0 +1,25 @@
+// Stand-in for the Civil 3D / AutoCAD .NET API: the attribute that registers a command method, and its flags.
+namespace Autodesk.AutoCAD.Runtime;
+
+[Flags]
+public enum CommandFlags
+{
+    Modal = 0,
+    Transparent = 1,
+    UsePickSet = 2,
+    Redraw = 4,
+    NoPaperSpace = 64,
+    NoTileMode = 32,
+    Session = 0x200000,
+}
+
+/// <summary>Marks a method as the command <see cref="GlobalName"/>.</summary>
+[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+public sealed class CommandMethodAttribute : Attribute
+{
+    public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
+    public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+
+    public string GlobalName { get; }
+    public CommandFlags Flags { get; }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the Civil 3D .NET API: a drawing's Civil styles (CivilDocument.Styles).
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.Civil.DatabaseServices.Styles;
+
+public sealed class StylesRoot
+{
+    internal StylesRoot(Database database) => FeatureLineStyles = new FeatureLineStyleCollection(database);
+
+    public FeatureLineStyleCollection FeatureLineStyles { get; }
+}
