@@ -1,14 +1,11 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Common.Attributes;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Handlers;
-using EVMENIX.Civil3D.Common.Interfaces;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Utils.Wrapper;
 using EVMENIX.Civil3D.Common.Wrappers;
 using EVMENIX.Civil3D.Contracts;
 using Dtos;

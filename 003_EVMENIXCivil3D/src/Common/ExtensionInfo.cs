@@ -30,7 +30,7 @@ namespace EVMENIX.Civil3D.Common
         public bool IsValid { get; set; }
         public string ElevationName { get; internal set; }
         // Polyline - Indicates whether the vertex is smooth or as polyline arc.
-        public PointType PointType { get; set; }
+        public IntersectionPointType PointType { get; set; }
 
         /// <summary>
         /// Calculated from closest distanace, projected point and this point

@@ -12,7 +12,6 @@ using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Processors;
 using EVMENIX.Civil3D.Common.Wrappers;
 using Utils.CurveUtils;
-using Utils.OverallUtils;
 using Exception = System.Exception;
 
 namespace EVMENIX.Civil3D.Common

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
+using EVMENIX.Civil3D.Common;
 using EVMENIX.Civil3D.Common.Dtos;
 
 namespace EVMENIX.Civil3D.Contracts

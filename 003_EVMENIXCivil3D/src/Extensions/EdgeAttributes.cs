@@ -9,7 +9,7 @@ using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
 
-namespace EVMENIX.Civil3D.Extensions
+namespace EVMENIX.Civil3D.Common
 {
 	/// <summary>
 	/// Per-edge operation results bound to one lot line, mirrored into ProcessAttributes and

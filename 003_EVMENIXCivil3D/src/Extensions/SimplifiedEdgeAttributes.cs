@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Types;
 
-namespace EVMENIX.Civil3D.Extensions
+namespace EVMENIX.Civil3D.Common
 {
 	/// <summary>
 	/// Handle-keyed snapshot of an edge's operation results that holds no live drawing object, so

@@ -16,7 +16,7 @@ namespace Utils
         /// Returns 0.0 both for a null curve and when the length calculation throws, so a zero
         /// result does not tell these cases apart from a real zero-length curve.
         /// </summary>
-        public static double GetCurveLength(Curve curve)
+        public static double GetCurveLength(this Curve curve)
         {
             // This entry log runs before the null check, which is why every field uses
             // null-conditional access.

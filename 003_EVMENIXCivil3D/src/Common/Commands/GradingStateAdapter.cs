@@ -1,6 +1,5 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
-using EVMENIX.Civil3D.Common.Helpers;
 using global::Commands.Production;
 
 namespace EVMENIX.Civil3D.Common.Commands;

@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
 
 namespace EVMENIX.Civil3D.Common.Commands;

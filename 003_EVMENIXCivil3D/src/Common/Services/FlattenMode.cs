@@ -3,7 +3,6 @@ using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Wrappers;
-using Civil3dWrappers;
 using Newtonsoft.Json;
 using System.Linq;
 

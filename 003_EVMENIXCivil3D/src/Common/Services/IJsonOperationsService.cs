@@ -1,4 +1,3 @@
-using Civil3dWrappers;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.Types;

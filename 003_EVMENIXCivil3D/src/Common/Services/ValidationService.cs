@@ -41,8 +41,8 @@ namespace EVMENIX.Civil3D.Common.Services
             // Log validation start
             _logger.LogOperation(
                 operation: "ValidationService.ComputeNodeAdjacency",
-                message: "Computing node adjacency graph network",
-                context: new System.Collections.Generic.Dictionary<string, object>
+                details: "Computing node adjacency graph network",
+                data: new System.Collections.Generic.Dictionary<string, object>
                 {
                     { "TotalLotLines", blockLotElements?.LotLines?.Item1?.Count ?? 0 },
                     { "ValidLotLines", blockLotElements?.LotLines?.Item1?.Count(l => l.ObjectId.IsValid) ?? 0 }
@@ -87,8 +87,8 @@ namespace EVMENIX.Civil3D.Common.Services
             // Log successful computation
             _logger.LogOperation(
                 operation: "ValidationService.ComputeNodeAdjacency.Complete",
-                message: "Node adjacency computation completed",
-                context: new System.Collections.Generic.Dictionary<string, object>
+                details: "Node adjacency computation completed",
+                data: new System.Collections.Generic.Dictionary<string, object>
                 {
                     { "AdjacencyListCount", handler.GraphNetwork?.AdjacencyList?.Count ?? 0 },
                     { "GraphTolerance", handler.GraphNetwork?.GlobalTolerance ?? 0 },

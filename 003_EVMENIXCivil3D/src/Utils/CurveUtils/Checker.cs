@@ -6,7 +6,6 @@ using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Wrappers;
 using System;
 using System.Runtime.CompilerServices;
-using static EVMENIX.Civil3D.Common.Constants;
 
 namespace Utils.CurveUtils;
 

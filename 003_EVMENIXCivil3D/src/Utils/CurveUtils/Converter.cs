@@ -7,7 +7,7 @@ namespace Utils.CurveUtils;
 /// Builds lightweight polylines from simple curves; every returned polyline is new and the caller
 /// must dispose it.
 /// </summary>
-public class Converter
+public static class Converter
 {
     public static double BulgeFromArc(Arc arc)
     {
@@ -32,7 +32,7 @@ public class Converter
 
 
     // Generic converter to Polyline
-    public static Polyline? ConvertToPolyline(Entity entity)
+    public static Polyline? ConvertToPolyline(this Entity entity)
     {
         if (entity == null) return null;
 

@@ -5,7 +5,6 @@ using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Wrappers;
 using System.Runtime.CompilerServices;
 
-using static EVMENIX.Civil3D.Common.Constants;
 
 namespace Utils.CurveUtils;
 
@@ -68,7 +67,7 @@ class Exploder
                 {
                     // baseEdgeWrapper is dereferenced without a null check, so it must not be null
                     // when any arc or line is produced.
-                    ArcEdgeWrapper tempArcWrapper = new ArcEdgeWrapper(arc, isPreview: false, baseEdgeWrapper.JsonLayerName);
+                    ArcEdgeWrapper tempArcWrapper = new ArcEdgeWrapper(arc, flatten: false, baseEdgeWrapper.JsonLayerName);
                     tempArcWrapper.SetEdgeWrapperProperties(baseEdgeWrapper, curve);
 
                     if (polyline != null && totalVertices > 0 && vertexIndex < totalVertices)
@@ -125,7 +124,7 @@ class Exploder
             {
                 using (line) // Ensure disposal
                 {
-                    LineEdgeWrapper tempLineWrapper = new LineEdgeWrapper(line, isPreview: false, baseEdgeWrapper.JsonLayerName);
+                    LineEdgeWrapper tempLineWrapper = new LineEdgeWrapper(line, flatten: false, baseEdgeWrapper.JsonLayerName);
                     tempLineWrapper.SetEdgeWrapperProperties(baseEdgeWrapper, curve);
 
                     edgeWrapperSegments.Add(tempLineWrapper);

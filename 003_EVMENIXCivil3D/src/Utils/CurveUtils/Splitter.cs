@@ -793,7 +793,7 @@ namespace Utils.CurveUtils
                         {
                             _logger.LogError("CurveUtils.SplitWithOtherCurves.IntersectionError",
                                 $"Intersection failed during preparation check: {edgeWrapperBase.ObjectId.Handle.Value}",
-                                exception: ex,
+                                ex: ex,
                                 customProperties: new Dictionary<string, object>
                                 {
                                     { "ProcessContext", "PreparationCheck" },

@@ -6,7 +6,7 @@ using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels;
 using EVMENIX.Civil3D.Common.Types;
-using SimplifiedEdgeAttributes = EVMENIX.Civil3D.Common.Dtos.SimplifiedEdgeAttributes;
+using SimplifiedEdgeAttributes = EVMENIX.Civil3D.Common.SimplifiedEdgeAttributes;
 
 namespace EVMENIX.Civil3D.Common.Commands.Production;
 
