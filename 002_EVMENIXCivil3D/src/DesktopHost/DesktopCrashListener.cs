@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using EVMENIX.Civil3D.Common.Configuration;
 using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.Utils;
 
 namespace EVMENIX.Civil3D.DesktopHost;
 

@@ -138,8 +138,7 @@ namespace EVMENIX.Civil3D.Common
                         Attributes,
                         _resetMetadata,
                         _siteManager,
-                        _layerTableModel,
-                        skipVisualizationValidation: true);
+                        _layerTableModel);
                 }
 
                 // A null result becomes an empty dictionary so later steps can index it without

@@ -477,7 +477,7 @@ namespace EVMENIX.Civil3D.Common
             var result = edge?.Attributes?.OverlapResult;
             // Only a successful overlap result counts; failed or missing results never mark
             // anything.
-            if (result == null || result.ActionResultType != ResultType.Success)
+            if (result == null || result.ActionResultType != Types.ActionResultType.Invalid)
                 return false;
 
             if (!string.IsNullOrEmpty(result.FlagHandleId))
@@ -487,7 +487,7 @@ namespace EVMENIX.Civil3D.Common
             // either has a flag or carries an overlap segment.
             return result.Value is List<OperationResult> operations
                 && operations.Any(op => op != null
-                    && op.ActionResultType == ResultType.Success
+                    && op.ActionResultType == Types.ActionResultType.Invalid
                     && (!string.IsNullOrEmpty(op.FlagHandleId)
                         || op.Value is OverlapSegmentDto));
         }

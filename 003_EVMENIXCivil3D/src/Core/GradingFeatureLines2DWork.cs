@@ -542,7 +542,7 @@ namespace Core
 
             if (overlapCandidates.Count > 0)
             {
-                overlapCandidates.CollectOverlapHighlightsFromEdges(graphData);
+                GraphWrapperVisualizationExtensions.CollectOverlapHighlightsFromEdges(overlapCandidates, graphData);
             }
 
             GraphVisualizationSnapshotService.AppendContextLayerEdges(graphData, blockLotElements);
@@ -831,7 +831,7 @@ namespace Core
                         RemoveProcessAttributesWithoutFlagId(ref elements);
                         // Reset overlap attributes and operations before the final pass.
                         ResetOverlapAttributesAndOperations(elements.Item1);
-                        _errorHandler.Highlight2DErrors(ref elements, isApplyLabels: true);
+                        _errorHandler.Highlight2DErrors(ref elements, displayFlags: true);
                         RemoveProcessAttributesWithoutFlagId(ref elements);
                         blockLotElements.LotLines = elements;
                     }

@@ -31,7 +31,7 @@ namespace Core
         /// </summary>
         internal static async Task StartTaskListener(
             string listenFor,
-            Action<bool>? propertySetter = null,
+            SynchronizationContext? context = null,
             Action<string>? lastMessageSetter = null,
             Action<Document>? onMessageReceived = null,
             Document? doc = null)
@@ -140,9 +140,7 @@ namespace Core
 
                         // The match is a plain ordinal substring test on the raw JSON text, not a
                         // parsed field. The filter "Linework2D" would match both Linework2DStarted
-                        // and Linework2DCompleted. The setter receives false for every message
-                        // that does not contain the filter.
-                        propertySetter?.Invoke(msg.Contains(listenFor));
+                        // and Linework2DCompleted.
                         lastMessageSetter?.Invoke(msg);
 
                         // The callback needs both a document and a match. A listener started

@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.Geometry;
 using EVMENIX.Civil3D.Common;
 using EVMENIX.Civil3D.Common.Handlers.Nodes;
 using EVMENIX.Civil3D.Common.Managers;
-using GeometryUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,8 +28,8 @@ namespace Dtos
             string currentHandle = GetStableCurveHandleIdForDto(edgeWrapperA, curveA);
             string testingHandle = GetStableCurveHandleIdForDto(edgeWrapperB, curveB);
             // A missing wrapper on either side is reported as a parcel line.
-            var elementAType = edgeWrapperA != null ? GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName) : Common.Types.ElementType.ParcelLine;
-            var elementBType = edgeWrapperB != null ? GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName) : Common.Types.ElementType.ParcelLine;
+            var elementAType = edgeWrapperA != null ? GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName) : Common.Types.ElementType.LotLine;
+            var elementBType = edgeWrapperB != null ? GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName) : Common.Types.ElementType.LotLine;
             PointDistanceError noErrorObj = CreateNoErrorObject(currentHandle, testingHandle, elementAType, elementBType);
             var intersectionPoint = FindIntersectionPoint(curveA, curveB, intersectionEnds, tolerance, minGap);
             if (intersectionPoint == null)

@@ -5,9 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 
 using EVMENIX.Civil3D.Common;
-using EVMENIX.Civil3D.Common.Base;
 using EVMENIX.Civil3D.Common.Commands.Base;
-using EVMENIX.Civil3D.Common.Interfaces;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.Types;

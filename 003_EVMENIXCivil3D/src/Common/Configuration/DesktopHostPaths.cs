@@ -44,6 +44,18 @@ namespace EVMENIX.Civil3D.Common.Configuration
         public static string GetUseLocalFrontendFlagPath() => Path.Combine(GetApplicationRootPath(), "use-local-frontend.flag");
 
         /// <summary>
+        /// The optional settings file that names the environment, the web UI and API addresses and
+        /// the plug-in version (read by EnvironmentManager).
+        /// </summary>
+        public static string GetEnvironmentSettingsPath() => Path.Combine(GetApplicationRootPath(), "environment.json");
+
+        /// <summary>
+        /// The file in which the plug-in records its current session and operation, read by the
+        /// desktop companion to attribute crashes (PluginActivityTracker).
+        /// </summary>
+        public static string GetPluginActivityPath() => Path.Combine(GetDirectory("Activity"), "plugin-activity.json");
+
+        /// <summary>
         /// Where the plug-in's build copies the desktop companion.
         /// </summary>
         public static string GetInstalledDesktopHostExecutablePath()

@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Newtonsoft.Json.Linq;
 using Utils.FeatureLine;
 using EVMENIX.Civil3D.Contracts;
-using EVMENIX.Civil3D.Core;
 using EVMENIX.Civil3D.Common.Contracts;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Converters;
@@ -43,7 +42,7 @@ namespace EVMENIX.Civil3D.Common.Core
         protected List<SimplifiedEdgeAttributes> Attributes;
         protected readonly GradingFeatureLineFilesOperations _fileOperations;
         protected readonly LayerTableModel _layerTableModel = new LayerTableModel();
-        protected readonly GradingFeaturesLinesErrorHandler _errorHandler;
+        protected readonly GradingFeatureLinesErrorHandler _errorHandler;
         protected readonly LabelManager _labelManager;
         protected readonly GradingFeatureLinesLogger _logger = GradingFeatureLinesLogger.Instance;
         protected Dictionary<string, List<LayerModel>> _selectedLayers = new Dictionary<string, List<LayerModel>>();

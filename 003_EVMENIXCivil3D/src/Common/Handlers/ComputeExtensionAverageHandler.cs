@@ -1,8 +1,5 @@
-using EVMENIX.Civil3D.Common.Elements;
-using EVMENIX.Civil3D.Common.Enums;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Utilities;
 using Dtos;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Wrappers;
-using EVMENIX.Civil3D.Handlers;
 using System;
 using System.Collections.Generic;
 

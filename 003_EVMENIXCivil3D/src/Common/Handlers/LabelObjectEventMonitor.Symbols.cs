@@ -32,7 +32,7 @@ public partial class LabelObjectEventMonitor
         /// This is the session captured when the event fired. Queued work runs against it, not
         /// against whichever document is active later.
         /// </summary>
-        public Helpers.CadDocumentSession DocumentSession { get; set; }
+        public CadDocumentSession DocumentSession { get; set; }
         public LabelEventKind EventKind { get; set; }
         public bool IsErased { get; set; }
         public bool IsValid { get; set; }

@@ -10,6 +10,10 @@ namespace EVMENIX.Civil3D.Common.Helpers
         DocumentChanged,
         TimedOut,
         Cancelled,
-        Failed
+        Failed,
+        /// <summary>
+        /// The same outcome as <see cref="Executed"/>, under the name the review code uses.
+        /// </summary>
+        Completed = Executed
     }
 }

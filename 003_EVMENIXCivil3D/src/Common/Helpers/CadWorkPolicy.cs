@@ -9,6 +9,16 @@ namespace EVMENIX.Civil3D.Common.Helpers
         /// First-batch admission policies only.
         /// </summary>
         RequireQuiescence,
-        GraphApprovalInspection
+        GraphApprovalInspection,
+        /// <summary>
+        /// Normal admission and normal place in the queue (as a priority) or quiescence (as a
+        /// work policy).
+        /// </summary>
+        Default,
+        /// <summary>
+        /// As a priority: the work goes to the front of the queue and may run while a graph
+        /// approval of its session waits.
+        /// </summary>
+        PriorityOnGradingQueue
     }
 }

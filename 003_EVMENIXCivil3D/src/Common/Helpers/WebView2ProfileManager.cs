@@ -4,8 +4,6 @@ using EVMENIX.Civil3D.Common.Configuration;
 
 namespace EVMENIX.Civil3D.Common.Helpers
 {
-    using WebViewSecurityMode = EVMENIX.Civil3D.Common.WebView.WebViewSecurityMode;
-
     /// <summary>
     /// Manages WebView2 user profile folders based on the active host security mode.
     /// </summary>

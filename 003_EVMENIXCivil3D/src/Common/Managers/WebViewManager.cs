@@ -45,6 +45,17 @@ namespace EVMENIX.Civil3D.Common.Managers
             }
         }
 
+        /// <summary>
+        /// A copy of the registered views, oldest first.
+        /// </summary>
+        public static List<WebView2ViewModel> GetActiveWebViews()
+        {
+            lock (_lockObject)
+            {
+                return new List<WebView2ViewModel>(_activeWebViews);
+            }
+        }
+
         public static void DisposeAllWebViews()
         {
             if (_disposalInProgress) 

@@ -128,7 +128,7 @@ namespace EVMENIX.Civil3D.Common.Services
 
                 foreach (OperationResult op in ops.Where(op =>
                              op != null &&
-                             op.ActionResultType == ValidationActionResultType.Error &&
+                             op.ActionResultType == ActionResultType.Invalid &&
                              !string.IsNullOrEmpty(op.FlagHandleId)))
                 {
                     if (op.Value is not PointDistanceError err ||

@@ -10,3 +10,21 @@ public sealed class Application : Core.Application
     {
     }
 }
+
+public delegate void SystemVariableChangedEventHandler(object? sender, SystemVariableChangedEventArgs e);
+
+/// <summary>
+/// Names the system variable that was set.
+/// </summary>
+public sealed class SystemVariableChangedEventArgs : EventArgs
+{
+    public SystemVariableChangedEventArgs(string name, bool changed)
+    {
+        Name = name;
+        Changed = changed;
+    }
+
+    public string Name { get; }
+
+    public bool Changed { get; }
+}

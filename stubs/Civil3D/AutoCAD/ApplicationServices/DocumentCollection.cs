@@ -26,6 +26,11 @@ public class DocumentCollection : IEnumerable
     /// </summary>
     public bool IsApplicationContext { get; private set; }
 
+    /// <summary>
+    /// Whether the user may switch drawings; the stand-in only keeps what is set.
+    /// </summary>
+    public bool DocumentActivationEnabled { get; set; } = true;
+
     public Document? MdiActiveDocument
     {
         get => _active;

@@ -110,6 +110,9 @@ public abstract class Entity : DBObject
         _visible = entity._visible;
     }
 
+    /// <summary>Flags the entity's graphics for regeneration; the stand-in has no display, so this only checks write access.</summary>
+    public void RecordGraphicsModified(bool setModified) => AssertWriteEnabled();
+
     /// <summary>World-space bounding box; throws for an entity with no geometry.</summary>
     public virtual Extents3d GeometricExtents
     {

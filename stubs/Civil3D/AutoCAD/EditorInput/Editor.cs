@@ -38,7 +38,23 @@ public class Editor
     {
     }
 
-    public ViewTableRecord GetCurrentView() => new();
+    private ViewTableRecord _currentView = new();
+
+    /// <summary>
+    /// A copy of the view last set with <see cref="SetCurrentView"/>.
+    /// </summary>
+    public ViewTableRecord GetCurrentView() => CopyView(_currentView);
+
+    public void SetCurrentView(ViewTableRecord view) => _currentView = CopyView(view);
+
+    private static ViewTableRecord CopyView(ViewTableRecord view) => new()
+    {
+        CenterPoint = view.CenterPoint,
+        Height = view.Height,
+        Width = view.Width,
+        Target = view.Target,
+        ViewDirection = view.ViewDirection
+    };
 
     public void SetImpliedSelection(ObjectId[] selectedObjects) => _impliedSelection = selectedObjects ?? Array.Empty<ObjectId>();
 

@@ -19,7 +19,6 @@ using Autodesk.AutoCAD.EditorInput;
 using EVMENIX.Civil3D.Common.DataSave;
 using EVMENIX.Civil3D.Common.Detours;
 using BaseCommand = EVMENIX.Civil3D.Common.Commands.BaseCommand;
-using GradingFeatureLinesCheckCommand = EVMENIX.Civil3D.Commands.GradingFeatureLinesCheckCommand;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {

@@ -24,7 +24,6 @@ using EVMENIX.Civil3D.Common.Explorers.Contracts;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
-using AppManager = EVMENIX.Civil3D.Common.AppManager;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels;
 

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;
 using static EVMENIX.Civil3D.Common.Managers.DocumentManager;
-using static EVMENIX.Civil3D.Common.Managers.PresentationManager;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {

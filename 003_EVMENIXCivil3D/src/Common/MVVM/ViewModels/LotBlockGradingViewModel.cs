@@ -227,7 +227,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
                 try
                 {
-                    await Helpers.ApplicationThreadExecutor.ExecuteAsync(() =>
+                    await ApplicationThreadExecutor.ExecuteAsync(() =>
                     {
                         Document? document = null;
                         // The drawing may have been closed since the page loaded, so it is looked

@@ -1,8 +1,6 @@
 using EVMENIX.Civil3D.Common.Extensions;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Json;
 using EVMENIX.Civil3D.Common.MVVM.Models;
-using EVMENIX.Civil3D.Common.Resources;
 using EVMENIX.Civil3D.Common.Services;
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using EVMENIX.Civil3D.Common.MVVM.ViewModels;
 
 namespace EVMENIX.Civil3D.Common.MVVM.Views
 {

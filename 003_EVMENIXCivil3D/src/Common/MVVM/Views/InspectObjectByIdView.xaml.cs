@@ -16,7 +16,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.Views
         /// <summary>
         /// The session is handed to the view model, which uses it for the inspected object.
         /// </summary>
-        public InspectObjectByIdView(Helpers.CadDocumentSession objectSession)
+        public InspectObjectByIdView(CadDocumentSession objectSession)
         {
             this.InitializeComponent();
             ViewModel = new InspectObjectByIdViewModel(objectSession);

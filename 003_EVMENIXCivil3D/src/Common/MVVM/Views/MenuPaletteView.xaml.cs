@@ -1,11 +1,9 @@
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.ManagedReferences;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels;
 using EVMENIX.Civil3D.Common.Theme;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Views;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System;

@@ -36,7 +36,16 @@ public class Application
         return SystemVariables.TryGetValue(name, out var value) ? value : null;
     }
 
-    public static void SetSystemVariable(string name, object value) => SystemVariables[name] = value;
+    /// <summary>
+    /// Raised after <see cref="SetSystemVariable"/> stores a value.
+    /// </summary>
+    public static event SystemVariableChangedEventHandler? SystemVariableChanged;
+
+    public static void SetSystemVariable(string name, object value)
+    {
+        SystemVariables[name] = value;
+        SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
+    }
 
     public static void ShowAlertDialog(string message) => Console.WriteLine($"[alert] {message}");
 

@@ -1,4 +1,3 @@
-using EVMENIX.Civil3D.Common.Core.Utilities;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels;
 using EVMENIX.Civil3D.Common.MVVM.Views;
 using EVMENIX.Civil3D.Common.Services;

@@ -19,7 +19,7 @@ public class LotLineHangCheckerStrategy : IHangCheckerStrategy
         HangingDetectorProjectionCache projectionCache = null)
     {
         PointDistanceError? error = HangingDetector.GetInvalidIntersectionNodesOptimized(
-            currentEdge, otherEdge, minExtension, maxExtension, checkingROW: false, projectionCache);
+            currentEdge, otherEdge, minExtension, maxExtension, isBetweenRW: false, projectionCache);
 
         if (error != null && error.Value.ErrorType != EVMENIX.Civil3D.Common.Types.NodeErrorType.None)
         {

@@ -70,7 +70,7 @@ public class RightOfWayHangCheckerStrategy : IHangCheckerStrategy
                 !currentEdge.HasOverlapWith(extensionInfo.ClosestIntersectionEdgeWrapper))
             {
                 PointDistanceError? error = HangingDetector.GetInvalidIntersectionNodesOptimized(
-                    currentEdge, extensionInfo.ClosestIntersectionEdgeWrapper, minExtension, maxExtension, checkingROW: true, projectionCache);
+                    currentEdge, extensionInfo.ClosestIntersectionEdgeWrapper, minExtension, maxExtension, isBetweenRW: true, projectionCache);
 
                 if (error != null && error.Value.ErrorType != EVMENIX.Civil3D.Common.Types.NodeErrorType.None)
                 {

@@ -15,7 +15,7 @@ using System.Windows.Threading;
 
 namespace EVMENIX.Civil3D.Common
 {
-    public class ProcessingProgressBar : IDisposable
+    public class ProcessingProgressMeter : IDisposable
     {
         private Web2ViewControl _webView2View;
         private readonly ILongProcessingObject _executingObject;
@@ -34,16 +34,16 @@ namespace EVMENIX.Civil3D.Common
         /// </summary>
         private static readonly WebView2InitLogger _logger = WebView2InitLogger.Instance;
 
-        public ProcessingProgressBar(ILongProcessingObject executingObj)
+        public ProcessingProgressMeter(ILongProcessingObject executingObj)
         {
             _executingObject = executingObj;
-            _logger.LogMessage("Creating ProcessingProgressBar instance");
+            _logger.LogMessage("Creating ProcessingProgressMeter instance");
 
             // Add event handler to close the window when processing is complete
             _executingObject.ProcessingEnded += ProcessingObject_ProcessingEnded;
             _executingObject.CloseProgressUIRequested += ProcessingObject_CloseProgressUIRequested;
 
-            _logger.LogMessage("ProcessingProgressBar: Successfully wired ProcessingEnded and CloseProgressUIRequested events");
+            _logger.LogMessage("ProcessingProgressMeter: Successfully wired ProcessingEnded and CloseProgressUIRequested events");
         }
 
         private void WebView2View_Closed(object sender, EventArgs e)
@@ -64,7 +64,7 @@ namespace EVMENIX.Civil3D.Common
 
         private void ProcessingObject_ProcessingEnded(object sender, EventArgs e)
         {
-            _logger.LogMessage("ProcessingProgressBar.ProcessingEnded: Operation completed, flagging for window close");
+            _logger.LogMessage("ProcessingProgressMeter.ProcessingEnded: Operation completed, flagging for window close");
             // Set before Dispose, because Dispose only cleans up when this flag or the close flag
             // is set.
             _processingComplete = true;
@@ -90,7 +90,7 @@ namespace EVMENIX.Civil3D.Common
         /// </summary>
         private void ProcessingObject_CloseProgressUIRequested(object sender, EventArgs e)
         {
-            _logger.LogMessage("ProcessingProgressBar.CloseProgressUIRequested: Close requested, flagging for window close");
+            _logger.LogMessage("ProcessingProgressMeter.CloseProgressUIRequested: Close requested, flagging for window close");
             _closeRequested = true;
 
             // Try to close the window immediately
@@ -99,7 +99,7 @@ namespace EVMENIX.Civil3D.Common
 
         private void TryCloseWindow()
         {
-            _logger.LogMessage($"ProcessingProgressBar.TryCloseWindow: WebView2View is {(_webView2View == null ? "null" : "not null")}");
+            _logger.LogMessage($"ProcessingProgressMeter.TryCloseWindow: WebView2View is {(_webView2View == null ? "null" : "not null")}");
 
             // Ensure we mark close as requested so any future attempt will succeed
             _closeRequested = true;
@@ -109,17 +109,17 @@ namespace EVMENIX.Civil3D.Common
             {
                 try
                 {
-                    _logger.LogMessage("ProcessingProgressBar.TryCloseWindow: Attempting to close window");
+                    _logger.LogMessage("ProcessingProgressMeter.TryCloseWindow: Attempting to close window");
 
                     // Check if we are on the dispatcher thread
                     if (_webView2View.Dispatcher.CheckAccess())
                     {
-                        _logger.LogMessage("ProcessingProgressBar.TryCloseWindow: Closing directly on UI thread");
+                        _logger.LogMessage("ProcessingProgressMeter.TryCloseWindow: Closing directly on UI thread");
                         CloseWindowSafely();
                     }
                     else
                     {
-                        _logger.LogMessage("ProcessingProgressBar.TryCloseWindow: Dispatching close to UI thread");
+                        _logger.LogMessage("ProcessingProgressMeter.TryCloseWindow: Dispatching close to UI thread");
                         // Invoke blocks the calling thread until the close has run on the UI
                         // thread.
                         _webView2View.Dispatcher.Invoke(CloseWindowSafely);
@@ -128,12 +128,12 @@ namespace EVMENIX.Civil3D.Common
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogMessage($"ProcessingProgressBar.TryCloseWindow: Error closing window: {ex.Message}", ex);
+                    _logger.LogMessage($"ProcessingProgressMeter.TryCloseWindow: Error closing window: {ex.Message}", ex);
                 }
             }
             else
             {
-                _logger.LogMessage("ProcessingProgressBar.TryCloseWindow: Cannot close window, WebView2View is null");
+                _logger.LogMessage("ProcessingProgressMeter.TryCloseWindow: Cannot close window, WebView2View is null");
             }
         }
 
@@ -143,7 +143,7 @@ namespace EVMENIX.Civil3D.Common
             {
                 if (_webView2View != null)
                 {
-                    _logger.LogMessage("ProcessingProgressBar.CloseWindowSafely: Closing window");
+                    _logger.LogMessage("ProcessingProgressMeter.CloseWindowSafely: Closing window");
 
                     // Use the WebView2ViewModel's CloseWindow method instead of directly closing the window
                     // This ensures the ViewModel is properly notified that the window was closed programmatically
@@ -151,13 +151,13 @@ namespace EVMENIX.Civil3D.Common
                     {
                         // The close goes through the view model with cancel false, marking it as
                         // programmatic rather than a user cancel.
-                        _webView2ViewModel.CloseWindow(cancel: false);
+                        _webView2ViewModel.CloseWindow(cancelOnly: false);
                     }
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogMessage($"ProcessingProgressBar.CloseWindowSafely: Error closing window: {ex.Message}", ex);
+                _logger.LogMessage($"ProcessingProgressMeter.CloseWindowSafely: Error closing window: {ex.Message}", ex);
             }
         }
 
@@ -344,7 +344,7 @@ namespace EVMENIX.Civil3D.Common
 
         private void WebView2ViewModel_NavigationCompleted(object sender, EventArgs e)
         {
-            _logger.LogMessage("ProcessingProgressBar.WebView2ViewModel_NavigationCompleted: Navigation completed event received");
+            _logger.LogMessage("ProcessingProgressMeter.WebView2ViewModel_NavigationCompleted: Navigation completed event received");
 
             // Now we know the WebView is fully ready
             try
@@ -384,7 +384,7 @@ namespace EVMENIX.Civil3D.Common
 
         public void Start()
         {
-            _logger.LogMessage("ProcessingProgressBar.Start: Starting progress UI");
+            _logger.LogMessage("ProcessingProgressMeter.Start: Starting progress UI");
 
             try
             {
@@ -408,18 +408,18 @@ namespace EVMENIX.Civil3D.Common
 
                 // Subscribe to the WebView2 navigation completed event
                 _webView2ViewModel.NavigationCompleted += _navigationCompletedHandler;
-                _logger.LogMessage("ProcessingProgressBar.Start: Subscribed to WebView2ViewModel.NavigationCompleted event");
+                _logger.LogMessage("ProcessingProgressMeter.Start: Subscribed to WebView2ViewModel.NavigationCompleted event");
 
                 // Process any pending messages to ensure UI updates
                 ProcessUIMessages();
 
                 // Show the window
                 Show();
-                _logger.LogMessage("ProcessingProgressBar.Start: Window shown, waiting for WebView navigation to complete");
+                _logger.LogMessage("ProcessingProgressMeter.Start: Window shown, waiting for WebView navigation to complete");
             }
             catch (Exception ex)
             {
-                _logger.LogMessage($"Failed to execute ProcessingProgressBar operation: {ex.Message}", ex);
+                _logger.LogMessage($"Failed to execute ProcessingProgressMeter operation: {ex.Message}", ex);
                 // Set so that the close and any later Dispose go ahead after a failed start.
                 _closeRequested = true;
                 TryCloseWindow();
@@ -457,13 +457,13 @@ namespace EVMENIX.Civil3D.Common
 
         private void InitializeUIComponents()
         {
-            _logger.LogMessage("ProcessingProgressBar: Initializing UI components");
+            _logger.LogMessage("ProcessingProgressMeter: Initializing UI components");
 
             // When the object cannot run, no view model is created. Start then throws
             // InvalidOperationException.
             if (!_executingObject.CanRun())
             {
-                _logger.LogMessage("ProcessingProgressBar: Processing object cannot run, skipping");
+                _logger.LogMessage("ProcessingProgressMeter: Processing object cannot run, skipping");
                 return;
             }
 
@@ -481,9 +481,9 @@ namespace EVMENIX.Civil3D.Common
                 _webView2ViewModel = _webView2View.ViewModel;
 
                 // Set window size from WindowDimensions
-                if (ModalManager.ProgressBar != null && ModalManager.ProgressBar.Dimensions.Width > 0)
+                if (ModalManager.ProgressBar?.Dimensions?.Width > 0)
                 {
-                    _webView2View.Width = ModalManager.ProgressBar.Dimensions.Width;
+                    _webView2View.Width = ModalManager.ProgressBar.Dimensions!.Width;
                     _webView2View.Height = ModalManager.ProgressBar.Dimensions.Height;
                 }
                 else
@@ -509,7 +509,7 @@ namespace EVMENIX.Civil3D.Common
                     _logger.LogMessage("Warning: Could not extract WebView2 control from view");
                 }
 
-                _logger.LogMessage("ProcessingProgressBar: UI components initialized successfully");
+                _logger.LogMessage("ProcessingProgressMeter: UI components initialized successfully");
             }
             catch (Exception ex)
             {
@@ -527,19 +527,19 @@ namespace EVMENIX.Civil3D.Common
         /// </summary>
         private void WebView2View_Loaded(object sender, RoutedEventArgs e)
         {
-            _logger.LogMessage("ProcessingProgressBar.WebView2View_Loaded: Window is now fully loaded");
+            _logger.LogMessage("ProcessingProgressMeter.WebView2View_Loaded: Window is now fully loaded");
 
             // If a close was requested while we were loading, close now
             if (_processingComplete || _closeRequested)
             {
-                _logger.LogMessage("ProcessingProgressBar.WebView2View_Loaded: Processing already complete or close requested, closing window");
+                _logger.LogMessage("ProcessingProgressMeter.WebView2View_Loaded: Processing already complete or close requested, closing window");
                 TryCloseWindow();
             }
         }
 
         public void Dispose()
         {
-            _logger.LogMessage("Disposing ProcessingProgressBar");
+            _logger.LogMessage("Disposing ProcessingProgressMeter");
             try
             {
                 // Don't dispose if processing isn't complete
@@ -588,11 +588,11 @@ namespace EVMENIX.Civil3D.Common
                 }
 
                 _navigationCompletedHandler = null;
-                _logger.LogMessage("ProcessingProgressBar disposed successfully");
+                _logger.LogMessage("ProcessingProgressMeter disposed successfully");
             }
             catch (Exception ex)
             {
-                _logger.LogMessage($"Error during ProcessingProgressBar disposal: {ex.Message}", ex);
+                _logger.LogMessage($"Error during ProcessingProgressMeter disposal: {ex.Message}", ex);
             }
         }
     }
