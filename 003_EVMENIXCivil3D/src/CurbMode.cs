@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.Services.Surface;
 using EVMENIX.Civil3D.Common.Wrappers;
 using System.Collections.Concurrent;
 

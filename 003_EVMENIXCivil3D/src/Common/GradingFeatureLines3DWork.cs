@@ -490,7 +490,7 @@ namespace EVMENIX.Civil3D.Common
                     _validationService.HighlightErrors(ref lotLineStructure, ProcessType.Overlaps, false, _errorHandler);
                     blockLotElements.LotLines = lotLineStructure;
 
-                    HighlightCrossLayerLotLineOverlaps(ref blockLotElements, applyCurveFix: false);
+                    HighlightCrossLayerLotLineOverlaps(ref blockLotElements, displayFlags: false);
 
                     // Fully-enclosed duplicates are set aside until the error report is built.
                     QuarantineFullyEnclosedOverlapEdges(ref blockLotElements);
@@ -995,7 +995,7 @@ namespace EVMENIX.Civil3D.Common
                     {
                     // Process deferred corridors with progress reporting
                     _geometryProcessor.ProcessDeferredCorridors(
-                        progressCallback: (current, total) =>
+                        onProgress: (current, total) =>
                         {
                             // Only every 20th corridor and the last one send progress. For 45
                             // corridors the pings go out at 20, 40 and 45, so the WebSocket and UI
@@ -1010,7 +1010,7 @@ namespace EVMENIX.Civil3D.Common
                                 p,
                                 $"Corridor {current} of {total}");
                         },
-                        cancellationCheck: () => ProgressCancellationHelper.IsCancellationRequested());
+                        checkCancel: () => ProgressCancellationHelper.IsCancellationRequested());
                     }
 
                     ProgressUiHelper.YieldToUi();

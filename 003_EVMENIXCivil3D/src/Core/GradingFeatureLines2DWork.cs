@@ -157,9 +157,8 @@ namespace Core
                 var wrappedBlockLotCollector = _initializationService.WrapSelectedGeometryEdges(
                     selection,
                     this.Attributes,
-                    ResetMetadata,
+                    _resetMetadata,
                     _siteManager,
-                    includeNonLotLines: true,
                     onEntityWrapped: onEntityWrapped);
                 // A null collector means nothing was wrapped. The wizard is told the preview
                 // failed rather than being left waiting for a stream.
@@ -268,10 +267,9 @@ namespace Core
                 var (blockLotElements, blockLotObjectsDict, _, _) = _initializationService.InitializeBlockLotElementsWithAttributes(
                     _selectedLayers,
                     this.Attributes,
-                    ResetMetadata,
+                    _resetMetadata,
                     _siteManager,
-                    _layerTableModel,
-                    includeNonLotLines: true);
+                    _layerTableModel);
 
                 if (ProgressCancellationHelper.IsCancellationRequested())
                 {
@@ -665,14 +663,14 @@ namespace Core
                         _validationService.HighlightErrors(
                             ref elements,
                             ProcessType.Overlaps,
-                            isApplyLabels: false,
+                            displayFlags: false,
                             _errorHandler);
                         blockLotElements.LotLines = elements;
                     }
 
                     _labelManager.ClearLabels();
                     ProgressMethodAsync("Highlighting Overlaps", 42);
-                    HighlightCrossLayerLotLineOverlaps(ref blockLotElements, isApplyLabels: false);
+                    HighlightCrossLayerLotLineOverlaps(ref blockLotElements, displayFlags: false);
                     // Quarantine has to come after the overlap highlighting, because that is where
                     // edges get their enclosed flags. It also has to come before the recomputed
                     // adjacency, so those duplicates stay out of the graph.
@@ -842,7 +840,7 @@ namespace Core
                         _validationService.HighlightErrors(
                             ref elements,
                             ProcessType.RightOfWaysOverlaps,
-                            isApplyLabels: true,
+                            displayFlags: true,
                             _errorHandler);
                         RemoveProcessAttributesWithoutFlagId(ref elements);
                         blockLotElements.RightOfAways = elements;
@@ -922,6 +920,7 @@ namespace Core
                     // The dictionary holds its own attribute entries, so they are cleaned
                     // separately from the element lists.
                     RemoveProcessAttributesWithoutFlagIdFromDictionary(_blockLotObjectsDict);
+                    _fileOperations.ExportToJson(_blockLotObjectsDict);
                 }
                 
                 // Progress: JSON Export

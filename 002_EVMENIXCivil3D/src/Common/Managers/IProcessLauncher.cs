@@ -1,3 +1,5 @@
+using EVMENIX.Models;
+
 namespace EVMENIX.Civil3D.Common.Managers;
 
 public interface IProcessLauncher

@@ -415,7 +415,7 @@ internal class CheckExtensionsElevationsGradingCommand : BaseGradingCheckCommand
             }
 
             // Collect extension data - perpendicularLines, lineAverages, featureLineAttachedToLines, curbToFeatureLinesDict
-            var collectExtensionDataHandler = new CollectExtensionDataHandler(blockLotElements, null, has3DData: true)
+            var collectExtensionDataHandler = new CollectExtensionDataHandler(blockLotElements, null, is2D: true)
             {
                 ExtensionAverageLimit = averageExtensionDistance
             };
@@ -427,7 +427,7 @@ internal class CheckExtensionsElevationsGradingCommand : BaseGradingCheckCommand
                 return;
             }
 
-            var extendAndGetElevationHandler = new ExtendAndGetElevationHandler(blockLotElements, null, has3DData: true)
+            var extendAndGetElevationHandler = new ExtendAndGetElevationHandler(blockLotElements, null, is2D: true)
             {
                 ExtensionAverageLimit = averageExtensionDistance
             };
@@ -474,7 +474,7 @@ internal class CheckExtensionsElevationsGradingCommand : BaseGradingCheckCommand
 
             // Collect extension data with 3D logic - has3DData: false because we don't collect road center lines
             // This matches Step 3 from ElevationCommand.cs - no road center line data collection needed
-            var collectExtensionDataHandler = new CollectExtensionDataHandler(blockLotElements, _projectionElements, has3DData: false)
+            var collectExtensionDataHandler = new CollectExtensionDataHandler(blockLotElements, _projectionElements, is2D: false)
             {
                 ExtensionAverageLimit = averageExtensionDistance
             };
@@ -482,7 +482,7 @@ internal class CheckExtensionsElevationsGradingCommand : BaseGradingCheckCommand
 
             // Extend nodes with 3D logic - has3DData: false because we don't need road center line data
             // This matches Step 3 from ElevationCommand.cs
-            var extendAndGetElevationHandler = new ExtendAndGetElevationHandler(blockLotElements, _projectionElements, has3DData: false)
+            var extendAndGetElevationHandler = new ExtendAndGetElevationHandler(blockLotElements, _projectionElements, is2D: false)
             {
                 ExtensionAverageLimit = averageExtensionDistance
             };
@@ -857,7 +857,7 @@ internal class CheckExtensionsElevationsGradingCommand : BaseGradingCheckCommand
                         });
 
                         // Assign elevation from surface to the feature line of this edge; rewrite boundary PIs
-                        PiPointsPopulator.AssignElevationFromSurface(edge, surfaceWrapper, detectMultipleSlopes: false, forceBoundaryCascade: true, boundaryIndex: boundaryIndex);
+                        PiPointsPopulator.AssignElevationFromSurface(edge, surfaceWrapper, boundaryElevations: boundaryIndex);
 
                         successCount++;
                     }

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Json;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Wrappers;

@@ -307,7 +307,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                     ex.GetType().Name,
                     ex.Message,
                     "export_to_cad",
-                    ex: ex);
+                    exception: ex);
             }
         }
 
@@ -544,7 +544,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                 actual,
                 new List<string>(),
                 Missing(name, normalizedExpected, actual),
-                Exact: false);
+                requiresHandleEvidence: false);
         }
 
         private static bool IsPondBoundary(ZoneBoundaryEntry entry)

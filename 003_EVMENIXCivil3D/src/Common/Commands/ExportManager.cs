@@ -78,7 +78,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                     return exportResult;
                 }
 
-                if (exportResult.Status == ExportStatus.Success)
+                if (exportResult.Status == ExportStatus.Succeeded)
                 {
                     PluginTelemetry.Capture(
                         "cad_export_succeeded",

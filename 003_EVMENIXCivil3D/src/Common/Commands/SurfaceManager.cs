@@ -11,7 +11,6 @@ using EVMENIX.Civil3D.Common.Configuration;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Styles;
 using EVMENIX.Civil3D.Common.Loggers;
 using Core;
 

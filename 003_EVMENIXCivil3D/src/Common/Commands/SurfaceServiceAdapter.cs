@@ -29,10 +29,7 @@ internal sealed class SurfaceServiceAdapter : ISurfaceService
             "drtwrk_Marker_Style",
             "drtwrk_Drainage_Marker_Style",
             "drtwrk_Slope_Style",
-            isBaseSurface: false,
-            ApplyEsmtLabels: false,
-            hideContours: false,
-            selectedSurfaceObjectIds: HandleConversions.ToObjectIds(selectedSurfaceObjectIds ?? []));
+            roadSurfaceObjectIds: HandleConversions.ToObjectIds(selectedSurfaceObjectIds ?? []));
         return HandleConversions.ToEntityHandle(resultObjectId);
     }
 }

@@ -663,7 +663,7 @@ namespace EVMENIX.Civil3D.Common.Commands
 				DateTime.UtcNow,
 				result,
 				diagnostics);
-			string taskName = result.Status == ExportStatus.Success
+			string taskName = result.Status == ExportStatus.Succeeded
 				? WebSocketTask.ExportToCadSucceeded.Name
 				: WebSocketTask.ExportToCadFailed.Name;
 			// Diagnostics overwrite context keys that have the same name.
@@ -679,7 +679,7 @@ namespace EVMENIX.Civil3D.Common.Commands
 		{
 			try
 			{
-				var server = Core.WebSocketServerManager.Server;
+				var server = global::Core.WebSocketServerManager.Server;
 				if (server == null)
 				{
 					WebView2InitLogger.Instance.LogMessage($"[CAD Export] WebSocket server unavailable while sending {task}.");

@@ -70,19 +70,19 @@ namespace EVMENIX.Civil3D.Common.Converters
             else if (valueToken.Type == JTokenType.Object)
             {
                 // For single objects, deserialize based on ProcessType
-                if (type == (int)ProcessType.ExtensionReference)
+                if (type == (int)ProcessType.Extensions)
                 {
                     result.Value = valueToken.ToObject<EdgeExtension>();
                 }
-                else if (type == (int)ProcessType.ElevationExtract)
+                else if (type == (int)ProcessType.Elevations)
                 {
                     result.Value = valueToken.ToObject<EdgeElevation>();
                 }
-                else if (type == (int)ProcessType.PointAnalysis)
+                else if (type == (int)ProcessType.Nodes)
                 {
                     result.Value = valueToken.ToObject<global::Dtos.PointDistanceError>(serializer);
                 }
-                else if (type == (int)ProcessType.OverlapDetection)
+                else if (type == (int)ProcessType.Overlaps)
                 {
                     result.Value = valueToken.ToObject<global::Dtos.OverlapSegmentDto>(serializer);
                 }
@@ -101,7 +101,7 @@ namespace EVMENIX.Civil3D.Common.Converters
                         int elementType = firstElement["ProcessType"].ToObject<int>();
                         
                         // Check if this is a PointDistanceError array
-                        if (type == (int)ProcessType.PointAnalysis && elementType == (int)ProcessType.PointAnalysis)
+                        if (type == (int)ProcessType.Nodes && elementType == (int)ProcessType.Nodes)
                         {
                             var pointErrorResults = valueToken.ToObject<List<OperationResult>>(serializer);
                             foreach (var pointErrorResult in pointErrorResults)
@@ -113,7 +113,7 @@ namespace EVMENIX.Civil3D.Common.Converters
                             }
                             result.Value = pointErrorResults;
                         }
-                        else if (type == (int)ProcessType.OverlapDetection && elementType == (int)ProcessType.OverlapDetection)
+                        else if (type == (int)ProcessType.Overlaps && elementType == (int)ProcessType.Overlaps)
                         {
                             var overlapResults = valueToken.ToObject<List<OperationResult>>(serializer);
                             foreach (var overlapResult in overlapResults)
@@ -125,7 +125,7 @@ namespace EVMENIX.Civil3D.Common.Converters
                             }
                             result.Value = overlapResults;
                         }
-                        else if (elementType != (int)ProcessType.PointAnalysis)
+                        else if (elementType != (int)ProcessType.Nodes)
                         {
                             var points = valueToken.ToObject<List<OperationResult>>(serializer);
 
@@ -160,13 +160,13 @@ namespace EVMENIX.Civil3D.Common.Converters
                         // Check if this is an array of EdgeExtension or EdgeElevation objects
                         // that have a Name property directly in the array
                         if (firstElement.Type == JTokenType.Object && 
-                            (type == (int)ProcessType.ExtensionReference || 
-                             type == (int)ProcessType.ElevationExtract))
+                            (type == (int)ProcessType.Extensions || 
+                             type == (int)ProcessType.Elevations))
                         {
                             // Check if the first element has Name and Value properties
                             if (firstElement["Name"] != null && firstElement["Value"] != null || firstElement.Type == JTokenType.Array)
                             {
-                                if (type == (int)ProcessType.ExtensionReference)
+                                if (type == (int)ProcessType.Extensions)
                                 {
                                     result.Value = valueToken.ToObject<List<EdgeExtension>>(serializer);
                                 }

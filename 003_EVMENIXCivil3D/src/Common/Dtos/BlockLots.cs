@@ -1,4 +1,3 @@
-using EVMENIX.Civil3D.Common.Entities;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Serializers;
 using EVMENIX.Civil3D.Common.Wrappers;

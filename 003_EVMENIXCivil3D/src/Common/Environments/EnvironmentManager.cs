@@ -11,8 +11,9 @@ namespace EVMENIX.Civil3D.Common.Environments
     /// the web UI's address, the API's address, the environment type and the plug-in version.
     /// Each value comes from an environment variable when set, else from the settings file
     /// (<see cref="DesktopHostPaths.GetEnvironmentSettingsPath"/>, a JSON object with the keys
-    /// "environment", "appUrl", "apiUrl", "localAppUrl" and "version"). No address is built in:
-    /// without a setting the URLs are empty and nothing is loaded or called.
+    /// "environment", "appUrl", "apiUrl", "localAppUrl", "updatesUrl" and "version"). No address is
+    /// built in: without a setting the URLs are empty and nothing is loaded or called (the update
+    /// check alone falls back to the update server of its environment, see UpdateManager).
     /// </summary>
     public class EnvironmentManager
     {
@@ -21,6 +22,7 @@ namespace EVMENIX.Civil3D.Common.Environments
         public const string ApiUrlVariable = "EVMENIX_API_URL";
         public const string LocalAppUrlVariable = "EVMENIX_LOCAL_APP_URL";
         public const string VersionVariable = "EVMENIX_PLUGIN_VERSION";
+        public const string UpdatesUrlVariable = "EVMENIX_UPDATES_URL";
 
         /// <summary>
         /// The local web UI used while the local-frontend flag file is present (the project's own
@@ -34,19 +36,22 @@ namespace EVMENIX.Civil3D.Common.Environments
         private readonly string _appUrl;
         private readonly string _apiUrl;
         private readonly string _localAppUrl;
+        private readonly string _updatesUrl;
 
         public EnvironmentManager(
             EnvironmentType environmentType,
             string appUrl,
             string apiUrl,
             string version,
-            string localAppUrl = null)
+            string localAppUrl = null,
+            string updatesUrl = null)
         {
             EnvironmentType = environmentType;
             _appUrl = appUrl?.Trim() ?? string.Empty;
             _apiUrl = apiUrl?.Trim() ?? string.Empty;
             _localAppUrl = string.IsNullOrWhiteSpace(localAppUrl) ? DefaultLocalAppUrl : localAppUrl.Trim();
             Version = string.IsNullOrWhiteSpace(version) ? GetAssemblyVersion() : version.Trim();
+            _updatesUrl = updatesUrl?.Trim() ?? string.Empty;
         }
 
         /// <summary>
@@ -90,6 +95,15 @@ namespace EVMENIX.Civil3D.Common.Environments
             return _apiUrl;
         }
 
+        /// <summary>
+        /// The update server's base address, for example "http://127.0.0.1:8080"; empty when none
+        /// is configured.
+        /// </summary>
+        public string GetUpdatesUrl()
+        {
+            return _updatesUrl;
+        }
+
         private static bool IsLocalFrontendFlagSet()
         {
             try
@@ -120,7 +134,8 @@ namespace EVMENIX.Civil3D.Common.Environments
                 Read(AppUrlVariable, settings, "appUrl"),
                 Read(ApiUrlVariable, settings, "apiUrl"),
                 Read(VersionVariable, settings, "version"),
-                Read(LocalAppUrlVariable, settings, "localAppUrl"));
+                Read(LocalAppUrlVariable, settings, "localAppUrl"),
+                Read(UpdatesUrlVariable, settings, "updatesUrl"));
         }
 
         /// <summary>
@@ -162,9 +177,11 @@ namespace EVMENIX.Civil3D.Common.Environments
         private static string GetAssemblyVersion()
         {
             Assembly assembly = typeof(EnvironmentManager).Assembly;
-            string informational = assembly
-                .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
-                .InformationalVersion;
+            // The product version is the informational version; it is read from the file, so the
+            // assembly's other attributes need not load.
+            string informational = string.IsNullOrEmpty(assembly.Location)
+                ? null
+                : System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion;
             if (!string.IsNullOrWhiteSpace(informational))
             {
                 // Build metadata ("+sha") is not part of the version compared with updates.

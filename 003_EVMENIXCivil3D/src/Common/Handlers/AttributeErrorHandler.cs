@@ -6,7 +6,6 @@ using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Wrappers;
 using Autodesk.AutoCAD.EditorInput;
-using EVMENIX.Civil3D.Common.Exceptions;
 using EVMENIX.Civil3D.Common.Types;
 
 namespace EVMENIX.Civil3D.Common.Handlers

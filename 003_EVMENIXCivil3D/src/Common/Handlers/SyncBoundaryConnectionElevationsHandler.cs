@@ -152,7 +152,7 @@ public class SyncBoundaryConnectionElevationsHandler : BaseFeatureLineHandler
                     foreach (var node in sharedNodes)
                     {
                         foreach (var boundary in boundarySegments.Where(b =>
-                                     BoundaryElevationSampler.IsPointOnEdgeInPlan(b.Edge, node.Node2D)))
+                                     BoundaryElevationSampler.IsPointOnEdgeInPlan(b.Edge, node.Node2D, BoundaryElevationSampler.OnEdgePlanTolerance)))
                         {
                             sharedNodeMatches++;
                             if (TrySyncConnectionPoint(lotEdge, boundary.Edge, node.Node2D, tr, comparer, tolerance,

@@ -1,4 +1,3 @@
-using EVMENIX.Civil3D.Common.MVVM.Contracts;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels;
 using EVMENIX.Civil3D.Common.MVVM.Views;

@@ -6,7 +6,6 @@ using AcErrors = Autodesk.AutoCAD.Runtime.ErrorStatus;
 using RuntimeException = Autodesk.AutoCAD.Runtime.Exception;
 using CADException = Autodesk.AutoCAD.Runtime.Exception;
 using Exception = System.Exception;
-using EVMENIX.Autocad.Common.Helpers;
 using Autodesk.AutoCAD.EditorInput;
 using System;
 using System.Linq;

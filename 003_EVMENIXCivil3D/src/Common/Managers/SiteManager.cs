@@ -4,7 +4,6 @@ using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Types;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
-using Civil3D.Common.MVVM.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,6 +5,7 @@ using System.IO;
 using EVMENIX.Civil3D.Common.Environments;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Configuration;
+using EVMENIX.Models;
 
 namespace EVMENIX.Civil3D.Common.Managers
 {
@@ -107,7 +108,7 @@ namespace EVMENIX.Civil3D.Common.Managers
             // Installation runs only after preparation returns Success; any other outcome is
             // returned as-is, so the caller can tell which step stopped the process.
             UpdateInstallOutcome prepareOutcome = await _core.DownloadAndPrepareUpdateAsync(expectedUpdate);
-            if (prepareOutcome != UpdateInstallOutcome.Success)
+            if (prepareOutcome != UpdateInstallOutcome.Succeeded)
             {
                 return prepareOutcome;
             }
@@ -143,6 +144,13 @@ namespace EVMENIX.Civil3D.Common.Managers
         
         private static string GetBaseUrlForEnvironment()
         {
+            // An update server set in the settings ("updatesUrl") replaces the environment's bucket.
+            string configuredUrl = EnvironmentManager.Instance.GetUpdatesUrl();
+            if (!string.IsNullOrWhiteSpace(configuredUrl))
+            {
+                return configuredUrl.Trim().TrimEnd('/');
+            }
+
             string bucketSuffix = EnvironmentManager.Instance.EnvironmentType switch
             {
                 EnvironmentType.Production => "app-api-production-updates",

@@ -12,7 +12,6 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using EVMENIX.Civil3D.Common.Serializers;
 using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Utilities;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;

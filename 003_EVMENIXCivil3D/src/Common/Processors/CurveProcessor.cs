@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Providers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Wrappers;

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.Events;
 using EVMENIX.Civil3D.Common.Managers;
 
 namespace EVMENIX.Civil3D.Common.Resolvers

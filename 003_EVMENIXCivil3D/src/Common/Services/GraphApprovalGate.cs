@@ -174,7 +174,7 @@ namespace EVMENIX.Civil3D.Common.Services
                 // Cancel method ends it.
                 WebSocketServerManager.Server?.SendProgress(
                     WebSocketTask.GraphComputed.Name,
-                    payload: new Dictionary<string, object> { { "graph", data } });
+                    extraData: new Dictionary<string, object> { { "graph", data } });
 
                 DocumentActivationManager.Enable();
 

@@ -97,8 +97,7 @@ namespace EVMENIX.Civil3D.Common.Services
                         curveIds[0],
                         curveIds[1],
                         associatedEdge,
-                        hangNodeReferenceWcs,
-                        commitTransaction: false);
+                        hangNodeReferenceWcs);
                 }
                 else if (desc.Contains("underhang"))
                 {
@@ -106,8 +105,7 @@ namespace EVMENIX.Civil3D.Common.Services
                         curveIds[0],
                         curveIds[1],
                         associatedEdge,
-                        hangNodeReferenceWcs,
-                        commitTransaction: false);
+                        hangNodeReferenceWcs);
                 }
                 else
                 {
@@ -115,8 +113,7 @@ namespace EVMENIX.Civil3D.Common.Services
                         curveIds[0],
                         curveIds[1],
                         associatedEdge,
-                        hangNodeReferenceWcs,
-                        commitTransaction: false);
+                        hangNodeReferenceWcs);
                 }
 
                 // Any failure, or a missing result, aborts so that the promoted copies are

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Core;
-using EVMENIX.Civil3D.Consolidate.Helpers;
+using EVMENIX.Civil3D.Common.Helpers;
 
 namespace EVMENIX.Civil3D.Common.Services
 {

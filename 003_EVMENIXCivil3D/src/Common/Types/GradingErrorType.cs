@@ -47,7 +47,15 @@ namespace EVMENIX.Civil3D.Common.Types
             ,
         InvalidSplits,
         InvalidAdjacent,
-        InvalidFeatureline
+        InvalidFeatureline,
+
+        // Boundary roles the hang analysis tests against (HangAnalysisHelper.IsBoundaryTestingElement).
+        PropertyROW,
+        RoadExtension,
+        RightOfWayExtension,
+        PropertyLineExtension,
+        Drainage,
+        Channel
     }
 
     public enum ExtensionProcessType
@@ -231,7 +239,17 @@ namespace EVMENIX.Civil3D.Common.Types
         RightOfWaysOverlaps,
         PiPoints,
         Site,
-        Grading
+        Grading,
+        /// <summary>
+        /// No process: a label drawn with None is not tied to an edge attribute.
+        /// </summary>
+        None,
+        /// <summary>
+        /// Alignment and corridor extraction results (lists of named values), as read back by
+        /// ProcessResultConverter.
+        /// </summary>
+        AlignmentExtract,
+        CorridorExtract
     }
 
     public enum SplitProcessType { CollectSplitData, ConstructSubEdges }

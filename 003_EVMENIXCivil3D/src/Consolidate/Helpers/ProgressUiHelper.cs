@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Threading;
 
-namespace EVMENIX.Civil3D.Consolidate.Helpers
+namespace EVMENIX.Civil3D.Common.Helpers
 {
     /// <summary>
     /// Yields to the UI thread so the progress window can repaint its
@@ -16,6 +16,20 @@ namespace EVMENIX.Civil3D.Consolidate.Helpers
     internal static class ProgressUiHelper
     {
         public static void YieldToUi()
+        {
+            try
+            {
+                PumpBackgroundFrame();
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                // No WPF runtime on this machine (the work runs without the host's screens):
+                // there is no progress window to repaint.
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void PumpBackgroundFrame()
         {
             try
             {

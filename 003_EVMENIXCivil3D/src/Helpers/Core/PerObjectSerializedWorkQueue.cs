@@ -20,11 +20,11 @@ namespace EVMENIX.Civil3D.Helpers.Core
         }
 
         /// <summary>
-        /// Queues the work for its key. With <paramref name="replacePending"/> the newest item that
-        /// has not started yet takes this work instead, and both callers get the same task. The
-        /// task ends when the work has run, with its exception if it failed.
+        /// Queues the work for its key. With <paramref name="replacePending"/> this work takes the
+        /// place of the newest item that has not started yet, whose task then ends with false. The
+        /// task ends with true once the work has run, or with its exception if it failed.
         /// </summary>
-        public Task EnqueueAsync(TKey key, TWork work, bool replacePending)
+        public Task<bool> EnqueueAsync(TKey key, TWork work, bool replacePending)
         {
             PendingWork item;
             bool startRunner = false;
@@ -37,14 +37,16 @@ namespace EVMENIX.Civil3D.Helpers.Core
                     startRunner = true;
                 }
 
+                item = new PendingWork(work);
                 if (replacePending && pending.Last != null && !pending.Last.Value.Started)
                 {
-                    pending.Last.Value.Work = work;
-                    return pending.Last.Value.Completion.Task;
+                    pending.Last.Value.Completion.TrySetResult(false);
+                    pending.Last.Value = item;
                 }
-
-                item = new PendingWork(work);
-                pending.AddLast(item);
+                else
+                {
+                    pending.AddLast(item);
+                }
             }
 
             if (startRunner)
@@ -94,7 +96,7 @@ namespace EVMENIX.Civil3D.Helpers.Core
         {
             public PendingWork(TWork work) => Work = work;
 
-            public TWork Work { get; set; }
+            public TWork Work { get; }
 
             public bool Started { get; set; }
 

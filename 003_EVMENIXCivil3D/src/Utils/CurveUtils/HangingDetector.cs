@@ -341,7 +341,7 @@ namespace Utils.CurveUtils
                         double parameter;
                         if (onCurveData != null)
                         {
-                            parameter = onCurveData.Value.param;
+                            parameter = onCurveData.Value.parameter;
                             projectionCache?.Store(curve, node, parameter);
                         }
                         else

@@ -6,6 +6,7 @@ using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Wrappers;
+using Types = EVMENIX.Civil3D.Common.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -123,7 +124,7 @@ namespace Utils.CurveUtils
                         }
 
                         roadEdge.SplitInfo = splitInfo;
-                        Splitter.ProcessSplitPoints(out var newRoadEdge, roadEdge, toggleIntersect: false);
+                        Splitter.ProcessSplitPoints(out var newRoadEdge, roadEdge, addToDb: false);
                         if (newRoadEdge == null)
                         {
                             // SplitInfo is cleared so a later call does not find a stale split

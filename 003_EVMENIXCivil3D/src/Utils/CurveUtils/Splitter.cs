@@ -989,11 +989,11 @@ namespace Utils.CurveUtils
                     }
                 }
 
-                newPolyline = polylineBase.CreatePolylineWithSplitVerticesFromDistances(distances);
+                newPolyline = PolyEdgeWrapperUtils.CreatePolylineWithSplitVerticesFromDistances(polylineBase, distances);
             }
             else
             {
-                newPolyline = PolyEdgeWrapperUtils.CreatePolylineFromPoints(splitPoints, curve, closePolyline: false);
+                newPolyline = PolyEdgeWrapperUtils.CreatePolylineFromPoints(splitPoints, curve, addToDatabase: false);
             }
 
             // Only the temporary converted polyline is disposed here. The database curve and the
@@ -1093,7 +1093,7 @@ namespace Utils.CurveUtils
 
                 // A split result that was already decided is kept. Only an unset result becomes
                 // Valid, with the count of pairs before the split.
-                if (edgeWrapper.Attributes.SplitResult.ActionResultType == ActionResultType.None || edgeWrapper.Attributes.SplitResult.ActionResultType == ActionResultType.Undefined)
+                if (edgeWrapper.Attributes.SplitResult.ActionResultType == ActionResultType.None)
                 {
                     edgeWrapper.Attributes.SplitResult.ActionResultType = ActionResultType.Valid;
                     edgeWrapper.Attributes.SplitResult.Value = oldEdgeWrapper.SplitInfo.ParameterPointPairs.Count;

@@ -18,6 +18,19 @@ public class MLeader : Entity
     /// <summary>Stand-in only: the leader line vertices (arrow head first).</summary>
     public IList<Point3d> LeaderPoints => _leaderPoints;
 
+    private ContentType _contentType = ContentType.MTextContent;
+
+    /// <summary>What the leader carries; kept as set.</summary>
+    public ContentType ContentType { get => _contentType; set { AssertWriteEnabled(); _contentType = value; } }
+
+    /// <summary>Adds a leader line whose arrow head is at <paramref name="point"/>; returns its index.</summary>
+    public int AddLeaderLine(Point3d point)
+    {
+        AssertWriteEnabled();
+        _leaderPoints.Add(point);
+        return _leaderPoints.Count - 1;
+    }
+
     protected internal override IEnumerable<Point3d> ExtentsPoints() =>
         _leaderPoints.Concat(_mtext?.ExtentsPoints() ?? Enumerable.Empty<Point3d>());
 
@@ -29,4 +42,13 @@ public class MLeader : Entity
     }
 
     protected internal override void OnCloned(DBObject source) => _mtext = (MText?)_mtext?.Clone();
+}
+
+/// <summary>The kind of content a multileader carries.</summary>
+public enum ContentType
+{
+    NoneContent = 0,
+    BlockContent = 1,
+    MTextContent = 2,
+    ToleranceContent = 3
 }

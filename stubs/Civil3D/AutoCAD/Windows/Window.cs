@@ -7,4 +7,11 @@ namespace Autodesk.AutoCAD.Windows;
 public class Window
 {
     public IntPtr Handle { get; } = IntPtr.Zero;
+
+    /// <summary>
+    /// Brings the window to the front; there is no screen, so nothing happens.
+    /// </summary>
+    public void Focus()
+    {
+    }
 }

@@ -44,6 +44,36 @@ public class TinSurface : Surface
 
     public TinSurfaceTriangleCollection Triangles => new(Triangulation.Count);
 
+    /// <summary>The surface's breakline definition: adds breaklines from entities or point lists.</summary>
+    public SurfaceDefinitionBreaklines BreaklinesDefinition => new(this);
+
+    /// <summary>The surface's boundary definition: boundaries are kept; triangles are not clipped by them.</summary>
+    public SurfaceDefinitionBoundaries BoundariesDefinition => new(this);
+
+    /// <summary>The surface's point definition: adds points.</summary>
+    public SurfaceDefinitionPoints PointsDefinition => new(this);
+
+    /// <summary>The boundaries added to the surface, with their types.</summary>
+    internal List<(Point3d[] Ring, SurfaceBoundaryType Type)> Boundaries { get; } = new();
+
+    internal void AddBreakline(IEnumerable<Point3d> points)
+    {
+        AssertWriteEnabled();
+        var line = points.ToArray();
+        if (line.Length >= 2)
+        {
+            _breaklines.Add(line);
+            _triangulation = null;
+        }
+    }
+
+    internal void AddPoints(IEnumerable<Point3d> points)
+    {
+        AssertWriteEnabled();
+        _points.AddRange(points);
+        _triangulation = null;
+    }
+
     /// <summary>The surface height at (x, y); throws an <see cref="ArgumentException"/> when no triangle holds the point.</summary>
     public double FindElevationAtXY(double x, double y)
     {

@@ -1,37 +1,17 @@
-using EVMENIX.Civil3D.Common.Behavior;
-using EVMENIX.Civil3D.Common.Commands;
-using EVMENIX.Civil3D.Common.Drawing;
-using EVMENIX.Civil3D.Common.Drawing.Base;
-using EVMENIX.Civil3D.Common.Drawing.Elements;
-using EVMENIX.Civil3D.Common.Drawing.Processors;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 using Exception = System.Exception;
-using EVMENIX.Civil3D.Common.Extensions;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Jig;
-using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using Commands.Production;
 using EVMENIX.Civil3D.Common.Wrappers;
-using Civil3D.Utilities;
-using CivilWorks.Review;
-using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
-using Sentry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
-using Application = System.Windows.Application;
-using Task = System.Threading.Tasks.Task;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -146,7 +126,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 			int viewerRefreshToken = Interlocked.Increment(ref _pendingDrawingRefreshToken);
 			// The completion of the superseded operation is returned here; it is not invoked in
 			// this method.
-			DispatcherOperation supersededCompletion = AbortPendingViewerRefreshDispatcherOperation(
+			Action supersededCompletion = AbortPendingViewerRefreshDispatcherOperation(
 				"superseded",
 				viewerRefreshTraceSessionId,
 				viewerRefreshToken,
@@ -164,6 +144,21 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 				}
 
 				onComplete?.Invoke();
+			}
+
+			// Runs on the dispatcher: redraws for this refresh's token, then clears the
+			// registration and completes the workflow.
+			void SubmitViewerRefresh()
+			{
+				try
+				{
+					RunPostFixManagedViewerRedraw(viewerRefreshTraceSessionId, viewerRefreshReason, viewerRefreshToken);
+				}
+				finally
+				{
+					CompletePendingViewerRefreshDispatcherOperation(viewerRefreshToken);
+					CompleteViewWorkflowOnce();
+				}
 			}
 
 			RecordAutofixUiTraceEvent(viewerRefreshTraceSessionId, "viewer_refresh_scheduled", "post_fix_ui", null, "scheduled", null, new Dictionary<string, object>
@@ -584,7 +579,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 					break;
 				case "Clear2DReview":
 					QueueBackgroundTask(
-						RunWindowCloseCleanupAsync(false, true),
+						RunWindowCloseCleanupAsync(waitForPendingStatePublish: false, disposeIfWizard: true),
 						"Clear2DReview.WindowCloseCleanup");
 					break;
 				default:

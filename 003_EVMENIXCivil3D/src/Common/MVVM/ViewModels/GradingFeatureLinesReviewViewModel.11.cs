@@ -1,38 +1,15 @@
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Entities;
-using EVMENIX.Civil3D.Common.Enums;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.Logging;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.MVVM.Models;
-using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Types;
-using Civil.Common.Remoting.Models;
 using Commands.Production;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using static EVMENIX.Civil3D.Common.Helpers.ZoomHelpers;
-using Autodesk.AutoCAD.ApplicationServices.Core;
-using System.Windows;
 using System.Collections.Generic;
-using System.Windows.Input;
-using EVMENIX.Civil3D.Common.MVVM.Models.Commands;
-using Sentry;
-using System.Windows.Interop;
-using EVMENIX.Civil3D.Common.Enums.EventHandlers;
-using EVMENIX.Civil3D.Common.Services.Workflow;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -187,13 +164,13 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 "ReviewInteraction.Drop",
                 "Dropping autofix request while another autofix is active or queued",
                 BuildFocusFlowSnapshot(
-                    reviewEventType: "AutoFix",
-                    issueId: requestedIssueId,
+                    eventType: "AutoFix",
+                    targetIssueId: requestedIssueId,
                     flagId: _currentFocusedIssueId));
 
             _logger.LogOperation("SimplifiedGradingReviewViewModel.QueueReviewInteractionCommand",
                 "Dropping autofix request while another autofix is active or queued",
-                new()
+                new Dictionary<string, object>
                 {
                     ["RequestedIssueId"] = requestedIssueId,
                     ["RequestedFlagId"] = requestedIssue?.FlagId ?? "unknown",
@@ -255,7 +232,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     flowId,
                     "ReviewInteraction.Wait",
                     "Waiting for review interaction semaphore",
-                    BuildFocusFlowSnapshot(dispatchId: dispatchId, reviewEventType: eventType));
+                    BuildFocusFlowSnapshot(dispatchId: dispatchId, eventType: eventType));
                 RecordAutofixUiTraceEvent(
                     traceSessionId: null,
                     stage: "review_event_semaphore_wait_start",
@@ -295,7 +272,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         flowId,
                         "ReviewInteraction.Disposed",
                         "Skipping review interaction because review processing is blocked",
-                        BuildFocusFlowSnapshot(dispatchId: dispatchId, reviewEventType: eventType));
+                        BuildFocusFlowSnapshot(dispatchId: dispatchId, eventType: eventType));
                     RecordAutofixUiTraceEvent(
                         traceSessionId: null,
                         stage: "review_event_dispatch_skipped",
@@ -319,7 +296,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     flowId,
                     "ReviewInteraction.Dispatch",
                     "Dispatching review interaction",
-                    BuildFocusFlowSnapshot(dispatchId: dispatchId, reviewEventType: eventType));
+                    BuildFocusFlowSnapshot(dispatchId: dispatchId, eventType: eventType));
                 RecordAutofixUiTraceEvent(
                     traceSessionId: null,
                     stage: "review_event_dispatch_start",
@@ -363,7 +340,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         flowId,
                         "ReviewInteraction.Complete",
                         "Review interaction completed",
-                        BuildFocusFlowSnapshot(dispatchId: dispatchId, reviewEventType: eventType));
+                        BuildFocusFlowSnapshot(dispatchId: dispatchId, eventType: eventType));
                     RecordAutofixUiTraceEvent(
                         traceSessionId: null,
                         stage: "review_event_dispatch_complete",
@@ -396,7 +373,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         ["event_type"] = eventType ?? string.Empty
                     },
                     captureScreenshot: true);
-                _logger.LogError("SimplifiedGradingReviewViewModel.HandleReviewInteractionCommandAsync", "Review interaction handler failed", ex, new()
+                _logger.LogError("SimplifiedGradingReviewViewModel.HandleReviewInteractionCommandAsync", "Review interaction handler failed", ex, new Dictionary<string, object>
                 {
                     ["EventType"] = eventType,
                     ["DispatchId"] = dispatchId,
@@ -544,7 +521,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     "Focus.Skipped",
                     "Focus request ignored during bulk autofix",
                     BuildFocusFlowSnapshot(
-                        reviewEventType: "Focus",
+                        eventType: "Focus",
                         flagId: obj as string));
                 return;
             }
@@ -562,8 +539,8 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     "Focus.Item",
                     issueToFocus != null ? "Resolved flag to issue for focus" : "No active issue for flag",
                     BuildFocusFlowSnapshot(
-                        reviewEventType: "Focus",
-                        issueId: issueToFocus?.IssueId,
+                        eventType: "Focus",
+                        targetIssueId: issueToFocus?.IssueId,
                         flagId: flagId));
 
                 if (issueToFocus != null)
@@ -595,7 +572,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             ["reviewMessageSequence"] = Volatile.Read(ref _reviewMessageSequence),
                             ["reviewDispatchCount"] = Volatile.Read(ref _reviewEventDispatchCounter)
                         },
-                        captureScreenshot: false);
+                        flush: false);
                     // The zoom is not done here. It is deferred until CAD is idle, and newer focus
                     // requests replace this one.
                     ScheduleDeferredManualFocus(issueToFocus);
@@ -620,7 +597,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     flowId,
                     "Focus.InvalidPayload",
                     "Focus event payload was not a flag id string",
-                    BuildFocusFlowSnapshot(reviewEventType: "Focus"));
+                    BuildFocusFlowSnapshot(eventType: "Focus"));
                 RecordAutofixUiTraceEvent(
                     traceSessionId: null,
                     stage: "review_focus_requested",

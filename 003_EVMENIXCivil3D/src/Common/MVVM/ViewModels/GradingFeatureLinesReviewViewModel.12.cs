@@ -7,13 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Events.DTOs;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using EVMENIX.Civil3D.Common.MVVM.Views;
-using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Types;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -702,7 +696,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 return;
 
             QueueBackgroundTask(
-                TriggerAutoFocusIfEnabledAsync(specificIssueId, null, uiTrackOnly: true),
+                TriggerAutoFocusIfEnabledAsync(specificIssueId, null, forceUiSelectionOnly: true),
                 "UiOrderAutofocusTrack");
             // This schedule bumps the token, so it supersedes any post-fix zoom still waiting.
             ScheduleDeferredAutofocus(
@@ -981,6 +975,59 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // Default to SELECT on error
                 return "SELECT";
             }
+        }
+
+        /// <summary>
+        /// Reads the active drawing's command in progress and whether a transaction is open. A
+        /// missing drawing, or a host that cannot be read, gives no command and no transaction.
+        /// </summary>
+        private (string CommandInProgress, bool TransactionInProgress) TryGetCivilHostCommandBusySnapshot()
+        {
+            try
+            {
+                var document = EVMENIX.Civil3D.Common.Managers.DocumentManager.ActiveDocument;
+                if (document == null || document.IsDisposed)
+                {
+                    return (string.Empty, false);
+                }
+
+                return (
+                    document.CommandInProgress ?? string.Empty,
+                    document.Database?.TransactionManager?.TopTransaction != null);
+            }
+            catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
+            {
+                return (string.Empty, false);
+            }
+        }
+
+        /// <summary>
+        /// True when deferred CAD focus work may run on the active drawing now: the drawing is
+        /// ready for quiescent CAD work, or, when allowed, only a manual edit command the user is
+        /// running is active and no transaction is open.
+        /// </summary>
+        private bool IsCadHostCommandSurfaceReady(bool allowActiveManualEditCommand)
+        {
+            var session = CadCommandGate.GetActiveSession();
+            if (session == null)
+            {
+                return false;
+            }
+
+            if (CadCommandGate.IsDocumentReadyForCadWork(session, CadWorkPolicy.RequireQuiescence))
+            {
+                return true;
+            }
+
+            if (!allowActiveManualEditCommand || !CadCommandGate.IsSessionCurrent(session))
+            {
+                return false;
+            }
+
+            var (commandInProgress, transactionInProgress) = TryGetCivilHostCommandBusySnapshot();
+            return !transactionInProgress
+                && !string.IsNullOrWhiteSpace(commandInProgress)
+                && IsManualCadEditCommand(commandInProgress);
         }
     }
 }

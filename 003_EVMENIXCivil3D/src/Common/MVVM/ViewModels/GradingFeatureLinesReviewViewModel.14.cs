@@ -1,21 +1,11 @@
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.MVVM.Messages;
-using EVMENIX.Civil3D.Common.MVVM.Models;
-using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Utilities;
-using EVMENIX.Civil3D.Common.Views;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -337,7 +327,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             bool suppressCadZoom = ShouldSuppressPostDismissCadZoom(issue);
                             // The dismissed issue's id is passed so the chain can move on from it
                             // to the next issue.
-                            TriggerAutofixChainAutofocus(issue.IssueId, enableCadZoom: !suppressCadZoom);
+                            TriggerAutofixChainAutofocus(issue.IssueId, scheduleCadZoom: !suppressCadZoom);
                             RecordAutofixUiTraceEvent(
                                 null,
                                 "review_dismiss_autofocus_triggered",

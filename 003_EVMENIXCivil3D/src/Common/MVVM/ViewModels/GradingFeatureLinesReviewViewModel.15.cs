@@ -1,24 +1,10 @@
-using Autodesk.AutoCAD.Runtime;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Events;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.Logic;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Transactions;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Wrappers;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Text.Json;
-using System.Windows.Threading;
-using Autodesk.AutoCAD.EditorInput;
-using EVMENIX.Civil3D.Common.DataSave;
-using EVMENIX.Civil3D.Common.Detours;
-using BaseCommand = EVMENIX.Civil3D.Common.Commands.BaseCommand;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -613,7 +599,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 }
 
                 // Close the dialog after command execution
-                await RunWindowCloseCleanupAsync(true, false)
+                await RunWindowCloseCleanupAsync(waitForPendingStatePublish: true, disposeIfWizard: false)
                     .ConfigureAwait(false);
             }
             catch (System.Exception ex) when (!ExceptionHelper.IsCriticalException(ex))

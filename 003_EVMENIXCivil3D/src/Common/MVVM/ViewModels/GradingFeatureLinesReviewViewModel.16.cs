@@ -4,28 +4,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AcRx = Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Windows;
-using Acterra = Autodesk.AutoCAD.ApplicationServices.Application;
-using Autodesk.AutoCAD.ApplicationServices;
-using EVMENIX.Civil3D.Common.Constants;
 using EVMENIX.Civil3D.Common.Converters;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Plugins;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Wrappers;
-using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using EVMENIX.Civil3D.Common.MVVM.Commands;
-using ActDoc = Autodesk.AutoCAD.ApplicationServices.Document;
-using ActDocMgr = Autodesk.AutoCAD.ApplicationServices.DocumentCollection;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels.Coordinators;
 
@@ -80,7 +68,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             LogLevel.Info);
         
         // Handle unknown/null process types
-        if (_currentProcessType == ProcessType.Null)
+        if (_currentProcessType == ProcessType.None)
         {
             // Null has no display name, so a fixed generic title is used.
             return "Linework Check Issue Review";
@@ -482,7 +470,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 focusFlowId,
                 "AutoFocus.Set",
                 "AutoFocus setting changed from WebView",
-                BuildFocusFlowSnapshot(reason: "SetAutoFocus"));
+                BuildFocusFlowSnapshot(eventType: "SetAutoFocus"));
             RecordAutofixUiTraceEvent(null, "review_autofocus_toggled", "review_interaction", null, eventDataValue ? "enabled" : "disabled", null, new Dictionary<string, object>
             {
                 ["current_focused_issue_id"] = _currentFocusedIssueId ?? string.Empty

@@ -3,27 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Threading;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Common.Base;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using GraderArmAssist.Dtos;
-using EVMENIX.Civil3D.Common.MVVM.Commands;
-using EVMENIX.Civil3D.Common.WinHelpers;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Explorers.Implementation;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.MVVM.Contracts;
-using EVMENIX.Civil3D.Common.MVVM.Models;
 
-using EVMENIX.Civil3D.Common.Explorers.Contracts;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.Civil.ApplicationServices;
-using Autodesk.Civil.DatabaseServices;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels;
 
@@ -41,7 +25,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         // The snapshot is published off the calling thread, and forceFullSnapshot sends the whole
         // state rather than a delta.
         QueueBackgroundTask(
-            PublishStateAsync("RefreshUI", processingInProgress: false, forceFullSnapshot: true, operation, traceSessionId),
+            PublishStateAsync("RefreshUI", persistJson: false, refreshUi: true, operation, traceSessionId),
             "RefreshUI");
     }
 
@@ -468,11 +452,12 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     }
 
     private Dictionary<string, object> BuildFocusFlowSnapshot(
-        int? dispatchId,
-        string eventType,
+        int? dispatchId = null,
+        string eventType = null,
         string errorMessage = null,
         string targetIssueId = null,
-        string navigationAnchor = null)
+        string navigationAnchor = null,
+        string flagId = null)
     {
         List<string> uiIssueOrderHead;
         lock (_uiIssueOrderLock)
@@ -495,6 +480,11 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         if (!string.IsNullOrEmpty(targetIssueId))
         {
             snapshot["TargetIssueId"] = targetIssueId;
+        }
+
+        if (!string.IsNullOrEmpty(flagId))
+        {
+            snapshot["FlagId"] = flagId;
         }
 
         if (!string.IsNullOrEmpty(navigationAnchor))
@@ -689,4 +679,33 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     }
 
     #endregion
+
+    /// <summary>
+    /// Focuses the review on an issue. forceZoom does the viewport work even when
+    /// performViewportWork is off, and selectArcsForConnectedIssue highlights the issue's line
+    /// work even when applyHighlight is off. This version shows no focus messages and has no
+    /// focus debounce, so showMessages and bypassDebounce change nothing.
+    /// </summary>
+    private Task FocusOnIssueAsync(
+        GradingElementPreparationStatus issue,
+        bool showMessages = false,
+        bool forceZoom = false,
+        bool selectArcsForConnectedIssue = false,
+        bool bypassDebounce = false,
+        bool performViewportWork = true,
+        string traceSessionId = null,
+        bool preferCommandZoomOnly = false,
+        bool applyHighlight = true,
+        bool allowSetCurrentViewFallback = true,
+        bool allowCommandZoomFallback = true)
+    {
+        return FocusOnIssueInternalAsync(
+            issue,
+            traceSessionId,
+            performViewportWork || forceZoom,
+            preferCommandZoomOnly,
+            applyHighlight || selectArcsForConnectedIssue,
+            allowSetCurrentViewFallback,
+            allowCommandZoomFallback);
+    }
 }

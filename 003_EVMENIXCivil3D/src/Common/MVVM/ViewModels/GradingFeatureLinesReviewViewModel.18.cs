@@ -1,41 +1,23 @@
-using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.Aec.DatabaseServices;
-using EVMENIX.Civil3D.Common.Extensions;
 using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.MVVM.ViewModels;
-using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Wrappers;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Commands.Production;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO.Pipes;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Application = System.Windows.Application;
 using EVMENIX.Civil3D.Dtos;
-using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Commands;
 using DocumentManager = EVMENIX.Civil3D.Common.Managers.DocumentManager;
-using Color = System.Windows.Media.Color;
-using Environment = System.Environment;
 using Exception = System.Exception;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
@@ -371,7 +353,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// <summary>
         /// Updates the autofix session state, records a trace event for the change and pushes the new state to the web view.
         /// </summary>
-        private void UpdateAutofixSessionState(bool isBusy, string? phase, string? issueId, string? nextIssueId, string? traceSessionId, string? reason)
+        private void UpdateAutofixSessionState(bool isBusy, string? phase, string? issueId = null, string? nextIssueId = null, string? traceSessionId = null, string? reason = null)
         {
             // The session state is updated before tracing and publishing, so both report the
             // post-transition values.
@@ -823,6 +805,76 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         }
 
         /// <summary>
+        /// Flushes the background state publishes before close: a pending request is published
+        /// (its JSON save only) and the running drain is awaited.
+        /// </summary>
+        private Task FlushBackgroundTasksAsync()
+        {
+            return AwaitPendingStatePublishOnCancelAsync();
+        }
+
+        /// <summary>
+        /// Leaves the running state publish drain to finish on its own; only its failure is logged.
+        /// </summary>
+        private void ObserveBackgroundTasks()
+        {
+            QueueBackgroundTask(_statePublishTask, "WindowClose.ObserveStatePublish");
+        }
+
+        /// <summary>
+        /// Waits at most <paramref name="timeout"/> for the state publish that is posting to the
+        /// WebView. A timeout is logged and not waited out; a failure of the publish is thrown.
+        /// </summary>
+        private async Task WaitForPendingWebViewPublishAsync(TimeSpan timeout)
+        {
+            var pending = _statePublishTask ?? Task.CompletedTask;
+            if (pending.IsCompleted)
+            {
+                await pending;
+                return;
+            }
+
+            if (await Task.WhenAny(pending, Task.Delay(timeout)) != pending)
+            {
+                _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Pending WebView publish still running after the wait", new Dictionary<string, object>
+                {
+                    ["TimeoutMs"] = (long)timeout.TotalMilliseconds
+                });
+                return;
+            }
+
+            await pending;
+        }
+
+        /// <summary>
+        /// Records the review state the WebView was just sent (issue counts, focused issue and
+        /// publish suppression) in the given or the active autofix trace session. Without a
+        /// session, or once cancelled, nothing is recorded.
+        /// </summary>
+        private Task RecordAutofixUiTraceSnapshotAsync(string phase, string operation, string traceSessionId, CancellationToken cancellationToken)
+        {
+            var sessionId = string.IsNullOrWhiteSpace(traceSessionId) ? _activeAutofixTraceSessionId : traceSessionId;
+            if (cancellationToken.IsCancellationRequested || string.IsNullOrWhiteSpace(sessionId) || _disposed)
+            {
+                return Task.CompletedTask;
+            }
+
+            RecordAutofixUiTraceEvent(
+                sessionId,
+                "ui_snapshot_posted",
+                phase,
+                details: operation,
+                metadata: new Dictionary<string, object>
+                {
+                    ["active_issue_count"] = _issueStateManager?.GetActiveIssues()?.Count ?? 0,
+                    ["resolved_issue_count"] = _issueStateManager?.GetResolvedIssues()?.Count ?? 0,
+                    ["current_focused_issue_id"] = _currentFocusedIssueId ?? string.Empty,
+                    ["suppression_depth"] = Volatile.Read(ref _webViewPublishSuppressionDepth)
+                });
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
         /// Releases already-detached Label and Edge references without creating Civil 3D proxies or watchers.
         /// This is the fallback for memory-access DocumentToBeDestroyed cleanup, where CAD re-entry is forbidden.
         /// </summary>
@@ -893,7 +945,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 _isCleaningUp = true;
                 UnsubscribeFromEdgeEvents();
 
-                var stats = _flagManager.GetStats();
+                (int Total, int Valid) stats = _flagManager.GetStats();
                 // With no flags tracked, the inline clear is skipped entirely.
                 if (stats.Total <= 0)
                 {
@@ -940,7 +992,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 _isCleaningUp = true;
                 UnsubscribeFromEdgeEvents();
 
-                var stats = _flagManager.GetStats();
+                (int Total, int Valid) stats = _flagManager.GetStats();
                 if (stats.Total <= 0)
                 {
                     _logger.LogOperation("GradingFeatureLinesReviewViewModel.ClearManagedFlagsBeforeReplacement", "No managed flags to clear before replacing review state", new Dictionary<string, object>

@@ -1,32 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Windows;
-using EVMENIX.Civil3D.Common.Commands.FineLayerIssues;
-using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Dtos.GradingFeatureLines;
-using EVMENIX.Civil3D.Common.Dtos.GradingIssues;
-using EVMENIX.Civil3D.Common.Dtos.ResolveCorridor;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.MVVM.Commands;
-using EVMENIX.Civil3D.Common.MVVM.Mappers;
-using EVMENIX.Civil3D.Common.MVVM.Models;
-using EVMENIX.Civil3D.Common.MVVM.MVVMServices;
-using EVMENIX.Civil3D.Common.MVVM.Services;
-using EVMENIX.Civil3D.Common.StaticMethods;
-using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Types.GradingFeatureLines;
-using EVMENIX.Civil3D.Common.Wrappers;
-using SentryCSharp = Sentry.SentrySdk;
-using SentryScope = Sentry.Scope;
-using SentryStatus = Sentry.SpanStatus;
-using System.Windows;
-using System.Windows.Media;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using ManagedColor = Autodesk.AutoCAD.Colors.Color;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {

@@ -2,21 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using System.Windows;
-using AcCm = Autodesk.AutoCAD.Colors;
-using AcCo = Autodesk.AutoCAD.ApplicationServices;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
-using AcDm = Autodesk.AutoCAD.DatabaseServices;
-using AcGe = Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Types;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -528,7 +519,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
             // AlreadyRegistered counts as success so refocusing the same issue does not log an
             // error.
-            if (registrationSucceeded == FlagManagerRegistrationOutcome.Success ||
+            if (registrationSucceeded == FlagManagerRegistrationOutcome.Registered ||
                 registrationSucceeded == FlagManagerRegistrationOutcome.AlreadyRegistered)
             {
                 _logger.LogOperation("SimplifiedGradingReviewViewModel.FocusOnIssue", "Successfully registered flag via FlagManager", new Dictionary<string, object>

@@ -329,7 +329,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 };
 
                 CleanupFlagsForEdgeModification(edge, "Modified");
-                UpdateEdgeInCollection(edge, forceDeletion: false);
+                UpdateEdgeInCollection(edge);
                 ScheduleManualEdgeModifiedViewerRefresh(edge, "Modified");
             }
 
@@ -634,7 +634,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
                 if (_autoFocusEnabled)
                 {
-                    TriggerAutofixChainAutofocus(focusedIssueId, triggerIdleRefresh: true);
+                    TriggerAutofixChainAutofocus(focusedIssueId, scheduleCadZoom: true);
                 }
             }
 

@@ -5,27 +5,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using EVMENIX.Civil3D.Common.Constants;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Commands;
-using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.JsonReaders;
-using EVMENIX.Civil3D.Common.JsonWriters;
-using EVMENIX.Civil3D.Common.Logging;
-using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Tools;
-using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.WebView;
-using EVMENIX.Civil3D.Common.Wrappers;
-using Newtonsoft.Json.Linq;
-using Microsoft.Web.WebView2.Core;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -118,7 +101,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             new Dictionary<string, object> { { "EdgeId", e.Edge.ObjectId.Handle.Value } });
 
                         // For undo: just update collection, individual flags will restore via label events
-                        UpdateEdgeInCollection(e.Edge, isModification: false);
+                        UpdateEdgeInCollection(e.Edge, refreshGeometry: false);
                         break;
                         
                     // Order matters here. Flags are cleaned up first, then the collection is
@@ -126,7 +109,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     // state where the stale flags are already gone.
                     case "Modified":
                         CleanupFlagsForEdgeModification(e.Edge, e.ModificationType);
-                        UpdateEdgeInCollection(e.Edge, isModification: true);
+                        UpdateEdgeInCollection(e.Edge, refreshGeometry: true);
                         ScheduleManualEdgeModifiedViewerRefresh(e.Edge, e.ModificationType);
                         break;
                         
@@ -145,7 +128,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
                         // Fallback for unknown types - conservative approach
                         CleanupFlagsForEdgeModification(e.Edge, e.ModificationType);
-                        UpdateEdgeInCollection(e.Edge, isModification: true);
+                        UpdateEdgeInCollection(e.Edge, refreshGeometry: true);
                         ScheduleManualEdgeModifiedViewerRefresh(e.Edge, e.ModificationType);
                         break;
                 }
@@ -356,70 +339,6 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             }
         }
 
-        /// <summary>
-        /// This handler is async void, so any exception thrown after the first await reaches the
-        /// synchronization context. The guard stays set across the awaits, so other events are
-        /// dropped while validation runs.
-        /// </summary>
-        private async void OnEdgeRestored(object? sender, EdgeEventArgs e)
-        {
-            // EMERGENCY STOP: Prevent event processing after disposal
-            if (_disposed)
-            {
-                _logger.LogOperation("SimplifiedGradingReviewViewModel.OnEdgeRestored", "Event received after disposal - ignoring", 
-                    new Dictionary<string, object> { { "EdgeId", e?.Edge?.ObjectId.Handle.ToString() ?? "null" }, { "Disposed", _disposed } });
-                return;
-            }
-
-            // FIXED: Allow restore events to process during data loading for undo operations
-            if (_isUpdatingFromEvent)
-            {
-                return;
-            }
-
-            _isUpdatingFromEvent = true;
-            
-            try
-            {
-                // This check runs after the guard is set, so the finally block still clears the
-                // guard on this early return.
-                if (e.Edge == null)
-                {
-                    _logger.LogError("SimplifiedGradingReviewViewModel.OnEdgeRestored", "Edge restored event received with null edge - cannot process undo", null);
-                    return;
-                }
-
-                // A failure to forward the debug circle to the WebView is ignored, so a missing or
-                // closed viewer cannot stop the undo processing.
-                await Helpers.ExceptionHelper.IgnoreAsync(
-                    () => PostToggleDebugCircle(e.Edge!.LabelLocation, $"edge_restored: {e.Edge!.GetType().Name}"),
-                    $"[{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnEdgeRestored)}] WebView debug-circle forwarding failed.");
-
-                _logger.LogOperation("SimplifiedGradingReviewViewModel.OnEdgeRestored", "Edge restored via undo - allowing DBObjectMonitor to restore labels",
-                    new Dictionary<string, object> { { "EdgeId", e.Edge.ObjectId.Handle.Value } });
-
-                // Validate the edge after undo but DON'T call AssociateWithEdge (labels are restored by DBObjectMonitor)
-                if (!await ValidateEdge(e.Edge, nameof(OnEdgeRestored)))
-                {
-                    _logger.LogError("SimplifiedGradingReviewViewModel.OnEdgeRestored", "Edge validation failed after undo", null);
-                    return;
-                }
-
-                // For now, just update the UI - flag restoration will happen via DBObjectMonitor
-                if (!_disposed)
-                {
-                    RefreshUI($"Edge restored: {e.Edge.ObjectId.Handle.Value}");
-                }
-                
-                _logger.LogOperation("SimplifiedGradingReviewViewModel.OnEdgeRestored", "Edge restore processing completed",
-                    new Dictionary<string, object> { { "EdgeId", e.Edge.ObjectId.Handle.Value } });
-            }
-            finally
-            {
-                _isUpdatingFromEvent = false;
-            }
-        }
-        
         private void OnLabelDeleted(object sender, Handlers.LabelDeletedEventArgs e)
         {
             // BRUTE FORCE: Ignore all events if cleanup is in progress

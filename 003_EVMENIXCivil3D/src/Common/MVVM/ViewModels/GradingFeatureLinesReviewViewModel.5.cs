@@ -1,22 +1,14 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Civil3D.Elements;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Handlers;
-using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Wrappers;
-using EVMENIX.Civil3D.Common.MVVM.Factories.Interfaces;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.GradingFeatureLines;
-using EVMENIX.Civil3D.GradingFeatureLines.MVVM.Factories;
-using EVMENIX.Civil3D.GradingFeatureLines.Validators.GradingFeatureLines;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Timers;
-using EVMENIX.Civil3D.Common.ApplicationManagers;
 using System.Windows;
 using System.Windows.Threading;
 

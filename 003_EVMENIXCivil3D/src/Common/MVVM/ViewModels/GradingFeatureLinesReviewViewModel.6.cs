@@ -1,18 +1,12 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.GraphicsInterface;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.MVVM.Commands;           // For DelegateCommand and DelegateCommandAsync
 using EVMENIX.Civil3D.Common.Wrappers;
-using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Resolvers;
-using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Services.Transport;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Windows;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -50,7 +44,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         issueId,
                         flagHandleId,
                         edgeHandleId,
-                        operation: "RegisterExistingFlagWithManager",
+                        operationName: "RegisterExistingFlagWithManager",
                         source: source));
                 return FlagManagerRegistrationOutcome.MissingInput;
             }
@@ -95,7 +89,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                          issueId,
                          flagHandleId,
                          edgeHandleId,
-                         operation: "RegisterExistingFlagWithManager.ReadPosition",
+                         operationName: "RegisterExistingFlagWithManager.ReadPosition",
                          source: source)))
                  {
                      RecordAutofixUiTraceEvent(
@@ -109,7 +103,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                              issueId,
                              flagHandleId,
                              edgeHandleId,
-                             operation: "RegisterExistingFlagWithManager",
+                             operationName: "RegisterExistingFlagWithManager",
                              source: source));
                      return FlagManagerRegistrationOutcome.FlagUnavailable;
                  }
@@ -129,9 +123,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             issueId,
                             flagHandleId,
                             edgeHandleId,
-                            operation: "RegisterExistingFlagWithManager",
+                            operationName: "RegisterExistingFlagWithManager",
                             source: source,
-                            additionalMetadata: new Dictionary<string, object>
+                            extra: new Dictionary<string, object>
                             {
                                 ["object_type"] = objectTypeName ?? string.Empty
                             }));
@@ -161,9 +155,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                                 issueId,
                                 flagHandleId,
                                 edgeHandleId,
-                                operation: "RegisterExistingFlagWithManager",
+                                operationName: "RegisterExistingFlagWithManager",
                                 source: source,
-                             additionalMetadata: new Dictionary<string, object>
+                             extra: new Dictionary<string, object>
                              {
                                  ["position"] = flagPosition.ToString()
                              }));
@@ -189,9 +183,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                           issueId,
                           flagHandleId,
                           edgeHandleId,
-                          operation: "RegisterExistingFlagWithManager",
+                          operationName: "RegisterExistingFlagWithManager",
                           source: source,
-                          additionalMetadata: new Dictionary<string, object>
+                          extra: new Dictionary<string, object>
                           {
                               ["position"] = flagPosition.ToString()
                           }));
@@ -210,7 +204,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         issueId,
                         flagHandleId,
                         edgeHandleId,
-                        operation: "RegisterExistingFlagWithManager",
+                        operationName: "RegisterExistingFlagWithManager",
                         source: source));
                 _logger.LogError("SimplifiedGradingReviewViewModel.RegisterExistingFlagWithManager",
                     "Error registering existing flag with FlagManager", ex,
@@ -254,7 +248,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
                     // Stats and the container are read inside the same lane callback so the logged
                     // state matches the registration outcome just produced.
-                    var stats = _flagManager.GetStats();
+                    (int totalFlags, int validFlags) stats = _flagManager.GetStats();
                     var flagContainer = _flagManager.GetFlag(issueId);
                     _logger.LogOperation("SimplifiedGradingReviewViewModel.FocusOnIssue",
                         "FlagManager state after CAD-lane registration",
@@ -294,7 +288,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             // Materialized once so the count in the start event, the loop and the count in the
             // completion event all describe the same snapshot.
             var activeIssues = _issueStateManager.GetActiveIssues().ToList();
-            var initialStats = _flagManager.GetStats();
+            (int totalFlags, int validFlags) initialStats = _flagManager.GetStats();
 
             RecordAutofixUiTraceEvent(
                 bridge: null,
@@ -354,7 +348,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 }
             }
 
-            var finalStats = _flagManager.GetStats();
+            (int totalFlags, int validFlags) finalStats = _flagManager.GetStats();
             RecordAutofixUiTraceEvent(
                 bridge: null,
                 eventName: "review_flag_manager_rehydrate_complete",
@@ -681,7 +675,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         {
                             // Runs once per resolved issue, so an edge that resolves several
                             // issues triggers the chain several times.
-                            TriggerAutofixChainAutofocus(issue.IssueId, forceQueueCreation: true, queueFirstCreation: true);
+                            TriggerAutofixChainAutofocus(issue.IssueId);
                         }
                     }
                     else
@@ -952,7 +946,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
             // An immediate refresh plus a delayed one queued in the background, so a redraw that
             // happens after the edit settles is also picked up.
-            SchedulePostFixViewerRefresh(bridge: null, reason: reason);
+            SchedulePostFixViewerRefresh(traceSessionId: null, reason: reason);
             QueueBackgroundTask(
                 ScheduleDelayedManualEdgeModifiedViewerRefreshAsync(edgeId, edge?.HandleId, modificationType),
                 "ManualEdgeModifiedViewerRefresh.Delay");

@@ -1,39 +1,15 @@
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Common.MVVM.Commands;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Extensions;
-using EVMENIX.Civil3D.Common.Factories;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
-using EVMENIX.Civil3D.Common.Logic;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.MVVM.Coordinators;
-using EVMENIX.Civil3D.Common.MVVM.Services;
-using EVMENIX.Civil3D.Common.MVVM.Stores;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using EVMENIX.Civil3D.Common.MVVM.ViewModels.Services;
-using EVMENIX.Civil3D.Common.Processors.Communication;
-using EVMENIX.Civil3D.Common.Utilities;
-using EVMENIX.Civil3D.Common.Wrappers;
-using Microsoft.Web.WebView2.Wpf;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
-using EVMENIX.Civil3D.Common.Utilities.PlatformHelpers;
-using System.Windows;
-using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 using System;
-using System.Collections.Concurrent;
-using EVMENIX.Civil3D.Common.MVVM;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Threading;
 
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
@@ -159,7 +135,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     var newStart3d = new Point3d(newStart.X, newStart.Y, newStart.Z);
                     // Change detection uses GlobalPointFamilyTolerance. Flag matching further down
                     // uses GlobalEqualPointTolerance instead, so the two thresholds can differ.
-                    startPointChanged = !IsPointEqual(start3d, newStart3d, DocumentManager.GlobalPointFamilyTolerance);
+                    startPointChanged = !IsPointEqual(start3d, newStart3d, DocumentManager.EndpointMatchTolerance);
                 }
 
                 // Proven approach: Compare end points with proper tolerance
@@ -167,7 +143,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 {
                     var end3d = new Point3d(originalEnd.X, originalEnd.Y, originalEnd.Z);
                     var newEnd3d = new Point3d(newEnd.X, newEnd.Y, newEnd.Z);
-                    endPointChanged = !IsPointEqual(end3d, newEnd3d, DocumentManager.GlobalPointFamilyTolerance);
+                    endPointChanged = !IsPointEqual(end3d, newEnd3d, DocumentManager.EndpointMatchTolerance);
                 }
 
                 bool pointsChanged = startPointChanged || endPointChanged;

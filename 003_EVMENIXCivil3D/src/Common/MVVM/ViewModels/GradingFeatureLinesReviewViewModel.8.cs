@@ -1,29 +1,16 @@
 #nullable disable
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.Civil.DatabaseServices;
-using EVMENIX.Civil3D.Commands.QualityAssurance;
-using EVMENIX.Civil3D.Commands.QualityAssurance.FixIssueHandlers;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Utils;
 using EVMENIX.Civil3D.Dtos;
-using EVMENIX.Civil3D.Messages;
-using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json.Linq;
-using Sentry;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using Application = System.Windows.Application;
 using Exception = System.Exception;
 
 #pragma warning disable RS0030

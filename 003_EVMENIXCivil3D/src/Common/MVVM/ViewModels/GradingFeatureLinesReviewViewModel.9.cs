@@ -1,41 +1,16 @@
 using System;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.Windows;
-using EVMENIX.Civil3D.Common.Commands;
-using EVMENIX.Civil3D.Common.Constants;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Enums;
-using EVMENIX.Civil3D.Common.Extensions;
-using EVMENIX.Civil3D.Common.Factories;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Interfaces.Services;
-using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Models;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using EVMENIX.Civil3D.Common.Resolvers.ObjectEraser;
-using EVMENIX.Civil3D.Common.Resolvers.ObjectImporter;
-using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Utilities;
-using EVMENIX.Civil3D.Common.Z.Utils;
-using EVMENIX.Civil3D.DatabaseServices;
-using EVMENIX.Civil3D.UI.Models;
-using Microsoft.Web.WebView2.Core;
-using Newtonsoft.Json;
-using Document = Autodesk.AutoCAD.ApplicationServices.Document;
-using WpfApplication = System.Windows.Application;
+using static EVMENIX.Civil3D.Common.Resolvers.ObjectEraser;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {

@@ -2,24 +2,15 @@
 
 using System;
 using System.Diagnostics;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
 using System.Threading.Tasks;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Common.Wrappers;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Dtos.WebSocket;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Dtos.GeometryDtos;
 using Newtonsoft.Json;
-using EVMENIX.Civil3D.Common.MVVM.Services;
-using EVMENIX.Civil3D.Common.Repositories;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -154,7 +145,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         autofixPublishBatchActive = true;
 
                         MarkAutofixActivity();
-                        UpdateAutofixSessionState(true, "running", issue.IssueId, autofixTraceSessionId: traceSessionId, autofixOutcome: "OnAutoFixItem.Start");
+                        UpdateAutofixSessionState(true, "running", issue.IssueId, traceSessionId: traceSessionId, reason: "OnAutoFixItem.Start");
 
                         if (_autoFocusEnabled)
                         {
@@ -167,7 +158,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         // Pending autofocus work is cancelled only after the anchor is stored, so
                         // later post-batch focus can correlate the replacement issue with the old
                         // LineId.
-                        CancelPendingAutofocusWork("OnAutoFixItem.Start", traceSessionId, sweepQueuedForDisabled: true);
+                        CancelPendingAutofocusWork("OnAutoFixItem.Start", traceSessionId, invalidateZoomOperations: true);
 
                         // Highlights are cleared before any CAD work. If the clear did not
                         // execute, the fix is aborted by throwing, so the repair never runs
@@ -192,7 +183,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         var flagPresentAfterHighlightClear = await RunOnApplicationThreadAsync(
                             () => IsIssueFlagPresentInDatabase(issue),
                             "OnAutoFixItem.FlagPresenceAfterHighlightClear",
-                            autofixSession: autofixSession).ConfigureAwait(false);
+                            sessionOverride: autofixSession).ConfigureAwait(false);
                         if (!flagPresentAfterHighlightClear)
                         {
                             diagnosticOutcome = "FlagMissing";
@@ -232,8 +223,8 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                                 "review-overlap-resolution-requested",
                                 autofixSession,
                                 "OnAutoFixItem.OverlapResolution",
-                                outcome: "queued",
-                                metadata: new Dictionary<string, object>
+                                message: "queued",
+                                data: new Dictionary<string, object>
                                 {
                                     ["issueId"] = issue.IssueId ?? string.Empty,
                                     ["flagId"] = issue.FlagId ?? string.Empty
@@ -413,7 +404,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                                     "AutofixResultDelta");
                             }
 
-                            UpdateAutofixSessionState(true, sessionResult.Faulted ? "faulted" : "publishing", issue?.IssueId, sessionResult.NextIssue?.IssueId, autofixTraceSessionId: traceSessionId, autofixOutcome: sessionResult.Outcome);
+                            UpdateAutofixSessionState(true, sessionResult.Faulted ? "faulted" : "publishing", issue?.IssueId, sessionResult.NextIssue?.IssueId, traceSessionId: traceSessionId, reason: sessionResult.Outcome);
                         }
                         // The batch ends before the trace session completes and before focus
                         // moves, so the panel gets the batched state before the next issue is
@@ -461,12 +452,12 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                                 return;
                             }
 
-                            UpdateAutofixSessionState(false, "idle", null, sessionResult?.NextIssue?.IssueId, autofixTraceSessionId: traceSessionId, autofixOutcome: sessionResult?.Outcome ?? traceSessionOutcome);
+                            UpdateAutofixSessionState(false, "idle", null, sessionResult?.NextIssue?.IssueId, traceSessionId: traceSessionId, reason: sessionResult?.Outcome ?? traceSessionOutcome);
                         };
 
                         // The state stays busy ("focusing") until completePostFixFollowup runs,
                         // which happens only after the next-issue focus work finishes or fails.
-                        UpdateAutofixSessionState(true, "focusing", issue?.IssueId, sessionResult?.NextIssue?.IssueId, autofixTraceSessionId: traceSessionId, autofixOutcome: sessionResult?.Outcome ?? traceSessionOutcome);
+                        UpdateAutofixSessionState(true, "focusing", issue?.IssueId, sessionResult?.NextIssue?.IssueId, traceSessionId: traceSessionId, reason: sessionResult?.Outcome ?? traceSessionOutcome);
 
                         // traceSessionCompleted keeps the session from being completed or faulted
                         // twice. A blank id means no session was begun, because

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.DatabaseServices;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Exceptions;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Services.Autofix;
-using EVMENIX.Civil3D.Common.Types;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -55,7 +52,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
             var tracker = new BulkAutofixProgressTracker(
                 plan.TotalCount,
-                publishMinimumInterval: TimeSpan.FromMilliseconds(250));
+                minInterval: TimeSpan.FromMilliseconds(250));
 
             var flagCleanupTargets = new List<(string IssueId, string FlagId)>();
             var traceSessionId = BeginAutofixTraceSession(
@@ -107,7 +104,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     });
                 CancelPendingAutofocusWork(
                     "OnAutoFixAllItems.Start",
-                    croppedUnderlayTraceSessionId: traceSessionId);
+                    traceSessionId: traceSessionId);
                 BeginAutofixPublishBatch(nameof(OnAutoFixAllItems), traceSessionId);
                 publishBatchActive = true;
                 EnterWebViewPublishSuppression(nameof(OnAutoFixAllItems), traceSessionId);
@@ -116,10 +113,10 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 _trimExtendAutofixInProgress = true;
                 MarkAutofixActivity();
                 UpdateAutofixSessionState(
-                    isRunning: true,
-                    state: "batch_running",
-                    correlationId: traceSessionId,
-                    trigger: "OnAutoFixAllItems.Start");
+                    isBusy: true,
+                    phase: "batch_running",
+                    traceSessionId: traceSessionId,
+                    reason: "OnAutoFixAllItems.Start");
                 PublishBulkAutofixProgress(tracker, "running", true, traceSessionId);
                 UnfocusElement("OnAutoFixAllItems.Start");
 
@@ -174,7 +171,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         async _ =>
                         {
                             overlapGroupRan = true;
-                            var ctx = new EvmenixOverlapFixContext(this, overlapIssues, autoFixAllSession!, tracker, traceSessionId);
+                            var ctx = new EvmenixOverlapFixContext(this, overlapIssues, autoFixAllSession!, tracker, traceSessionId, flagCleanupTargets);
                             await EvmenixCommand_FixOverlappingFeatureLineGroups(ctx);
                             return true;
                         },
@@ -211,7 +208,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         _ =>
                         {
                             chunkRan = true;
-                            var ctx = new EvmenixExtendingFeaturesToAlignmentContext(this, chunkIssues, autoFixAllSession!, tracker, traceSessionId);
+                            var ctx = new EvmenixExtendingFeaturesToAlignmentContext(this, chunkIssues, autoFixAllSession!, tracker, traceSessionId, flagCleanupTargets);
                             // The depth counter is raised only while this chunk's pipe runs and is
                             // lowered in finally, so an exception inside the pipe cannot leave it
                             // elevated for later chunks.
@@ -255,14 +252,14 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         .Distinct()
                         .ToList();
                     var cleared = await RunSerializedFlagCleanupAsync(
-                        () => EvmenixFeatureLinesGradingFlags.ClearLegacyThenCanonicalGradingFlags(cleanupTargets),
+                        () => _flagManager.TryClearFlagsInline(cleanupTargets, out var clearedFlagCount) ? clearedFlagCount : 0,
                         "ClearBulkAutofixFlags",
-                        metadata: new Dictionary<string, object?>
+                        traceMetadata: new Dictionary<string, object?>
                         {
                             ["flag_count"] = cleanupTargets.Count,
                             ["cleanup_path"] = "autofix_all_cad_gate",
                         },
-                        session: autoFixAllSession).ConfigureAwait(false);
+                        sessionOverride: autoFixAllSession).ConfigureAwait(false);
                     RecordAutofixTraceEvent(
                         traceSessionId,
                         "bulk_flag_cleanup_complete",
@@ -328,9 +325,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 {
                     QueueBackgroundTask(
                         PublishStateAsync(
-                            nameof(OnAutoFixAllItems),
-                            forceSend: true,
-                            forceSendAll: true,
+                            uiOperation: nameof(OnAutoFixAllItems),
+                            persistJson: true,
+                            refreshUi: true,
                             reason: $"Auto-fix all {autofixCompletionState}",
                             traceSessionId: traceSessionId),
                         "AutofixAllPublish");
@@ -339,13 +336,13 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // The session state goes back to idle whether or not a final
                 // publish could be queued.
                 UpdateAutofixSessionState(
-                    isRunning: false,
-                    state: "idle",
-                    correlationId: traceSessionId,
-                    trigger: $"{nameof(OnAutoFixAllItems)}.{autofixCompletionState}");
+                    isBusy: false,
+                    phase: "idle",
+                    traceSessionId: traceSessionId,
+                    reason: $"{nameof(OnAutoFixAllItems)}.{autofixCompletionState}");
                 // The final progress publish is forced so the panel always receives the terminal
                 // state, even inside the throttle interval.
-                PublishBulkAutofixProgress(tracker, autofixCompletionState, forceSend: true, traceSessionId: traceSessionId);
+                PublishBulkAutofixProgress(tracker, autofixCompletionState, force: true, traceSessionId: traceSessionId);
 
                 if (!string.IsNullOrWhiteSpace(traceSessionId))
                 {
@@ -368,11 +365,107 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 _bulkAutofixInProgress = false;
                 CancelPendingAutofocusWork(
                     "OnAutoFixAllItems.End",
-                    croppedUnderlayTraceSessionId: traceSessionId);
+                    traceSessionId: traceSessionId);
                 // The drawing is refreshed only after a run without a fault.
                 if (!_disposed && faultedException == null)
                     ForceDrawingRefresh();
             }
+        }
+
+        /// <summary>
+        /// Raised while a bulk trim/extend chunk runs its pipe, lowered when it ends.
+        /// </summary>
+        private int _trimExtendAutofixChunkDepth;
+
+        /// <summary>
+        /// Resolves the overlap issues of a bulk run one after another in the run's CAD work
+        /// item. Each outcome goes to the tracker, and the flags of resolved rows to the run's
+        /// flag cleanup list.
+        /// </summary>
+        private async Task EvmenixCommand_FixOverlappingFeatureLineGroups(EvmenixOverlapFixContext ctx)
+        {
+            foreach (var issue in ctx.Issues)
+            {
+                await ResolveOverlapForBulkAsync(issue, ctx.Session, ctx.TraceSessionId, ctx.Tracker, ctx.FlagCleanupTargets);
+            }
+        }
+
+        /// <summary>
+        /// Runs one conflict-free trim/extend chunk on the session's drawing: each issue gets the
+        /// command planned for it, issues no longer active are skipped, and every item result is
+        /// applied to the issue state as it finishes.
+        /// </summary>
+        private void EvmenixComandPipe_ExtendingFeaturesToAlignment(
+            EvmenixExtendingFeaturesToAlignmentContext ctx,
+            IReadOnlyDictionary<GradingElementPreparationStatus, string> commandByIssue)
+        {
+            BulkTrimExtendExecutor.ExecuteChunk(
+                ctx.Session.Document,
+                ctx.Issues,
+                issue => BuildBulkTrimExtendRequest(issue, commandByIssue[issue]),
+                IsIssueStillActive,
+                _gradingLotLines.OfType<EdgeWrapperBase>(),
+                result => ApplyBulkTrimExtendResult(result, ctx.TraceSessionId, ctx.Tracker, ctx.FlagCleanupTargets));
+        }
+
+        /// <summary>
+        /// The overlap issues of one bulk autofix run, with the run's session, tracker, trace
+        /// session and flag cleanup list.
+        /// </summary>
+        private sealed class EvmenixOverlapFixContext
+        {
+            public EvmenixOverlapFixContext(
+                GradingFeatureLinesReviewViewModel owner,
+                IReadOnlyList<GradingElementPreparationStatus> issues,
+                CadDocumentSession session,
+                BulkAutofixProgressTracker tracker,
+                string traceSessionId,
+                List<(string IssueId, string FlagId)> flagCleanupTargets)
+            {
+                Owner = owner;
+                Issues = issues;
+                Session = session;
+                Tracker = tracker;
+                TraceSessionId = traceSessionId;
+                FlagCleanupTargets = flagCleanupTargets;
+            }
+
+            public GradingFeatureLinesReviewViewModel Owner { get; }
+            public IReadOnlyList<GradingElementPreparationStatus> Issues { get; }
+            public CadDocumentSession Session { get; }
+            public BulkAutofixProgressTracker Tracker { get; }
+            public string TraceSessionId { get; }
+            public List<(string IssueId, string FlagId)> FlagCleanupTargets { get; }
+        }
+
+        /// <summary>
+        /// The issues of one bulk trim/extend chunk, with the run's session, tracker, trace
+        /// session and flag cleanup list.
+        /// </summary>
+        private sealed class EvmenixExtendingFeaturesToAlignmentContext
+        {
+            public EvmenixExtendingFeaturesToAlignmentContext(
+                GradingFeatureLinesReviewViewModel owner,
+                IReadOnlyList<GradingElementPreparationStatus> issues,
+                CadDocumentSession session,
+                BulkAutofixProgressTracker tracker,
+                string traceSessionId,
+                List<(string IssueId, string FlagId)> flagCleanupTargets)
+            {
+                Owner = owner;
+                Issues = issues;
+                Session = session;
+                Tracker = tracker;
+                TraceSessionId = traceSessionId;
+                FlagCleanupTargets = flagCleanupTargets;
+            }
+
+            public GradingFeatureLinesReviewViewModel Owner { get; }
+            public IReadOnlyList<GradingElementPreparationStatus> Issues { get; }
+            public CadDocumentSession Session { get; }
+            public BulkAutofixProgressTracker Tracker { get; }
+            public string TraceSessionId { get; }
+            public List<(string IssueId, string FlagId)> FlagCleanupTargets { get; }
         }
     }
 }

@@ -1,10 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Wrappers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,8 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dtos;
 using Resolvers;
-using Sentry.Protocol;
-using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -127,7 +122,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // the collection can drop the edge on that path.
                 var overlapResult = await OverlapIssueResolver.TryResolveOverlapIssue(
                     issue, _gradingLotLines, _issueStateManager,
-                    eraseFailureCleanup: RemoveEdgeFromCollection,
+                    removeEdgeFromCollection: RemoveEdgeFromCollection,
                     originSession: originSession);
                 overlapCleanupStopwatch.Stop();
                 RecordAutofixTraceEvent(

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
 using EVMENIX.Civil3D.Common.Managers;
-using Autodesk.AutoCAD.DatabaseServices;
 using EVMENIX.Civil3D.Common.Helpers;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
@@ -282,129 +281,6 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     new Dictionary<string, object>
                     {
                         { "resolution_path", "command_dispatch" }
-                    });
-            }
-        }
-
-
-
-        /// <summary>
-        /// Helper method to invoke TRIM/EXTEND commands
-        /// </summary>
-        /// <param name="command">Command to invoke (_TRIM or _EXTEND)</param>
-        /// <param name="curveIds">List of curve IDs to trim/extend</param>
-        /// <param name="issue">Issue associated with this operation</param>
-        private async Task<AutofixExecutionResult> RunTrimExtendAutofixAsync(
-            string command,
-            List<ObjectId> curveIds,
-            EVMENIX.Civil3D.Common.Dtos.GradingElementPreparationStatus issue,
-            string traceSessionId,
-            CadDocumentSession session)
-        {
-            try
-            {
-                _logger.LogOperation("SimplifiedGradingReviewViewModel.InvokeCommandForErrorType", $"STEP 6A: Preparing script file for command execution", 
-                    new Dictionary<string, object> { 
-                        { "IssueId", issue.IssueId }, 
-                        { "Command", command },
-                        { "CurveCount", curveIds.Count },
-                        { "IsAutoStarted", _isAutoStarted },
-                        { "ExecutionMode", _isAutoStarted ? "AUTO-STARTED (export mode)" : "MANUAL (config.cfg)" }
-                    });
-
-                // The session is checked again because it was captured before logging and
-                // extraction. An invalid session here is returned as Canceled, not as a Fault, and
-                // no command is sent.
-                if (!session.IsValidForEditor())
-                {
-                    _logger.LogOperation("SimplifiedGradingReviewViewModel.InvokeCommandForErrorType",
-                        "CAD session was invalid before command dispatch — aborting",
-                        new Dictionary<string, object> {
-                            { "IssueId", issue.IssueId },
-                            { "Command", command }
-                        });
-
-                    return AutofixExecutionResult.Canceled(
-                        "cad_session_invalid",
-                        new Dictionary<string, object>
-                        {
-                            { "resolution_path", "pre_dispatch_session_check" },
-                            { "command", command }
-                        });
-                }
-
-                // The progress values rise from 45 to 50 to 70 across the dispatch. TrimStart
-                // turns "_TRIM" into "TRIM" for display.
-                ReportAutofixProgress(issue, "scheduling_command", $"Scheduling {command.TrimStart('_')} edit", 45);
-
-                // Execute command.
-                ReportAutofixProgress(issue, "dispatching", $"Dispatching {command.TrimStart('_')} command", 50);
-
-                // The strings are queued and run in the order sent, so the sequence below must
-                // stay in this order. The flags activate the document and turn off echo.
-                DocumentManager.AcquireDocument().SendStringToExecute(String.Empty,true, false, false);
-                // The same command is sent before and after the trim or extend, so the edit runs
-                // between two invocations of it. Keep the pair together when editing this
-                // sequence.
-                DocumentManager.AcquireDocument().SendStringToExecute("FEATUREFLOWLINECONVERT ", true, false, false);
-                // The trailing space acts as Enter on the command line and submits the command
-                // name before the handles follow.
-                DocumentManager.AcquireDocument().SendStringToExecute($"{command} ", true, false, false);
-                foreach (var id in curveIds)
-                {
-                    // Each handle goes in as its own space-terminated token, in the order curveIds
-                    // holds them. Reordering the list changes which curve is entered first.
-                    DocumentManager.AcquireDocument().SendStringToExecute($"{id.Handle} ", true, false, false);
-                }
-                // A lone space acts as an empty Enter, which ends the input for the trim or extend
-                // before the closing command runs.
-                DocumentManager.AcquireDocument().SendStringToExecute(" ", true, false, false);
-                DocumentManager.AcquireDocument().SendStringToExecute("FEATUREFLOWLINECONVERT ", true, false, false);
-
-
-                // ScriptFilePath is N/A because commands go through SendStringToExecute and no
-                // script file is written.
-                _logger.LogOperation("SimplifiedGradingReviewViewModel.InvokeCommandForErrorType", $"STEP 6D: Command/script dispatched to CadCommandGate",
-                    new Dictionary<string, object> {
-                        { "IssueId", issue.IssueId },
-                        { "Command", command },
-                        { "ClearingState", _isClearingBeforeTrimExtend },
-                        { "ScriptFilePath", "N/A" }
-                    });
-
-                ReportAutofixProgress(issue, "dispatch_complete", "Command dispatched", 70);
-
-                // Success here means only that the strings were queued. SendStringToExecute runs
-                // them after the current context returns, so this result says nothing about
-                // whether the trim or extend changed any geometry.
-                return AutofixExecutionResult.Success(
-                    "dispatch_complete",
-                    new Dictionary<string, object>
-                    {
-                        { "provider", "sendstring" },
-                        { "command", command },
-                        { "resolution_path", "command_dispatch" },
-                        { "curve_count", curveIds.Count }
-                    });
-            }
-            catch (Exception cmdEx)
-            {
-                // An error here is logged and returned as a Fault but not passed to
-                // ReportAutofixCommandFailure, so any report against the issue is left to the
-                // caller.
-                _logger.LogError("SimplifiedGradingReviewViewModel.InvokeCommandForErrorType", $"Error during {command} autofix", cmdEx, 
-                    new Dictionary<string, object> { 
-                        { "IssueId", issue.IssueId }, 
-                        { "Command", command },
-                        { "ExceptionType", cmdEx.GetType().Name }
-                    });
-                return AutofixExecutionResult.Fault(
-                    cmdEx,
-                    "faulted",
-                    new Dictionary<string, object>
-                    {
-                        { "resolution_path", "command_dispatch" },
-                        { "command", command }
                     });
             }
         }

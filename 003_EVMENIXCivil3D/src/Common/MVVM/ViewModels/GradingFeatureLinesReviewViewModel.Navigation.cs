@@ -1,47 +1,17 @@
-using EVMENIX.Civil3D.Common.Commands;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Helpers;
-using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Resolvers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Services.Autofix;
-using EVMENIX.Civil3D.Common.Services.Viewer.Flyout;
 using EVMENIX.Civil3D.Common.Wrappers;
-using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Colors;
-using AcColor = Autodesk.AutoCAD.Colors.Color;
-using DatabaseEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
-using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
-using Point = System.Windows.Point;
-using Point3d = Autodesk.AutoCAD.Geometry.Point3d;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Threading;
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Threading;
-using System.Windows.Forms;
-using ComboBox = System.Windows.Forms.ComboBox;
-using Form = System.Windows.Forms.Form;
-using DialogResult = System.Windows.Forms.DialogResult;
-using IntPtr = System.IntPtr;
-using Task = System.Threading.Tasks.Task;
-using Timer = System.Threading.Timer;
-using TimeSpan = System.TimeSpan;
-using TimeoutException = System.TimeoutException;
-using JsonSerializer = System.Text.Json.JsonSerializer;
-using JsonSerializerOptions = System.Text.Json.JsonSerializerOptions;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {

@@ -1,38 +1,20 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Common.Commands;
-using EVMENIX.Civil3D.Common.Core;
-using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using EVMENIX.Civil3D.Common.MVVM.ViewModels.Converters;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Wrappers;
-using EVMENIX.Civil3D.Common.MVVM.Views;
 using EVMENIX.Civil3D.Common.Types;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using DataTable = System.Data.DataTable;
-using DialogResult = System.Windows.Forms.DialogResult;
-using Point = System.Windows.Point;
-using TextAlignment = Autodesk.AutoCAD.DatabaseServices.TextHorizontalMode;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {

@@ -4,17 +4,13 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Runtime;
 using Exception = System.Exception;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using EVMENIX.Civil3D.Common.Resolvers.ObjectEraser;
+using static EVMENIX.Civil3D.Common.Resolvers.ObjectEraser;
 using EVMENIX.Civil3D.Common.Services;
-using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Dtos;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
@@ -105,6 +101,293 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 exception: exception,
                 metadata: documentMetadata,
                 forceFlush: forceFlush);
+        }
+
+        /// <summary>
+        /// Status form of <see cref="RecordAutofixTraceEvent(string, string, string, long?, string, Exception, Dictionary{string, object}, bool)"/>:
+        /// the status is the outcome, the elapsed time the duration, and the state summary and
+        /// custom properties are merged into the metadata.
+        /// </summary>
+        private void RecordAutofixTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            string status,
+            long? elapsedMilliseconds = null,
+            Exception exception = null,
+            Dictionary<string, object> stateSummary = null,
+            Dictionary<string, object> customProperties = null)
+        {
+            RecordAutofixTraceEvent(
+                sessionId,
+                eventName,
+                phaseName,
+                elapsedMilliseconds,
+                status,
+                exception,
+                MergeCleanupTraceMetadata(stateSummary, customProperties));
+        }
+
+        /// <summary>
+        /// UI trace event with a text detail, stored in the metadata under "details".
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            string details,
+            Dictionary<string, object> metadata,
+            Exception exception = null)
+        {
+            RecordAutofixUiTraceEvent(
+                sessionId,
+                eventName,
+                phaseName,
+                durationMs: null,
+                outcome: null,
+                exception: exception,
+                metadata: MergeCleanupTraceMetadata(metadata, new Dictionary<string, object> { ["details"] = details ?? string.Empty }));
+        }
+
+        /// <summary>
+        /// UI trace event whose details dictionary is the metadata; force sets the flush.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            bool force,
+            Dictionary<string, object> details = null,
+            string outcome = null)
+        {
+            RecordAutofixUiTraceEvent(sessionId, eventName, phaseName, null, outcome, null, details, force);
+        }
+
+        /// <summary>
+        /// Status form of the UI trace event: the status is the outcome, the elapsed time the
+        /// duration, and the state summary and custom properties are merged into the metadata.
+        /// A resource snapshot adds the managed heap size and the process working set.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            string status,
+            long? elapsedMilliseconds = null,
+            Exception exception = null,
+            Dictionary<string, object> stateSummary = null,
+            Dictionary<string, object> customProperties = null,
+            bool includeResourceSnapshot = false)
+        {
+            var metadata = MergeCleanupTraceMetadata(stateSummary, customProperties);
+            if (includeResourceSnapshot)
+            {
+                metadata = MergeCleanupTraceMetadata(metadata, new Dictionary<string, object>
+                {
+                    ["managed_memory_bytes"] = GC.GetTotalMemory(false),
+                    ["working_set_bytes"] = Environment.WorkingSet
+                });
+            }
+
+            RecordAutofixUiTraceEvent(sessionId, eventName, phaseName, elapsedMilliseconds, status, exception, metadata);
+        }
+
+        /// <summary>
+        /// UI trace event with the total operation time as duration and a data dictionary as
+        /// metadata.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            long? totalOperationMs,
+            string outcome,
+            Dictionary<string, object> data,
+            bool forceFlush,
+            Exception error = null)
+        {
+            RecordAutofixUiTraceEvent(sessionId, eventName, phaseName, totalOperationMs, outcome, error, data, forceFlush);
+        }
+
+        /// <summary>
+        /// UI trace event named by its phase, recorded in the active session. A bridge, when
+        /// given, is kept in the metadata.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string eventName,
+            string phase,
+            Dictionary<string, object> metadata,
+            object bridge = null,
+            long? durationMs = null,
+            string outcome = null,
+            Exception exception = null)
+        {
+            RecordAutofixUiTraceEvent(
+                null,
+                eventName,
+                phase,
+                durationMs,
+                outcome,
+                exception,
+                bridge == null ? metadata : MergeCleanupTraceMetadata(metadata, new Dictionary<string, object> { ["bridge"] = bridge.ToString() }));
+        }
+
+        /// <summary>
+        /// UI trace event for an action on a trigger surface, recorded in the active session. A
+        /// fault id, when given, is kept in the metadata.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string action,
+            string triggerSurface,
+            Dictionary<string, object> extraData,
+            string faultId = null,
+            long? durationMs = null,
+            string result = null,
+            Exception exception = null)
+        {
+            RecordAutofixUiTraceEvent(
+                null,
+                action,
+                triggerSurface,
+                durationMs,
+                result,
+                exception,
+                string.IsNullOrWhiteSpace(faultId) ? extraData : MergeCleanupTraceMetadata(extraData, new Dictionary<string, object> { ["fault_id"] = faultId }));
+        }
+
+        /// <summary>
+        /// UI trace event for a component, recorded in the active session. An issue id, when
+        /// given, is kept in the metadata; force sets the flush.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string eventName,
+            string component,
+            Dictionary<string, object> data,
+            string issueId = null,
+            long? durationMs = null,
+            string outcome = null,
+            Exception fault = null,
+            bool force = false)
+        {
+            RecordAutofixUiTraceEvent(
+                null,
+                eventName,
+                component,
+                durationMs,
+                outcome,
+                fault,
+                string.IsNullOrWhiteSpace(issueId) ? data : MergeCleanupTraceMetadata(data, new Dictionary<string, object> { ["issue_id"] = issueId }),
+                force);
+        }
+
+        /// <summary>
+        /// UI trace event named by stage and phase; echoToTemp flushes the trace file at once.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string traceSessionId,
+            string stage,
+            string phase,
+            bool echoToTemp,
+            long? durationMs = null,
+            string result = null,
+            Exception ex = null,
+            Dictionary<string, object> metadata = null)
+        {
+            RecordAutofixUiTraceEvent(traceSessionId, stage, phase, durationMs, result, ex, metadata, echoToTemp);
+        }
+
+        /// <summary>
+        /// UI trace event named by stage and category with a diagnostic dictionary as metadata.
+        /// Screenshots are not taken; captureScreenshot flushes the trace file at once instead.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string traceSessionId,
+            string stage,
+            string category,
+            bool captureScreenshot,
+            string outcome = null,
+            Exception exception = null,
+            Dictionary<string, object> diagnostic = null)
+        {
+            RecordAutofixUiTraceEvent(traceSessionId, stage, category, null, outcome, exception, diagnostic, captureScreenshot);
+        }
+
+        /// <summary>
+        /// UI trace event with a command result as outcome. includeStackTrace adds the stack
+        /// trace (of the exception, or else of the caller) to the metadata.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            bool includeStackTrace,
+            Dictionary<string, object> metadata = null,
+            string commandResult = null,
+            Exception exception = null)
+        {
+            if (includeStackTrace)
+            {
+                metadata = MergeCleanupTraceMetadata(metadata, new Dictionary<string, object>
+                {
+                    ["stack_trace"] = exception?.StackTrace ?? new StackTrace(1, false).ToString()
+                });
+            }
+
+            RecordAutofixUiTraceEvent(sessionId, eventName, phaseName, null, commandResult, exception, metadata);
+        }
+
+        /// <summary>
+        /// UI trace event on a lane; a suppressed event is recorded with outcome "suppressed".
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            bool isSuppressed,
+            string lane = null,
+            Dictionary<string, object> detail = null)
+        {
+            RecordAutofixUiTraceEvent(sessionId, eventName, lane, null, isSuppressed ? "suppressed" : null, null, detail);
+        }
+
+        /// <summary>
+        /// UI trace event with a status message as outcome and detail properties as metadata;
+        /// force sets the flush.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string sessionId,
+            string eventName,
+            string phaseName,
+            bool force,
+            string statusMessage,
+            long? durationMilliseconds = null,
+            Exception exception = null,
+            Dictionary<string, object> detailProperties = null)
+        {
+            RecordAutofixUiTraceEvent(sessionId, eventName, phaseName, durationMilliseconds, statusMessage, exception, detailProperties, force);
+        }
+
+        /// <summary>
+        /// UI trace event in an event scope with extra properties as metadata. Without
+        /// allowColdPath nothing is recorded when neither the given nor an active session exists.
+        /// </summary>
+        private void RecordAutofixUiTraceEvent(
+            string traceSessionId,
+            string eventName,
+            string eventScope,
+            bool allowColdPath,
+            Dictionary<string, object> extraProperties = null,
+            long? durationMs = null,
+            string outcome = null,
+            Exception exception = null)
+        {
+            if (!allowColdPath
+                && string.IsNullOrWhiteSpace(traceSessionId)
+                && string.IsNullOrWhiteSpace(_activeAutofixTraceSessionId))
+            {
+                return;
+            }
+
+            RecordAutofixUiTraceEvent(traceSessionId, eventName, eventScope, durationMs, outcome, exception, extraProperties);
         }
 
         /// <summary>
@@ -519,7 +802,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             {
                 string issueId = null;
                 GradingElementPreparationStatus matchedIssue = null;
-                var flagStatsBeforeCleanup = _flagManager.GetStats();
+                (int Total, int Valid) flagStatsBeforeCleanup = _flagManager.GetStats();
                 var cleanupTraceObserver = CreateCleanupTraceObserver(
                     traceSessionId ?? _activeAutofixTraceSessionId,
                     flagId,

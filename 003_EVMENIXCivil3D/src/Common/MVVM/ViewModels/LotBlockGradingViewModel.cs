@@ -138,7 +138,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         NullValueHandling = NullValueHandling.Ignore
                     };
 
-                    var existingData = JsonConvert.DeserializeObject<GradingData>(jsonContent, settings);
+                    var existingData = JsonConvert.DeserializeObject<LotBlockGradingData>(jsonContent, settings);
                     object? hashObject = null;
                     // The hash lives under the "ContentHash" metadata key; when it is absent,
                     // storedContentHash stays null.
@@ -156,7 +156,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     {
                         // The site is taken only from the first lot line, and only when its site
                         // result is Success; otherwise GradingSite stays null.
-                        gradingSite = gradingBlockLots.LotLine.FirstOrDefault()?.Attributes.SiteResult.ActionResultType == Civil3D.Common.Enums.ActionResultStatusType.Success
+                        gradingSite = gradingBlockLots.LotLine.FirstOrDefault()?.Attributes.SiteResult.ActionResultType == (int)Civil3D.Common.Types.ActionResultType.Valid
                                 ? new Models.SiteModel(gradingBlockLots.LotLine.FirstOrDefault()?.Attributes.SiteResult.Value as string)
                                 : null;
                     }
@@ -433,10 +433,10 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 blockLots: null,
                 gradingSite: GradingSite,
                 exportStopwatch: exportStopwatch,
-                requestStartedAtUtc: requestStartedAtUtc,
+                startedAtUtc: requestStartedAtUtc,
                 messageCharacters: messageCharacters,
-                deserializationElapsedMilliseconds: exportStopwatch.ElapsedMilliseconds,
-                immediateResult: Commands.ExportResult.Failed(
+                deserializationMs: exportStopwatch.ElapsedMilliseconds,
+                initialFailure: Commands.ExportResult.Failed(
                     errorCode,
                     errorMessage,
                     errorStage));

@@ -31,7 +31,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             {
                 // Only errors that already have a flag marker become issues. Errors without a flag
                 // handle are skipped because the issue is registered against that flag below.
-                if (overlap.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(overlap.FlagHandleId))
+                if (overlap.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(overlap.FlagHandleId))
                 {
                     string issueType = DetermineOverlapIssueType(overlap);
                     string errorDescription = GetOverlapErrorDescription(overlap, "right of way");
@@ -139,7 +139,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         {
                             // Node errors need their own flag handle; unflagged node errors are
                             // skipped.
-                            if (nodeError.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(nodeError.FlagHandleId))
+                            if (nodeError.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(nodeError.FlagHandleId))
                             {
                                 string issueType = DetermineNodeIssueType(nodeError);
                                 double distance = 0.0;
@@ -214,7 +214,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                         // Extensions are filtered on their own handle, not on a flag handle. The
                         // flag comes from the edge's ExtendResult, which is shared by every
                         // extension error on the edge.
-                        foreach (var extension in extensions.Where(e => e.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(e.HandleId)))
+                        foreach (var extension in extensions.Where(e => e.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(e.HandleId)))
                         {
                             // Extensions get a fixed issue type and GradingErrorType from the
                             // process type, because EdgeExtension carries no finer error kind
@@ -258,7 +258,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 {
                     if (processAttribute.Value is List<EdgeElevation> elevations)
                     {
-                        foreach (var elevation in elevations.Where(e => e.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(e.HandleId)))
+                        foreach (var elevation in elevations.Where(e => e.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(e.HandleId)))
                         {
                             // The flag id is chosen in order: the elevation's own flag, then the
                             // edge's ElevationResult flag, then the elevation handle. Computing it
@@ -302,7 +302,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             // Process SITE errors for lot lines (not for council lines which ignore SITE errors)
             if (_currentProcessType != ProcessType.LineWork2D &&
                 edge.Attributes.SiteResult != null &&
-                edge.Attributes.SiteResult.ActionResultType == ActionResultType.Error)
+                edge.Attributes.SiteResult.ActionResultType == ActionResultType.Invalid)
             {
                 // Fixed issue type. There is one site issue per edge, keyed by the edge handle.
                 string issueType = "SITE_FAILED";
@@ -343,7 +343,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             // Process FEATURE LINE errors for lot lines (not for council lines which ignore feature line errors)
             if (_currentProcessType != ProcessType.LineWork2D &&
                 edge.Attributes.FeatureLineResult != null &&
-                edge.Attributes.FeatureLineResult.ActionResultType == ActionResultType.Error)
+                edge.Attributes.FeatureLineResult.ActionResultType == ActionResultType.Invalid)
             {
                 // Fixed issue type. There is one feature-line issue per edge, handled the same way
                 // as the site error above.
@@ -385,7 +385,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // This is the same node handling as the Nodes process attribute above, but it
                 // reads from NodesResult. A node error that appears in both places is passed to
                 // AddOrUpdateIssue twice with the same handle and flag.
-                foreach (var nodeError in nodeErrors.Where(e => e.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(e.FlagHandleId)))
+                foreach (var nodeError in nodeErrors.Where(e => e.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(e.FlagHandleId)))
                 {
                     string issueType = DetermineNodeIssueType(nodeError);
                     double distance = 0.0;
@@ -455,7 +455,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             {
                 foreach (var overlap in overlapResults)
                 {
-                    if (overlap.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(overlap.FlagHandleId))
+                    if (overlap.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(overlap.FlagHandleId))
                     {
                         string issueType = DetermineOverlapIssueType(overlap);
                         string errorDescription = GetOverlapErrorDescription(overlap, "lot line");
@@ -532,7 +532,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 if (opResult.ProcessType != ProcessType.Nodes && opResult.ProcessType != ProcessType.Overlaps &&
                     opResult.ProcessType != ProcessType.RightOfWaysOverlaps && opResult.ProcessType != ProcessType.Elevations &&
                     opResult.ProcessType != ProcessType.Extensions &&
-                    opResult.ActionResultType == ActionResultType.Error && !string.IsNullOrEmpty(opResult.FlagHandleId))
+                    opResult.ActionResultType == ActionResultType.Invalid && !string.IsNullOrEmpty(opResult.FlagHandleId))
                 {
                     // Here the issue type is the enum name, such as "Splits" or "PiPoints", not
                     // the group names from DetermineIssueTypeFromProcessType.

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using EVMENIX.Civil3D.Common.Commands.Extensions;
 using EVMENIX.Civil3D.Common.Contracts;
 using EVMENIX.Civil3D.Common.Core.PreFileCheck;
 using EVMENIX.Civil3D.Common.Dtos;

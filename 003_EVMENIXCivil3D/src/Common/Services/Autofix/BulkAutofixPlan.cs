@@ -127,7 +127,7 @@ public static class BulkAutofixPlanner
     /// Every other error type is dismissed.
     /// </summary>
     public static bool IsFixableErrorType(GradingErrorType errorType) =>
-        errorType == GradingErrorType.None
+        errorType == GradingErrorType.Unknown
         || errorType == GradingErrorType.NodeUnderhang
         || errorType == GradingErrorType.OverlapFullyEnclosed;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using EVMENIX.Civil3D.Common.Dtos;
-using EVMENIX.Civil3D.Common.Excel;
 using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
@@ -374,14 +373,12 @@ public static class BulkTrimExtendExecutor
           request.CurveIds![0],
           request.CurveIds[1],
           request.AssociatedEdge,
-          request.HangNodeReferenceWcs,
-          displayUiErrors: false)
+          request.HangNodeReferenceWcs)
       : HangingIssueResolver.ExtendCurveToIntersection(
           request.CurveIds![0],
           request.CurveIds[1],
           request.AssociatedEdge,
-          request.HangNodeReferenceWcs,
-          displayUiErrors: false);
+          request.HangNodeReferenceWcs);
   }
 
   /// <summary>

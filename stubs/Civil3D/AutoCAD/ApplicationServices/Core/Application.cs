@@ -54,6 +54,16 @@ public class Application
     }
 
     /// <summary>
+    /// Set once the plug-in asked the host to close (<see cref="Quit"/>); the stand-in keeps running.
+    /// </summary>
+    public static bool QuitRequested { get; private set; }
+
+    /// <summary>
+    /// Asks the host to close; the stand-in only records it.
+    /// </summary>
+    public static void Quit() => QuitRequested = true;
+
+    /// <summary>
     /// Runs the idle handlers once, as the host does between commands.
     /// </summary>
     public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);

@@ -134,7 +134,7 @@ public class HangAnalysisHelper
 
     public static bool IsBoundaryTestingElement(ElementType elementType)
     {
-        return elementType is ElementType.Road or ElementType.RightOfWay or ElementType.PropertyLine or ElementType.Centerline or ElementType.PropertyROW or ElementType.RoadExtension or ElementType.RightOfWayExtension or ElementType.PropertyLineExtension or ElementType.Drainage or ElementType.Pond or ElementType.Channel or ElementType.LimitOfGrade or ElementType.LimitOfExclusion
+        return elementType is ElementType.RoadSurface or ElementType.RightOfWay or ElementType.PropertyLine or ElementType.RoadCenterLine or ElementType.PropertyROW or ElementType.RoadExtension or ElementType.RightOfWayExtension or ElementType.PropertyLineExtension or ElementType.Drainage or ElementType.PondTopOfBank or ElementType.Channel or ElementType.LimitOfGrade or ElementType.LimitOfExclusion
             ;
     }
 }

@@ -5,10 +5,8 @@ using Dtos;
 using EVMENIX.Civil3D.Common.Wrappers;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Managers;
-using EVMENIX.Civil3D.Common.Validators;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Types;
-using EVMENIX.Civil3D.Common.Logs;
 
 namespace EVMENIX.Civil3D.Common.Handlers.Nodes.Services
 {

@@ -3,20 +3,21 @@ using System.Collections.Generic;
 using System.Linq;
 using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Loggers;
+using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Dtos;
 
 namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 {
     /// <summary>
-    /// In-memory store for grading feature line issues.
+    /// In-memory store for grading feature line issues of the review.
     /// Issues are tracked by a unique key combining LineId, FlagId, and IssueType.
     /// </summary>
-    public class IssueStore
+    public class IssueStateManager
     {
         #region Fields
 
         private readonly GradingFeatureLinesLogger _logger = GradingFeatureLinesLogger.Instance;
-        private readonly Dictionary<IssueKey, IssueRecord> _issues = new();
+        private readonly Dictionary<IssueKey, IssueState> _issues = new();
         /// <summary>
         /// Issue numbers start at 1 and advance only when a new key is created. An updated issue
         /// keeps its number, and numbering restarts only after ClearAllIssues.
@@ -45,6 +46,15 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// </summary>
         public string AddOrUpdateIssue(string lineId, string flagId, string issueType, string description, string content)
         {
+            return AddOrUpdateIssue(lineId, flagId, issueType, description, content, null);
+        }
+
+        /// <summary>
+        /// Adds or updates an issue with extra data: "Distance" (double) and "GradingErrorType"
+        /// are taken over into the issue; other keys are ignored. Returns the issue number.
+        /// </summary>
+        public string AddOrUpdateIssue(string lineId, string flagId, string issueType, string description, string content, IDictionary<string, object>? additionalData)
+        {
             // The key normalises null parts to empty strings, so a null and an empty id address
             // the same issue.
             var key = new IssueKey(lineId, flagId, issueType);
@@ -58,6 +68,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 existing.Status = IssueStatus.Active;
                 existing.Description = description;
                 existing.Content = content;
+                existing.ApplyAdditionalData(additionalData);
                 // Keep same issue number for consistency  
 
                 // Fire event for real-time updates
@@ -71,7 +82,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 var issueNumber = _nextIssueNumber.ToString();
                 // The number is read before the increment, so with the counter at 3 this issue
                 // gets "3" and the next new one gets "4".
-                _issues[key] = new IssueRecord
+                _issues[key] = new IssueState
                 {
                     Key = key,
                     IssueNumber = issueNumber,
@@ -80,6 +91,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     Content = content,
                     CreatedAt = DateTime.Now
                 };
+                _issues[key].ApplyAdditionalData(additionalData);
                 _nextIssueNumber++;
 
                 // Fire event for real-time updates
@@ -150,6 +162,52 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         }
 
         /// <summary>
+        /// Resolves the active issue that carries this flag, whatever its line or type. Returns
+        /// false when no active issue has the flag.
+        /// </summary>
+        public bool ResolveActiveIssueByFlagId(string flagId, string? resolutionMethod = null)
+        {
+            if (string.IsNullOrEmpty(flagId))
+                return false;
+
+            var record = _issues.Values.FirstOrDefault(r =>
+                r.Status == IssueStatus.Active && r.Key.FlagId == flagId);
+            if (record == null)
+                return false;
+
+            var oldStatus = record.Status;
+            record.Status = IssueStatus.Resolved;
+            FireStateChanged(record.Key, oldStatus, IssueStatus.Resolved, resolutionMethod ?? "Resolved");
+            return true;
+        }
+
+        /// <summary>
+        /// Records the state of the fix command run for an issue ("Processing", "Success",
+        /// "Error"...). Without an explicit success flag, success means the status "Success". The
+        /// issue is looked up by its key, then by flag and type. No state
+        /// change event is raised; callers refresh the view themselves. Returns false when no issue
+        /// matches.
+        /// </summary>
+        public bool UpdateCommandStatus(string lineId, string flagId, string issueType, string commandStatus, bool? commandSuccess = null, string? errorMessage = null)
+        {
+            var key = new IssueKey(lineId, flagId, issueType);
+            if (!_issues.TryGetValue(key, out var record))
+            {
+                // The flag is unique per issue, so a line id changed by a split still finds it.
+                record = _issues.Values.FirstOrDefault(r =>
+                    !string.IsNullOrEmpty(key.FlagId) && r.Key.FlagId == key.FlagId && r.Key.IssueType == key.IssueType);
+            }
+
+            if (record == null)
+                return false;
+
+            record.CommandStatus = commandStatus ?? "None";
+            record.CommandSuccess = commandSuccess ?? string.Equals(commandStatus, "Success", StringComparison.OrdinalIgnoreCase);
+            record.CommandErrorMessage = errorMessage;
+            return true;
+        }
+
+        /// <summary>
         /// Delete an issue (mark for deletion, flags will be removed from model).
         /// Also tries to find by FlagId if exact LineId match fails (handles line splits).
         /// </summary>
@@ -206,7 +264,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
                 if (existingRecord != null)
                 {
-                    _logger.LogOperation("IssueStore.RestoreIssue", "Found issue by FlagId fallback - updating LineId", new Dictionary<string, object>
+                    _logger.LogOperation("IssueStateManager.RestoreIssue", "Found issue by FlagId fallback - updating LineId", new Dictionary<string, object>
                     {
                         ["OriginalLineId"] = existingRecord.Key.LineId,
                         ["NewLineId"] = lineId,
@@ -231,7 +289,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 }
                 else
                 {
-                    _logger.LogOperation("IssueStore.RestoreIssue", "No matching issue found for restoration", new Dictionary<string, object>
+                    _logger.LogOperation("IssueStateManager.RestoreIssue", "No matching issue found for restoration", new Dictionary<string, object>
                     {
                         ["LineId"] = lineId,
                         ["FlagId"] = flagId,
@@ -246,7 +304,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             {
                 // Only Resolved and Deleted issues can be restored. An Active issue is reported
                 // and left unchanged.
-                _logger.LogOperation("IssueStore.RestoreIssue", "Issue is not in a restorable state", new Dictionary<string, object>
+                _logger.LogOperation("IssueStateManager.RestoreIssue", "Issue is not in a restorable state", new Dictionary<string, object>
                 {
                     ["IssueNumber"] = record.IssueNumber,
                     ["CurrentStatus"] = record.Status.ToString(),
@@ -261,7 +319,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             var oldStatus = record.Status;
             record.Status = IssueStatus.Active;
 
-            _logger.LogOperation("IssueStore.RestoreIssue", "Successfully restored specific issue", new Dictionary<string, object>
+            _logger.LogOperation("IssueStateManager.RestoreIssue", "Successfully restored specific issue", new Dictionary<string, object>
             {
                 ["IssueNumber"] = record.IssueNumber,
                 ["OldStatus"] = oldStatus.ToString(),
@@ -305,7 +363,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// <summary>
         /// Get a specific issue by key.
         /// </summary>
-        public IssueRecord? GetIssue(string lineId, string flagId, string issueType)
+        public IssueState? GetIssue(string lineId, string flagId, string issueType)
         {
             var key = new IssueKey(lineId, flagId, issueType);
             // This is an exact key match only, with none of the FlagId fallbacks used by the
@@ -317,7 +375,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// <summary>
         /// Get an issue by FlagId only (for cross-lineId scenarios)
         /// </summary>
-        public IssueRecord? GetIssueByFlagId(string flagId)
+        public IssueState? GetIssueByFlagId(string flagId)
         {
             // Returns the first record with this FlagId, whatever its status or IssueType.
             return _issues.Values.FirstOrDefault(r => r.Key.FlagId == flagId);
@@ -326,7 +384,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// <summary>
         /// Get all issues for a specific edge (line)
         /// </summary>
-        public List<IssueRecord> GetAllIssuesForEdge(string edgeId)
+        public List<IssueState> GetAllIssuesForEdge(string edgeId)
         {
             return _issues.Values.Where(r => r.Key.LineId == edgeId).ToList();
         }
@@ -372,7 +430,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
             if (keysToRemove.Count > 0)
             {
-                _logger.LogOperation("IssueStore.CleanupOldResolvedIssues",
+                _logger.LogOperation("IssueStateManager.CleanupOldResolvedIssues",
                     (string)$"Cleaned up {keysToRemove.Count} old resolved issues",
                     new Dictionary<string, object>
                     {
@@ -442,7 +500,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// <summary>
         /// Get all issues regardless of status for diagnostic purposes.
         /// </summary>
-        public List<IssueRecord> GetAllIssues()
+        public List<IssueState> GetAllIssues()
         {
             return _issues.Values.ToList();
         }
@@ -451,23 +509,14 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
         #region Conversion Methods
 
-        private GradingElementPreparationStatus ToGradingElementPreparationStatus(IssueRecord r)
+        private GradingElementPreparationStatus ToGradingElementPreparationStatus(IssueState r)
         {
             // Only Active records reach this conversion from GetActiveIssues, so Resolved comes
             // out false on that path.
-            return new GradingElementPreparationStatus
-            {
-                LineId = r.Key.LineId,
-                FlagId = r.Key.FlagId,
-                LotLineIssueType = r.Key.IssueType,
-                IssueId = r.IssueNumber,
-                Resolved = r.Status != IssueStatus.Active,
-                Description = r.Description,
-                Content = r.Content
-            };
+            return r.ToGradingElementPreparationStatus();
         }
 
-        private LotLineSuccessfulOperation ToLotLineSuccessfulOperation(IssueRecord r)
+        private LotLineSuccessfulOperation ToLotLineSuccessfulOperation(IssueState r)
         {
             // Resolved is always true here, because the only caller passes resolved records.
             return new LotLineSuccessfulOperation
@@ -565,7 +614,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// <summary>
         /// A single tracked issue
         /// </summary>
-        public class IssueRecord
+        public class IssueState
         {
             /// <summary>
             /// This key is settable, so a record's key can be changed while the dictionary still
@@ -581,6 +630,66 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             /// DateTime.Now, in local time.
             /// </summary>
             public DateTime CreatedAt { get; set; } = DateTime.Now;
+
+            /// <summary>Distance of the issue (hang length or overlap length), 0 when unknown.</summary>
+            public double Distance { get; set; }
+
+            /// <summary>Null when no grading error type was given.</summary>
+            public GradingErrorType? GradingErrorType { get; set; }
+
+            public string CommandStatus { get; set; } = "None";
+            public bool CommandSuccess { get; set; }
+            public string? CommandErrorMessage { get; set; }
+
+            /// <summary>
+            /// The issue as a row of the review table.
+            /// </summary>
+            public GradingElementPreparationStatus ToGradingElementPreparationStatus()
+            {
+                return new GradingElementPreparationStatus
+                {
+                    LineId = Key.LineId,
+                    FlagId = Key.FlagId,
+                    LotLineIssueType = Key.IssueType,
+                    IssueId = IssueNumber,
+                    Resolved = Status != IssueStatus.Active,
+                    Description = Description,
+                    Content = Content,
+                    Distance = Distance,
+                    GradingErrorType = GradingErrorType,
+                    CommandStatus = CommandStatus,
+                    CommandSuccess = CommandSuccess,
+                    CommandErrorMessage = CommandErrorMessage
+                };
+            }
+
+            internal void ApplyAdditionalData(IDictionary<string, object>? additionalData)
+            {
+                if (additionalData == null)
+                    return;
+
+                if (additionalData.TryGetValue("Distance", out var distance) && distance != null)
+                {
+                    try
+                    {
+                        Distance = Convert.ToDouble(distance, System.Globalization.CultureInfo.InvariantCulture);
+                    }
+                    catch (FormatException)
+                    {
+                    }
+                    catch (InvalidCastException)
+                    {
+                    }
+                }
+
+                if (additionalData.TryGetValue("GradingErrorType", out var errorType))
+                {
+                    if (errorType is GradingErrorType typed)
+                        GradingErrorType = typed;
+                    else if (errorType is string text && Enum.TryParse<GradingErrorType>(text, out var parsed))
+                        GradingErrorType = parsed;
+                }
+            }
         }
 
         public enum IssueStatus

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace EVMENIX.Civil3D.Common.Commands
+{
+    /// <summary>
+    /// Plan-geometry helpers for picking rings: the road border rings used for the road tie-in and
+    /// the lot-set outer ring.
+    /// </summary>
+    public static class RoadBorderRingSelector
+    {
+        /// <summary>
+        /// Shoelace area of the ring in plan, without sign; a closing point equal to the first adds
+        /// nothing. Fewer than three points give 0.
+        /// </summary>
+        public static double AbsoluteArea2D(IReadOnlyList<ZonePoint> ring)
+        {
+            if (ring == null || ring.Count < 3)
+            {
+                return 0.0;
+            }
+
+            double twiceArea = 0.0;
+            for (int i = 0; i < ring.Count; i++)
+            {
+                ZonePoint a = ring[i];
+                ZonePoint b = ring[(i + 1) % ring.Count];
+                twiceArea += a.X * b.Y - b.X * a.Y;
+            }
+
+            return Math.Abs(twiceArea) / 2.0;
+        }
+
+        /// <summary>
+        /// Even-odd test of a plan point against a ring.
+        /// </summary>
+        public static bool ContainsPoint2D(IReadOnlyList<ZonePoint> ring, double x, double y)
+        {
+            if (ring == null || ring.Count < 3)
+            {
+                return false;
+            }
+
+            bool inside = false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+            {
+                ZonePoint pi = ring[i];
+                ZonePoint pj = ring[j];
+                if ((pi.Y > y) != (pj.Y > y)
+                    && x < (pj.X - pi.X) * (y - pi.Y) / (pj.Y - pi.Y) + pi.X)
+                {
+                    inside = !inside;
+                }
+            }
+
+            return inside;
+        }
+
+        /// <summary>
+        /// The road rings that touch the target footprint: a ring is kept when one of its vertices
+        /// lies inside the footprint or one of the footprint's vertices lies inside it.
+        /// </summary>
+        public static List<IReadOnlyList<ZonePoint>> SelectTouchingRings(
+            IEnumerable<IReadOnlyList<ZonePoint>> roadRings,
+            IReadOnlyList<ZonePoint> targetFootprint)
+        {
+            var result = new List<IReadOnlyList<ZonePoint>>();
+            if (roadRings == null || targetFootprint == null || targetFootprint.Count < 3)
+            {
+                return result;
+            }
+
+            foreach (IReadOnlyList<ZonePoint> ring in roadRings)
+            {
+                if (ring == null || ring.Count < 3)
+                {
+                    continue;
+                }
+
+                bool touches = ring.Any(p => ContainsPoint2D(targetFootprint, p.X, p.Y))
+                    || targetFootprint.Any(p => ContainsPoint2D(ring, p.X, p.Y));
+                if (touches)
+                {
+                    result.Add(ring);
+                }
+            }
+
+            return result;
+        }
+    }
+}
