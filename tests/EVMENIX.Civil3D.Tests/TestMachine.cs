@@ -1,4 +1,8 @@
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// The stand-in host's active drawing, command table and idle event belong to the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EVMENIX.Civil3D.Tests;
 

@@ -76,8 +76,8 @@ namespace EVMENIX.Civil3D.Common.Classes
                         if (dbObject is Curve curve && objectId.ObjectClass.Name != "AeccDbGrading")
                         {
                             ProcessCurve(curve: curve,
-                                         alreadyCheckedForViewports: alreadyCheckedForViewports,
-                                         layerName: layerJsonName);
+                                         flatten: alreadyCheckedForViewports,
+                                         jsonName: layerJsonName);
                         }
                         else if (dbObject is BlockReference blockReference)
                         {

@@ -144,7 +144,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
                 }
             }
 
-            context?.Complete();
+            // A read-only scope is not completed (Complete throws on it); disposing it ends it.
 
             _logger.LogOperation("CollectSplitData.Complete", "Split data collected", new Dictionary<string, object>
             {

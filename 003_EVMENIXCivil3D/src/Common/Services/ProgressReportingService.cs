@@ -5,8 +5,8 @@ using EVMENIX.Civil3D.Common.Helpers;
 namespace EVMENIX.Civil3D.Common.Services
 {
     /// <summary>
-    /// Sends progress of the grading work to the web UI over the local WebSocket server, then
-    /// yields to the UI so the progress panel can repaint. With no server running nothing is sent.
+    /// Sends progress of the grading work to the web UI over the local WebSocket server. With no
+    /// server running nothing is sent; callers yield to the UI where they need a repaint.
     /// </summary>
     public class ProgressReportingService : IProgressReportingService
     {
@@ -18,7 +18,6 @@ namespace EVMENIX.Civil3D.Common.Services
         public void SendProgress(string taskName, int percentage, Dictionary<string, object> extraData = null)
         {
             WebSocketServerManager.Server?.SendProgress(taskName, percentage, extraData);
-            ProgressUiHelper.YieldToUi();
         }
     }
 }

@@ -19,20 +19,6 @@ namespace EVMENIX.Civil3D.Common.Helpers
         {
             try
             {
-                PumpBackgroundFrame();
-            }
-            catch (System.IO.FileNotFoundException)
-            {
-                // No WPF runtime on this machine (the work runs without the host's screens):
-                // there is no progress window to repaint.
-            }
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void PumpBackgroundFrame()
-        {
-            try
-            {
                 // Uses the calling thread's dispatcher, so this yields only when called on the UI
                 // thread.
                 var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;

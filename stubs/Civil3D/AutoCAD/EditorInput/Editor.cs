@@ -73,6 +73,22 @@ public class Editor
     }
 
     /// <summary>
+    /// The file dialog: the next answer is the chosen file's path (a relative one is taken from the
+    /// options' initial directory).
+    /// </summary>
+    public PromptFileNameResult GetFileNameForOpen(PromptOpenFileOptions options)
+    {
+        WriteMessage(options.Message);
+        if (!_answers.TryDequeue(out var answer) || answer.Length == 0)
+        {
+            return new PromptFileNameResult(PromptStatus.Cancel, null);
+        }
+
+        WriteMessage($" {answer}\n");
+        return new PromptFileNameResult(PromptStatus.OK, Path.Combine(options.InitialDirectory ?? string.Empty, answer));
+    }
+
+    /// <summary>
     /// Picks the entity whose handle is the next answer.
     /// </summary>
     public PromptEntityResult GetEntity(string message)

@@ -34,6 +34,26 @@ public class PromptEntityResult : PromptResult
     public ObjectId ObjectId { get; }
 }
 
+public class PromptOpenFileOptions
+{
+    public PromptOpenFileOptions(string message) => Message = message;
+
+    public string Message { get; set; }
+
+    public string? Filter { get; set; }
+
+    public string? InitialDirectory { get; set; }
+
+    public string? InitialFileName { get; set; }
+
+    public bool PreferCommandLine { get; set; }
+}
+
+public class PromptFileNameResult : PromptResult
+{
+    internal PromptFileNameResult(PromptStatus status, string? fileName) : base(status, fileName) { }
+}
+
 public class PromptStringOptions
 {
     public PromptStringOptions(string message) => Message = message;

@@ -128,6 +128,9 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
                     .Where(name => !string.IsNullOrWhiteSpace(name))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
+                // The drawing's project id is stored in the drawing; made here, before the handseed
+                // is read, so the first record of a drawing does not find it changed at once.
+                PersistentFileIdService.GetOrCreatePersistentFileId(_document);
                 var previousRecord = _fileOperations.ReadPreFileCheckMetadata();
 
                 _logger.LogOperation(

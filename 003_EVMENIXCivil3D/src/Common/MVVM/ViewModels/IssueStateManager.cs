@@ -148,6 +148,11 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     // Update the key to the new LineId for future lookups
                     record.Key = new IssueKey(lineId, flagId, issueType);
                 }
+
+                // The store is re-keyed with the record, as RestoreIssue does, so the issue is
+                // not kept under its old key as well.
+                _issues.Remove(key);
+                _issues[record.Key] = record;
             }
 
             // No status check is done, so an issue that is already Resolved or Deleted is marked

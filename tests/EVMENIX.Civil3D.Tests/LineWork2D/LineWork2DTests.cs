@@ -1,0 +1,97 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using EVMENIX.Civil3D.Common;
+using EVMENIX.Civil3D.Common.MVVM.Models;
+using EVMENIX.Civil3D.Common.Services;
+using Utils.CurveUtils;
+using Xunit;
+using GradingStateManager = Commands.Production.GradingStateManager;
+
+namespace EVMENIX.Civil3D.Tests.LineWork2D;
+
+/// <summary>
+/// 2D checks (job 4). The command's own entry, ExecuteGradingFeatureLinesCommand, goes through
+/// BaseCommand.ExecuteCommand, whose body names System.Windows.MessageBox, so the tests start at
+/// the command's Run (the web <c>Run2D</c> direct path). Below it, the work's layer check
+/// (GradingFeatureLinesLayerManager.CheckForObjectsLayerValidity names Web2ViewControl) and the
+/// work's geometry wrapping (GeometryObjectsProcessor.DoWork runs through the WPF
+/// ProcessingProgressMeter) do not run headless, so the overlap rule the checks rest on is tested
+/// on its own.
+/// </summary>
+[Collection(LineWork2DCollection.Name)]
+public class LineWork2DTests
+{
+    /// <summary>Opens Run to the test, as the host's command dispatch would reach it.</summary>
+    private sealed class Run2DCommand : GradingFeatureLines2DWorkCommand
+    {
+        public void RunDirect(Document doc) => Run(doc);
+    }
+
+    [Fact]
+    public void Run2DDirectPathHandsTheWizardPayloadToTheWorkAndClearsTheOneShotFlags()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 30, 0),
+            Drawings.Line("101", 20, 0, 50, 0),
+            Drawings.Line("102", 50, 0, 50, 40, "RIGHT OF WAY")));
+        WizardStateService.SetPendingWizard2DPayload(doc, new LayerConfiguration
+        {
+            Layers = { ["lot_line"] = new() { "LOT LINES" }, ["right_of_way"] = new() { "RIGHT OF WAY" } },
+            ProjectName = "Lots 2D"
+        });
+        WizardStateService.SetPendingProjectName(doc, "Other name");
+        GradingFeatureLines2DWorkCommand.SkipValidation = true;
+        GradingFeatureLines2DWorkCommand.RunWorkOnly = true;
+        try
+        {
+            new Run2DCommand().RunDirect(doc);
+
+            var work = GradingStateManager.GradingFeatureLines2DWorkInstance;
+            Assert.NotNull(work);
+            Assert.Equal(doc.Name, work.DocumentName);
+            // The payload's name wins; the pending name is consumed without overwriting it.
+            Assert.Equal("Lots 2D", work.ProjectName);
+            Assert.Null(WizardStateService.GetAndClearPendingProjectName(doc));
+            Assert.Equal("2DLINEWORK", GradingStateManager.GetFormParameter(doc));
+            Assert.False(GradingFeatureLines2DWorkCommand.SkipValidation);
+            Assert.False(GradingFeatureLines2DWorkCommand.RunWorkOnly);
+        }
+        finally
+        {
+            GradingFeatureLines2DWorkCommand.SkipValidation = false;
+            GradingFeatureLines2DWorkCommand.RunWorkOnly = false;
+            GradingStateManager.GradingFeatureLines2DWorkInstance = null;
+        }
+    }
+
+    [Fact]
+    public void OverlappingLotLinesReportTheSharedSegmentWhileLinesThatOnlyMeetDoNot()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 30, 0),
+            Drawings.Line("101", 20, 0, 50, 0),
+            Drawings.Line("102", 5, 0, 15, 0),
+            Drawings.Line("103", 50, 0, 50, 40)));
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        Curve Curve(string handle) => (Curve)tr.GetObject(doc.Id(handle), OpenMode.ForRead);
+
+        var partial = OverlapDetector.CheckForOverlappingSegments(Curve("100"), Curve("101"), 0.01);
+        Assert.NotNull(partial);
+        Assert.Equal(10, partial.OverlapLength, 6);
+        Assert.Equal(("100", "101"), (partial.CurrentCurveHandleId, partial.TestingCurveHandleId));
+        Assert.Equal(20, partial.OverlapCurve.StartPoint.X, 6);
+        Assert.Equal(30, partial.OverlapCurve.EndPoint.X, 6);
+
+        var enclosed = OverlapDetector.CheckForOverlappingSegments(Curve("100"), Curve("102"), 0.01);
+        Assert.NotNull(enclosed);
+        Assert.Equal(10, enclosed.OverlapLength, 6);
+
+        Assert.Null(OverlapDetector.CheckForOverlappingSegments(Curve("101"), Curve("103"), 0.01));
+    }
+}
+
+[CollectionDefinition(Name)]
+public class LineWork2DCollection
+{
+    public const string Name = "LineWork2D active document and 2D command state";
+}

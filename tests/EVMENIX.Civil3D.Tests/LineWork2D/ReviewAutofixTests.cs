@@ -1,0 +1,112 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using EVMENIX.Civil3D.Common.Helpers;
+using EVMENIX.Civil3D.Common.Managers;
+using EVMENIX.Civil3D.Common.MVVM.ViewModels;
+using EVMENIX.Civil3D.Common.Services;
+using EVMENIX.Civil3D.Common.Services.Autofix;
+using EVMENIX.Civil3D.Common.Types;
+using Xunit;
+
+namespace EVMENIX.Civil3D.Tests.LineWork2D;
+
+/// <summary>
+/// The rules the review's Dismiss and AutoFix rest on (job 5), below the review view model, which
+/// lives in a WebView and cannot run here.
+/// </summary>
+[Collection(LineWork2DCollection.Name)]
+public class ReviewAutofixTests
+{
+    [Fact]
+    public void DismissingAnIssueResolvesItAndErasesItsFlagEvenAfterItsLineWasSplit()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 0, 40),
+            Drawings.Line("101", 10, 20, 0.5, 20)));
+        var flags = new FlagManager();
+        var issues = new IssueStateManager();
+        var flag = flags.CreateFlag("1", "1", new Point3d(0.5, 20, 0), "101");
+        Assert.True(flag.Success);
+        Assert.True(ObjectHelpers.TryGetObjectIdFromHandle(flag.FlagId, out ObjectId flagId, null, null, null));
+        string issueId = issues.AddOrUpdateIssue("101", flag.FlagId, "Node", "Underhang error for this lot line", "");
+        Assert.Equal("1", issueId);
+
+        // The review's dismiss: erase the issue's managed flag, then resolve the issue. The line
+        // was split meanwhile, so the issue is resolved under the new line's id and its flag.
+        Assert.True(flags.RemoveFlagInline(issueId));
+        Assert.True(issues.ResolveIssue("1A0", flag.FlagId, "Node", "Manually resolved"));
+
+        Assert.Empty(issues.GetActiveIssues());
+        Assert.Null(flags.GetFlag(issueId));
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        Assert.True(tr.GetObject(flagId, OpenMode.ForRead, true).IsErased);
+        // An issue that was never raised is not resolved.
+        Assert.False(issues.ResolveIssue("101", "FFFF", "Overlap"));
+
+        // Undo brings the dismissed issue back once, under the split line's id.
+        Assert.True(issues.RestoreIssue("1A0", flag.FlagId, "Node"));
+        Assert.Equal(new[] { ("1", "1A0") }, issues.GetActiveIssues().Select(i => (i.IssueId, i.LineId)));
+    }
+
+    [Fact]
+    public void HangingEndAutofixExtendsAnUnderhangTrimsAnOverhangAndLeavesCurvesThatNeverMeet()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 0, 40),
+            Drawings.Line("101", 10, 20, 0.5, 20),
+            Drawings.Line("102", 10, 30, -0.5, 30),
+            Drawings.Line("103", 10, 10, 10, 5)));
+
+        HangingIssueAutofixServiceResult(doc, "101", "underhang error for this lot line");
+        HangingIssueAutofixServiceResult(doc, "102", "overhang error for this lot line");
+        Assert.Equal((new Point3d(10, 20, 0), new Point3d(0, 20, 0)), doc.Ends("101"));
+        Assert.Equal((new Point3d(10, 30, 0), new Point3d(0, 30, 0)), doc.Ends("102"));
+
+        // A line parallel to the boundary has nothing to extend to: the fix fails and the
+        // transaction is rolled back, so the line is as it was.
+        var parallel = HangingIssueAutofixService.RunPromoteAndTrimExtend(
+            new List<ObjectId> { doc.Id("103"), doc.Id("100") }, null, null, null, "underhang error for this lot line");
+        Assert.False(parallel.Success);
+        Assert.Equal((new Point3d(10, 10, 0), new Point3d(10, 5, 0)), doc.Ends("103"));
+    }
+
+    private static void HangingIssueAutofixServiceResult(Autodesk.AutoCAD.ApplicationServices.Document doc, string hanging, string description)
+    {
+        var result = HangingIssueAutofixService.RunPromoteAndTrimExtend(
+            new List<ObjectId> { doc.Id(hanging), doc.Id("100") }, null, null, null, description);
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(PromptStatus.OK, result.Status);
+    }
+
+    [Fact]
+    public void BulkAutofixPlanDismissesUnfixableTypesSkipsOutOfRangeAndUnsupportedAndChunksTrimExtends()
+    {
+        static BulkAutofixCandidate Issue(string id, string type, string description, GradingErrorType error,
+            double? hang = null, string line = "L", bool block = false) =>
+            new() { IssueId = id, LineId = line, LotLineIssueType = type, Description = description,
+                    GradingErrorType = error, FlaggedHangDistance = hang, IsBlockOrXrefGeometry = block };
+
+        var plan = BulkAutofixPlanner.Build(new[]
+        {
+            Issue("7", "Node", "Underhang error", GradingErrorType.NodeUnderhang, 0.5, "L1", block: true),
+            Issue("6", "Node", "Overhang error", GradingErrorType.NodeOverhang, 0.5),
+            Issue("5", "Node", "Crossing", GradingErrorType.Unknown, 0.5),
+            Issue("4", "Node", "Overhang error", GradingErrorType.Unknown, 9.0),
+            Issue("3", "Overhang", "Overhang error", GradingErrorType.Unknown, 0.4, "L1"),
+            Issue("2", "Node", "Underhang error", GradingErrorType.NodeUnderhang, 0.5, "L2"),
+            Issue("1", "Overlap", "Overlap", GradingErrorType.OverlapFullyEnclosed, 50.0),
+            Issue("8", "Node", "Crossing", GradingErrorType.Unknown, 0.01),
+            null!
+        }, new BulkAutofixPlanOptions { MinHangLength = 0.1, MaxHangLength = 2.0, ChunkSize = 1 });
+
+        Assert.Equal(new[] { "6" }, plan.Dismissals.Select(w => w.Candidate.IssueId));
+        Assert.Equal(new[] { "1" }, plan.Overlaps.Select(w => w.Candidate.IssueId));
+        Assert.Equal(new[] { ("4", BulkAutofixPlanner.SkipHangLengthOutOfRange), ("5", BulkAutofixPlanner.SkipUnsupportedCommand), ("8", BulkAutofixPlanner.SkipHangLengthOutOfRange) },
+            plan.Skipped.Select(w => (w.Candidate.IssueId, w.SkipReason!)));
+        // Line-only work first, grouped by line, each chunk of one; block geometry in its own chunk.
+        Assert.Equal(new[] { new[] { "3:_TRIM" }, new[] { "2:_EXTEND" }, new[] { "7:_EXTEND" } },
+            plan.TrimExtendChunks.Select(chunk => chunk.Select(w => $"{w.Candidate.IssueId}:{w.Command}").ToArray()));
+        Assert.Equal(8, plan.TotalCount);
+    }
+}
