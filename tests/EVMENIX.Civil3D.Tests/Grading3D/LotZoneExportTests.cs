@@ -21,8 +21,15 @@ public class LotZoneExportTests
 {
     private const string LotSetUuid = "3f2a1c9e-1111-4a2b-8c3d-000000000001";
     private const string LotUuid = "5d6e7f80-3333-4c4d-8e5f-000000000003";
+    private const string SecondLotUuid = "8e9f0a1b-5555-4e6f-a071-000000000004";
+    private const string ZoneUuid = "7a8b9c0d-4444-4d5e-9f60-000000000005";
 
-    /// <summary>One lot whose side lot line (feature line 200 in GradingSite) gets a graded point and a curb.</summary>
+    /// <summary>
+    /// Two lots side by side, each with a flat side lot line (feature lines 200 and 201 in
+    /// GradingSite) that the payload grades, and a curb along the road; the first lot has a swale,
+    /// the second a graded zone. Lot type and finished floor labels and surface elevation points
+    /// are asked for.
+    /// </summary>
     private static (Document Doc, BlockLots Lots) LotSet(Action<JObject>? edit = null)
     {
         var doc = Drawings.Open("""
@@ -31,21 +38,32 @@ public class LotZoneExportTests
           "entities": [
             { "type": "Site", "name": "GradingSite" },
             { "type": "FeatureLine", "handle": "200", "layer": "C-LL", "name": "LL-1", "site": "GradingSite",
-              "points": [[0, 0, 100.0], [50, 0, 100.6]] }
+              "points": [[0, 0, 0], [0, 50, 0]] },
+            { "type": "FeatureLine", "handle": "201", "layer": "C-LL", "name": "LL-2", "site": "GradingSite",
+              "points": [[30, 0, 0], [30, 50, 0]] }
           ]
         }
         """);
         var payload = JObject.Parse("""
         {"uuid":"LOT_SET_UUID","project_id":"9c1b2d3e-2222-4b3c-9d4e-000000000002","lot_set_id":"LS-1",
          "active_project_export_ids":["LOT_SET_UUID"],
-         "export_settings":{"setbacks_in_2d":false,"surface_elevation_points":true,"surface_slope_labels":false,"drainage_labels":false,
-                            "lot_type":false,"finished_floor":false,"pad_labels":false,"wall_labels":false},
-         "elements":[{"id":1,"uuid":"LOT_UUID","type":"SFD","finished_floor":101.5,"pad":101.0,"elements":{
-           "lot_lines_side":[{"handleId":"200","featureline_reference_handleid":"200","line_type":"side",
-                              "segment":[[0,0,100.0],[50,0,100.6]],"sub_segments":[{"segment":[[25,0,100.3]],"grade":0.012}]}],
-           "road_boundary_segments":[{"start_node":{"position":{"x":0,"y":-5,"z":99.5}},"end_node":{"position":{"x":50,"y":-5,"z":99.8}}}]}}],
+         "export_settings":{"surface_elevation_points":true,"lot_type":true,"finished_floor":true},
+         "elements":[
+          {"id":1,"uuid":"LOT_UUID","type":"SFD","finished_floor":101.5,"pad":101.0,"elements":{
+            "lot_lines_side":[{"handleId":"200","featureline_reference_handleid":"200","line_type":"side",
+                               "segment":[[0,0,100.0],[0,50,100.6]],"sub_segments":[{"segment":[[0,25,100.3]]}]}],
+            "road_boundary_segments":[{"start_node":{"position":{"x":0,"y":-5,"z":99.5}},"end_node":{"position":{"x":30,"y":-5,"z":99.8}}}],
+            "swales":[{"type":"swale","segment":[[15,5,100.1],[15,45,100.4]]}],
+            "setback_lines":[[[5,5,0],[25,5,0],[25,45,0],[5,45,0]]]}},
+          {"id":2,"uuid":"SECOND_LOT_UUID","type":"TH","finished_floor":102.5,"pad":102.0,"elements":{
+            "lot_lines_side":[{"handleId":"201","featureline_reference_handleid":"201","line_type":"side",
+                               "segment":[[30,0,100.2],[30,50,100.9]],"sub_segments":[{"segment":[[30,25,100.5]]}]}],
+            "road_boundary_segments":[{"start_node":{"position":{"x":30,"y":-5,"z":99.8}},"end_node":{"position":{"x":60,"y":-5,"z":100.1}}}],
+            "setback_lines":[[[35,5,0],[55,5,0],[55,45,0],[35,45,0]]],
+            "zone":{"uuid":"ZONE_UUID","zone_type":"lot","boundary":[[30,0,100.2],[60,0,100.4],[60,50,101.0],[30,50,100.9]]}}}],
          "limit_of_grade_handles":[],"drainage_check":[]}
-        """.Replace("LOT_SET_UUID", LotSetUuid).Replace("LOT_UUID", LotUuid));
+        """.Replace("SECOND_LOT_UUID", SecondLotUuid).Replace("LOT_SET_UUID", LotSetUuid).Replace("LOT_UUID", LotUuid)
+           .Replace("ZONE_UUID", ZoneUuid));
         edit?.Invoke(payload);
         return (doc, payload.ToObject<BlockLots>()!);
     }
@@ -60,7 +78,7 @@ public class LotZoneExportTests
         featureLine.GetPoints(FeatureLinePointType.AllPoints).Cast<Point3d>().ToArray();
 
     [Fact]
-    public void ExportBuildsTheGradedLotLineCurbAndSurfaceAndSucceeds()
+    public void ExportBuildsTheGradedLotsCurbsSwaleZoneSurfaceAndLabelsAndSucceeds()
     {
         var (doc, lots) = LotSet();
 
@@ -71,19 +89,44 @@ public class LotZoneExportTests
 
         var result = export.ImmediateResult!;
         Assert.Equal(ExportStatus.Succeeded, result.Status);
-        Assert.All(result.Verification.Categories.Where(c => c.Applicable), c => Assert.Equal(c.Expected, c.Actual));
+        Assert.Equal(
+            new Dictionary<string, (int, int)>
+            {
+                ["graded_feature_lines"] = (2, 2),
+                ["generated_curbs"] = (2, 2),
+                ["swale_feature_lines"] = (1, 1),
+                ["lot_labels"] = (2, 2),
+                ["zone_boundary_feature_lines"] = (1, 1),
+                ["created_surface"] = (1, 1),
+            },
+            result.Verification.Categories.Where(c => c.Applicable).ToDictionary(c => c.Name, c => (c.Expected, c.Actual)));
 
         using var tr = doc.Database.TransactionManager.StartTransaction();
         var featureLines = ModelSpace<FeatureLine>(tr, doc.Database);
-        var lotLine = featureLines.Single(f => f.Name == "LL-1");
-        Assert.Contains(Points(lotLine), p => p.X == 25 && p.Y == 0 && Math.Abs(p.Z - 100.3) < 1e-9);
+        double[] Z(FeatureLine f) => Points(f).Select(p => Math.Round(p.Z, 9)).ToArray();
+        Assert.Equal(new[] { 100.0, 100.3, 100.6 }, Z(featureLines.Single(f => f.Name == "LL-1")));
+        Assert.Equal(new[] { 100.2, 100.5, 100.9 }, Z(featureLines.Single(f => f.Name == "LL-2")));
 
-        var curb = featureLines.Single(f => f.Name == ("Curb_" + LotUuid)[..32]);
         var exportSite = ModelSpace<Site>(tr, doc.Database).Single(s => s.Name == "drtwrk_Site");
-        Assert.Contains(curb.ObjectId, exportSite.GetFeatureLineIds().Cast<ObjectId>());
-        Assert.Equal(new[] { 99.5, 99.8 }, Points(curb).Select(p => p.Z).ToArray());
+        var exportSiteLines = exportSite.GetFeatureLineIds().Cast<ObjectId>().ToHashSet();
+        var curbs = featureLines.Where(f => f.Name.StartsWith("Curb_")).ToList();
+        Assert.Equal(new[] { ("Curb_" + LotUuid)[..32], ("Curb_" + SecondLotUuid)[..32] }, curbs.Select(c => c.Name).Order());
+        Assert.All(curbs, c => Assert.Contains(c.ObjectId, exportSiteLines));
+        Assert.Equal(new[] { 99.5, 99.8 }, Z(curbs.Single(c => c.Name == ("Curb_" + LotUuid)[..32])));
+        Assert.Equal(new[] { 100.1, 100.4 }, Z(featureLines.Single(f => f.Name.StartsWith("Swale_"))));
 
-        Assert.Contains(ModelSpace<TinSurface>(tr, doc.Database), s => s.Name == "drtwrk_surface_" + LotSetUuid);
+        var surfaces = ModelSpace<TinSurface>(tr, doc.Database);
+        var main = surfaces.Single(s => s.Name == "drtwrk_surface_" + LotSetUuid);
+        Assert.Equal(100.3, main.FindElevationAtXY(0, 25), 6);
+        var zone = surfaces.Single(s => s.Name == "drtwrk_zonesurface_" + LotSetUuid + "_lot1");
+        Assert.Equal(100.4, zone.FindElevationAtXY(60, 0), 6);
+
+        Assert.Equal(
+            new[] { "Lot 1\nType: SFD\nFF: 101.50", "Lot 2\nType: TH\nFF: 102.50" },
+            ModelSpace<MText>(tr, doc.Database).Select(m => m.Contents).Order());
+        var spotLabels = ModelSpace<SurfaceElevationLabel>(tr, doc.Database);
+        Assert.All(spotLabels, l => Assert.Equal(main.ObjectId, l.FeatureId));
+        Assert.Contains(spotLabels, l => l.Location == new Point2d(0, 25));
     }
 
     [Fact]
@@ -105,7 +148,7 @@ public class LotZoneExportTests
             Assert.Equal("Project ID, export UUID, and active project export inventory must agree.", result.ErrorMessage);
             using var tr = doc.Database.TransactionManager.StartTransaction();
             Assert.Empty(ModelSpace<TinSurface>(tr, doc.Database));
-            Assert.Single(ModelSpace<FeatureLine>(tr, doc.Database));
+            Assert.Equal(2, ModelSpace<FeatureLine>(tr, doc.Database).Count);
         }
     }
 }

@@ -1,6 +1,9 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using EVMENIX.Civil3D.Common;
+using EVMENIX.Civil3D.Common.Commands.Production;
+using EVMENIX.Civil3D.Common.Core.PreFileCheck;
+using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.Services;
 using Utils.CurveUtils;
@@ -12,7 +15,8 @@ namespace EVMENIX.Civil3D.Tests.LineWork2D;
 /// <summary>
 /// 2D checks (job 4). The command's own entry, ExecuteGradingFeatureLinesCommand, goes through
 /// BaseCommand.ExecuteCommand, whose body names System.Windows.MessageBox, so the tests start at
-/// the command's Run (the web <c>Run2D</c> direct path). Below it, the work's layer check
+/// the command's Run (the web <c>Run2D</c> direct path); only the entry's pre-file-check gate, which
+/// returns before ExecuteCommand, is driven through the entry itself. Below it, the work's layer check
 /// (GradingFeatureLinesLayerManager.CheckForObjectsLayerValidity names Web2ViewControl) and the
 /// work's geometry wrapping (GeometryObjectsProcessor.DoWork runs through the WPF
 /// ProcessingProgressMeter) do not run headless, so the overlap rule the checks rest on is tested
@@ -61,6 +65,40 @@ public class LineWork2DTests
             GradingFeatureLines2DWorkCommand.SkipValidation = false;
             GradingFeatureLines2DWorkCommand.RunWorkOnly = false;
             GradingStateManager.GradingFeatureLines2DWorkInstance = null;
+        }
+    }
+
+    [Fact]
+    public void TwoDCommandIsStoppedByThePreFileCheckGateWhenTheDrawingWasNeverChecked()
+    {
+        var doc = Drawings.Open(Drawings.Line("100", 0, 0, 30, 0));
+        // Off by default: the gate lets the unchecked drawing through.
+        Assert.True(GradingCommandValidationHelper.ValidatePreFileCheckPrerequisite(doc, GatedCommand.LineWork2D).IsValid);
+
+        PreFileCheckGateCore.EnforceOnGatedCommands = true;
+        GradingFeatureLines2DWorkCommand.SkipValidation = true;
+        GradingFeatureLines2DWorkCommand.RunWorkOnly = true;
+        try
+        {
+            var gate = GradingCommandValidationHelper.ValidatePreFileCheckPrerequisite(doc, GatedCommand.LineWork2D);
+            Assert.False(gate.IsValid);
+            Assert.Equal(PreFileCheckGateStatus.NeverRun, gate.PreFileCheckDecision.Status);
+            Assert.Equal(ModalManager.Pre2DHoldUp.Path, gate.HoldUpModal?.Path);
+
+            // The command acts on it: it clears the one-shot flags and returns before the work
+            // (ExecuteCommand, which would run the wizard payload's work, is never reached). The
+            // hold-up screen (Web2ViewControl, WPF) fails to load and LaunchHoldUpModal logs it.
+            GradingStateManager.GradingFeatureLines2DWorkInstance = null;
+            new GradingFeatureLines2DWorkCommand().ExecuteGradingFeatureLinesCommand();
+            Assert.Null(GradingStateManager.GradingFeatureLines2DWorkInstance);
+            Assert.False(GradingFeatureLines2DWorkCommand.SkipValidation);
+            Assert.False(GradingFeatureLines2DWorkCommand.RunWorkOnly);
+        }
+        finally
+        {
+            PreFileCheckGateCore.EnforceOnGatedCommands = false;
+            GradingFeatureLines2DWorkCommand.SkipValidation = false;
+            GradingFeatureLines2DWorkCommand.RunWorkOnly = false;
         }
     }
 

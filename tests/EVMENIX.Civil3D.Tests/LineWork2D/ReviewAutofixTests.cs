@@ -1,12 +1,17 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
+using EVMENIX.Civil3D.Common;
+using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.ViewModels;
 using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Services.Autofix;
 using EVMENIX.Civil3D.Common.Types;
+using EVMENIX.Civil3D.Common.Wrappers;
+using Resolvers;
+using Utils.CurveUtils;
 using Xunit;
 
 namespace EVMENIX.Civil3D.Tests.LineWork2D;
@@ -69,6 +74,82 @@ public class ReviewAutofixTests
             new List<ObjectId> { doc.Id("103"), doc.Id("100") }, null, null, null, "underhang error for this lot line");
         Assert.False(parallel.Success);
         Assert.Equal((new Point3d(10, 10, 0), new Point3d(10, 5, 0)), doc.Ends("103"));
+        // The failure carries its reason, and the review's verdict on it keeps the issue open.
+        Assert.Equal((PromptStatus.Error, "No intersection found between the curves."), (parallel.Status, parallel.ErrorMessage));
+        var verdict = TrimExtendResolutionVerdict.Decide(new TrimExtendVerdictInput
+        {
+            CommandSuccessful = parallel.Success && parallel.Status == PromptStatus.OK
+        });
+        Assert.False(verdict.Resolved);
+        Assert.Equal(TrimExtendResolutionVerdict.ReasonCommandFailed, verdict.Reason);
+    }
+
+    /// <summary>
+    /// The review's overlap autofix (InvokeOverlapResolution) hands the issue to
+    /// OverlapIssueResolver.TryResolveOverlapIssue. After erasing a fully enclosed edge the
+    /// resolver runs its collection and label work through ApplicationThreadExecutor.ExecuteAsync,
+    /// whose body names the WPF Dispatcher, so here it stops right after the erase, before the issue
+    /// status is set (and before the view model resolves the issue in IssueStateManager).
+    /// </summary>
+    [Fact]
+    public async Task OverlapAutofixErasesTheEnclosedEdgeAndKeepsIssuesItCannotFixWithTheirReason()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 30, 0),
+            Drawings.Line("101", 20, 0, 50, 0),
+            Drawings.Line("102", 5, 0, 15, 0),
+            Drawings.Line("104", 60, 0, 90, 0),
+            Drawings.Line("105", 65, 0, 75, 0)));
+        var issues = new IssueStateManager();
+        var lotLines = new List<GeometryWrapperBase>();
+        var removed = new List<string>();
+        GradingElementPreparationStatus Flagged(string line, string partner, string flag)
+        {
+            // As the overlap check leaves it: the DTO on the flagged edge, under the flag's handle.
+            using var tr = doc.Database.TransactionManager.StartTransaction();
+            Curve Curve(string handle) => (Curve)tr.GetObject(doc.Id(handle), OpenMode.ForRead);
+            var edge = new LineEdgeWrapper(Curve(line), false, "lot_line");
+            var overlap = OverlapDetector.CheckForOverlappingSegments(Curve(line), Curve(partner), 0.01);
+            edge.Attributes.OverlapResult.Value = new List<OperationResult>
+            {
+                new(ProcessType.Overlaps) { FlagHandleId = flag, Value = overlap }
+            };
+            lotLines.Add(edge);
+            issues.AddOrUpdateIssue(line, flag, "Overlap", "Overlap", "");
+            return new GradingElementPreparationStatus { LineId = line, FlagId = flag, LotLineIssueType = "Overlap" };
+        }
+        Task<OverlapIssueResolver.OverlapResolutionResult> Resolve(GradingElementPreparationStatus issue) =>
+            OverlapIssueResolver.TryResolveOverlapIssue(issue, lotLines, issues, e => removed.Add(e.HandleId),
+                CadCommandGate.GetSession(doc));
+
+        var partial = Flagged("101", "100", "F1");
+        var enclosed = Flagged("102", "100", "F2");
+        var orphan = Flagged("105", "104", "F3");
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            tr.GetObject(doc.Id("104"), OpenMode.ForWrite).Erase();
+            tr.Commit();
+        }
+
+        // A partial overlap is not fixed: the issue stays, marked as not implemented.
+        var kept = await Resolve(partial);
+        Assert.Equal((false, "Partial overlap - not yet implemented"), (kept.EdgeErased, kept.ErrorMessage));
+        Assert.Equal("Not Implemented", issues.GetIssue("101", "F1", "Overlap")!.CommandStatus);
+
+        // An enclosed edge whose partner is gone is the last copy: it is kept, with the reason.
+        var preserved = await Resolve(orphan);
+        Assert.False(preserved.Success);
+        Assert.Contains("no longer exists", preserved.EdgeEraseError);
+        Assert.Equal("Error", issues.GetIssue("105", "F3", "Overlap")!.CommandStatus);
+        Assert.NotNull(doc.Ends("105"));
+
+        // The enclosed edge itself is erased, its partner kept; then the post-erase work stops at WPF.
+        var stop = await Record.ExceptionAsync(() => Resolve(enclosed));
+        Assert.Contains("WindowsBase", Assert.IsType<FileNotFoundException>(stop).FileName);
+        Assert.Null(doc.Ends("102"));
+        Assert.NotNull(doc.Ends("100"));
+        Assert.Empty(removed);
+        Assert.Equal(new[] { "101", "102", "105" }, issues.GetActiveIssues().Select(i => i.LineId).Order());
     }
 
     private static void HangingIssueAutofixServiceResult(Autodesk.AutoCAD.ApplicationServices.Document doc, string hanging, string description)

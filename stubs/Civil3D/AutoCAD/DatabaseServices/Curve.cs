@@ -139,15 +139,23 @@ public abstract class Curve : Entity
         var dir = direction.GetNormal();
         Point3d Flat(Point3d p) => p - dir * (p - Point3d.Origin).DotProduct(dir);
         var target = Flat(givenPoint);
-        Point3d best = StartPoint; double bestD = double.MaxValue;
+        double D(double param) => Flat(GetPointAtParameter(param)).DistanceTo(target);
         int n = 256;
+        double step = (EndParam - StartParam) / n, bestParam = StartParam, bestD = double.MaxValue;
         for (int i = 0; i <= n; i++)
         {
-            var p = GetPointAtParameter(StartParam + (EndParam - StartParam) * i / n);
-            double d = Flat(p).DistanceTo(target);
-            if (d < bestD) { bestD = d; best = p; }
+            double param = StartParam + step * i, d = D(param);
+            if (d < bestD) { bestD = d; bestParam = param; }
         }
-        return best;
+        // The sampled point is refined between its neighbouring samples, so the result is the
+        // closest point itself rather than the nearest of the 257 samples.
+        double lo = Math.Max(StartParam, bestParam - step), hi = Math.Min(EndParam, bestParam + step);
+        for (int k = 0; k < 100; k++)
+        {
+            double m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
+            if (D(m1) <= D(m2)) hi = m2; else lo = m1;
+        }
+        return GetPointAtParameter((lo + hi) / 2);
     }
 
     /// <summary>The parameter and point of the curve closest to p (the end pieces extended when asked).</summary>
