@@ -89,9 +89,9 @@ namespace EVMENIX.Civil3D.Common.Handlers
         {
           BlockTableRecord currentSpace = (BlockTableRecord)transaction.GetObject(DocumentManager.DocumentDatabase.CurrentSpaceId, OpenMode.ForRead);
 
-          // Matches on the DXF class name, so nothing has to be opened to count the lines.
+          // Matches on the runtime class name, so nothing has to be opened to count the lines.
           List<ObjectId> featureLineIds = currentSpace.Cast<ObjectId>()
-            .Where(id => id.ObjectClass.DxfName == "AeccDbFeatureLine")
+            .Where(id => id.ObjectClass.Name == "AeccDbFeatureLine")
             .ToList();
 
           transactionContext.Complete();
@@ -164,7 +164,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
         // Current-space lines may already have come from a site or the siteless set. Distinct
         // below removes those duplicates.
         allFeatureLineIds.AddRange(currentSpace.Cast<ObjectId>()
-          .Where(id => id.ObjectClass.DxfName == "AeccDbFeatureLine"));
+          .Where(id => id.ObjectClass.Name == "AeccDbFeatureLine"));
 
         // Only invalid ids are dropped here. Erased or non-feature-line objects are handled in the
         // loop, so the progress total can exceed the final count.

@@ -232,7 +232,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // Use persistent file ID service to ensure consistent file naming
                 var iocDataPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "DRTWRK",
+                    "LORDETEC",
                     "Civil3D",
                     "Data"
                 );

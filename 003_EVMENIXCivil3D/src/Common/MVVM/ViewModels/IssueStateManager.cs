@@ -239,6 +239,8 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 
                 // Update the key to the new LineId for future lookups
                 record.Key = new IssueKey(lineId, flagId, issueType);
+                _issues.Remove(key);
+                _issues[record.Key] = record;
             }
 
             // Active and Resolved issues alike become Deleted; the earlier status is only passed
