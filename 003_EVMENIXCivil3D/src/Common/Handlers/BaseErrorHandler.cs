@@ -18,11 +18,8 @@ namespace EVMENIX.Civil3D.Common.Handlers
     /// editor, layer and label managers, the geometry and the progress events the
     /// HighlightErrorHandler forwards to its meter.
     /// </summary>
-    public abstract class BaseErrorHandler : IGeometryErrorHandler, ILongProcessingObject
+    public abstract class BaseErrorHandler : LongProcessingHandlerBase, IGeometryErrorHandler
     {
-        protected DateTime _lastProgressUpdate = DateTime.MinValue;
-        protected static readonly TimeSpan MIN_PROGRESS_UPDATE_INTERVAL = TimeSpan.FromMilliseconds(150);
-        protected readonly GradingFeatureLinesLogger _logger = GradingFeatureLinesLogger.Instance;
         protected readonly Editor _editor;
         protected readonly LayerManager _layerManager;
         protected readonly LabelManager _labelManager;
@@ -35,19 +32,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
         /// Caption template of the step; {0} takes the process type. Derived handlers may replace it.
         /// </summary>
         protected string _addingMessage = "Adding {0} error flags";
-        /// <summary>
-        /// Set when a progress subscriber asks to stop; nothing clears it.
-        /// </summary>
-        protected bool _cancel = false;
-
         public abstract ProcessType ProcessType { get; }
-        public abstract void Execute();
-        public abstract bool CanRun();
-
-        /// <summary>
-        /// Calls CanRun on every read, so derived checks are re-evaluated rather than cached.
-        /// </summary>
-        protected bool _canRun => CanRun();
 
         /// <summary>
         /// The geometry checked for errors; the list is shared with the coordinating handler.
@@ -61,28 +46,6 @@ namespace EVMENIX.Civil3D.Common.Handlers
             _labelManager = labelManager;
             _geometryBase = geometryBase ?? new List<GeometryWrapperBase>();
             _displayFlags = displayFlags;
-        }
-
-        public void ExecuteAction()
-        {
-            // Disposal follows Start, so the meter is disposed even if the step throws.
-            using (ProcessingProgressMeter processingProgressMeter = new ProcessingProgressMeter(this))
-            {
-                processingProgressMeter.Start();
-            }
-        }
-
-        /// <summary>
-        /// Messages inside the 150 ms window are dropped rather than queued.
-        /// </summary>
-        protected void UpdateProgressWithThrottling(string message)
-        {
-            var now = DateTime.Now;
-            if ((now - _lastProgressUpdate) >= MIN_PROGRESS_UPDATE_INTERVAL)
-            {
-                _lastProgressUpdate = now;
-                OnProcessingProgressed(message);
-            }
         }
 
         /// <summary>
@@ -157,39 +120,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
             return edge.StartNode?.OriginalPosition ?? edge.EndNode?.OriginalPosition;
         }
 
-        #region ILongProcessingObject Members
-
-        public event LongProcessStarted ProcessingStarted;
-
-        public event LongProcessingProgressed ProcessingProgressed;
-
-        public event EventHandler ProcessingEnded;
-
-        public event EventHandler CloseProgressUIRequested;
-
-        public void OnProcessingStarted(string description, int loopCount, bool showCancel = true)
-        {
-            ProcessingStarted?.Invoke(this, new LongProcessStartedEventArgs(description, loopCount, showCancel));
-        }
-
-        public void OnProcessingProgressed(string progressDescription)
-        {
-            var data = new LongProcessingProgressEventArgs(progressDescription);
-
-            ProcessingProgressed?.Invoke(this, data);
-
-            // Subscribers flag cancellation by setting Cancel on the args.
-            if (data.Cancel)
-            {
-                _cancel = true;
-            }
-        }
-
-        public void OnProcessingEnded()
-        {
-            ProcessingEnded?.Invoke(this, EventArgs.Empty);
-        }
-
-        #endregion
+        public override void OnProcessingStarted(string description, int loopCount, bool showCancel = true)
+            => RaiseProcessingStarted(description, loopCount, showCancel);
     }
 }
