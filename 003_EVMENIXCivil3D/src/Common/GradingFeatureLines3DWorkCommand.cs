@@ -30,7 +30,8 @@ namespace EVMENIX.Civil3D.Common
         public const string LargeIcon = "Icons/lot-doctor-large.ico";
 
         /// <summary>
-        /// The wizard page the interactive run opens (the same one web ProceedTo3D opens).
+        /// The wizard page the interactive run opens (the same one web ProceedTo3D opens), with
+        /// "?returning=true" for a drawing that has finished the wizard before.
         /// </summary>
         private const string WizardRoute = "wizard/3d-checks/site-configuration";
 
@@ -223,7 +224,8 @@ namespace EVMENIX.Civil3D.Common
             }
 
             var wizardViewModel = new WizardViewModel();
-            var form = new Web2ViewControl(wizardViewModel, WizardRoute);
+            var form = new Web2ViewControl(wizardViewModel,
+                WizardStateService.HasCompletedWizardOnce(doc) ? WizardRoute + "?returning=true" : WizardRoute);
 
             string fileName = WindowFocusHelper.GetC3DFileName();
             string displayTitle = GradingStateManager.FormTitlesByFile.TryGetValue(fileName, out string? cachedTitle) && !string.IsNullOrEmpty(cachedTitle)

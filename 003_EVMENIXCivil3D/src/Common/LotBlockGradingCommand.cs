@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using EVMENIX.Civil3D.Common.Commands.Production;
+using EVMENIX.Civil3D.Common.Core;
 using EVMENIX.Civil3D.Common.Core.PreFileCheck;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
@@ -40,6 +41,9 @@ namespace EVMENIX.Civil3D.Common
 
         /// <inheritdoc />
         public override string CommandParameter => Parameter;
+
+        /// <inheritdoc />
+        public override bool IsWizardStep => true;
 
         /// <summary>
         /// When true (set by the page's OpenGrading message), the grading prerequisites are not
@@ -99,12 +103,18 @@ namespace EVMENIX.Civil3D.Common
                 GradingFeatureLinesLogger.Debug("\nSkipping validation - opening lot and zone grading.\n");
             }
 
-            OpenGradingPage();
+            OpenGradingPage(doc);
         }
 
-        private static void OpenGradingPage()
+        /// <summary>
+        /// Opens the grading page with the project name the wizard saved in the drawing's JSON
+        /// metadata.
+        /// </summary>
+        private static void OpenGradingPage(Document doc)
         {
-            var viewModel = new LotBlockGradingViewModel();
+            object? projectName = null;
+            new GradingFeatureLineFilesOperations(doc).ReadFromJson()?.Metadata?.TryGetValue("ProjectName", out projectName);
+            var viewModel = new LotBlockGradingViewModel(projectName?.ToString());
             var form = new Web2ViewControl(viewModel, ModalManager.LotBlockGrading.Path);
 
             string fileName = WindowFocusHelper.GetC3DFileName();

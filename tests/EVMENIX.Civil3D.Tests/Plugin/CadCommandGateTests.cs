@@ -8,7 +8,8 @@ namespace EVMENIX.Civil3D.Tests.Plugin;
 
 /// <summary>
 /// The command gate runs work for a drawing's session when the host is idle, and drops work
-/// whose session went stale (its drawing closed or another became active).
+/// whose session went stale (its drawing closed or another became active); a blank command is
+/// refused as a failed dispatch.
 /// </summary>
 [Collection(StandInHostCollection.Name)]
 public class CadCommandGateTests
@@ -23,6 +24,7 @@ public class CadCommandGateTests
 
         Task<CadWorkOutcome> work = CadCommandGate.EnqueueAsync(CadCommandGate.GetSession(document), null, d => ranOn = d);
         CadCommandGate.Dispatch(document, "2DLINEWORK ", "test");
+        Assert.Equal(CadDispatchOutcome.Failed, await CadCommandGate.DispatchAsync(CadCommandGate.GetSession(document), " ", "test").WaitAsync(Bound));
         Assert.Null(ranOn);
         Assert.Empty(document.PendingInput);
 

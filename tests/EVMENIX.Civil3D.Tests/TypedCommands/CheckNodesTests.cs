@@ -13,9 +13,9 @@ namespace EVMENIX.Civil3D.Tests.TypedCommands;
 /// <summary>
 /// CHECK_NODES cannot run here: its [CommandMethod] shows the WPF progress palette; its Run gives
 /// CheckNodesGradingCommand.InitializeValues, whose layer check
-/// (GradingFeatureLinesLayerManager.CheckForObjectsLayerValidity) names WPF and fails inside a task
-/// nobody awaits, so Run returns having checked nothing; and the check's ExecuteAction stops at
-/// the geometry wrapping (BlockLotElementsInitializationService, ProgressUiHelper.YieldToUi names
+/// (GradingFeatureLinesLayerManager.CheckForLayerValidity) names WPF, so here it fails inside a
+/// task nobody awaits and Run returns having checked nothing; and the check's ExecuteAction stops
+/// at the geometry wrapping (BlockLotElementsInitializationService, ProgressUiHelper.YieldToUi names
 /// WindowsBase). Below it, ProcessSplits' split steps run, but its node step
 /// (NodeAdjacencyHandler.ExecuteAction) and the node flags (HighlightErrorHandler.ExecuteAction)
 /// run under the WPF progress meter, so those two are run through their Execute() in the

@@ -180,6 +180,13 @@ namespace EVMENIX.Civil3D.Common.Core
                 );
 
                 GradingFeatureLinesLogger.Instance.LogOperation("ShowLayerReviewModal", "Displaying layer review modal to user");
+                // Shown under the stored form title, as the validation view is.
+                string fileName = WindowFocusHelper.GetC3DFileName();
+                PaletteSetServices.ShowProgressPalette(
+                    GradingStateManager.FormTitlesByFile.TryGetValue(fileName, out string storedTitle) && !string.IsNullOrEmpty(storedTitle)
+                        ? storedTitle
+                        : GradingStateManager.FormTitle,
+                    _webView2View);
             }
         }
 

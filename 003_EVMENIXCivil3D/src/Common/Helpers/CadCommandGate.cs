@@ -640,12 +640,9 @@ namespace EVMENIX.Civil3D.Common.Helpers
             Action<CadDispatchOutcome>? onCompleted = null,
             bool cancelActiveCommand = false)
         {
-            if (string.IsNullOrWhiteSpace(command))
-            {
-                throw new ArgumentException("Command cannot be empty.", nameof(command));
-            }
-
-            var work = Enqueue(session, null, document =>
+            // A blank command is refused as a failed dispatch, as a stale session is refused.
+            var work = string.IsNullOrWhiteSpace(command) ? Task.FromResult(CadWorkOutcome.Failed)
+                : Enqueue(session, null, document =>
             {
                 beforeDispatch?.Invoke();
                 if (cancelActiveCommand && !string.IsNullOrWhiteSpace(document.CommandInProgress))

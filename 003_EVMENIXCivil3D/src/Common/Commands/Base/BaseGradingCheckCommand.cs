@@ -163,7 +163,7 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
 
         public void CheckForLayersRequirements()
         {
-            _gradingFeatureLineslayerManager.CheckForObjectsLayerValidity();
+            _gradingFeatureLineslayerManager.CheckForLayerValidity();
         }
 
         /// <summary>
