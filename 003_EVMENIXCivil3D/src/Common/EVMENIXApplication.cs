@@ -6,7 +6,10 @@ using Autodesk.AutoCAD.Ribbon;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using EVMENIX.Civil3D.Common.Auth;
+using EVMENIX.Civil3D.Common.Commands.Standalone.PreFileCheck;
 using EVMENIX.Civil3D.Common.Configuration;
+using EVMENIX.Civil3D.Common.Core.PreFileCheck;
+using EVMENIX.Civil3D.Common.Environments;
 using EVMENIX.Civil3D.Common.ExceptionHandlers;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
@@ -17,7 +20,8 @@ namespace EVMENIX.Civil3D.Common
 {
     /// <summary>
     /// The plug-in's start, called by the host when it loads the plug-in: sets up the exception
-    /// reporting, follows the host's theme and, once the host's ribbon exists (at once, or when the
+    /// reporting, holds the gated commands behind the pre file check when its beta flag is on,
+    /// follows the host's theme and, once the host's ribbon exists (at once, or when the
     /// host raises RibbonPaletteSetCreated), builds the add-in's ribbon tab, shows the signed-in
     /// account and the update state on it. Terminate undoes what Initialize started. What touches
     /// WPF lives in its own methods, so Initialize itself runs before any ribbon exists.
@@ -42,6 +46,7 @@ namespace EVMENIX.Civil3D.Common
         {
             WebView2InitLogger.Instance.LogMessage("[STARTUP] Initializing the plug-in");
             InitializeExceptionReporting();
+            PreFileCheckGateCore.EnforceOnGatedCommands = IsPreFileCheckBetaEnabled();
             WebView2InitLogger.Instance.LogMessage($"[STARTUP] Host theme: {ThemeService.CurrentTheme}");
 
             if (RibbonServices.RibbonPaletteSet != null)
@@ -74,13 +79,14 @@ namespace EVMENIX.Civil3D.Common
         }
 
         /// <summary>
-        /// Whether the beta feature flag of the pre file check (PreFileCheckCommand.FeatureFlagKey)
-        /// is on. The plug-in has no feature-flag client, so the beta reads as off and its ribbon
-        /// group stays hidden; the check is still reached from the 2D hold-up.
+        /// Whether the beta feature flag of the pre file check is on: the environment variable
+        /// EVMENIX_PRE_FILE_CHECK_BETA, else the key PreFileCheckCommand.FeatureFlagKey of the
+        /// environment settings file. Off by default: its ribbon group stays hidden and the gate
+        /// holds nothing up; the check is still reached from the 2D hold-up.
         /// </summary>
         internal static bool IsPreFileCheckBetaEnabled()
         {
-            return false;
+            return EnvironmentManager.IsFeatureFlagOn(EnvironmentManager.PreFileCheckBetaVariable, PreFileCheckCommand.FeatureFlagKey);
         }
 
         /// <summary>

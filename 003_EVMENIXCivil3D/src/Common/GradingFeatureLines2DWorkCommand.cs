@@ -93,11 +93,13 @@ namespace EVMENIX.Civil3D.Common
             var gate = GradingCommandValidationHelper.ValidatePreFileCheckPrerequisite(
                 doc, GatedCommand.LineWork2D);
             // A failed gate also clears both wizard flags so a pending one-shot run is not
-            // replayed on the next invocation.
+            // replayed on the next invocation, and ends a web send's run: document activation,
+            // turned off for it, is back on.
             if (!gate.IsValid)
             {
                 SkipValidation = false;
                 RunWorkOnly = false;
+                DocumentActivationManager.Enable();
                 GradingCommandValidationHelper.LaunchHoldUpModal(doc, gate);
                 return;
             }
@@ -158,6 +160,9 @@ namespace EVMENIX.Civil3D.Common
                         {
                             work.RunGradingFeatureLinesOperations();
                         }
+
+                        // The web send (Run2D) turned document activation off until the run ends.
+                        DocumentActivationManager.Enable();
                     });
 
                     asyncOperationWithUI.OnStartOperationWithUIAsync();

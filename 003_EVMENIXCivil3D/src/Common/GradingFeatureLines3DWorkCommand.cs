@@ -98,11 +98,13 @@ namespace EVMENIX.Civil3D.Common
             var gate = GradingCommandValidationHelper.ValidatePreFileCheckPrerequisite(
                 doc, GatedCommand.LineWork3D);
             // A failed gate also clears both wizard flags so a pending one-shot run is not
-            // replayed on the next invocation.
+            // replayed on the next invocation, and ends a web send's run: document activation,
+            // turned off for it, is back on.
             if (!gate.IsValid)
             {
                 SkipValidation = false;
                 RunWorkOnly = false;
+                DocumentActivationManager.Enable();
                 GradingCommandValidationHelper.LaunchHoldUpModal(doc, gate);
                 return;
             }
@@ -180,6 +182,9 @@ namespace EVMENIX.Civil3D.Common
             {
                 work.RunGradingFeatureLinesOperations();
             }
+
+            // The web send (Run3D) turned document activation off until the run ends.
+            DocumentActivationManager.Enable();
         }
 
         /// <summary>

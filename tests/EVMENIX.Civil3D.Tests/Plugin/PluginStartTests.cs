@@ -3,6 +3,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Ribbon;
 using Autodesk.Windows;
 using EVMENIX.Civil3D.Common;
+using EVMENIX.Civil3D.Common.Commands.Standalone.PreFileCheck;
+using EVMENIX.Civil3D.Common.Configuration;
+using EVMENIX.Civil3D.Common.Core.PreFileCheck;
 using Xunit;
 
 namespace EVMENIX.Civil3D.Tests.Plugin;
@@ -35,6 +38,8 @@ public class PluginStartTests
         StandInHost.LoadPlugin(typeof(EVMENIXApplication).Assembly);
         try
         {
+            // The pre file check beta is off by default: the gate holds nothing up.
+            Assert.False(PreFileCheckGateCore.EnforceOnGatedCommands);
             var panels = EVMENIXApplication.BuildPanels(new EVMENIXCommands());
             foreach (BaseCommand command in panels.SelectMany(panel => panel.Commands))
             {
@@ -61,5 +66,24 @@ public class PluginStartTests
 
         // Terminate, called by the host's shutdown, takes back the debug build's local-frontend flag.
         Assert.False(File.Exists(flagPath));
+    }
+
+    [Fact]
+    public void WithThePreFileCheckBetaSetTheStartHoldsTheGatedCommandsBehindTheCheck()
+    {
+        string settingsPath = DesktopHostPaths.GetEnvironmentSettingsPath();
+        Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
+        File.WriteAllText(settingsPath, $$"""{ "{{PreFileCheckCommand.FeatureFlagKey}}": true }""");
+        try
+        {
+            StandInHost.LoadPlugin(typeof(EVMENIXApplication).Assembly);
+            Assert.True(PreFileCheckGateCore.EnforceOnGatedCommands);
+        }
+        finally
+        {
+            StandInHost.Shutdown();
+            File.Delete(settingsPath);
+            PreFileCheckGateCore.EnforceOnGatedCommands = false;
+        }
     }
 }

@@ -15,19 +15,18 @@ using Xunit;
 namespace EVMENIX.Civil3D.Tests.PreFileCheck;
 
 /// <summary>
-/// The gate that reads the pre file check's recorded verdict before 2D work (job 2), and the rules
-/// the check rests on (job 1). The run itself cannot go past collecting the line work here: that
-/// goes through the WPF progress window.
+/// The pre file check (job 1) from the collected line work on, and the gate that reads its recorded
+/// verdict before 2D work (job 2). Collecting the line work goes through the WPF progress window.
 /// </summary>
 public class PreFileCheckWorkTests
 {
-    /// <summary>A drawing of the layers C-LOT, C-LOE and C-LOG with the entities given.</summary>
+    /// <summary>A drawing of the layers C-LOT, C-ROAD and C-LOG with the entities given.</summary>
     private static Document OpenDrawing(string entities)
     {
         string path = Path.Combine(TestMachine.LocalApplicationData, "pfc-" + Guid.NewGuid().ToString("N") + ".json");
         File.WriteAllText(path,
             $$"""
-            { "layers": [ { "name": "C-LOT" }, { "name": "C-LOE" }, { "name": "C-LOG" } ],
+            { "layers": [ { "name": "C-LOT" }, { "name": "C-ROAD" }, { "name": "C-LOG" } ],
               "entities": [ {{entities}} ] }
             """);
         return Application.DocumentManager.Open(path);
@@ -40,11 +39,32 @@ public class PreFileCheckWorkTests
         var processor = new EVMENIX.Civil3D.Common.Processors.CurveProcessor();
         foreach (var (handle, jsonLayer) in curves)
         {
-            var id = doc.Database.GetObjectId(false, new Handle(handle), 0);
-            processor.ProcessCurve((Curve)transaction.GetObject(id, OpenMode.ForRead), wrapped, true, jsonLayer);
+            var entity = transaction.GetObject(doc.Database.GetObjectId(false, new Handle(handle), 0), OpenMode.ForRead);
+            if (entity is Autodesk.Civil.DatabaseServices.FeatureLine featureLine)
+            {
+                processor.ProcessBoundaryFeatureLine(featureLine, wrapped, jsonLayer);
+            }
+            else
+            {
+                processor.ProcessCurve((Curve)entity, wrapped, true, jsonLayer);
+            }
         }
 
         return wrapped;
+    }
+
+    /// <summary>Runs the check on the drawing's curves, wrapped as the run collects them.</summary>
+    private static PreFileCheckWork Check(Document doc, params (long Handle, string JsonLayer)[] curves)
+    {
+        BlockLotElements elements;
+        using (var transaction = doc.Database.TransactionManager.StartTransaction())
+        {
+            elements = new BlockLotElements(Wrap(doc, transaction, curves), new List<Dictionary<string, List<string>>>());
+        }
+
+        var work = new PreFileCheckWork(doc, null);
+        work.CheckCollected(elements, new List<string> { "C-LOT", "C-ROAD", "C-LOG" });
+        return work;
     }
 
     [Fact]
@@ -76,41 +96,48 @@ public class PreFileCheckWorkTests
     }
 
     /// <summary>
-    /// Below the headless limit of the run: two overlapping lot lines and an open limit of
-    /// exclusion, wrapped from the drawing's curves, give an overlap defect naming both lot lines
-    /// and an open-boundary defect naming the polyline.
+    /// The run from the collected line work on (collecting goes through the WPF progress window):
+    /// overlapping lot lines, overlapping road centre lines and an open limit of grade are each
+    /// named with their layer and handles and recorded; in a new session (no project id yet) the
+    /// gate reads the record back and holds 2D work up, while a clean drawing is let through.
     /// </summary>
     [Fact]
-    public void OverlapAndOpenBoundaryRulesNameTheCurvesAndTheirLayers()
+    public void RunRecordsEachDefectAndTheGateReadsTheRecordBackAfterARestart()
     {
         var doc = OpenDrawing(
             """
             { "type": "Line", "handle": "A0", "layer": "C-LOT", "start": [0, 0, 0], "end": [100, 0, 0] },
             { "type": "Line", "handle": "A1", "layer": "C-LOT", "start": [50, 0, 0], "end": [150, 0, 0] },
-            { "type": "Polyline", "handle": "B0", "layer": "C-LOE", "closed": false,
-              "vertices": [[0, 50, 0], [40, 50, 0], [40, 90, 0], [0, 90, 0]] }
+            { "type": "Line", "handle": "C0", "layer": "C-ROAD", "start": [0, 200, 0], "end": [100, 200, 0] },
+            { "type": "Line", "handle": "C1", "layer": "C-ROAD", "start": [100, 200, 0], "end": [50, 200, 0] },
+            { "type": "FeatureLine", "handle": "B0", "layer": "C-LOG", "name": "LOG",
+              "points": [[-10, -10, 5], [200, -10, 5], [200, 300, 5], [-10, 300, 5]] }
             """);
-        using var transaction = doc.Database.TransactionManager.StartTransaction();
-        var wrapped = Wrap(doc, transaction, (0xA0, "lot_line"), (0xA1, "lot_line"), (0xB0, "limit_of_exclusion"));
-        var elements = new BlockLotElements(wrapped, new List<Dictionary<string, List<string>>>());
-        // As the run records the overlaps before the rules.
-        var lots = wrapped["lot_line"].OfType<EdgeWrapperBase>().ToList();
-        var overlap = global::Utils.CurveUtils.OverlapDetector.CheckForOverlappingSegments(lots[0], lots[1], 1e-6);
-        Assert.NotNull(overlap);
-        if (!lots[0].HasOverlapWith(lots[1]))
-        {
-            lots[0].AddOverlapSegment(overlap);
-            lots[1].AddOverlapSegment(overlap);
-        }
-        var context = new PreFileCheckContext { Elements = elements, Tolerance = 1e-6 };
+        var work = Check(doc, (0xA0, "lot_line"), (0xA1, "lot_line"), (0xC0, "road_center_line"), (0xC1, "road_center_line"), (0xB0, "limit_of_grade"));
 
-        var overlapDefect = Assert.Single(new OverlapRule().Detect(context));
-        var open = Assert.Single(new ClosedBoundaryRule("limit_of_exclusion").Detect(context));
+        Assert.Equal(new[]
+            {
+                ("overlap", "lot_line", "A0", "A1"),
+                ("overlap", "road_center_line", "C0", "C1"),
+                ("closed-boundary/limit_of_grade", "limit_of_grade", "B0", (string)null)
+            },
+            work.Result.Defects.Where(d => d.Severity == PreFileCheckSeverity.Hard)
+                .Select(d => (d.RuleId, d.LayerName, d.Handle, d.PartnerHandle)));
+        Assert.Equal(GradingErrorType.OpenBoundary, work.Result.Defects.Last().ErrorType);
 
-        Assert.Equal(("overlap", "lot_line"), (overlapDefect.RuleId, overlapDefect.LayerName));
-        Assert.Equal(new[] { "A0", "A1" }, new[] { overlapDefect.Handle, overlapDefect.PartnerHandle }.Order());
-        Assert.Equal(("closed-boundary/limit_of_exclusion", "B0", GradingErrorType.OpenBoundary, "limit_of_exclusion"),
-            (open.RuleId, open.Handle, open.ErrorType, open.LayerName));
+        PersistentFileIdService.CurrentProjectId = null;
+        var decision = PreFileCheckGate.Evaluate(doc, GatedCommand.LineWork2D);
+        Assert.Equal((PreFileCheckGateStatus.Blocked, 3), (decision.Status, decision.HardDefectCount));
+
+        var clean = OpenDrawing(
+            """
+            { "type": "Line", "handle": "C0", "layer": "C-ROAD", "start": [0, 200, 0], "end": [100, 200, 0] },
+            { "type": "FeatureLine", "handle": "B0", "layer": "C-LOG", "name": "LOG",
+              "points": [[-10, -10, 5], [200, -10, 5], [200, 300, 5], [-10, 300, 5], [-10, -10, 5]] }
+            """);
+        Check(clean, (0xC0, "road_center_line"), (0xB0, "limit_of_grade"));
+        PersistentFileIdService.CurrentProjectId = null;
+        Assert.True(PreFileCheckGate.Evaluate(clean, GatedCommand.LineWork2D).IsAllowed);
     }
 
     /// <summary>

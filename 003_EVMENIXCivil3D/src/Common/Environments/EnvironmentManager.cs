@@ -23,6 +23,7 @@ namespace EVMENIX.Civil3D.Common.Environments
         public const string LocalAppUrlVariable = "EVMENIX_LOCAL_APP_URL";
         public const string VersionVariable = "EVMENIX_PLUGIN_VERSION";
         public const string UpdatesUrlVariable = "EVMENIX_UPDATES_URL";
+        public const string PreFileCheckBetaVariable = "EVMENIX_PRE_FILE_CHECK_BETA";
 
         /// <summary>
         /// The local web UI used while the local-frontend flag file is present (the project's own
@@ -102,6 +103,15 @@ namespace EVMENIX.Civil3D.Common.Environments
         public string GetUpdatesUrl()
         {
             return _updatesUrl;
+        }
+
+        /// <summary>
+        /// Whether a feature flag is on: its environment variable, else the settings file's key of
+        /// the flag's name, reads "true". Off by default; read afresh on each call.
+        /// </summary>
+        public static bool IsFeatureFlagOn(string variable, string key)
+        {
+            return bool.TryParse(Read(variable, ReadSettingsFile(), key), out bool on) && on;
         }
 
         private static bool IsLocalFrontendFlagSet()

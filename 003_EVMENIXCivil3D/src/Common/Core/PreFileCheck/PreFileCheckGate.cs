@@ -29,6 +29,9 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
                     return PreFileCheckGateCore.Indeterminate();
                 }
 
+                // The record is read under the drawing's project id, unset in a new session until
+                // resolved from the drawing.
+                Services.PersistentFileIdService.GetOrCreatePersistentFileId(doc);
                 var record = new GradingFeatureLineFilesOperations(doc).ReadPreFileCheckMetadata();
                 // The handseed is the next handle the database will hand out, so it moves forward
                 // when objects are added; comparing it with the value saved at check time is how

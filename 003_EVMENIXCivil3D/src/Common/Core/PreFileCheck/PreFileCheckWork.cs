@@ -38,14 +38,16 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
 
         /// <summary>
         /// The rules in evaluation order; defects are listed in this order. The closed-boundary
-        /// rule stands once per boundary layer, so each layer is reported on its own.
+        /// rule stands once per boundary layer, so each layer is reported on its own. The overlap
+        /// rule goes before the road spine rule, whose own graph clears the overlap records of the
+        /// centre lines when it is disposed.
         /// </summary>
         private static readonly IPreFileCheckRule[] Rules =
         {
+            new OverlapRule(),
             new RoadSpineRule(),
             new ClosedBoundaryRule(LayerManager.LIMIT_OF_GRADE_JSON_NAME),
-            new ClosedBoundaryRule(LayerManager.LIMIT_OF_EXCLUSION_JSON_NAME),
-            new OverlapRule()
+            new ClosedBoundaryRule(LayerManager.LIMIT_OF_EXCLUSION_JSON_NAME)
         };
 
         /// <summary>
@@ -116,7 +118,6 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
         public void Run()
         {
             ProgressCancellationHelper.ResetToken();
-            GraphWrapper graph = null;
             try
             {
                 _progress.SendProgress(ProgressTaskName, 0, new Dictionary<string, object> { ["status"] = "Started" });
@@ -128,10 +129,6 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
                     .Where(name => !string.IsNullOrWhiteSpace(name))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
-                // The drawing's project id is stored in the drawing; made here, before the handseed
-                // is read, so the first record of a drawing does not find it changed at once.
-                PersistentFileIdService.GetOrCreatePersistentFileId(_document);
-                var previousRecord = _fileOperations.ReadPreFileCheckMetadata();
 
                 _logger.LogOperation(
                     "PreFileCheckWork.Run.Start",
@@ -148,6 +145,35 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
                 {
                     return;
                 }
+
+                CheckCollected(elements, checkedLayers);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("PreFileCheckWork.Run", "Pre file check failed", ex);
+                GradingFeatureLinesLogger.Debug($"\nPre file check failed: {ex.Message}\n");
+                _progress.SendProgress(ProgressTaskName, 100, new Dictionary<string, object>
+                {
+                    ["status"] = "error",
+                    ["message"] = "The pre file check could not be completed. Please retry."
+                });
+            }
+        }
+
+        /// <summary>
+        /// The run from the collected line work on: records the overlaps, splits, builds the
+        /// graph, runs the rules, records the verdict under the drawing's project id and hands
+        /// the report to the wizard.
+        /// </summary>
+        internal void CheckCollected(BlockLotElements elements, List<string> checkedLayers)
+        {
+            GraphWrapper graph = null;
+            try
+            {
+                // The drawing's project id is stored in the drawing; made here, before the handseed
+                // is read, so the first record of a drawing does not find it changed at once.
+                PersistentFileIdService.GetOrCreatePersistentFileId(_document);
+                var previousRecord = _fileOperations.ReadPreFileCheckMetadata();
 
                 // Overlaps are recorded before the split, so the split leaves overlapping pairs
                 // uncut and the overlap rule finds them on the edges.
@@ -242,16 +268,6 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
                     ["passed"] = result.Passed,
                     ["hardDefectCount"] = summary.HardDefectCount,
                     ["defectCount"] = defects.Count
-                });
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError("PreFileCheckWork.Run", "Pre file check failed", ex);
-                GradingFeatureLinesLogger.Debug($"\nPre file check failed: {ex.Message}\n");
-                _progress.SendProgress(ProgressTaskName, 100, new Dictionary<string, object>
-                {
-                    ["status"] = "error",
-                    ["message"] = "The pre file check could not be completed. Please retry."
                 });
             }
             finally

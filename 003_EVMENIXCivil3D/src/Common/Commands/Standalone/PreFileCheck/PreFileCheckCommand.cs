@@ -77,7 +77,13 @@ public class PreFileCheckCommand : BaseCommand
                 MVVM.Models.LayerConfiguration? payload = WizardStateService.GetPendingWizard2DPayload(doc);
                 if (payload != null)
                     work.ApplyWizardPayload(payload);
-                new AsyncTask(work.Run).OnStartOperationWithUIAsync();
+                // The web send turned document activation off for the run; it is back on when the
+                // run ends.
+                new AsyncTask(() =>
+                {
+                    work.Run();
+                    Managers.DocumentActivationManager.Enable();
+                }).OnStartOperationWithUIAsync();
                 global::Core.WebSocketServer? server = global::Core.WebSocketServerManager.Server;
                 server?.SendProgress(GetType().Name);
             }
