@@ -17,8 +17,9 @@ using Newtonsoft.Json;
 namespace Core
 {
     /// <summary>
-    /// Broadcast-only server. Incoming client messages are read only to answer close frames. Every
-    /// client receives every progress payload.
+    /// Every client receives every progress payload, and every text message another client sends
+    /// (a page's ActivatePaletteTab or ActivateDocument reaches the plug-in's own listeners so).
+    /// Close frames are answered.
     /// </summary>
     public class WebSocketServer
     {
@@ -190,9 +191,8 @@ namespace Core
 
         private async Task ReceiveLoop(WebSocket ws)
         {
-            // Incoming data is discarded. The loop exists only so close frames are seen and
-            // answered.
             var buf = new byte[1024];
+            var message = new List<byte>();
             try
             {
                 while (ws.State == WebSocketState.Open)
@@ -203,6 +203,16 @@ namespace Core
                         // This answers the client's close. The state then leaves Open and the loop
                         // ends.
                         await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                    }
+                    else if (result.MessageType == WebSocketMessageType.Text)
+                    {
+                        // A text message may arrive in several frames; it is handed on whole.
+                        message.AddRange(buf.AsSpan(0, result.Count).ToArray());
+                        if (result.EndOfMessage)
+                        {
+                            await RelayAsync(ws, message.ToArray());
+                            message.Clear();
+                        }
                     }
                 }
             }
@@ -224,6 +234,29 @@ namespace Core
             }
         }
 
+        /// <summary>
+        /// Sends a client's text message to every other open client. One failing client does not
+        /// stop delivery to the others.
+        /// </summary>
+        private async Task RelayAsync(WebSocket sender, byte[] data)
+        {
+            List<WebSocket> others;
+            lock (_clientsLock)
+            {
+                others = _clients.Where(c => c != sender && c.State == WebSocketState.Open).ToList();
+            }
+
+            foreach (var client in others)
+            {
+                try
+                {
+                    await SendToClientAsync(client, new ArraySegment<byte>(data), CancellationToken.None);
+                }
+                catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
+                {
+                }
+            }
+        }
 
         public async Task SendProgress(
             string? taskName = null,

@@ -14,6 +14,7 @@ public sealed class CivilDocument
         Database = database;
         Styles = new StylesRoot(database);
         CorridorCollection = new CorridorCollection(database);
+        AssemblyCollection = new AssemblyCollection(database);
         CogoPoints = new CogoPointCollection(database);
     }
 
@@ -24,6 +25,8 @@ public sealed class CivilDocument
     public SettingsRoot Settings { get; } = new();
 
     public CorridorCollection CorridorCollection { get; }
+
+    public AssemblyCollection AssemblyCollection { get; }
 
     public CogoPointCollection CogoPoints { get; }
 

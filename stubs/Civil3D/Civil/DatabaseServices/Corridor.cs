@@ -15,23 +15,26 @@ public class Corridor : Entity
         set { AssertWriteEnabled(); _name = value ?? string.Empty; }
     }
 
-    // One list of (code, points) feature lines per baseline.
-    private List<List<(string Code, Point3d[] Points)>> _baselines = new();
+    // The baselines, each with its (code, points) feature lines.
+    private List<Baseline> _baselines = new();
 
     internal Corridor() { }
 
-    public IReadOnlyList<Baseline> Baselines => _baselines.Select(lines => new Baseline(this, lines)).ToList();
+    public BaselineCollection Baselines => new(this, _baselines);
 
-    protected internal override IEnumerable<Point3d> ExtentsPoints() => _baselines.SelectMany(b => b).SelectMany(f => f.Points);
+    /// <summary>The host's corridor engine; the stand-in makes no feature lines.</summary>
+    public void Rebuild() { }
+
+    protected internal override IEnumerable<Point3d> ExtentsPoints() => _baselines.SelectMany(b => b.FeatureLines).SelectMany(f => f.Points);
 
     protected internal override string? DrawingType => "Corridor";
 
     protected internal override void WriteDrawingJson(JsonObject json)
     {
         json["name"] = _name;
-        json["baselines"] = new JsonArray(_baselines.Select(lines => (JsonNode)new JsonObject
+        json["baselines"] = new JsonArray(_baselines.Select(b => (JsonNode)new JsonObject
         {
-            ["featureLines"] = new JsonArray(lines.Select(f => (JsonNode)new JsonObject
+            ["featureLines"] = new JsonArray(b.FeatureLines.Select(f => (JsonNode)new JsonObject
             {
                 ["code"] = f.Code,
                 ["points"] = CivilDrawing.ToJson(f.Points),
@@ -42,15 +45,12 @@ public class Corridor : Entity
     /// <summary>Reads a drawing-file entry: name and baselines, each with feature lines of a code and points.</summary>
     internal static Corridor FromDrawingJson(JsonObject json)
     {
-        var corridor = new Corridor
-        {
-            _name = (string?)json["name"] ?? string.Empty,
-            _baselines = (json["baselines"] as JsonArray ?? new JsonArray())
-                .Select(b => (b?["featureLines"] as JsonArray ?? new JsonArray())
-                    .Select(f => ((string?)f?["code"] ?? string.Empty, CivilDrawing.ReadPoints(f?["points"]).ToArray()))
-                    .ToList())
-                .ToList(),
-        };
+        var corridor = new Corridor { _name = (string?)json["name"] ?? string.Empty };
+        corridor._baselines = (json["baselines"] as JsonArray ?? new JsonArray())
+            .Select(b => new Baseline(corridor, (b?["featureLines"] as JsonArray ?? new JsonArray())
+                .Select(f => ((string?)f?["code"] ?? string.Empty, CivilDrawing.ReadPoints(f?["points"]).ToArray()))
+                .ToList()))
+            .ToList();
         return corridor;
     }
 }

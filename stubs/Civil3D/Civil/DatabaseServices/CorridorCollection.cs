@@ -13,6 +13,14 @@ public sealed class CorridorCollection : IEnumerable<ObjectId>
 
     public int Count => CivilDrawing.ObjectsOf<Corridor>(_database).Count();
 
+    /// <summary>Adds an empty corridor of that name to model space. Returns its id.</summary>
+    public ObjectId Add(string corridorName)
+    {
+        var corridor = new Corridor { Name = corridorName };
+        corridor.SetDatabaseDefaults(_database);
+        return CivilDrawing.AppendToModelSpace(_database, corridor);
+    }
+
     public IEnumerator<ObjectId> GetEnumerator() => CivilDrawing.IdsOf<Corridor>(_database).Cast<ObjectId>().GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -2,8 +2,10 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using EVMENIX.Civil3D.Common.Experiments.LandXml.Builders;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using Newtonsoft.Json.Linq;
@@ -18,7 +20,8 @@ namespace EVMENIX.Civil3D.Common.Experiments.LandXml
     /// <summary>
     /// Experimental import of the LandXML viewer's JSON exports (<c>*-data.json</c>) kept in the
     /// LORDETEC Civil3D Data folder. Each export holds a <c>roads</c> array; each road names its
-    /// alignment and gives its plan points, from which the road is rebuilt in the drawing.
+    /// alignment and gives its plan points and its profile's (station, elevation) points, from
+    /// which the road is rebuilt in the drawing.
     /// </summary>
     public static class LandXmlImportService
     {
@@ -61,7 +64,7 @@ namespace EVMENIX.Civil3D.Common.Experiments.LandXml
 
         /// <summary>
         /// Asks for an export (the file dialog opens on the Data folder) and rebuilds each of its
-        /// roads' alignments in one transaction.
+        /// roads' alignment, profile, assembly and corridor in one transaction.
         /// </summary>
         public static void ImportFromUserSelection(Document doc)
         {
@@ -90,17 +93,21 @@ namespace EVMENIX.Civil3D.Common.Experiments.LandXml
                 foreach (var road in roads.OfType<JObject>())
                 {
                     var name = (string?)road["alignment"]?["name"] ?? (string?)road["name"];
-                    var points = ReadPlanPoints(road["alignment"]?["points"]);
-                    if (string.IsNullOrWhiteSpace(name) || points.Count < 2)
+                    var points = ReadPoints(road["alignment"]?["points"]);
+                    var elevations = ReadPoints(road["profile"]?["points"]);
+                    if (string.IsNullOrWhiteSpace(name) || points.Count < 2 || elevations.Count < 2)
                     {
-                        doc.Editor.WriteMessage($"\nSkipped road '{name}': it has no alignment with two or more points.\n");
+                        doc.Editor.WriteMessage($"\nSkipped road '{name}': it has no alignment and profile with two or more points each.\n");
                         continue;
                     }
 
                     try
                     {
                         var alignmentId = BuildAlignment(doc, civilDoc, context.Transaction, name, points);
-                        doc.Editor.WriteMessage($"\nAlignment '{name}' built ({alignmentId.Handle}).\n");
+                        var profileId = ProfileBuilder.Build(context.Transaction, name, alignmentId, doc.Database.Clayer, elevations);
+                        var assemblyId = civilDoc.AssemblyCollection.Add(name, AssemblyType.UndividedCrownedRoad, new Point3d(points[0].X, points[0].Y, 0));
+                        var corridorId = BuildCorridor(civilDoc, context.Transaction, name, alignmentId, profileId, assemblyId);
+                        doc.Editor.WriteMessage($"\nRoad '{name}' built: alignment {alignmentId.Handle}, corridor {corridorId.Handle}.\n");
                         built++;
                     }
                     catch (Exception ex)
@@ -143,6 +150,20 @@ namespace EVMENIX.Civil3D.Common.Experiments.LandXml
         }
 
         /// <summary>
+        /// Makes the road's corridor: one baseline on the alignment and profile, with one region
+        /// that applies the assembly, and rebuilds it.
+        /// </summary>
+        private static ObjectId BuildCorridor(CivilDocument civilDoc, Transaction transaction, string name, ObjectId alignmentId, ObjectId profileId, ObjectId assemblyId)
+        {
+            var corridorId = civilDoc.CorridorCollection.Add(name);
+            var corridor = (Corridor)transaction.GetObject(corridorId, OpenMode.ForWrite);
+            var baseline = corridor.Baselines.Add(name, alignmentId, profileId);
+            baseline.BaselineRegions.Add(name, assemblyId);
+            corridor.Rebuild();
+            return corridorId;
+        }
+
+        /// <summary>
         /// The export's roads, or null when the file cannot be read as an export.
         /// </summary>
         private static JArray? ReadRoads(string path)
@@ -158,7 +179,7 @@ namespace EVMENIX.Civil3D.Common.Experiments.LandXml
             }
         }
 
-        private static List<Point2d> ReadPlanPoints(JToken? token)
+        private static List<Point2d> ReadPoints(JToken? token)
         {
             return (token as JArray ?? new JArray())
                 .OfType<JArray>()
