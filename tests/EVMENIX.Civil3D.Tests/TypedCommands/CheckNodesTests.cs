@@ -1,5 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
+using Dtos;
 using EVMENIX.Civil3D.Common;
+using EVMENIX.Civil3D.Common.Dtos;
 using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.Models;
@@ -24,15 +26,15 @@ namespace EVMENIX.Civil3D.Tests.TypedCommands;
 public class CheckNodesTests
 {
     [Fact]
-    public void ALotLineEndMeetingNoOtherLineIsFlaggedWhileACrossingIsSplitIntoAConnectedNode()
+    public void LotLineEndsStoppingShortOfOrRunningPastALineAreFlaggedHangsWhileAJoinedCornerIsNot()
     {
-        // A closed triangle, and a line crossing its bottom side at (5, 0) whose ends meet nothing.
+        // 100 and 103 join at (0, 0); 101 stops 0.5 short of 100, 102 runs 0.5 past it.
         var doc = Drawings.Open("""{ "name": "C-LL" }""",
             """
-            { "type": "Line", "handle": "100", "layer": "C-LL", "start": [0, 0, 0], "end": [10, 0, 0] },
-            { "type": "Line", "handle": "101", "layer": "C-LL", "start": [10, 0, 0], "end": [10, 10, 0] },
-            { "type": "Line", "handle": "102", "layer": "C-LL", "start": [10, 10, 0], "end": [0, 0, 0] },
-            { "type": "Line", "handle": "103", "layer": "C-LL", "start": [5, -8, 0], "end": [5, 3, 0] }
+            { "type": "Line", "handle": "100", "layer": "C-LL", "start": [0, 0, 0], "end": [0, 40, 0] },
+            { "type": "Line", "handle": "101", "layer": "C-LL", "start": [10, 20, 0], "end": [0.5, 20, 0] },
+            { "type": "Line", "handle": "102", "layer": "C-LL", "start": [10, 30, 0], "end": [-0.5, 30, 0] },
+            { "type": "Line", "handle": "103", "layer": "C-LL", "start": [0, 0, 0], "end": [10, 0, 0] }
             """);
         var elements = WrapLotLines(doc, "C-LL");
 
@@ -52,14 +54,18 @@ public class CheckNodesTests
         flags.Handle(ProcessType.Nodes);
         flags.Execute();
 
-        // The crossing splits 100 and 103 at (5, 0); the triangle's corners join two sides each,
-        // so only 103 is reported, with a flag at each of its ends.
-        var reported = flags.GeometryBase.OfType<EdgeWrapperBase>()
+        // Each hanging line holds its hang as the review reads it; the joined corner holds none.
+        var hangs = flags.GeometryBase.OfType<EdgeWrapperBase>()
             .Where(e => e.Attributes.NodesResult.ActionResultType == ActionResultType.Invalid)
-            .Select(e => (e.HandleId, e.Attributes.NodesResult.Error));
-        Assert.Equal(new[] { ("103", "Both ends are not connected") }, reported);
-        Assert.Equal(new[] { (5.0, -8.0), (5.0, 3.0) },
-            FlagsOn(doc, LayerManager.InvalidAdjacentLayerName).Select(p => (Math.Round(p.X, 6), Math.Round(p.Y, 6))).OrderBy(p => p.Item2));
+            .SelectMany(e => ((List<OperationResult>)e.Attributes.NodesResult.Value).Select(r => (e.HandleId, r)))
+            .Select(h => (h.HandleId, Hang: (PointDistanceError)h.r.Value, h.r.FlagHandleId))
+            .ToList();
+        Assert.Equal(new[] { ("101", NodeErrorType.Underhang, "100"), ("102", NodeErrorType.Overhang, "100") },
+            hangs.Select(h => (h.HandleId, h.Hang.ErrorType, h.Hang.TestingCurveHandleId)));
+        Assert.All(hangs, h => Assert.Equal(0.5, h.Hang.Distance, 6));
+        // The flag handles name the circles drawn at the hangs.
+        Assert.Equal(new[] { (LayerManager.InvalidAdjacentLayerName, 0.5, 20.0), (LayerManager.InvalidAdjacentLayerName, 0.0, 30.0) },
+            hangs.Select(h => Flag(doc, h.FlagHandleId)));
     }
 
     /// <summary>The lot lines wrapped as the check's geometry processing wraps them.</summary>
@@ -89,14 +95,12 @@ public class CheckNodesTests
         return new BlockLotElements(edges, categories);
     }
 
-    /// <summary>The centres of the entities drawn on the layer.</summary>
-    private static List<Autodesk.AutoCAD.Geometry.Point3d> FlagsOn(Autodesk.AutoCAD.ApplicationServices.Document doc, string layer)
+    /// <summary>The layer and centre of the flag with the given handle.</summary>
+    private static (string Layer, double X, double Y) Flag(Autodesk.AutoCAD.ApplicationServices.Document doc, string handle)
     {
         using var tr = doc.Database.TransactionManager.StartTransaction();
-        var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
-        return modelSpace.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
-            .Where(e => e.Layer == layer)
-            .Select(e => { var b = e.GeometricExtents; return new Autodesk.AutoCAD.Geometry.Point3d((b.MinPoint.X + b.MaxPoint.X) / 2, (b.MinPoint.Y + b.MaxPoint.Y) / 2, 0); })
-            .ToList();
+        var flag = (Entity)tr.GetObject(doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0), OpenMode.ForRead);
+        var b = flag.GeometricExtents;
+        return (flag.Layer, Math.Round((b.MinPoint.X + b.MaxPoint.X) / 2, 6), Math.Round((b.MinPoint.Y + b.MaxPoint.Y) / 2, 6));
     }
 }

@@ -2,28 +2,41 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Dtos;
+using EVMENIX.Civil3D.Common.Dtos;
+using EVMENIX.Civil3D.Common.Handlers.Nodes.Services;
+using EVMENIX.Civil3D.Common.Handlers.Nodes.Strategies;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Wrappers;
+using Utils.CurveUtils;
 using Exception = System.Exception;
 
 namespace EVMENIX.Civil3D.Common.Handlers
 {
     /// <summary>
-    /// Flags lot line ends that meet no other edge (a node with no adjacent edge, or no node at
-    /// all) with a square on the invalid-adjacent layer, and records the result on the edge's
-    /// NodesResult. An edge with no position to mark is highlighted as a whole.
+    /// Finds the hanging ends of the line work: each edge with a naked node is checked by the lot
+    /// line strategy against the edges near it and by the right of way strategy against the
+    /// boundaries its extensions reach. The priority rules then keep one hang where several
+    /// compete, the kept hangs are flagged, and each edge's hangs are recorded on its NodesResult
+    /// as a list of results whose values are the PointDistanceErrors.
     /// </summary>
     public class NodeErrorHandler : BaseErrorHandler
     {
+        private readonly IHangCheckerStrategy _lotLineStrategy = new LotLineHangCheckerStrategy();
+        private readonly RightOfWayHangCheckerStrategy _rightOfWayStrategy = new RightOfWayHangCheckerStrategy();
+        private readonly SpatialIndexService _spatialIndexService = new SpatialIndexService();
+        private readonly HangPriorityRulesHandler _priorityRulesHandler = new HangPriorityRulesHandler();
+        private readonly HangLabelService _hangLabelService;
+
         public override ProcessType ProcessType => ProcessType.Nodes;
 
         public NodeErrorHandler(Editor editor, LayerManager layerManager, LabelManager labelManager, List<GeometryWrapperBase> geometryBase, bool displayFlags)
             : base(editor, layerManager, labelManager, geometryBase, displayFlags)
         {
+            _hangLabelService = new HangLabelService(labelManager, layerManager);
         }
 
         public override void Execute()
@@ -34,14 +47,6 @@ namespace EVMENIX.Civil3D.Common.Handlers
         public override bool CanRun()
         {
             return _geometryBase.Any();
-        }
-
-        /// <summary>
-        /// An end is unconnected when its node is missing or has no other edge meeting it.
-        /// </summary>
-        private static bool IsUnconnected(NodeWrapper node)
-        {
-            return node == null || node.AdjacentEdges == null || !node.HasAdjacent;
         }
 
         private void AddNodeLabelsAction()
@@ -58,13 +63,23 @@ namespace EVMENIX.Civil3D.Common.Handlers
             var edges = _geometryBase.OfType<EdgeWrapperBase>().Where(edge => edge.IsValid && !edge.FullyEnclosed).ToList();
             OnProcessingStarted(message, edges.Count, true);
 
-            int errorCount = 0;
+            double minExtension = DocumentManager.GlobalEqualPointTolerance;
+            double maxExtension = DocumentManager.MaxIssueLengthToFlag;
+            // Boundary hangs are the valid ones; hangs against other lot lines give way to them.
+            var categorizedHangs = (rwOverhangsValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
+                llUnderhangsValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
+                rwOverhangsNotValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
+                llUnderhangsNotValid: new List<(EdgeWrapperBase edge, OperationResult hang)>());
+            var validHangs = new Dictionary<EdgeWrapperBase, List<OperationResult>>();
             int failures = 0;
             var log = new StringBuilder();
 
             try
             {
                 using var context = TransactionContext.StartTransaction(DocumentManager.ActiveDocument, nameof(AddNodeLabelsAction));
+                var transaction = DocumentManager.ActiveDocument.Database.TransactionManager.TopTransaction;
+                var spatialLookup = _spatialIndexService.CreateSpatialLookup(edges, transaction, maxExtension);
+                var projectionCache = new HangingDetectorProjectionCache();
 
                 for (int i = 0; i < edges.Count; i++)
                 {
@@ -81,57 +96,37 @@ namespace EVMENIX.Civil3D.Common.Handlers
                         OnProcessingProgressed($"Validating nodes: {i + 1} of {edges.Count} complete ({Math.Round((double)(i + 1) / edges.Count * 100)}%)");
                     }
 
+                    if (edge.StartNode?.IsNaked != true && edge.EndNode?.IsNaked != true)
+                    {
+                        continue;
+                    }
+
                     try
                     {
-                        bool startFailed = IsUnconnected(edge.StartNode);
-                        bool endFailed = IsUnconnected(edge.EndNode);
-                        var result = edge.Attributes.NodesResult;
-
-                        if (!startFailed && !endFailed)
+                        var hangs = _rightOfWayStrategy.CollectAllBoundaryHangs(edge, minExtension, maxExtension, projectionCache);
+                        foreach (var other in _spatialIndexService.GetCandidateEdges(spatialLookup, edge, maxExtension, transaction))
                         {
-                            result.ActionResultType = ActionResultType.Valid;
-                            result.Error = null;
-                            result.FlagHandleId = null;
-                            edge.Attributes.SyncProcessResult(ProcessType.Nodes);
-                            continue;
-                        }
-
-                        errorCount++;
-                        string flagHandleId = null;
-
-                        if (_displayFlags)
-                        {
-                            if (startFailed && edge.StartNode?.OriginalPosition != null)
+                            var hang = ReferenceEquals(other, edge) ? null : _lotLineStrategy.CheckHangs(edge, other, minExtension, maxExtension, projectionCache);
+                            if (hang != null)
                             {
-                                _labelManager.DrawLabelSquareWithLayer(edge.StartNode.OriginalPosition, LayerManager.InvalidAdjacentLayerName, LayerManager.InvalidAdjacentLayerColor, out var flagId, edge.ObjectId, ProcessType.Nodes);
-                                flagHandleId ??= flagId.Handle.ToString();
-                            }
-
-                            if (endFailed && edge.EndNode?.OriginalPosition != null)
-                            {
-                                _labelManager.DrawLabelSquareWithLayer(edge.EndNode.OriginalPosition, LayerManager.InvalidAdjacentLayerName, LayerManager.InvalidAdjacentLayerColor, out var flagId, edge.ObjectId, ProcessType.Nodes);
-                                flagHandleId ??= flagId.Handle.ToString();
-                            }
-
-                            if (flagHandleId == null)
-                            {
-                                HandleHighlightEdgeError(edge.ObjectId, LayerManager.InvalidAdjacentLayerName, LayerManager.InvalidAdjacentLayerColor,
-                                    $"Unconnected node for: {edge.ObjectId.Handle.Value}", out var handleId, ProcessType.Nodes);
-                                flagHandleId = handleId;
+                                hangs.Add(hang.Value);
                             }
                         }
 
-                        result.ActionResultType = ActionResultType.Invalid;
-                        result.Error = startFailed && endFailed ? "Both ends are not connected" : startFailed ? "Start node is not connected" : "End node is not connected";
-                        result.FlagHandleId = flagHandleId;
-                        result.HandleId = edge.HandleId;
-                        edge.Attributes.SyncProcessResult(ProcessType.Nodes);
-
-                        if (errorCount % 100 == 0)
+                        // A hang found at another edge's naked node is left to that edge's own check.
+                        foreach (var hang in hangs.Where(found => EdgeWrapperBase.DtoHandleMatchesEdge(found.CurrentCurveHandleId, edge)))
                         {
-                            log.AppendLine($"Unconnected node found: {edge.ObjectId.Handle.Value}");
-                            GradingFeatureLinesLogger.Debug(log.ToString());
-                            log.Clear();
+                            var result = new OperationResult(ProcessType.Nodes)
+                            {
+                                ActionResultType = ActionResultType.Invalid,
+                                HandleId = edge.HandleId,
+                                Value = hang
+                            };
+                            bool valid = HangAnalysisHelper.IsBoundaryTestingElement(hang.TestingElement);
+                            var category = hang.ErrorType == NodeErrorType.Overhang
+                                ? (valid ? categorizedHangs.rwOverhangsValid : categorizedHangs.rwOverhangsNotValid)
+                                : (valid ? categorizedHangs.llUnderhangsValid : categorizedHangs.llUnderhangsNotValid);
+                            category.Add((edge, result));
                         }
                     }
                     catch (Exception ex)
@@ -139,6 +134,22 @@ namespace EVMENIX.Civil3D.Common.Handlers
                         failures++;
                         log.AppendLine($"Error processing nodes for line {edge.ObjectId.Handle.Value}: {ex.Message}");
                     }
+                }
+
+                _priorityRulesHandler.ApplyPriorityRules(categorizedHangs, validHangs);
+                if (_displayFlags)
+                {
+                    _hangLabelService.DrawLabelsForValidHangs(validHangs);
+                }
+
+                foreach (var edge in edges)
+                {
+                    var result = edge.Attributes.NodesResult;
+                    bool hasHangs = validHangs.TryGetValue(edge, out var edgeHangs);
+                    result.ActionResultType = hasHangs ? ActionResultType.Invalid : ActionResultType.Valid;
+                    result.Value = edgeHangs;
+                    result.HandleId = edge.HandleId;
+                    edge.Attributes.SyncProcessResult(ProcessType.Nodes);
                 }
 
                 context.Complete();
@@ -158,7 +169,8 @@ namespace EVMENIX.Civil3D.Common.Handlers
             _logger.LogOperation("NodeErrorHandler.Complete", "Node validation completed", new Dictionary<string, object>
             {
                 { "Edges", edges.Count },
-                { "UnconnectedEdges", errorCount },
+                { "HangingEdges", validHangs.Count },
+                { "Hangs", validHangs.Values.Sum(hangs => hangs.Count) },
                 { "Failures", failures }
             });
 
