@@ -718,9 +718,30 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         }
 
         /// <summary>
-        /// Performs async close work first and then transfers into the COM-owning thread only for managed cleanup.
+        /// Runs the close cleanup one caller at a time, so overlapping close requests (tab close,
+        /// Clear2DReview, Submit) tear down once: a second caller waits, then finds the review
+        /// disposed. Review teardown is flagged meanwhile, so queued focus work and web messages
+        /// see it.
         /// </summary>
         internal async Task RunWindowCloseCleanupAsync(bool disposeIfWizard = true, bool waitForPendingStatePublish = true)
+        {
+            await _windowCloseCleanupSemaphore.WaitAsync();
+            ZoomHelpers.EnterReviewTeardown();
+            try
+            {
+                await RunWindowCloseCleanupCoreAsync(disposeIfWizard, waitForPendingStatePublish);
+            }
+            finally
+            {
+                ZoomHelpers.ExitReviewTeardown();
+                _windowCloseCleanupSemaphore.Release();
+            }
+        }
+
+        /// <summary>
+        /// Performs async close work first and then transfers into the COM-owning thread only for managed cleanup.
+        /// </summary>
+        private async Task RunWindowCloseCleanupCoreAsync(bool disposeIfWizard, bool waitForPendingStatePublish)
         {
             // Step order matters. Flags are cleared first, background publishes are flushed or
             // observed, the pending WebView publish is given up to 3 seconds, and CAD-side
