@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using Autodesk.AutoCAD.Windows;
+using Commands.Production;
 using EVMENIX.Civil3D.Common.Loggers;
 using EVMENIX.Civil3D.Common.MVVM.Views;
 
@@ -195,10 +196,22 @@ namespace EVMENIX.Civil3D.Common
             if (Palette == null || Palette.IsDisposed)
             {
                 Palette = new PaletteSet(PaletteSetName, PaletteSetId);
+                Palette.StateChanged += OnPaletteStateChanged;
                 _tabs.Clear();
             }
 
             return Palette;
+        }
+
+        /// <summary>
+        /// Hiding the palette set closes the whole panel, until a command shows it again.
+        /// </summary>
+        private static void OnPaletteStateChanged(object sender, PaletteSetStateEventArgs e)
+        {
+            if (e.NewState == StateEventIndex.Hide)
+            {
+                GradingStateManager.EntirePanelClosed = true;
+            }
         }
 
         private static int IndexOf(string tabName)

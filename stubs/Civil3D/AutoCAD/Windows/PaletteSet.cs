@@ -1,6 +1,8 @@
 // Stand-in for the Civil 3D / AutoCAD .NET API: a palette set (a dockable window with tabs); it keeps what is set on it and shows nothing.
 namespace Autodesk.AutoCAD.Windows;
 
+public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
+
 /// <summary>
 /// A dockable host window holding palettes as tabs. There is no screen here: it keeps its tabs,
 /// the active tab and what is set on it.
@@ -32,6 +34,9 @@ public class PaletteSet : Window
     public int Opacity { get; set; } = 100;
 
     public bool IsDisposed { get; private set; }
+
+    /// <summary>Raised by the host when the palette set is shown or hidden; nothing raises it here.</summary>
+    public event PaletteSetStateEventHandler? StateChanged;
 
     public int Count => _palettes.Count;
 
@@ -88,6 +93,25 @@ public class PaletteSet : Window
         Visible = false;
         IsDisposed = true;
     }
+}
+
+/// <summary>
+/// What changed on a palette set.
+/// </summary>
+public enum StateEventIndex
+{
+    Hide,
+    Show
+}
+
+public class PaletteSetStateEventArgs : EventArgs
+{
+    public PaletteSetStateEventArgs(StateEventIndex newState)
+    {
+        NewState = newState;
+    }
+
+    public StateEventIndex NewState { get; }
 }
 
 /// <summary>
