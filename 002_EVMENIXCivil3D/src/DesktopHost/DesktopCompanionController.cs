@@ -8,18 +8,20 @@ using EVMENIX.Civil3D.Common.Configuration;
 using EVMENIX.Civil3D.Common.Environments;
 using EVMENIX.Civil3D.Common.Helpers;
 using EVMENIX.Civil3D.Common.Loggers;
+using EVMENIX.Civil3D.Common.Managers;
 
 namespace EVMENIX.Civil3D.DesktopHost;
 
 /// <summary>
 /// The companion's core. It runs the crash listener (a detected crash opens the hosted bug-report
 /// page with the crash's support bundle; a submitted report finishes the incident, a window closed
-/// without one leaves it to be offered again), shows the result of a failed update install, opens
-/// the hosted pages, and carries out the flags the plug-in's DesktopCompanionLauncher passes, at
-/// start and when a second launch relays them: <c>--owner-pid &lt;pid&gt;</c> (exit once every
-/// owning Civil 3D has exited), <c>--shutdown</c>, <c>--open-testing-files</c> with
-/// <c>--civil-year &lt;yyyy&gt;</c>, and <c>--dev-startup</c>. Window work runs on the
-/// application's dispatcher; the decisions are plain static methods.
+/// without one leaves it prompted, so this run does not offer it again), shows the result of a
+/// failed update install, keeps the tray icon whose menu opens the bug-report and test-report
+/// pages, checks for updates and quits, opens the hosted pages, and carries out the flags the
+/// plug-in's DesktopCompanionLauncher passes, at start and when a second launch relays them:
+/// <c>--owner-pid &lt;pid&gt;</c> (exit once every owning Civil 3D has exited), <c>--shutdown</c>,
+/// <c>--open-testing-files</c> with <c>--civil-year &lt;yyyy&gt;</c>, and <c>--dev-startup</c>.
+/// Window work runs on the application's dispatcher; the decisions are plain static methods.
 /// </summary>
 internal sealed class DesktopCompanionController : IDisposable
 {
@@ -39,7 +41,11 @@ internal sealed class DesktopCompanionController : IDisposable
     private readonly Dictionary<int, Process> _ownerProcesses = new();
     private readonly Dictionary<DesktopHostedWindow, DesktopCrashRecord> _crashPrompts = new();
     private readonly Dictionary<string, (DesktopHostedWindow Window, int? CivilYear)> _routeWindows = new(StringComparer.OrdinalIgnoreCase);
+    private readonly DesktopUpdateUi _updateUi = new();
     private DesktopCrashListener? _crashListener;
+    private System.Windows.Forms.NotifyIcon? _trayIcon;
+    private UpdateManagerCore? _updates;
+    private UpdateInstallConsent? _updateConsent;
     private bool _startedWithoutOwner;
     private int _disposed;
 
@@ -67,6 +73,7 @@ internal sealed class DesktopCompanionController : IDisposable
         }
 
         _ = DesktopSingleInstanceCommandRelay.ListenAsync(OnArgumentsRelayed, _lifetime.Token);
+        CreateTrayIcon();
         StartCrashListener();
         ShowPendingUpdateFailure();
         HandleArguments(args);
@@ -80,6 +87,7 @@ internal sealed class DesktopCompanionController : IDisposable
         }
 
         _lifetime.Cancel();
+        _trayIcon?.Dispose();
         _crashListener?.Dispose();
         _crashListener = null;
         foreach (var process in _ownerProcesses.Values)
@@ -417,15 +425,76 @@ internal sealed class DesktopCompanionController : IDisposable
             submitted = true;
             _crashListener?.ConfirmCrashReportSubmitted(latest);
         };
-        window.Closed += (_, _) =>
-        {
-            if (_crashPrompts.Remove(window, out var latest) && !submitted)
-            {
-                _crashListener?.RevertCrashPrompt(latest);
-            }
-        };
+        window.Closed += (_, _) => _crashPrompts.Remove(window);
         window.Show();
         BringForward(window);
+    }
+
+    /// <summary>
+    /// The tray icon's menu: report a problem, test report, check for updates, quit.
+    /// </summary>
+    private void CreateTrayIcon()
+    {
+        var menu = new System.Windows.Forms.ContextMenuStrip();
+        menu.Items.Add(TitleForRoute(BugReportRoute), null, (_, _) => ShowHostedRoute(BugReportRoute));
+        menu.Items.Add(TitleForRoute(TestReportRoute), null, (_, _) => ShowHostedRoute(TestReportRoute));
+        menu.Items.Add("Check for updates", null, (_, _) => _ = CheckForUpdatesAsync());
+        menu.Items.Add("Quit", null, (_, _) => RequestShutdown("quit from the tray"));
+        _trayIcon = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = "LORDETEC Desktop Companion",
+            ContextMenuStrip = menu,
+            Visible = true
+        };
+    }
+
+    /// <summary>
+    /// The plug-in's update flow with the companion's update window: a fresh check, then for an
+    /// update the choice, the download shown in a progress window, and the install, which goes
+    /// ahead only while that window's consent holds (closing it withdraws it).
+    /// </summary>
+    private async Task CheckForUpdatesAsync()
+    {
+        try
+        {
+            if (_updates == null)
+            {
+                _updates = new UpdateManagerCore(
+                    new HttpClientDownloader(),
+                    _updateUi,
+                    new CadProcessLauncher(() => RequestShutdown("installing an update")),
+                    new DesktopUpdateLogger(),
+                    EnvironmentManager.Instance.GetUpdatesUrl(),
+                    DesktopHostPaths.GetUpdateDownloadsDirectoryPath(),
+                    forceInstallerSilent: null);
+                _updates.DownloadStarted += () =>
+                {
+                    _updateUi.CloseUpdateWindow();
+                    _updateConsent = _updateUi.ShowProgressWindow(_updates.LatestUpdateIdentity.Version);
+                };
+            }
+
+            _updates.ResetUpdateState();
+            var check = await _updates.CheckForUpdatesAsync(EnvironmentManager.Instance.GetUpdateChannel(), EnvironmentManager.Instance.Version, silent: false);
+            var update = _updates.LatestUpdateIdentity;
+            if (!check.UpdateAvailable || await _updates.DownloadAndPrepareUpdateAsync(update) != UpdateInstallOutcome.Succeeded)
+            {
+                return;
+            }
+
+            if (_updateConsent.IsRevoked)
+            {
+                WebView2InitLogger.Instance.LogMessage("[DesktopHost][Update] The update window was closed; update " + update.Version + " is not installed");
+                return;
+            }
+
+            await _updates.InstallPreparedUpdateAsync(update);
+        }
+        catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
+        {
+            WebView2InitLogger.Instance.LogMessage("[DesktopHost][Update] Update check failed", ex);
+        }
     }
 
     /// <summary>

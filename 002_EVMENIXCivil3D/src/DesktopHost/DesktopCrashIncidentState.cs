@@ -121,7 +121,7 @@ internal sealed class DesktopCrashIncidentState
     }
 
     /// <summary>
-    /// The prompt closed without a report: the incident may be offered again.
+    /// The prompt was not shown: the incident may be offered again.
     /// </summary>
     internal void Revert(DesktopCrashRecord record)
     {

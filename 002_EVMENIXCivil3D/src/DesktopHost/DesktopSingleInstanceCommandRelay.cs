@@ -15,7 +15,11 @@ namespace EVMENIX.Civil3D.DesktopHost;
 /// </summary>
 internal static class DesktopSingleInstanceCommandRelay
 {
-    private const string PipeName = "LORDETEC.Civil3D.DesktopHost.Commands";
+    /// <summary>
+    /// Named for the session, as the single-instance mutex (Local\) is, so each signed-in user's
+    /// launches reach their own companion.
+    /// </summary>
+    private static readonly string PipeName = "LORDETEC.Civil3D.DesktopHost.Commands." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
 
     /// <summary>

@@ -9,13 +9,14 @@ namespace EVMENIX.Civil3D.Tests.Desktop;
 
 /// <summary>
 /// The companion turns a host crash (a WER dump and a CER session of the same moment, while the
-/// plug-in was active) into one bug-report prompt, and remembers the incident once reported; a bug
-/// report's attachments start with the support bundle.
+/// plug-in was active) into one bug-report prompt, offered once a run (a report window closed
+/// without sending is not offered again by the polls), and remembers the incident once reported; a
+/// bug report's attachments start with the support bundle.
 /// </summary>
 public class DesktopCrashListenerTests
 {
     [Fact]
-    public void ADumpAndACerSessionBecomeOneIncidentPromptedOnceAndRemembered()
+    public void ADumpAndACerSessionBecomeOneIncidentPromptedOnceARunAndRememberedOnceSent()
     {
         PluginActivityTracker.SetActiveSession("wizard", "wizard", "Lots.dwg", "project-1");
 
@@ -31,7 +32,9 @@ public class DesktopCrashListenerTests
         {
             listener.Start();
             Assert.True(WaitFor(() => !prompts.IsEmpty, TimeSpan.FromSeconds(30)));
-            Thread.Sleep(TimeSpan.FromSeconds(7));
+            // The window is closed without sending; the poll 15 s after the start finds the
+            // incident still prompted.
+            Thread.Sleep(TimeSpan.FromSeconds(13));
 
             Assert.Single(prompts);
             prompts.TryPeek(out var record);

@@ -13,7 +13,7 @@ namespace EVMENIX.Civil3D.Common.Environments
     /// (<see cref="DesktopHostPaths.GetEnvironmentSettingsPath"/>, a JSON object with the keys
     /// "environment", "appUrl", "apiUrl", "localAppUrl", "updatesUrl" and "version"). No address is
     /// built in: without a setting the URLs are empty and nothing is loaded or called (the update
-    /// check alone falls back to the update server of its environment, see UpdateManager).
+    /// check alone falls back to the update server of its environment, see GetUpdatesUrl).
     /// </summary>
     public class EnvironmentManager
     {
@@ -96,12 +96,43 @@ namespace EVMENIX.Civil3D.Common.Environments
         }
 
         /// <summary>
-        /// The update server's base address, for example "http://127.0.0.1:8080"; empty when none
-        /// is configured.
+        /// The update server's base address: the configured one, for example
+        /// "http://127.0.0.1:8080", else the update server of the environment.
         /// </summary>
         public string GetUpdatesUrl()
         {
-            return _updatesUrl;
+            // An update server set in the settings ("updatesUrl") replaces the environment's bucket.
+            if (!string.IsNullOrWhiteSpace(_updatesUrl))
+            {
+                return _updatesUrl.TrimEnd('/');
+            }
+
+            string bucketSuffix = EnvironmentType switch
+            {
+                EnvironmentType.Production => "app-api-production-updates",
+                EnvironmentType.Staging => "app-api-staging-updates",
+                EnvironmentType.Development => "app-api-dev-updates",
+                _ => "app-api-dev-updates"
+            };
+
+            return $"https://{bucketSuffix}.storage.example";
+        }
+
+        /// <summary>
+        /// The update channel of the environment, asked for on the server of <see cref="GetUpdatesUrl"/>.
+        /// </summary>
+        public string GetUpdateChannel()
+        {
+            // Unknown environment values fall back to "development", which matches the fallback of
+            // GetUpdatesUrl. Keep the two switches aligned, otherwise a check could ask for one
+            // channel on another channel's server.
+            return EnvironmentType switch
+            {
+                EnvironmentType.Production => "production",
+                EnvironmentType.Staging => "staging",
+                EnvironmentType.Development => "development",
+                _ => "development"
+            };
         }
 
         private static bool IsLocalFrontendFlagSet()

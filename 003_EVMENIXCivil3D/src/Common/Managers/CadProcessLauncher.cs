@@ -5,14 +5,14 @@ using System.Linq;
 using System.Text;
 using EVMENIX.Civil3D.Common.Configuration;
 using EVMENIX.Models;
-using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace EVMENIX.Civil3D.Common.Managers
 {
     /// <summary>
-    /// Runs a prepared update installer once Civil 3D has closed. A hidden PowerShell helper waits
-    /// for the host process (or the named processes) to exit, checks that the installer still has
-    /// the update's SHA-256, starts it, waits for it and writes the outcome to
+    /// Runs a prepared update installer once its host (Civil 3D, or the desktop companion, which
+    /// links this file) has closed. A hidden PowerShell helper waits for the host process (or the
+    /// named processes) to exit, checks that the installer still has the update's SHA-256, starts
+    /// it, waits for it and writes the outcome to
     /// %LOCALAPPDATA%\LORDETEC\Civil3D\Update\last-update-result.json, which the desktop companion
     /// reports on its next start.
     /// </summary>
@@ -25,6 +25,14 @@ namespace EVMENIX.Civil3D.Common.Managers
         /// ERROR_SYSTEM_INTEGRITY_POLICY_VIOLATION.
         /// </summary>
         private const string PolicyErrorCodes = "1260,4551";
+
+        private readonly Action _quitApplication;
+
+        /// <param name="quitApplication">Closes the host, so an installer waiting for it runs.</param>
+        internal CadProcessLauncher(Action quitApplication)
+        {
+            _quitApplication = quitApplication;
+        }
 
         public int CurrentProcessId => Environment.ProcessId;
 
@@ -57,7 +65,7 @@ namespace EVMENIX.Civil3D.Common.Managers
 
         public void QuitApplication()
         {
-            AcadApplication.Quit();
+            _quitApplication();
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Application;
+
 namespace EVMENIX.Civil3D.Common.Managers
 {
     /// <summary>
@@ -7,7 +9,7 @@ namespace EVMENIX.Civil3D.Common.Managers
     {
         public static IProcessLauncher Create()
         {
-            return new CadProcessLauncher();
+            return new CadProcessLauncher(AcadApplication.Quit);
         }
     }
 }

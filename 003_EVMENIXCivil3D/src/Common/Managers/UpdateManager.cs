@@ -36,7 +36,7 @@ namespace EVMENIX.Civil3D.Common.Managers
         private UpdateManager()
         {
             // Construir la URL base dinámicamente según el entorno actual
-            string updateBaseUrl = GetBaseUrlForEnvironment();
+            string updateBaseUrl = EnvironmentManager.Instance.GetUpdatesUrl();
             
             _core = new UpdateManagerCore(
                 downloader: new HttpClientDownloader(),
@@ -81,7 +81,7 @@ namespace EVMENIX.Civil3D.Common.Managers
         /// </summary>
         public async Task<(bool UpdateAvailable, string LatestVersion)> CheckForUpdatesAsync(bool silent = false)
         {
-            string cadChannel = GetChannelFromEnvironment();
+            string cadChannel = EnvironmentManager.Instance.GetUpdateChannel();
             string currentVersion = EnvironmentManager.Instance.Version;
             UpdateCheckResult result = await _core.CheckForUpdatesAsync(cadChannel, currentVersion, silent);
             return (result.UpdateAvailable, result.LatestVersion);
@@ -124,44 +124,6 @@ namespace EVMENIX.Civil3D.Common.Managers
         /// <summary>Convierte un <see cref="UpdateInstallOutcome"/> a un mensaje legible.</summary>
         public static string DescribeOutcome(UpdateInstallOutcome outcome) => UpdateInstallOutcomes.Describe(outcome);
 
-        #endregion
-
-        #region Configuration Methods
-        
-        private static string GetChannelFromEnvironment()
-        {
-            // Unknown environment values fall back to "development", which matches the fallback of
-            // GetBaseUrlForEnvironment. Keep the two switches aligned, otherwise a check could ask
-            // for one channel on another channel's server.
-            return EnvironmentManager.Instance.EnvironmentType switch
-            {
-                EnvironmentType.Production => "production",
-                EnvironmentType.Staging => "staging",
-                EnvironmentType.Development => "development",
-                _ => "development"
-            };
-        }
-        
-        private static string GetBaseUrlForEnvironment()
-        {
-            // An update server set in the settings ("updatesUrl") replaces the environment's bucket.
-            string configuredUrl = EnvironmentManager.Instance.GetUpdatesUrl();
-            if (!string.IsNullOrWhiteSpace(configuredUrl))
-            {
-                return configuredUrl.Trim().TrimEnd('/');
-            }
-
-            string bucketSuffix = EnvironmentManager.Instance.EnvironmentType switch
-            {
-                EnvironmentType.Production => "app-api-production-updates",
-                EnvironmentType.Staging => "app-api-staging-updates",
-                EnvironmentType.Development => "app-api-dev-updates",
-                _ => "app-api-dev-updates"
-            };
-            
-            return $"https://{bucketSuffix}.storage.example";
-        }
-        
         #endregion
     }
 }
