@@ -5,13 +5,12 @@ namespace EVMENIX.Civil3D.DesktopHost;
 
 /// <summary>
 /// This companion's identity as an automation worker: the testing-files page enrols it with a
-/// worker id and token, which the companion keeps for the rest of its run.
+/// worker id and token; the companion keeps the worker id for the rest of its run.
 /// </summary>
 internal sealed class DesktopAutomationWorkerController : IDesktopAutomationWorker
 {
     private readonly object _lock = new();
     private string _workerId = string.Empty;
-    private string _token = string.Empty;
 
     internal static DesktopAutomationWorkerController Current { get; } = new();
 
@@ -22,17 +21,6 @@ internal sealed class DesktopAutomationWorkerController : IDesktopAutomationWork
             lock (_lock)
             {
                 return _workerId;
-            }
-        }
-    }
-
-    internal bool IsEnrolled
-    {
-        get
-        {
-            lock (_lock)
-            {
-                return !string.IsNullOrWhiteSpace(_workerId) && !string.IsNullOrWhiteSpace(_token);
             }
         }
     }
@@ -55,7 +43,6 @@ internal sealed class DesktopAutomationWorkerController : IDesktopAutomationWork
         lock (_lock)
         {
             _workerId = workerId.Trim();
-            _token = token.Trim();
         }
 
         WebView2InitLogger.Instance.LogMessage("[DesktopHost][Automation] Enrolled automation worker " + workerId.Trim());

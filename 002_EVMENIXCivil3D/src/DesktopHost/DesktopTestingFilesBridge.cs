@@ -28,13 +28,11 @@ internal sealed class DesktopTestingFilesBridge
 
     private readonly int? _currentCivilYear;
     private readonly IDesktopAutomationWorker? _automationWorker;
-    private readonly Func<HttpClient> _httpClientFactory;
 
-    internal DesktopTestingFilesBridge(int? currentCivilYear, IDesktopAutomationWorker? automationWorker, Func<HttpClient>? httpClientFactory = null)
+    internal DesktopTestingFilesBridge(int? currentCivilYear, IDesktopAutomationWorker? automationWorker)
     {
         _currentCivilYear = currentCivilYear;
         _automationWorker = automationWorker;
-        _httpClientFactory = httpClientFactory ?? (() => new HttpClient { Timeout = TimeSpan.FromMinutes(10) });
     }
 
     internal JObject BuildContextPayload()
@@ -112,7 +110,7 @@ internal sealed class DesktopTestingFilesBridge
         Directory.CreateDirectory(targetDirectory);
         var targetPath = DesktopHostPaths.CombineUnder(targetDirectory, fileName);
 
-        using (var client = _httpClientFactory())
+        using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
         using (var request = new HttpRequestMessage(HttpMethod.Get, downloadUri))
         {
             var token = AuthTokenStore.LoadToken();

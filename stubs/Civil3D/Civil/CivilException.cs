@@ -4,5 +4,4 @@ namespace Autodesk.Civil;
 /// <summary>An error raised by a Civil operation (not an AutoCAD <c>Runtime.Exception</c>).</summary>
 public class CivilException : Exception
 {
-    public CivilException(string message) : base(message) { }
 }

@@ -32,8 +32,6 @@ public class RibbonTab
 
     public bool IsActive { get; set; }
 
-    public bool IsVisible { get; set; } = true;
-
     public ObservableCollection<RibbonPanel> Panels { get; } = new();
 }
 
@@ -57,14 +55,11 @@ public class RibbonPanelSource
 
 public enum RibbonItemSize
 {
-    Standard,
     Large
 }
 
 public class RibbonItem
 {
-    public string? Id { get; set; }
-
     public string? Text { get; set; }
 
     public bool IsVisible { get; set; } = true;

@@ -54,7 +54,7 @@ public class PreFileCheckWorkTests
     }
 
     /// <summary>Runs the check on the drawing's curves, wrapped as the run collects them.</summary>
-    private static PreFileCheckWork Check(Document doc, params (long Handle, string JsonLayer)[] curves)
+    private static void Check(Document doc, params (long Handle, string JsonLayer)[] curves)
     {
         BlockLotElements elements;
         using (var transaction = doc.Database.TransactionManager.StartTransaction())
@@ -62,9 +62,7 @@ public class PreFileCheckWorkTests
             elements = new BlockLotElements(Wrap(doc, transaction, curves), new List<Dictionary<string, List<string>>>());
         }
 
-        var work = new PreFileCheckWork(doc, null);
-        work.CheckCollected(elements, new List<string> { "C-LOT", "C-ROAD", "C-LOG" });
-        return work;
+        new PreFileCheckWork(doc, null).CheckCollected(elements, new List<string> { "C-LOT", "C-ROAD", "C-LOG" });
     }
 
     [Fact]
@@ -113,17 +111,18 @@ public class PreFileCheckWorkTests
             { "type": "FeatureLine", "handle": "B0", "layer": "C-LOG", "name": "LOG",
               "points": [[-10, -10, 5], [200, -10, 5], [200, 300, 5], [-10, 300, 5]] }
             """);
-        var work = Check(doc, (0xA0, "lot_line"), (0xA1, "lot_line"), (0xC0, "road_center_line"), (0xC1, "road_center_line"), (0xB0, "limit_of_grade"));
+        Check(doc, (0xA0, "lot_line"), (0xA1, "lot_line"), (0xC0, "road_center_line"), (0xC1, "road_center_line"), (0xB0, "limit_of_grade"));
 
+        Assert.True(PreFileCheckWork.TryGetLastRun(doc, out var result, out _));
         Assert.Equal(new[]
             {
                 ("overlap", "lot_line", "A0", "A1"),
                 ("overlap", "road_center_line", "C0", "C1"),
                 ("closed-boundary/limit_of_grade", "limit_of_grade", "B0", (string)null)
             },
-            work.Result.Defects.Where(d => d.Severity == PreFileCheckSeverity.Hard)
+            result.Defects.Where(d => d.Severity == PreFileCheckSeverity.Hard)
                 .Select(d => (d.RuleId, d.LayerName, d.Handle, d.PartnerHandle)));
-        Assert.Equal(GradingErrorType.OpenBoundary, work.Result.Defects.Last().ErrorType);
+        Assert.Equal(GradingErrorType.OpenBoundary, result.Defects.Last().ErrorType);
 
         PersistentFileIdService.CurrentProjectId = null;
         var decision = PreFileCheckGate.Evaluate(doc, GatedCommand.LineWork2D);

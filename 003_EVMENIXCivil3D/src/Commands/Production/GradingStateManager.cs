@@ -60,11 +60,6 @@ namespace Commands.Production
         public static GradingFeatureLinesReviewViewModel? Wizard2DReviewViewModel { get; set; }
 
         /// <summary>
-        /// Name of the palette tab the last wizard report was injected into.
-        /// </summary>
-        public static string? LastWizardReportTabName { get; set; }
-
-        /// <summary>
         /// Combined temporary surface per drawing name, created by the 3D checks and removed by
         /// the curb export.
         /// </summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace EVMENIX.Civil3D.Common.Commands
 {
@@ -55,38 +54,6 @@ namespace EVMENIX.Civil3D.Common.Commands
             }
 
             return inside;
-        }
-
-        /// <summary>
-        /// The road rings that touch the target footprint: a ring is kept when one of its vertices
-        /// lies inside the footprint or one of the footprint's vertices lies inside it.
-        /// </summary>
-        public static List<IReadOnlyList<ZonePoint>> SelectTouchingRings(
-            IEnumerable<IReadOnlyList<ZonePoint>> roadRings,
-            IReadOnlyList<ZonePoint> targetFootprint)
-        {
-            var result = new List<IReadOnlyList<ZonePoint>>();
-            if (roadRings == null || targetFootprint == null || targetFootprint.Count < 3)
-            {
-                return result;
-            }
-
-            foreach (IReadOnlyList<ZonePoint> ring in roadRings)
-            {
-                if (ring == null || ring.Count < 3)
-                {
-                    continue;
-                }
-
-                bool touches = ring.Any(p => ContainsPoint2D(targetFootprint, p.X, p.Y))
-                    || targetFootprint.Any(p => ContainsPoint2D(ring, p.X, p.Y));
-                if (touches)
-                {
-                    result.Add(ring);
-                }
-            }
-
-            return result;
         }
     }
 }

@@ -67,11 +67,6 @@ namespace EVMENIX.Civil3D.Common.Loggers
             Write(LogLevel.Warning, Compose(operation, details, data));
         }
 
-        public void LogWarning(string operation, string details, string extra, IDictionary<string, object> data)
-        {
-            LogWarning(operation, string.IsNullOrEmpty(extra) ? details : $"{details} {extra}", data);
-        }
-
         public void LogError(string operation, string message, Exception ex = null, IDictionary<string, object> customProperties = null)
         {
             LogException(Compose(operation, message, null), ex, customProperties);

@@ -13,13 +13,11 @@ namespace EVMENIX.Civil3D.Common.Services
     public class EventSetupService
     {
         private readonly IProgressReportingService _progressService;
-        private readonly IJsonOperationsService _jsonService;
         private readonly GradingFeatureLinesLogger _logger = GradingFeatureLinesLogger.Instance;
 
         public EventSetupService(IProgressReportingService progressService, IJsonOperationsService jsonService)
         {
             _progressService = progressService;
-            _jsonService = jsonService;
         }
 
         public void SetupLotLinesEventsAndUpdateDictionary(ref BlockLotElements blockLotElements, Dictionary<string, List<GeometryWrapperBase>> blockLotObjectsDict)

@@ -39,15 +39,9 @@ namespace EVMENIX.Civil3D.Common.Services
             {
                 if (webView?.CoreWebView2 == null)
                 {
-                    if (!WizardWebViewResolver.TryResolveWizardWebView(out webView, out string reportTabName))
+                    if (!WizardWebViewResolver.TryResolveWizardWebView(out webView, out _))
                     {
                         return false;
-                    }
-
-                    // An empty tab name never overwrites the last known report tab.
-                    if (!string.IsNullOrEmpty(reportTabName))
-                    {
-                        GradingStateManager.LastWizardReportTabName = reportTabName;
                     }
                 }
 

@@ -102,10 +102,6 @@ namespace EVMENIX.Civil3D.Common.Services
             review.BuildGradingFeatureLinesReport();
 
             GradingStateManager.Wizard2DReviewViewModel = review;
-            if (!string.IsNullOrEmpty(tabName))
-            {
-                GradingStateManager.LastWizardReportTabName = tabName;
-            }
 
             review.AttachWizardWebView(webView);
 

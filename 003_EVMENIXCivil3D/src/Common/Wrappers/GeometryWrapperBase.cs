@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 
 namespace EVMENIX.Civil3D.Common.Wrappers
 {
@@ -53,44 +52,5 @@ namespace EVMENIX.Civil3D.Common.Wrappers
         /// True when no drawing object is wrapped.
         /// </summary>
         public bool IsNull => ObjectId.IsNull;
-
-        /// <summary>
-        /// Point where a label of the wrapped object goes: halfway along it when it is a curve,
-        /// otherwise the centre of its extents. Read through the top transaction; the origin when
-        /// the object is missing, erased or cannot be read.
-        /// </summary>
-        public Point3d LabelLocation
-        {
-            get
-            {
-                if (ObjectId.IsNull || !ObjectId.IsValid || ObjectId.IsErased)
-                {
-                    return Point3d.Origin;
-                }
-
-                try
-                {
-                    var dbObject = ObjectId.GetObject(OpenMode.ForRead);
-                    if (dbObject is Curve curve)
-                    {
-                        double startDistance = curve.GetDistanceAtParameter(curve.StartParam);
-                        double endDistance = curve.GetDistanceAtParameter(curve.EndParam);
-                        return curve.GetPointAtDist(startDistance + (endDistance - startDistance) / 2.0);
-                    }
-
-                    if (dbObject is Entity entity)
-                    {
-                        var extents = entity.GeometricExtents;
-                        return extents.MinPoint + (extents.MaxPoint - extents.MinPoint) / 2.0;
-                    }
-                }
-                catch (Autodesk.AutoCAD.Runtime.Exception)
-                {
-                    // No transaction or unreadable geometry: the origin is returned below.
-                }
-
-                return Point3d.Origin;
-            }
-        }
     }
 }

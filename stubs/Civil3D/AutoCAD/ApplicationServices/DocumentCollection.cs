@@ -19,8 +19,6 @@ public class DocumentCollection : IEnumerable
     public event DocumentCollectionEventHandler? DocumentActivated;
     public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
 
-    public int Count => _documents.Count;
-
     /// <summary>
     /// True while code runs through <see cref="ExecuteInApplicationContext"/>, outside any command.
     /// </summary>

@@ -28,21 +28,13 @@ public sealed class Color : IEquatable<Color>
     public ColorMethod ColorMethod { get; }
     /// <summary>The ACI index: 256 = ByLayer, 0 = ByBlock, nearest index for RGB colours.</summary>
     public short ColorIndex { get; }
-    public byte Red => _r;
-    public byte Green => _g;
-    public byte Blue => _b;
     public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-    public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-    public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-    public bool IsByColor => ColorMethod == ColorMethod.ByColor;
     public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(_r, _g, _b);
 
     public bool Equals(Color? other) => other is not null && other.ColorMethod == ColorMethod && other.ColorIndex == ColorIndex
         && (ColorMethod != ColorMethod.ByColor || (other._r == _r && other._g == _g && other._b == _b));
     public override bool Equals(object? obj) => Equals(obj as Color);
     public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex, _r, _g, _b);
-    public static bool operator ==(Color? a, Color? b) => a is null ? b is null : a.Equals(b);
-    public static bool operator !=(Color? a, Color? b) => !(a == b);
 
     public override string ToString() => ColorMethod switch
     {

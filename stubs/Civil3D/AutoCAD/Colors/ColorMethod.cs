@@ -7,7 +7,4 @@ public enum ColorMethod : byte
     ByBlock = 0xC1,
     ByColor = 0xC2,
     ByAci = 0xC3,
-    ByPen = 0xC4,
-    Foreground = 0xC5,
-    None = 0xC8,
 }

@@ -11,7 +11,6 @@ public class Arc : Curve
     private Vector3d _normal = Vector3d.ZAxis;
     private double _radius, _startAngle, _endAngle;
 
-    public Arc() { }
     public Arc(Point3d center, double radius, double startAngle, double endAngle) : this(center, Vector3d.ZAxis, radius, startAngle, endAngle) { }
     public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
     {

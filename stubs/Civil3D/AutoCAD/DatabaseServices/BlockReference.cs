@@ -16,7 +16,6 @@ public class BlockReference : Entity
     public Point3d Position { get => _position; set { AssertWriteEnabled(); _position = value; } }
     public ObjectId BlockTableRecord { get => _blockTableRecord; set { AssertWriteEnabled(); _blockTableRecord = value; } }
     public double Rotation { get => _rotation; set { AssertWriteEnabled(); _rotation = value; } }
-    public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value.GetNormal(); } }
     /// <summary>Stand-in only: the uniform scale factor.</summary>
     public double Scale { get => _scale; set { AssertWriteEnabled(); _scale = value; } }
     public string Name => (_blockTableRecord.Resolve() as BlockTableRecord)?.Name ?? string.Empty;

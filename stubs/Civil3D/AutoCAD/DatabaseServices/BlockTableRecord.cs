@@ -12,7 +12,6 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
     public const string PaperSpace = "*Paper_Space";
 
     private List<ObjectId> _entities = new();
-    private Point3d _origin;
     private string _pathName = string.Empty;
 
     internal IEnumerable<Entity> Entities => _entities.Select(id => id.Resolve()).OfType<Entity>();
@@ -20,10 +19,6 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
     public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase)
                             || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
     public bool IsFromExternalReference => !string.IsNullOrEmpty(_pathName);
-    public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal) && !IsLayout;
-    public Point3d Origin { get => _origin; set { AssertWriteEnabled(); _origin = value; } }
-    /// <summary>The referenced drawing's path for an external reference; empty for ordinary blocks.</summary>
-    public string PathName { get => _pathName; set { AssertWriteEnabled(); _pathName = value ?? string.Empty; } }
 
     /// <summary>Adds the entity to the database, owned by this record (the record must be open for write).</summary>
     public ObjectId AppendEntity(Entity entity)

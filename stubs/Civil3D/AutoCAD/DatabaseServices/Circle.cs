@@ -10,18 +10,13 @@ public class Circle : Curve
     private Vector3d _normal = Vector3d.ZAxis;
     private double _radius;
 
-    public Circle() { }
     public Circle(Point3d center, Vector3d normal, double radius) { _center = center; _normal = normal.GetNormal(); _radius = radius; }
 
     public Point3d Center { get => _center; set { AssertWriteEnabled(); _center = value; } }
     public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value.GetNormal(); } }
     public double Radius { get => _radius; set { AssertWriteEnabled(); _radius = value; } }
-    public double Diameter { get => 2 * _radius; set => Radius = value / 2; }
-    public double Circumference => GeoUtil.TwoPi * _radius;
 
     protected internal override bool IsClosedCurve => true;
-    public override bool IsPeriodic => true;
-    public override double Area => Math.PI * _radius * _radius;
 
     internal override IReadOnlyList<CurveSegment> GetSegments()
     {

@@ -12,7 +12,6 @@ public sealed class ObjectIdCollection : DisposableWrapper, IEnumerable<ObjectId
     public ObjectIdCollection(ObjectId[] ids) => _ids = new List<ObjectId>(ids);
 
     public int Count => _ids.Count;
-    public ObjectId this[int index] { get => _ids[index]; set => _ids[index] = value; }
     public int Add(ObjectId value) { _ids.Add(value); return _ids.Count - 1; }
     public void Remove(ObjectId value) => _ids.Remove(value);
     public void RemoveAt(int index) => _ids.RemoveAt(index);
@@ -20,7 +19,6 @@ public sealed class ObjectIdCollection : DisposableWrapper, IEnumerable<ObjectId
     public bool Contains(ObjectId value) => _ids.Contains(value);
     public int IndexOf(ObjectId value) => _ids.IndexOf(value);
     public void Clear() => _ids.Clear();
-    public void CopyTo(ObjectId[] array, int index) => _ids.CopyTo(array, index);
     public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => _ids.GetEnumerator();
 
@@ -51,7 +49,6 @@ public sealed class DBObjectCollection : DisposableWrapper, IEnumerable<DBObject
     public bool Contains(DBObject value) => _items.Contains(value);
     public int IndexOf(DBObject value) => _items.IndexOf(value);
     public void Clear() => _items.Clear();
-    public void CopyTo(DBObject[] array, int index) => _items.CopyTo(array, index);
     public IEnumerator<DBObject> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
 
@@ -75,8 +72,6 @@ public sealed class IdMapping : DisposableWrapper, IEnumerable<IdPair>
 
     public IdPair this[ObjectId key] => _pairs.TryGetValue(key, out var p) ? p : throw new Runtime.Exception(ErrorStatus.KeyNotFound);
     public void Add(IdPair value) => _pairs[value.Key] = value;
-    public bool Contains(ObjectId key) => _pairs.ContainsKey(key);
-    public ObjectId DestinationDatabaseId => ObjectId.Null;
     public IEnumerator<IdPair> GetEnumerator() => _pairs.Values.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -36,35 +36,9 @@ public abstract class Curve : Entity
 
     public bool Closed => IsClosedCurve;
     protected internal virtual bool IsClosedCurve => false;
-    public virtual bool IsPeriodic => false;
 
     /// <summary>Total length (named like the concrete classes' Length).</summary>
     internal double CurveLength => GetSegments().Sum(s => s.Length);
-
-    public virtual double Area
-    {
-        get
-        {
-            // Shoelace over a fine sampling of the pieces, in the XY plane.
-            var pts = SamplePoints(64).ToList();
-            double a = 0;
-            for (int i = 0; i < pts.Count; i++)
-            {
-                var p = pts[i]; var q = pts[(i + 1) % pts.Count];
-                a += p.X * q.Y - q.X * p.Y;
-            }
-            return Math.Abs(a) / 2;
-        }
-    }
-
-    private IEnumerable<Point3d> SamplePoints(int perArc)
-    {
-        foreach (var s in GetSegments())
-        {
-            int n = s.IsArc ? perArc : 1;
-            for (int i = 0; i < n; i++) yield return s.At((double)i / n);
-        }
-    }
 
     private int SegmentIndexAt(double param, out double local)
     {
@@ -194,30 +168,11 @@ public abstract class Curve : Entity
 
     public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(ClosestParam(point, false).Param);
 
-    public virtual Vector3d GetSecondDerivative(double value)
-    {
-        int i = SegmentIndexAt(value, out double t);
-        var s = GetSegments()[i];
-        if (!s.IsArc) return new Vector3d(0, 0, 0);
-        double span = s.Param1 - s.Param0;
-        double a = s.A0 + (s.A1 - s.A0) * t, k = (s.A1 - s.A0) / (span == 0 ? 1 : span);
-        return (s.U * -Math.Cos(a) + s.V * -Math.Sin(a)) * (s.R * k * k);
-    }
-
-    public Vector3d GetSecondDerivative(Point3d point) => GetSecondDerivative(ClosestParam(point, false).Param);
-
     /// <summary>Pieces between the given parameters (new curves, not database-resident).</summary>
     public virtual DBObjectCollection GetSplitCurves(DoubleCollection parameters)
     {
         var list = new List<double>();
         foreach (double p in parameters) list.Add(p);
-        return Split(list);
-    }
-
-    public virtual DBObjectCollection GetSplitCurves(Point3dCollection points)
-    {
-        var list = new List<double>();
-        foreach (Point3d p in points) list.Add(ClosestParam(p, false).Param);
         return Split(list);
     }
 

@@ -58,8 +58,6 @@ internal readonly struct CurveSegment
 
     public double Length => IsArc ? R * Math.Abs(A1 - A0) : P0.DistanceTo(P1);
 
-    public double Bulge => IsArc ? Math.Tan((A1 - A0) / 4) : 0.0;
-
     public Vector3d Normal => IsArc ? U.CrossProduct(V) : Vector3d.ZAxis;
 
     /// <summary>Point at local parameter t in [0, 1] (values outside extend the piece).</summary>
@@ -123,15 +121,6 @@ internal readonly struct CurveSegment
         double before = (GeoUtil.TwoPi - rel) / Math.Abs(sweep);
         return before < t - 1 ? -before : t;
     }
-
-    public CurveSegment Transform(Matrix3d m)
-    {
-        if (!IsArc) return Line(P0.TransformBy(m), P1.TransformBy(m), Param0, Param1);
-        var c = C.TransformBy(m);
-        var u = U.TransformBy(m); var v = V.TransformBy(m);
-        double r = R * u.Length;
-        return new(true, P0.TransformBy(m), P1.TransformBy(m), c, u.GetNormal(), v.GetNormal(), r, A0, A1, Param0, Param1);
-    }
 }
 
 /// <summary>Small vector helpers shared by the curve classes.</summary>
@@ -173,8 +162,4 @@ internal static class GeoUtil
     public static double Elevation(Point3d p, Vector3d normal) => (p - Point3d.Origin).DotProduct(normal.GetNormal());
 
     public static bool IsZNormal(Vector3d n) => Math.Abs(n.X) < 1e-9 && Math.Abs(n.Y) < 1e-9;
-
-    public static Point3d Mid(Point3d a, Point3d b) => new((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
-
-    public static double[] ToArray(Point3d p) => new[] { p.X, p.Y, p.Z };
 }

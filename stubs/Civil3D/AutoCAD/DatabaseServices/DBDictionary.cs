@@ -12,10 +12,7 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     private IEnumerable<KeyValuePair<string, ObjectId>> Live =>
         _entries.Where(e => e.Value.Resolve() is { IsErasedInternal: false });
 
-    public int Count => Live.Count();
-
     public bool Contains(string entryName) => Live.Any(e => string.Equals(e.Key, entryName, StringComparison.OrdinalIgnoreCase));
-    public bool Contains(ObjectId id) => Live.Any(e => e.Value == id);
 
     public ObjectId GetAt(string entryName) =>
         Live.FirstOrDefault(e => string.Equals(e.Key, entryName, StringComparison.OrdinalIgnoreCase)).Value is { IsNull: false } id
@@ -38,14 +35,6 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
         newValue.OwnerIdInternal = ObjectId;
         _entries.Add(new(searchKey, id));
         return id;
-    }
-
-    public void Remove(string key)
-    {
-        AssertWriteEnabled();
-        int index = _entries.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
-        if (index < 0) throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"'{key}' not found.");
-        _entries.RemoveAt(index);
     }
 
     public IEnumerator<DBDictionaryEntry> GetEnumerator() => Live.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();

@@ -34,9 +34,6 @@ public abstract class DBObject : RXObject
     public Database Database => DatabaseInternal!;
     public bool IsErased => IsErasedInternal;
     public bool IsWriteEnabled => DatabaseInternal is null || WriteOpens > 0;
-    public bool IsReadEnabled => true;
-    public bool IsNewObject => DatabaseInternal is null;
-    public bool IsModified => Dirty;
     /// <summary>True while an abort is putting the object's earlier state back (and during the events that follow).</summary>
     public bool IsUndoing { get; internal set; }
 
@@ -206,8 +203,6 @@ public abstract class DBObject : RXObject
         Unappended?.Invoke(this, EventArgs.Empty);
         Goodbye?.Invoke(this, EventArgs.Empty);
     }
-
-    internal void RaiseReappended() => Reappended?.Invoke(this, EventArgs.Empty);
 }
 
 public class ObjectEventArgs : EventArgs

@@ -8,7 +8,6 @@ public class DBPoint : Entity
 {
     private Point3d _position;
 
-    public DBPoint() { }
     public DBPoint(Point3d position) => _position = position;
 
     public Point3d Position { get => _position; set { AssertWriteEnabled(); _position = value; } }

@@ -9,17 +9,11 @@ public class DBText : Entity
     private Point3d _position, _alignmentPoint;
     private double _height = 0.2, _rotation, _widthFactor = 1;
     private string _text = string.Empty;
-    private TextHorizontalMode _horizontalMode;
-    private TextVerticalMode _verticalMode;
 
     public Point3d Position { get => _position; set { AssertWriteEnabled(); _position = value; } }
-    public Point3d AlignmentPoint { get => _alignmentPoint; set { AssertWriteEnabled(); _alignmentPoint = value; } }
     public double Height { get => _height; set { AssertWriteEnabled(); _height = value; } }
     public double Rotation { get => _rotation; set { AssertWriteEnabled(); _rotation = value; } }
-    public double WidthFactor { get => _widthFactor; set { AssertWriteEnabled(); _widthFactor = value; } }
     public string TextString { get => _text; set { AssertWriteEnabled(); _text = value ?? string.Empty; } }
-    public TextHorizontalMode HorizontalMode { get => _horizontalMode; set { AssertWriteEnabled(); _horizontalMode = value; } }
-    public TextVerticalMode VerticalMode { get => _verticalMode; set { AssertWriteEnabled(); _verticalMode = value; } }
 
     /// <summary>Approximate box: each character 0.7 × height wide.</summary>
     protected internal override IEnumerable<Point3d> ExtentsPoints()

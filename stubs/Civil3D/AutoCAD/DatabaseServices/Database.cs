@@ -205,7 +205,6 @@ public static class HostApplicationServices
 public static class SymbolUtilityServices
 {
     public static ObjectId GetBlockModelSpaceId(Database db) => ((BlockTable)db.BlockTableId.Resolve()!)[BlockTableRecord.ModelSpace];
-    public static ObjectId GetBlockPaperSpaceId(Database db) => ((BlockTable)db.BlockTableId.Resolve()!)[BlockTableRecord.PaperSpace];
 }
 
 /// <summary>A write lock on an attached reference drawing; the stand-in attaches none, so it guards nothing.</summary>

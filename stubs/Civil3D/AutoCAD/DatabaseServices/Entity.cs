@@ -60,30 +60,9 @@ public abstract class Entity : DBObject
         set { AssertWriteEnabled(); _color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value); }
     }
 
-    public string Linetype
-    {
-        get => _linetype;
-        set { AssertWriteEnabled(); _linetype = value; }
-    }
-
-    public LineWeight LineWeight
-    {
-        get => _lineWeight;
-        set { AssertWriteEnabled(); _lineWeight = value; }
-    }
-
-    public bool Visible
-    {
-        get => _visible;
-        set { AssertWriteEnabled(); _visible = value; }
-    }
-
     /// <summary>The block table record that owns the entity.</summary>
     public ObjectId BlockId => OwnerIdInternal;
-    public string BlockName => (OwnerIdInternal.Resolve() as BlockTableRecord)?.Name ?? string.Empty;
 
-    /// <summary>Stand-in only: whether <see cref="Highlight"/> is in effect.</summary>
-    public bool IsHighlighted => _highlighted;
     public void Highlight() => _highlighted = true;
     public void Unhighlight() => _highlighted = false;
 
@@ -146,9 +125,6 @@ public abstract class Entity : DBObject
 
     public void IntersectWith(Entity entityPointer, Intersect intersectType, Plane projectionPlane, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
         => Intersections.Find(this, entityPointer, intersectType, projectionPlane, points);
-
-    public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, long thisGraphicSystemMarker, long otherGraphicSystemMarker)
-        => Intersections.Find(this, entityPointer, intersectType, null, points);
 
     /// <summary>Geometry used by IntersectWith: the pieces and whether the ends may be extended. Empty for non-curves.</summary>
     internal virtual IReadOnlyList<CurveSegment> IntersectionSegments => Array.Empty<CurveSegment>();

@@ -26,18 +26,6 @@ public struct Extents3d : IEquatable<Extents3d>
         AddPoint(src.MaxPoint);
     }
 
-    public void TransformBy(Matrix3d mat)
-    {
-        var a = MinPoint; var b = MaxPoint;
-        var corners = new[]
-        {
-            new Point3d(a.X, a.Y, a.Z), new Point3d(b.X, a.Y, a.Z), new Point3d(a.X, b.Y, a.Z), new Point3d(b.X, b.Y, a.Z),
-            new Point3d(a.X, a.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(a.X, b.Y, b.Z), new Point3d(b.X, b.Y, b.Z),
-        }.Select(p => p.TransformBy(mat)).ToList();
-        MinPoint = MaxPoint = corners[0];
-        foreach (var p in corners) AddPoint(p);
-    }
-
     public bool Equals(Extents3d other) => MinPoint == other.MinPoint && MaxPoint == other.MaxPoint;
     public override bool Equals(object? obj) => obj is Extents3d e && Equals(e);
     public override int GetHashCode() => HashCode.Combine(MinPoint, MaxPoint);

@@ -13,7 +13,5 @@ public readonly struct Handle : IEquatable<Handle>, IComparable<Handle>
     public override bool Equals(object? obj) => obj is Handle h && Equals(h);
     public override int GetHashCode() => _value.GetHashCode();
     public int CompareTo(Handle other) => _value.CompareTo(other._value);
-    public static bool operator ==(Handle a, Handle b) => a._value == b._value;
-    public static bool operator !=(Handle a, Handle b) => a._value != b._value;
     public override string ToString() => _value.ToString("X");
 }

@@ -15,9 +15,6 @@ public class MLeader : Entity
         set { AssertWriteEnabled(); _mtext = value is null ? null : (MText)value.Clone(); }
     }
 
-    /// <summary>Stand-in only: the leader line vertices (arrow head first).</summary>
-    public IList<Point3d> LeaderPoints => _leaderPoints;
-
     private ContentType _contentType = ContentType.MTextContent;
 
     /// <summary>What the leader carries; kept as set.</summary>
@@ -47,8 +44,5 @@ public class MLeader : Entity
 /// <summary>The kind of content a multileader carries.</summary>
 public enum ContentType
 {
-    NoneContent = 0,
-    BlockContent = 1,
-    MTextContent = 2,
-    ToleranceContent = 3
+    MTextContent = 2
 }

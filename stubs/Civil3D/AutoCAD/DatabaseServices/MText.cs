@@ -7,14 +7,13 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 public class MText : Entity
 {
     private Point3d _location;
-    private double _textHeight = 0.2, _width, _rotation;
+    private double _textHeight = 0.2, _width;
     private string _contents = string.Empty;
     private AttachmentPoint _attachment = AttachmentPoint.TopLeft;
 
     public Point3d Location { get => _location; set { AssertWriteEnabled(); _location = value; } }
     public double TextHeight { get => _textHeight; set { AssertWriteEnabled(); _textHeight = value; } }
     public double Width { get => _width; set { AssertWriteEnabled(); _width = value; } }
-    public double Rotation { get => _rotation; set { AssertWriteEnabled(); _rotation = value; } }
     public string Contents { get => _contents; set { AssertWriteEnabled(); _contents = value ?? string.Empty; } }
     /// <summary>The contents without formatting codes (\P becomes a line break).</summary>
     public string Text => System.Text.RegularExpressions.Regex.Replace(_contents.Replace("\\P", "\n"), @"\\[A-Za-z][^;\\]*;|[{}]", "");

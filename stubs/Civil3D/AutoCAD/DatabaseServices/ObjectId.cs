@@ -39,7 +39,6 @@ public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
 
     /// <summary>Opens the object through the top transaction of its database.</summary>
     public DBObject GetObject(OpenMode mode) => GetObject(mode, false, false);
-    public DBObject GetObject(OpenMode mode, bool openErased) => GetObject(mode, openErased, false);
     public DBObject GetObject(OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
     {
         if (_db is null) throw new Runtime.Exception(ErrorStatus.NullObjectId);

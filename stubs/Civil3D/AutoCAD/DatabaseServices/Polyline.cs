@@ -23,7 +23,6 @@ public class Polyline : Curve
     private Vector3d _normal = Vector3d.ZAxis;
 
     public Polyline() { }
-    public Polyline(int vertices) => _vertices.Capacity = Math.Max(0, vertices);
 
     public int NumberOfVertices => _vertices.Count;
 
@@ -34,18 +33,6 @@ public class Polyline : Curve
     public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value.GetNormal(); } }
 
     public double Length => CurveLength;
-    public bool HasBulges => _vertices.Any(v => Math.Abs(v.Bulge) > 1e-12);
-    public bool IsOnlyLines => !HasBulges;
-
-    public double ConstantWidth
-    {
-        get => _vertices.Count == 0 ? 0 : _vertices[0].StartWidth;
-        set
-        {
-            AssertWriteEnabled();
-            for (int i = 0; i < _vertices.Count; i++) { var v = _vertices[i]; v.StartWidth = v.EndWidth = value; _vertices[i] = v; }
-        }
-    }
 
     private void CheckIndex(int index, int count)
     {
@@ -64,14 +51,6 @@ public class Polyline : Curve
         AssertWriteEnabled();
         CheckIndex(index, _vertices.Count);
         _vertices.RemoveAt(index);
-    }
-
-    /// <summary>Removes vertices; with reuse false all vertices go, else those from numVerts on.</summary>
-    public void Reset(bool reuse, int vertices)
-    {
-        AssertWriteEnabled();
-        if (!reuse) _vertices.Clear();
-        else if (vertices < _vertices.Count) _vertices.RemoveRange(vertices, _vertices.Count - vertices);
     }
 
     public Point2d GetPoint2dAt(int index) { CheckIndex(index, _vertices.Count); return _vertices[index].Point; }
@@ -96,18 +75,6 @@ public class Polyline : Curve
     public double GetStartWidthAt(int index) { CheckIndex(index, _vertices.Count); return _vertices[index].StartWidth; }
     public double GetEndWidthAt(int index) { CheckIndex(index, _vertices.Count); return _vertices[index].EndWidth; }
 
-    public void SetStartWidthAt(int index, double startWidth)
-    {
-        AssertWriteEnabled(); CheckIndex(index, _vertices.Count);
-        var v = _vertices[index]; v.StartWidth = startWidth; _vertices[index] = v;
-    }
-
-    public void SetEndWidthAt(int index, double endWidth)
-    {
-        AssertWriteEnabled(); CheckIndex(index, _vertices.Count);
-        var v = _vertices[index]; v.EndWidth = endWidth; _vertices[index] = v;
-    }
-
     private int SegmentCount => _vertices.Count < 2 ? 0 : _closed ? _vertices.Count : _vertices.Count - 1;
 
     public SegmentType GetSegmentType(int index)
@@ -126,13 +93,6 @@ public class Polyline : Curve
         return CurveSegment.Bulged(GeoUtil.ToWorld(a.Point, _elevation, _normal), GeoUtil.ToWorld(b.Point, _elevation, _normal), a.Bulge, _normal, index, index + 1);
     }
 
-    public LineSegment3d GetLineSegmentAt(int index)
-    {
-        if (GetSegmentType(index) is not (SegmentType.Line or SegmentType.Coincident)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Not a line segment.");
-        var s = Segment(index);
-        return new LineSegment3d(s.P0, s.P1);
-    }
-
     public LineSegment2d GetLineSegment2dAt(int index)
     {
         if (GetSegmentType(index) is not (SegmentType.Line or SegmentType.Coincident)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Not a line segment.");
@@ -144,13 +104,6 @@ public class Polyline : Curve
         if (GetSegmentType(index) != SegmentType.Arc) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Not an arc segment.");
         var s = Segment(index);
         return (CircularArc3d)ToGe(s);
-    }
-
-    public CircularArc2d GetArcSegment2dAt(int index)
-    {
-        if (GetSegmentType(index) != SegmentType.Arc) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Not an arc segment.");
-        var a = _vertices[index]; var b = _vertices[(index + 1) % _vertices.Count];
-        return new CircularArc2d(a.Point, b.Point, a.Bulge, false);
     }
 
     internal override IReadOnlyList<CurveSegment> GetSegments()

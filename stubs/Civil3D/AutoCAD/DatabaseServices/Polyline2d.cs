@@ -14,8 +14,6 @@ public class Polyline2d : Curve, IEnumerable
     private Vector3d _normal = Vector3d.ZAxis;
     private Poly2dType _polyType;
 
-    public Polyline2d() { }
-
     public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double startWidth, double endWidth, DoubleCollection? bulges)
     {
         _polyType = type; _elevation = elevation; _closed = closed;
@@ -29,12 +27,7 @@ public class Polyline2d : Curve, IEnumerable
 
     public new bool Closed { get => _closed; set { AssertWriteEnabled(); _closed = value; } }
     protected internal override bool IsClosedCurve => _closed;
-    public double Elevation { get => _elevation; set { AssertWriteEnabled(); _elevation = value; } }
     public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value.GetNormal(); } }
-    public Poly2dType PolyType { get => _polyType; set { AssertWriteEnabled(); _polyType = value; } }
-    public double Length => CurveLength;
-
-    public ObjectId AppendVertex(Vertex2d vertexToAppend) => OwnedVertices.Append(this, _vertices, vertexToAppend);
 
     public IEnumerator GetEnumerator() => OwnedVertices.Ids(_vertices).GetEnumerator();
 

@@ -12,8 +12,6 @@ public class Polyline3d : Curve, IEnumerable
     private bool _closed;
     private Poly3dType _polyType;
 
-    public Polyline3d() { }
-
     public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
     {
         _polyType = type; _closed = closed;
@@ -22,7 +20,6 @@ public class Polyline3d : Curve, IEnumerable
 
     public new bool Closed { get => _closed; set { AssertWriteEnabled(); _closed = value; } }
     protected internal override bool IsClosedCurve => _closed;
-    public Poly3dType PolyType { get => _polyType; set { AssertWriteEnabled(); _polyType = value; } }
     public double Length => CurveLength;
 
     public ObjectId AppendVertex(PolylineVertex3d vertexToAppend) => OwnedVertices.Append(this, _vertices, vertexToAppend);

@@ -8,7 +8,6 @@ public sealed class ResultBuffer : DisposableWrapper, IEnumerable
 {
     private readonly List<TypedValue> _values;
 
-    public ResultBuffer() => _values = new List<TypedValue>();
     public ResultBuffer(params TypedValue[] values) => _values = new List<TypedValue>(values ?? Array.Empty<TypedValue>());
 
     public void Add(TypedValue value) => _values.Add(value);
@@ -21,7 +20,6 @@ public sealed class ResultBuffer : DisposableWrapper, IEnumerable
 /// <summary>A DXF group code and its value.</summary>
 public readonly struct TypedValue : IEquatable<TypedValue>
 {
-    public TypedValue(int typeCode) : this(typeCode, null) { }
     public TypedValue(int typeCode, object? value) { TypeCode = (short)typeCode; Value = value; }
 
     public short TypeCode { get; }
@@ -30,7 +28,5 @@ public readonly struct TypedValue : IEquatable<TypedValue>
     public bool Equals(TypedValue other) => TypeCode == other.TypeCode && Equals(Value, other.Value);
     public override bool Equals(object? obj) => obj is TypedValue t && Equals(t);
     public override int GetHashCode() => HashCode.Combine(TypeCode, Value);
-    public static bool operator ==(TypedValue a, TypedValue b) => a.Equals(b);
-    public static bool operator !=(TypedValue a, TypedValue b) => !a.Equals(b);
     public override string ToString() => $"({TypeCode},{Value})";
 }

@@ -35,7 +35,6 @@ public abstract class SymbolTable : DBObject, IEnumerable
     }
 
     public bool Has(string key) => Find(key) is not null;
-    public bool Has(ObjectId id) => Records.Any(r => r.ObjectId == id);
 
     public ObjectId this[string key] => Find(key)?.ObjectId ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"'{key}' not found.");
 
@@ -61,10 +60,6 @@ public abstract class SymbolTableRecord : DBObject
             _name = value;
         }
     }
-
-    /// <summary>True for records that come from an attached reference drawing (never, in the stand-in).</summary>
-    public bool IsDependent => false;
-    public bool IsResolved => true;
 }
 
 public sealed class BlockTable : SymbolTable

@@ -19,7 +19,6 @@ public class Transaction : RXObject
 
     internal Transaction(TransactionManager manager) => _manager = manager;
 
-    public TransactionManager TransactionManager => _manager;
     internal bool IsActive { get; private set; } = true;
     internal int OpenedCount => _opened.Count;
 
@@ -210,14 +209,6 @@ public class TransactionManager : RXObject
         _openClose.Add(tr);
         return tr;
     }
-
-    public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-    public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-    public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) =>
-        (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-
-    public void AddNewlyCreatedDBObject(DBObject obj, bool add) =>
-        (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).AddNewlyCreatedDBObject(obj, add);
 
     /// <summary>Graphics are not drawn by the stand-in; these only keep the call sites working.</summary>
     public void QueueForGraphicsFlush() { }

@@ -8,7 +8,6 @@ public abstract class Vertex : Entity
 {
     private Point3d _position;
 
-    protected Vertex() { }
     protected Vertex(Point3d position) => _position = position;
 
     public Point3d Position { get => _position; set { AssertWriteEnabled(); _position = value; } }
@@ -19,7 +18,6 @@ public abstract class Vertex : Entity
 /// <summary>A vertex of a <see cref="Polyline3d"/> (world coordinates).</summary>
 public class PolylineVertex3d : Vertex
 {
-    public PolylineVertex3d() { }
     public PolylineVertex3d(Point3d point) : base(point) { }
 }
 
@@ -28,15 +26,12 @@ public class Vertex2d : Vertex
 {
     private double _bulge, _startWidth, _endWidth;
 
-    public Vertex2d() { }
     public Vertex2d(Point3d point, double bulge, double startWidth, double endWidth, double tangent) : base(point)
     {
         _bulge = bulge; _startWidth = startWidth; _endWidth = endWidth;
     }
 
     public double Bulge { get => _bulge; set { AssertWriteEnabled(); _bulge = value; } }
-    public double StartWidth { get => _startWidth; set { AssertWriteEnabled(); _startWidth = value; } }
-    public double EndWidth { get => _endWidth; set { AssertWriteEnabled(); _endWidth = value; } }
 
     internal void SetBulgeInternal(double bulge) => _bulge = bulge;
 }

@@ -28,8 +28,6 @@ public class Editor
 
     public void WriteMessage(string message) => Console.Write(message.Replace("\n", Environment.NewLine));
 
-    public void WriteMessage(string format, params object[] args) => WriteMessage(string.Format(format, args));
-
     public void Regen()
     {
     }
@@ -57,8 +55,6 @@ public class Editor
     };
 
     public void SetImpliedSelection(ObjectId[] selectedObjects) => _impliedSelection = selectedObjects ?? Array.Empty<ObjectId>();
-
-    public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
 
     public PromptResult GetString(PromptStringOptions options)
     {
@@ -137,8 +133,6 @@ public class Editor
 
         return Result(selected);
     }
-
-    public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
 
     public PromptSelectionResult SelectAll(SelectionFilter? filter) => Result(Filter(ModelSpaceIds(), filter).ToList());
 

@@ -6,11 +6,9 @@ namespace Autodesk.AutoCAD.EditorInput;
 
 public enum PromptStatus
 {
-    None = 5000,
     OK = 5100,
     Error = -5001,
-    Cancel = -5002,
-    Keyword = -5005
+    Cancel = -5002
 }
 
 public class PromptResult
@@ -43,10 +41,6 @@ public class PromptOpenFileOptions
     public string? Filter { get; set; }
 
     public string? InitialDirectory { get; set; }
-
-    public string? InitialFileName { get; set; }
-
-    public bool PreferCommandLine { get; set; }
 }
 
 public class PromptFileNameResult : PromptResult
@@ -99,10 +93,6 @@ public class SelectionSet : IEnumerable<SelectedObject>, IDisposable
     private readonly List<SelectedObject> _objects;
 
     internal SelectionSet(IEnumerable<ObjectId> ids) => _objects = ids.Select(id => new SelectedObject(id)).ToList();
-
-    public int Count => _objects.Count;
-
-    public SelectedObject this[int index] => _objects[index];
 
     public ObjectId[] GetObjectIds() => _objects.Select(o => o.ObjectId).ToArray();
 

@@ -15,8 +15,6 @@ public class SelectionFilter
 
     public SelectionFilter(TypedValue[] value) => _values = value ?? Array.Empty<TypedValue>();
 
-    public TypedValue[] GetFilter() => _values;
-
     internal bool Matches(Entity entity)
     {
         var position = 0;

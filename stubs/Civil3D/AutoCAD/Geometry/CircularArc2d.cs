@@ -7,26 +7,6 @@ namespace Autodesk.AutoCAD.Geometry;
 /// </summary>
 public sealed class CircularArc2d : Curve2d
 {
-    /// <summary>A full counter-clockwise circle starting on +X.</summary>
-    public CircularArc2d(Point2d center, double radius)
-        : this(center, radius, 0.0, 2.0 * Math.PI, Vector2d.XAxis, false)
-    {
-    }
-
-    public CircularArc2d(Point2d center, double radius, double startAngle, double endAngle, Vector2d referenceVector, bool isClockWise)
-    {
-        if (radius <= 0.0)
-            throw new ArgumentOutOfRangeException(nameof(radius), "An arc needs a positive radius.");
-        if (referenceVector.Length <= Tolerance.Global.EqualVector)
-            throw new ArgumentException("An arc needs a non-zero reference vector.", nameof(referenceVector));
-        Center = center;
-        Radius = radius;
-        ReferenceVector = referenceVector.GetNormal();
-        IsClockWise = isClockWise;
-        StartAngle = startAngle;
-        EndAngle = endAngle >= startAngle ? endAngle : endAngle + 2.0 * Math.PI * Math.Ceiling((startAngle - endAngle) / (2.0 * Math.PI));
-    }
-
     /// <summary>
     /// The arc from <paramref name="startPoint"/> to <paramref name="endPoint"/>. A negative
     /// <paramref name="bulge"/> makes it clockwise. When <paramref name="bulgeFlag"/> is false the bulge
@@ -68,8 +48,6 @@ public sealed class CircularArc2d : Curve2d
     public override Point2d StartPoint => EvaluatePoint(StartAngle);
     public override Point2d EndPoint => EvaluatePoint(EndAngle);
 
-    public override Interval GetInterval() => new Interval(StartAngle, EndAngle, Tolerance.Global.EqualVector);
-
     public override Point2d EvaluatePoint(double parameter)
         => Center + ReferenceVector.RotateBy(IsClockWise ? -parameter : parameter) * Radius;
 
@@ -80,9 +58,6 @@ public sealed class CircularArc2d : Curve2d
         if (a <= EndAngle) return a;
         return point.GetDistanceTo(StartPoint) <= point.GetDistanceTo(EndPoint) ? StartAngle : EndAngle;
     }
-
-    public override double GetLength(double fromParameter, double toParameter, double tolerance = 0.0)
-        => Math.Abs(toParameter - fromParameter) * Radius;
 
     /// <summary>True when the direction from the center to <paramref name="point"/> falls within the arc's sweep (with <paramref name="tolerance"/> of arc length at the ends).</summary>
     internal bool IsOnSweep(Point2d point, double tolerance)

@@ -9,12 +9,6 @@ public sealed class CircularArc3d : Curve3d
 {
     private readonly Vector3d _yAxis;
 
-    /// <summary>A full circle; the reference vector follows the arbitrary-axis rule.</summary>
-    public CircularArc3d(Point3d center, Vector3d normal, double radius)
-        : this(center, normal, ArbitraryX(normal), radius, 0.0, 2.0 * Math.PI)
-    {
-    }
-
     public CircularArc3d(Point3d center, Vector3d normal, Vector3d referenceVector, double radius, double startAngle, double endAngle)
     {
         if (normal.Length <= Tolerance.Global.EqualVector)
@@ -32,28 +26,6 @@ public sealed class CircularArc3d : Curve3d
         Radius = radius;
         StartAngle = startAngle;
         EndAngle = endAngle >= startAngle ? endAngle : endAngle + 2.0 * Math.PI * Math.Ceiling((startAngle - endAngle) / (2.0 * Math.PI));
-    }
-
-    /// <summary>The arc from <paramref name="startPoint"/> through <paramref name="pointOnArc"/> to <paramref name="endPoint"/>.</summary>
-    public CircularArc3d(Point3d startPoint, Point3d pointOnArc, Point3d endPoint)
-    {
-        Vector3d u = pointOnArc - startPoint, v = endPoint - startPoint;
-        Vector3d w = u.CrossProduct(v);
-        if (w.Length <= Tolerance.Global.EqualPoint * Math.Max(1.0, u.Length + v.Length))
-            throw new ArgumentException("The three points are collinear or coincident.");
-        // Center = start + a·u + b·v with (a·u + b·v)·u = |u|²/2 and (a·u + b·v)·v = |v|²/2.
-        double uu = u.DotProduct(u), uv = u.DotProduct(v), vv = v.DotProduct(v);
-        double det = uu * vv - uv * uv;
-        double a = (0.5 * uu * vv - 0.5 * vv * uv) / det;
-        double b = (0.5 * vv * uu - 0.5 * uu * uv) / det;
-        Center = startPoint + u * a + v * b;
-        Normal = w.GetNormal();
-        Vector3d toStart = startPoint - Center;
-        Radius = toStart.Length;
-        ReferenceVector = toStart.GetNormal();
-        _yAxis = Normal.CrossProduct(ReferenceVector);
-        StartAngle = 0.0;
-        EndAngle = ReferenceVector.GetAngleTo(endPoint - Center, Normal);
     }
 
     public Point3d Center { get; }
@@ -80,9 +52,6 @@ public sealed class CircularArc3d : Curve3d
         if (a <= EndAngle) return a;
         return point.DistanceTo(EvaluatePoint(StartAngle)) <= point.DistanceTo(EvaluatePoint(EndAngle)) ? StartAngle : EndAngle;
     }
-
-    public override double GetLength(double fromParameter, double toParameter, double tolerance = 0.0)
-        => Math.Abs(toParameter - fromParameter) * Radius;
 
     private static Vector3d ArbitraryX(Vector3d normal)
     {

@@ -58,21 +58,6 @@ public sealed class CompositeCurve3d : Curve3d
         return best;
     }
 
-    public override double GetLength(double fromParameter, double toParameter, double tolerance = 0.0)
-    {
-        double lo = Math.Min(fromParameter, toParameter), hi = Math.Max(fromParameter, toParameter);
-        double length = 0.0;
-        for (int i = 0; i < _curves.Length; i++)
-        {
-            using var interval = _curves[i].GetInterval();
-            double pieceLo = _offsets[i], pieceHi = _offsets[i] + interval.Length;
-            double a = Math.Max(lo, pieceLo), b = Math.Min(hi, pieceHi);
-            if (b > a)
-                length += _curves[i].GetLength(interval.LowerBound + (a - pieceLo), interval.LowerBound + (b - pieceLo), tolerance);
-        }
-        return length;
-    }
-
     private int PieceAt(double parameter)
     {
         for (int i = _curves.Length - 1; i > 0; i--)

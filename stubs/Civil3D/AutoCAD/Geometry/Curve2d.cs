@@ -7,17 +7,11 @@ public abstract class Curve2d : Entity2d
     public abstract Point2d StartPoint { get; }
     public abstract Point2d EndPoint { get; }
 
-    /// <summary>The parameter range of the curve.</summary>
-    public abstract Interval GetInterval();
-
     /// <summary>The point at <paramref name="parameter"/>.</summary>
     public abstract Point2d EvaluatePoint(double parameter);
 
     /// <summary>The parameter of the curve point closest to <paramref name="point"/>.</summary>
     public abstract double GetParameterOf(Point2d point);
-
-    /// <summary>Arc length between two parameters (order does not matter).</summary>
-    public abstract double GetLength(double fromParameter, double toParameter, double tolerance = 0.0);
 
     /// <summary>Shortest distance from <paramref name="point"/> to the curve (its ends included).</summary>
     public double GetDistanceTo(Point2d point) => point.GetDistanceTo(EvaluatePoint(GetParameterOf(point)));

@@ -13,9 +13,6 @@ public abstract class Curve3d : Entity3d
     /// <summary>The parameter of the curve point closest to <paramref name="point"/>.</summary>
     public abstract double GetParameterOf(Point3d point);
 
-    /// <summary>Arc length between two parameters (order does not matter).</summary>
-    public abstract double GetLength(double fromParameter, double toParameter, double tolerance = 0.0);
-
     public virtual Point3d StartPoint
     {
         get
@@ -36,7 +33,4 @@ public abstract class Curve3d : Entity3d
 
     /// <summary>The closest point on the curve (its ends included) to <paramref name="point"/>.</summary>
     public PointOnCurve3d GetClosestPointTo(Point3d point) => new PointOnCurve3d(this, GetParameterOf(point));
-
-    /// <summary>Shortest distance from <paramref name="point"/> to the curve.</summary>
-    public double GetDistanceTo(Point3d point) => point.DistanceTo(EvaluatePoint(GetParameterOf(point)));
 }

@@ -9,7 +9,6 @@ public sealed class DoubleCollection : IEnumerable, IDisposable
     private readonly List<double> _items;
 
     public DoubleCollection() => _items = new List<double>();
-    public DoubleCollection(double[] values) => _items = new List<double>(values);
 
     public int Count => _items.Count;
     public bool IsDisposed { get; private set; }
@@ -26,8 +25,6 @@ public sealed class DoubleCollection : IEnumerable, IDisposable
         _items.Add(value);
         return _items.Count - 1;
     }
-
-    public void Clear() => _items.Clear();
 
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 

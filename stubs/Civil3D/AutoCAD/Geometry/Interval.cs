@@ -17,8 +17,5 @@ public sealed class Interval : IDisposable
     public double Length => UpperBound - LowerBound;
     public bool IsDisposed { get; private set; }
 
-    /// <summary>True when <paramref name="value"/> lies in the range, widened by Tolerance.</summary>
-    public bool Contains(double value) => value >= LowerBound - Tolerance && value <= UpperBound + Tolerance;
-
     public void Dispose() => IsDisposed = true;
 }

@@ -16,9 +16,7 @@ public sealed class LineSegment2d : LinearEntity2d
     public override Point2d StartPoint => _start;
     public override Point2d EndPoint => _end;
     public double Length => _start.GetDistanceTo(_end);
-    public Point2d MidPoint => _start + (_end - _start) * 0.5;
 
-    public override Interval GetInterval() => new Interval(0.0, 1.0, Tolerance.Global.EqualPoint);
     public override Point2d EvaluatePoint(double parameter) => _start + (_end - _start) * parameter;
 
     public override double GetParameterOf(Point2d point)
@@ -28,7 +26,4 @@ public sealed class LineSegment2d : LinearEntity2d
         if (lenSq == 0.0) return 0.0;
         return Math.Clamp((point - _start).DotProduct(d) / lenSq, 0.0, 1.0);
     }
-
-    public override double GetLength(double fromParameter, double toParameter, double tolerance = 0.0)
-        => Math.Abs(toParameter - fromParameter) * Length;
 }

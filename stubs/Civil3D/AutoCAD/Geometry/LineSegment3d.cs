@@ -15,11 +15,6 @@ public sealed class LineSegment3d : Curve3d
 
     public override Point3d StartPoint => _start;
     public override Point3d EndPoint => _end;
-    public double Length => _start.DistanceTo(_end);
-    public Point3d MidPoint => _start + (_end - _start) * 0.5;
-
-    /// <summary>Unit vector from start to end.</summary>
-    public Vector3d Direction => (_end - _start).GetNormal();
 
     public override Interval GetInterval() => new Interval(0.0, 1.0, Tolerance.Global.EqualPoint);
     public override Point3d EvaluatePoint(double parameter) => _start + (_end - _start) * parameter;
@@ -31,7 +26,4 @@ public sealed class LineSegment3d : Curve3d
         if (lenSq == 0.0) return 0.0;
         return Math.Clamp((point - _start).DotProduct(d) / lenSq, 0.0, 1.0);
     }
-
-    public override double GetLength(double fromParameter, double toParameter, double tolerance = 0.0)
-        => Math.Abs(toParameter - fromParameter) * Length;
 }

@@ -4,12 +4,6 @@ namespace Autodesk.AutoCAD.Geometry;
 /// <summary>A straight 2D curve between <see cref="Curve2d.StartPoint"/> and <see cref="Curve2d.EndPoint"/>.</summary>
 public abstract class LinearEntity2d : Curve2d
 {
-    /// <summary>Unit vector from start to end.</summary>
-    public Vector2d Direction => (EndPoint - StartPoint).GetNormal();
-
-    /// <summary>The shared part of two collinear pieces, or null when they are not collinear or share no length.</summary>
-    public LinearEntity2d? Overlap(LinearEntity2d line) => Overlap(line, Tolerance.Global);
-
     /// <summary>
     /// The shared part of two pieces that are parallel within <c>tolerance.EqualVector</c> (sine of the
     /// angle between them) and on the same line within <c>tolerance.EqualPoint</c>; null when they share

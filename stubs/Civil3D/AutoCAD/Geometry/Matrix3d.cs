@@ -79,42 +79,8 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
         });
     }
 
-    /// <summary>Maps a plane's own coordinates to world coordinates: the plane's X and Y axes come from the arbitrary-axis rule applied to <paramref name="normal"/>; the origin stays at the world origin.</summary>
-    public static Matrix3d PlaneToWorld(Vector3d normal) => FromAxes(Point3d.Origin, normal);
-
-    /// <summary>Maps a plane's own coordinates to world coordinates, with the plane's origin at its PointOnPlane.</summary>
-    public static Matrix3d PlaneToWorld(Plane plane) => FromAxes(plane.PointOnPlane, plane.Normal);
-
-    /// <summary>The inverse of <see cref="PlaneToWorld(Vector3d)"/>.</summary>
-    public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
-
-    /// <summary>The inverse of <see cref="PlaneToWorld(Plane)"/>.</summary>
-    public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
-
-    private static Matrix3d FromAxes(Point3d origin, Vector3d normal)
-    {
-        Vector3d n = normal.GetNormal();
-        Plane.ArbitraryAxes(n, out Vector3d ax, out Vector3d ay);
-        return new Matrix3d(new double[]
-        {
-            ax.X, ay.X, n.X, origin.X,
-            ax.Y, ay.Y, n.Y, origin.Y,
-            ax.Z, ay.Z, n.Z, origin.Z,
-            0, 0, 0, 1,
-        });
-    }
-
-    /// <summary>The frame this matrix maps the world frame to: the image of the origin and of the unit axes.</summary>
-    public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(
-        new Point3d(this[0, 3], this[1, 3], this[2, 3]),
-        new Vector3d(this[0, 0], this[1, 0], this[2, 0]),
-        new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
-
     /// <summary>Returns <paramref name="leftSide"/> * this (this transform applied first).</summary>
     public Matrix3d PreMultiplyBy(Matrix3d leftSide) => leftSide * this;
-
-    /// <summary>Returns this * <paramref name="rightSide"/> (<paramref name="rightSide"/> applied first).</summary>
-    public Matrix3d PostMultiplyBy(Matrix3d rightSide) => this * rightSide;
 
     /// <summary>The inverse matrix; throws <see cref="InvalidOperationException"/> when the matrix is singular.</summary>
     public Matrix3d Inverse()
@@ -159,15 +125,6 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
 
     /// <summary>The 16 values in row-major order.</summary>
     public double[] ToArray() => _m == null ? new double[16] : (double[])_m.Clone();
-
-    public bool IsEqualTo(Matrix3d matrix) => IsEqualTo(matrix, Tolerance.Global);
-    public bool IsEqualTo(Matrix3d matrix, Tolerance tolerance)
-    {
-        for (int r = 0; r < 4; r++)
-            for (int c = 0; c < 4; c++)
-                if (Math.Abs(this[r, c] - matrix[r, c]) > tolerance.EqualVector) return false;
-        return true;
-    }
 
     internal Point3d Apply(Point3d p)
     {

@@ -4,10 +4,6 @@ namespace Autodesk.AutoCAD.Geometry;
 /// <summary>An infinite plane. The parameterless constructor gives the world XY plane.</summary>
 public sealed class Plane : Entity3d
 {
-    public Plane() : this(Point3d.Origin, Vector3d.ZAxis)
-    {
-    }
-
     public Plane(Point3d origin, Vector3d normal)
     {
         if (normal.Length <= Tolerance.Global.EqualVector)
@@ -21,9 +17,6 @@ public sealed class Plane : Entity3d
 
     /// <summary>The point the plane was built through (its origin).</summary>
     public Point3d PointOnPlane { get; }
-
-    /// <summary>Unsigned distance from <paramref name="point"/> to the plane.</summary>
-    public double DistanceTo(Point3d point) => Math.Abs((point - PointOnPlane).DotProduct(Normal));
 
     /// <summary>In-plane X and Y axes for a unit normal, by the arbitrary-axis rule (world Y × N when N is near world Z, else world Z × N).</summary>
     internal static void ArbitraryAxes(Vector3d unitNormal, out Vector3d xAxis, out Vector3d yAxis)

@@ -13,13 +13,7 @@ public readonly struct Point2d : IEquatable<Point2d>
     public double X { get; }
     public double Y { get; }
 
-    public static Point2d Origin => new Point2d(0.0, 0.0);
-
     public double GetDistanceTo(Point2d point) => Math.Sqrt((point.X - X) * (point.X - X) + (point.Y - Y) * (point.Y - Y));
-    public Vector2d GetVectorTo(Point2d point) => new Vector2d(point.X - X, point.Y - Y);
-    public Vector2d GetAsVector() => new Vector2d(X, Y);
-    public Point2d Add(Vector2d vector) => this + vector;
-    public Point2d Subtract(Vector2d vector) => this - vector;
 
     public bool IsEqualTo(Point2d point) => IsEqualTo(point, Tolerance.Global);
     public bool IsEqualTo(Point2d point, Tolerance tolerance) => GetDistanceTo(point) <= tolerance.EqualPoint;
@@ -27,9 +21,6 @@ public readonly struct Point2d : IEquatable<Point2d>
     public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
     public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
     public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
-    public static Point2d operator *(Point2d p, double factor) => new Point2d(p.X * factor, p.Y * factor);
-    public static Point2d operator *(double factor, Point2d p) => p * factor;
-    public static Point2d operator /(Point2d p, double divisor) => new Point2d(p.X / divisor, p.Y / divisor);
     public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(Point2d a, Point2d b) => !(a == b);
 

@@ -24,30 +24,13 @@ public readonly struct Point3d : IEquatable<Point3d>
     }
 
     public Vector3d GetVectorTo(Point3d point) => new Vector3d(point.X - X, point.Y - Y, point.Z - Z);
-    public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-    public Point3d Add(Vector3d vector) => this + vector;
-    public Point3d Subtract(Vector3d vector) => this - vector;
 
     /// <summary>This point mapped through <paramref name="transform"/> (translation included).</summary>
     public Point3d TransformBy(Matrix3d transform) => transform * this;
 
-    /// <summary>The foot of the perpendicular from this point onto <paramref name="plane"/>.</summary>
-    public Point3d OrthoProject(Plane plane)
-    {
-        Vector3d n = plane.Normal;
-        double d = (this - plane.PointOnPlane).DotProduct(n);
-        return this - n * d;
-    }
-
-    public bool IsEqualTo(Point3d point) => IsEqualTo(point, Tolerance.Global);
-    public bool IsEqualTo(Point3d point, Tolerance tolerance) => DistanceTo(point) <= tolerance.EqualPoint;
-
     public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
     public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
-    public static Point3d operator *(Point3d p, double factor) => new Point3d(p.X * factor, p.Y * factor, p.Z * factor);
-    public static Point3d operator *(double factor, Point3d p) => p * factor;
-    public static Point3d operator /(Point3d p, double divisor) => new Point3d(p.X / divisor, p.Y / divisor, p.Z / divisor);
     public static Point3d operator *(Matrix3d transform, Point3d p) => transform.Apply(p);
     public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(Point3d a, Point3d b) => !(a == b);

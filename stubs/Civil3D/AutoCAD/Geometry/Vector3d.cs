@@ -37,10 +37,6 @@ public readonly struct Vector3d : IEquatable<Vector3d>
         X * vector.Y - Y * vector.X);
 
     public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
-    public Vector3d Add(Vector3d vector) => this + vector;
-    public Vector3d Subtract(Vector3d vector) => this - vector;
-    public Vector3d MultiplyBy(double factor) => this * factor;
-    public Vector3d DivideBy(double divisor) => this / divisor;
 
     /// <summary>Unsigned angle to <paramref name="vector"/>, in [0, π].</summary>
     public double GetAngleTo(Vector3d vector)
@@ -59,32 +55,13 @@ public readonly struct Vector3d : IEquatable<Vector3d>
         return angle;
     }
 
-    /// <summary>This vector rotated by <paramref name="angle"/> radians about <paramref name="axis"/> (right-hand rule).</summary>
-    public Vector3d RotateBy(double angle, Vector3d axis)
-    {
-        Vector3d k = axis.GetNormal();
-        double c = Math.Cos(angle), s = Math.Sin(angle);
-        return this * c + k.CrossProduct(this) * s + k * (k.DotProduct(this) * (1.0 - c));
-    }
-
     /// <summary>This vector mapped through the linear part of <paramref name="transform"/> (translation ignored).</summary>
     public Vector3d TransformBy(Matrix3d transform) => transform * this;
-
-    public bool IsParallelTo(Vector3d vector) => IsParallelTo(vector, Tolerance.Global);
-    public bool IsParallelTo(Vector3d vector, Tolerance tolerance)
-    {
-        Vector3d a = GetNormal(), b = vector.GetNormal();
-        return a.CrossProduct(b).Length <= tolerance.EqualVector;
-    }
-
-    public bool IsEqualTo(Vector3d vector) => IsEqualTo(vector, Tolerance.Global);
-    public bool IsEqualTo(Vector3d vector, Tolerance tolerance) => (this - vector).Length <= tolerance.EqualVector;
 
     public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
     public static Vector3d operator *(Vector3d v, double factor) => new Vector3d(v.X * factor, v.Y * factor, v.Z * factor);
-    public static Vector3d operator *(double factor, Vector3d v) => v * factor;
     public static Vector3d operator /(Vector3d v, double divisor) => new Vector3d(v.X / divisor, v.Y / divisor, v.Z / divisor);
     public static Vector3d operator *(Matrix3d transform, Vector3d v) => transform.Apply(v);
     public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;

@@ -5,12 +5,6 @@ namespace Autodesk.AutoCAD.Runtime;
 public enum CommandFlags
 {
     Modal = 0,
-    Transparent = 1,
-    UsePickSet = 2,
-    Redraw = 4,
-    NoPaperSpace = 64,
-    NoTileMode = 32,
-    Session = 0x200000,
 }
 
 /// <summary>Marks a method as the command <see cref="GlobalName"/>.</summary>

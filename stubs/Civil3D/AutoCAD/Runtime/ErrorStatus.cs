@@ -4,20 +4,16 @@ namespace Autodesk.AutoCAD.Runtime;
 /// <summary>Error codes raised by the stand-in (a subset of the host's).</summary>
 public enum ErrorStatus
 {
-    OK = 0,
     NotApplicable,
     InvalidInput,
     KeyNotFound,
     KeywordNotFound,
-    DuplicateKey,
     DuplicateRecordName,
     AlreadyInDb,
-    NotInDatabase,
     NoDatabase,
     WrongDatabase,
     NullObjectId,
     WasErased,
-    WasOpenForWrite,
     NotOpenForRead,
     NotOpenForWrite,
     NotTopTransaction,
@@ -25,8 +21,5 @@ public enum ErrorStatus
     RegappIdNotFound,
     OnLockedLayer,
     InvalidIndex,
-    FileNotFound,
-    InvalidDwgVersion,
     DegenerateGeometry,
-    NotImplementedYet,
 }

@@ -4,7 +4,6 @@ namespace Autodesk.AutoCAD.Runtime;
 /// <summary>An error raised by the host API; <see cref="ErrorStatus"/> tells which.</summary>
 public class Exception : System.Exception
 {
-    public Exception() : this(ErrorStatus.NotApplicable) { }
     public Exception(ErrorStatus errorStatus) : base(errorStatus.ToString()) => ErrorStatus = errorStatus;
     public Exception(ErrorStatus errorStatus, string message) : base(message) => ErrorStatus = errorStatus;
 

@@ -58,7 +58,6 @@ public sealed class RXClass
     public Type Type { get; }
     public string Name { get; }
     public string DxfName { get; }
-    public RXClass? MyParent => Type.BaseType is { } b && b != typeof(object) ? Of(b) : null;
 
     public bool IsDerivedFrom(RXClass other) => other != null && (other.Type == Type || Type.IsSubclassOf(other.Type));
 

@@ -11,11 +11,6 @@ public class PaletteSet : Window
 {
     private readonly List<Palette> _palettes = new();
 
-    public PaletteSet(string name)
-        : this(name, Guid.Empty)
-    {
-    }
-
     public PaletteSet(string name, Guid toolId)
     {
         Name = name;
@@ -38,12 +33,8 @@ public class PaletteSet : Window
     /// <summary>Raised by the host when the palette set is shown or hidden; nothing raises it here.</summary>
     public event PaletteSetStateEventHandler? StateChanged;
 
-    public int Count => _palettes.Count;
-
     /// <summary>Stand-in only: the index of the active tab, -1 when there is none.</summary>
     public int ActiveIndex { get; private set; } = -1;
-
-    public Palette this[int index] => _palettes[index];
 
     /// <summary>
     /// Adds a tab showing a WPF element and returns it.
@@ -85,14 +76,6 @@ public class PaletteSet : Window
 
         return true;
     }
-
-    public void Dispose()
-    {
-        _palettes.Clear();
-        ActiveIndex = -1;
-        Visible = false;
-        IsDisposed = true;
-    }
 }
 
 /// <summary>
@@ -100,17 +83,11 @@ public class PaletteSet : Window
 /// </summary>
 public enum StateEventIndex
 {
-    Hide,
-    Show
+    Hide
 }
 
 public class PaletteSetStateEventArgs : EventArgs
 {
-    public PaletteSetStateEventArgs(StateEventIndex newState)
-    {
-        NewState = newState;
-    }
-
     public StateEventIndex NewState { get; }
 }
 

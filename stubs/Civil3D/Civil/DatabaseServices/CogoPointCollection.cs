@@ -12,8 +12,6 @@ public sealed class CogoPointCollection : IEnumerable<ObjectId>
 
     internal CogoPointCollection(Database database) => _database = database;
 
-    public int Count => CivilDrawing.ObjectsOf<CogoPoint>(_database).Count();
-
     /// <summary>Adds a point at the location with the description; the point number is the next free one either way.</summary>
     public ObjectId Add(Point3d location, string description, bool useNextPointNumber)
     {

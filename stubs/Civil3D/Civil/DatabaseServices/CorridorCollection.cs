@@ -11,8 +11,6 @@ public sealed class CorridorCollection : IEnumerable<ObjectId>
 
     internal CorridorCollection(Database database) => _database = database;
 
-    public int Count => CivilDrawing.ObjectsOf<Corridor>(_database).Count();
-
     /// <summary>Adds an empty corridor of that name to model space. Returns its id.</summary>
     public ObjectId Add(string corridorName)
     {

@@ -9,8 +9,6 @@ public sealed class FeatureLineCollection : IEnumerable<CorridorFeatureLine>
 
     internal FeatureLineCollection(IReadOnlyList<CorridorFeatureLine> featureLines) => _featureLines = featureLines;
 
-    public int Count => _featureLines.Count;
-
     public IEnumerator<CorridorFeatureLine> GetEnumerator() => _featureLines.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

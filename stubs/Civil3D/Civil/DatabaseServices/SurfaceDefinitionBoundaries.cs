@@ -8,8 +8,6 @@ public enum SurfaceBoundaryType
 {
     Outer,
     Hide,
-    Show,
-    DataClip,
 }
 
 /// <summary>Records boundaries on the surface; the stand-in keeps them but does not clip the triangulation.</summary>
@@ -18,8 +16,6 @@ public sealed class SurfaceDefinitionBoundaries
     private readonly TinSurface _surface;
 
     internal SurfaceDefinitionBoundaries(TinSurface surface) => _surface = surface;
-
-    public int Count => _surface.Boundaries.Count;
 
     public void AddBoundaries(Point3dCollection points, double midOrdinateDistance, SurfaceBoundaryType type, bool useNonDestructiveBreakline)
     {

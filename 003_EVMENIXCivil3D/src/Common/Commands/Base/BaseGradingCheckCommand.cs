@@ -67,19 +67,7 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
         /// </summary>
         public Action Check => RunCheck;
 
-        /// <summary>
-        /// The drawing the check is bound to by InitializeValues.
-        /// </summary>
-        public Document Document => _document;
-
-        public SiteManager SiteManager => _siteManager;
-
         public LabelManager LabelManager => _labelManager;
-
-        /// <summary>
-        /// The wrapped geometry of the last run, keyed by JSON layer name.
-        /// </summary>
-        public Dictionary<string, List<GeometryWrapperBase>> BlockLotObjectsDict => _blockLotObjectsDict;
 
         /// <summary>
         /// Binds the check to a document, reads the previous results and starts the layer

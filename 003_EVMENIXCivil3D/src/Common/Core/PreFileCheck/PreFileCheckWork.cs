@@ -74,12 +74,6 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
             _fileOperations = new GradingFeatureLineFilesOperations(document);
         }
 
-        /// <summary>The full result of the last successful <see cref="Run"/>; null before.</summary>
-        public PreFileCheckResult Result { get; private set; }
-
-        /// <summary>The summary recorded in the drawing's JSON by the last successful <see cref="Run"/>.</summary>
-        public PreFileCheckResultSummary Summary { get; private set; }
-
         /// <summary>
         /// Takes the layer choice the wizard saved: each JSON layer name with the drawing layers
         /// picked for it. Blank names are dropped and a role left empty is not checked.
@@ -248,8 +242,6 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
                     LastRuns[_document.Name ?? string.Empty] = (result, graphData);
                 }
 
-                Result = result;
-                Summary = summary;
                 _logger.LogOperation(
                     "PreFileCheckWork.Run.Complete",
                     "Pre file check complete",

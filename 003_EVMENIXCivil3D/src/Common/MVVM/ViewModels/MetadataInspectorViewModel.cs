@@ -11,12 +11,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
     /// </summary>
     public sealed class MetadataInspectorViewModel : ViewModelBase
     {
-        public MetadataInspectorViewModel(IEnumerable<OperationResult> processResults)
-        {
-            ProcessResults = new ObservableCollection<OperationResult>(processResults ?? Enumerable.Empty<OperationResult>());
-        }
-
-        public ObservableCollection<OperationResult> ProcessResults { get; }
+        public ObservableCollection<OperationResult> ProcessResults { get; } = new();
 
         /// <summary>
         /// A new list of the results as they are now.

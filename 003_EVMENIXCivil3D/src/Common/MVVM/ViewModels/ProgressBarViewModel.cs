@@ -6,23 +6,16 @@ namespace EVMENIX.Civil3D.MVVM.ViewModels
 {
     /// <summary>
     /// The progress page of a long-running object (ProcessingProgressBar): like ProgressViewModel
-    /// it hands the page the local WebSocket URL its progress arrives on, and it keeps the object
-    /// and the web view until <see cref="Cleanup"/>.
+    /// it hands the page the local WebSocket URL its progress arrives on, and it keeps the web view
+    /// until <see cref="Cleanup"/>.
     /// </summary>
     public class ProgressBarViewModel : ViewModelBase
     {
-        private ILongProcessingObject? _executingObject;
         private WebView2? _webView;
 
         public ProgressBarViewModel(ILongProcessingObject executingObject)
         {
-            _executingObject = executingObject;
         }
-
-        /// <summary>
-        /// The object whose progress the page shows; null after <see cref="Cleanup"/>.
-        /// </summary>
-        public ILongProcessingObject? ExecutingObject => _executingObject;
 
         /// <summary>
         /// Keeps the page's web view and gives the page the WebSocket URL once it can take host
@@ -38,12 +31,11 @@ namespace EVMENIX.Civil3D.MVVM.ViewModels
         }
 
         /// <summary>
-        /// Releases the web view and the object when the progress window closes.
+        /// Releases the web view when the progress window closes.
         /// </summary>
         public void Cleanup()
         {
             _webView = null;
-            _executingObject = null;
         }
 
         public override void Dispose()

@@ -11,8 +11,6 @@ public sealed class FeatureLineStyleCollection : IEnumerable<ObjectId>
 
     internal FeatureLineStyleCollection(Database database) => _database = database;
 
-    public int Count => Styles(_database, includeErased: true).Count();
-
     public bool Contains(string name) => !FindAny(_database, name).IsNull;
 
     /// <summary>The id of the style of that name; throws <see cref="ArgumentException"/> when there is none.</summary>

@@ -28,8 +28,6 @@ public sealed class NamedStyleCollection : IEnumerable<ObjectId>
         _kind = kind;
     }
 
-    public int Count => Styles().Count();
-
     public bool Contains(string name) => !Find(name).IsNull;
 
     /// <summary>The id of the style of that name; throws <see cref="ArgumentException"/> when there is none.</summary>
