@@ -14,7 +14,6 @@ public abstract class Entity : DBObject
     private string _linetype = "ByLayer";
     private LineWeight _lineWeight = LineWeight.ByLayer;
     private bool _visible = true;
-    private bool _highlighted;
 
     /// <summary>The layer name; setting it needs the layer to exist in the entity's (or the working) database.</summary>
     public string Layer
@@ -63,8 +62,9 @@ public abstract class Entity : DBObject
     /// <summary>The block table record that owns the entity.</summary>
     public ObjectId BlockId => OwnerIdInternal;
 
-    public void Highlight() => _highlighted = true;
-    public void Unhighlight() => _highlighted = false;
+    /// <summary>The host's screen: nothing is drawn here.</summary>
+    public void Highlight() { }
+    public void Unhighlight() { }
 
     /// <summary>Layer, colour, line type and weight from the current settings of the (working) database.</summary>
     public void SetDatabaseDefaults() => SetDatabaseDefaults(DatabaseInternal ?? HostApplicationServices.WorkingDatabase);
