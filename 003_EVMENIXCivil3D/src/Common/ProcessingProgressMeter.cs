@@ -415,7 +415,12 @@ namespace EVMENIX.Civil3D.Common
 
                 // Show the window
                 Show();
-                _logger.LogMessage("ProcessingProgressMeter.Start: Window shown, waiting for WebView navigation to complete");
+                _logger.LogMessage("ProcessingProgressMeter.Start: Window shown, executing operation");
+
+                // Callers read the work's results as soon as Start returns, so it runs here; the
+                // flag keeps a later progressUIReady from starting it a second time.
+                _isExecuting = true;
+                _executingObject.Execute();
             }
             catch (Exception ex)
             {
