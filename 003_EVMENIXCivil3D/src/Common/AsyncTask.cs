@@ -21,31 +21,38 @@ namespace EVMENIX.Civil3D.Common
         }
 
         /// <summary>
-        /// Runs the step in the host's application context. Inside that context it runs at once;
-        /// from a command it runs when the host returns to the application context. The task
-        /// ends with the step, faulted when the step throws (the fault is also logged, since
-        /// several callers do not await the task).
+        /// Queues the step for the host's next idle moment and runs it there, in the host's
+        /// application context, where palettes may be shown and documents locked. It never runs
+        /// inside this call, so what the caller does next (store what the step reads, send its
+        /// "starting" progress) comes first. The task ends with the step, faulted when the step
+        /// throws (the fault is also logged, since several callers do not await the task).
         /// </summary>
         public Task OnStartOperationWithUIAsync()
         {
             var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            try
+
+            void OnIdle(object? sender, EventArgs e)
             {
-                var documents = AcadApplication.DocumentManager;
-                if (documents.IsApplicationContext)
+                AcadApplication.Idle -= OnIdle;
+                try
                 {
-                    Run(completion);
+                    var documents = AcadApplication.DocumentManager;
+                    if (documents.IsApplicationContext)
+                    {
+                        Run(completion);
+                    }
+                    else
+                    {
+                        documents.ExecuteInApplicationContext(_ => Run(completion), null);
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    documents.ExecuteInApplicationContext(_ => Run(completion), null);
+                    Fail(completion, ex);
                 }
-            }
-            catch (Exception ex)
-            {
-                Fail(completion, ex);
             }
 
+            AcadApplication.Idle += OnIdle;
             return completion.Task;
         }
 

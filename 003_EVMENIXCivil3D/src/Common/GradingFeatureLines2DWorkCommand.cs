@@ -152,17 +152,23 @@ namespace EVMENIX.Civil3D.Common
                         // handles layer selection/creation.
                         work.OpenWizardInsteadOfLayerNameReview = true;
 
-                        work.CheckForLayersRequirements();
-
-                        // Operations run only if the layer requirement check left the work
-                        // executable.
-                        if (work.CanExecuteAfterValidation)
+                        try
                         {
-                            work.RunGradingFeatureLinesOperations();
-                        }
+                            work.CheckForLayersRequirements();
 
-                        // The web send (Run2D) turned document activation off until the run ends.
-                        DocumentActivationManager.Enable();
+                            // Operations run only if the layer requirement check left the work
+                            // executable.
+                            if (work.CanExecuteAfterValidation)
+                            {
+                                work.RunGradingFeatureLinesOperations();
+                            }
+                        }
+                        finally
+                        {
+                            // The web send (Run2D) turned document activation off until the run
+                            // ends, whether it failed or not.
+                            DocumentActivationManager.Enable();
+                        }
                     });
 
                     asyncOperationWithUI.OnStartOperationWithUIAsync();

@@ -177,15 +177,21 @@ namespace EVMENIX.Civil3D.Common
             // The wizard handles layer selection, so the legacy Layer Name Review stays closed.
             work.OpenWizardInsteadOfLayerNameReview = true;
 
-            work.CheckForLayersRequirements();
-
-            if (work.CanExecuteAfterValidation)
+            try
             {
-                work.RunGradingFeatureLinesOperations();
-            }
+                work.CheckForLayersRequirements();
 
-            // The web send (Run3D) turned document activation off until the run ends.
-            DocumentActivationManager.Enable();
+                if (work.CanExecuteAfterValidation)
+                {
+                    work.RunGradingFeatureLinesOperations();
+                }
+            }
+            finally
+            {
+                // The web send (Run3D) turned document activation off until the run ends,
+                // whether it failed or not.
+                DocumentActivationManager.Enable();
+            }
         }
 
         /// <summary>

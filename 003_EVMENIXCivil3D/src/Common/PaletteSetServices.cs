@@ -79,6 +79,11 @@ namespace EVMENIX.Civil3D.Common
                 palette.KeepFocus = keepFocus;
                 palette.Opacity = opacity;
                 palette.Visible = visible;
+                if (visible)
+                {
+                    GradingStateManager.EntirePanelClosed = false;
+                }
+
                 if (activate)
                 {
                     palette.Activate(_tabs.Count - 1);
@@ -101,7 +106,7 @@ namespace EVMENIX.Civil3D.Common
             lock (_sync)
             {
                 var palette = Palette;
-                if (palette == null || palette.IsDisposed || _tabs.Count == 0)
+                if (palette == null || _tabs.Count == 0)
                 {
                     return Task.CompletedTask;
                 }
@@ -135,13 +140,14 @@ namespace EVMENIX.Civil3D.Common
             {
                 var palette = Palette;
                 int index = string.IsNullOrEmpty(tabName) ? -1 : IndexOf(tabName);
-                if (palette == null || palette.IsDisposed || index < 0)
+                if (palette == null || index < 0)
                 {
                     return;
                 }
 
                 palette.Activate(index);
                 palette.Visible = true;
+                GradingStateManager.EntirePanelClosed = false;
             }
         }
 
@@ -157,7 +163,7 @@ namespace EVMENIX.Civil3D.Common
 
             lock (_sync)
             {
-                return Palette != null && !Palette.IsDisposed && IndexOf(tabName) >= 0;
+                return Palette != null && IndexOf(tabName) >= 0;
             }
         }
 
@@ -170,7 +176,7 @@ namespace EVMENIX.Civil3D.Common
             lock (_sync)
             {
                 var palette = Palette;
-                if (palette == null || palette.IsDisposed)
+                if (palette == null)
                 {
                     _tabs.Clear();
                     return;
@@ -193,7 +199,7 @@ namespace EVMENIX.Civil3D.Common
 
         private static PaletteSet EnsurePalette()
         {
-            if (Palette == null || Palette.IsDisposed)
+            if (Palette == null)
             {
                 Palette = new PaletteSet(PaletteSetName, PaletteSetId);
                 Palette.StateChanged += OnPaletteStateChanged;
@@ -204,7 +210,8 @@ namespace EVMENIX.Civil3D.Common
         }
 
         /// <summary>
-        /// Hiding the palette set closes the whole panel, until a command shows it again.
+        /// Hiding the palette set closes the whole panel, until a command starts or a tab is shown
+        /// again.
         /// </summary>
         private static void OnPaletteStateChanged(object sender, PaletteSetStateEventArgs e)
         {

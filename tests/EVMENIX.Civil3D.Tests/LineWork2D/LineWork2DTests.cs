@@ -46,9 +46,15 @@ public class LineWork2DTests
         WizardStateService.SetPendingProjectName(doc, "Other name");
         GradingFeatureLines2DWorkCommand.SkipValidation = true;
         GradingFeatureLines2DWorkCommand.RunWorkOnly = true;
+        DocumentActivationManager.Disable();
         try
         {
             new Run2DCommand().RunDirect(doc);
+            // The run waits for the host's idle moment; here its layer check fails (it names WPF),
+            // and document activation, off for the web send, is back on all the same.
+            Assert.False(Application.DocumentManager.DocumentActivationEnabled);
+            Application.RaiseIdle();
+            Assert.True(Application.DocumentManager.DocumentActivationEnabled);
 
             var work = GradingStateManager.GradingFeatureLines2DWorkInstance;
             Assert.NotNull(work);

@@ -6,7 +6,7 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public class DBText : Entity
 {
-    private Point3d _position, _alignmentPoint;
+    private Point3d _position;
     private double _height = 0.2, _rotation, _widthFactor = 1;
     private string _text = string.Empty;
 
@@ -32,7 +32,6 @@ public class DBText : Entity
         var dir = new Vector3d(Math.Cos(_rotation), Math.Sin(_rotation), 0).TransformBy(transform);
         _height *= new Vector3d(0, 1, 0).TransformBy(transform).Length;
         _position = _position.TransformBy(transform);
-        _alignmentPoint = _alignmentPoint.TransformBy(transform);
         _rotation = GeoUtil.Mod2Pi(Math.Atan2(dir.Y, dir.X));
     }
 

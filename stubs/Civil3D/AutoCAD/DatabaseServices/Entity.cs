@@ -11,9 +11,6 @@ public abstract class Entity : DBObject
 {
     private string _layer = "0";
     private Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-    private string _linetype = "ByLayer";
-    private LineWeight _lineWeight = LineWeight.ByLayer;
-    private bool _visible = true;
 
     /// <summary>The layer name; setting it needs the layer to exist in the entity's (or the working) database.</summary>
     public string Layer
@@ -74,9 +71,6 @@ public abstract class Entity : DBObject
         AssertWriteEnabled();
         _layer = (database?.Clayer.Resolve() as LayerTableRecord)?.Name ?? "0";
         _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        _linetype = "ByLayer";
-        _lineWeight = LineWeight.ByLayer;
-        _visible = true;
     }
 
     public void SetPropertiesFrom(Entity entity)
@@ -84,9 +78,6 @@ public abstract class Entity : DBObject
         AssertWriteEnabled();
         _layer = entity._layer;
         _color = entity._color;
-        _linetype = entity._linetype;
-        _lineWeight = entity._lineWeight;
-        _visible = entity._visible;
     }
 
     /// <summary>Flags the entity's graphics for regeneration; the stand-in has no display, so this only checks write access.</summary>

@@ -10,11 +10,10 @@ public class Polyline3d : Curve, IEnumerable
 {
     private List<PolylineVertex3d> _vertices = new();
     private bool _closed;
-    private Poly3dType _polyType;
 
     public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
     {
-        _polyType = type; _closed = closed;
+        _closed = closed;
         foreach (Point3d p in vertices) _vertices.Add(new PolylineVertex3d(p));
     }
 

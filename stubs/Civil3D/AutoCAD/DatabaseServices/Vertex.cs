@@ -24,11 +24,11 @@ public class PolylineVertex3d : Vertex
 /// <summary>A vertex of a <see cref="Polyline2d"/>: position in the polyline's plane (Z = elevation), bulge and widths.</summary>
 public class Vertex2d : Vertex
 {
-    private double _bulge, _startWidth, _endWidth;
+    private double _bulge;
 
     public Vertex2d(Point3d point, double bulge, double startWidth, double endWidth, double tangent) : base(point)
     {
-        _bulge = bulge; _startWidth = startWidth; _endWidth = endWidth;
+        _bulge = bulge;
     }
 
     public double Bulge { get => _bulge; set { AssertWriteEnabled(); _bulge = value; } }

@@ -28,8 +28,6 @@ public class PaletteSet : Window
     /// <summary>Opacity in percent (0 to 100).</summary>
     public int Opacity { get; set; } = 100;
 
-    public bool IsDisposed { get; private set; }
-
     /// <summary>Raised by the host when the palette set is shown or hidden; nothing raises it here.</summary>
     public event PaletteSetStateEventHandler? StateChanged;
 

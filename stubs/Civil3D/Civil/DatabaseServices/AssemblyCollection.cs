@@ -10,10 +10,10 @@ public sealed class AssemblyCollection
 
     internal AssemblyCollection(Database database) => _database = database;
 
-    /// <summary>Adds an assembly of that name at the location in model space (its type is not kept). Returns its id.</summary>
+    /// <summary>Adds an assembly to model space (its name, type and location are not kept). Returns its id.</summary>
     public ObjectId Add(string assemblyName, AssemblyType assemblyType, Point3d location)
     {
-        var assembly = new Assembly { Name = assemblyName ?? string.Empty, Location = location };
+        var assembly = new Assembly();
         assembly.SetDatabaseDefaults(_database);
         return CivilDrawing.AppendToModelSpace(_database, assembly);
     }

@@ -7,16 +7,14 @@ public class Profile : Entity
 {
     internal Profile() { }
 
-    public string Name { get; private set; } = string.Empty;
-
     public ObjectId AlignmentId { get; private set; }
 
     public ProfileEntityCollection Entities { get; } = new();
 
-    /// <summary>Makes an empty layout profile of the alignment on the layer (styles are not kept). Returns its id.</summary>
+    /// <summary>Makes an empty layout profile of the alignment on the layer (its name and styles are not kept). Returns its id.</summary>
     public static ObjectId CreateByLayout(string profileName, ObjectId alignmentId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
     {
-        var profile = new Profile { Name = profileName ?? string.Empty, AlignmentId = alignmentId };
+        var profile = new Profile { AlignmentId = alignmentId };
         profile.SetDatabaseDefaults(alignmentId.Database);
         if (layerId.Resolve() is LayerTableRecord layer)
         {

@@ -78,11 +78,17 @@ public class PreFileCheckCommand : BaseCommand
                 if (payload != null)
                     work.ApplyWizardPayload(payload);
                 // The web send turned document activation off for the run; it is back on when the
-                // run ends.
+                // run ends, whether it failed or not.
                 new AsyncTask(() =>
                 {
-                    work.Run();
-                    Managers.DocumentActivationManager.Enable();
+                    try
+                    {
+                        work.Run();
+                    }
+                    finally
+                    {
+                        Managers.DocumentActivationManager.Enable();
+                    }
                 }).OnStartOperationWithUIAsync();
                 global::Core.WebSocketServer? server = global::Core.WebSocketServerManager.Server;
                 server?.SendProgress(GetType().Name);
