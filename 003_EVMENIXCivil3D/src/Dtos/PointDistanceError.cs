@@ -1,4 +1,5 @@
 using EVMENIX.Civil3D.Common.Types;
+using Newtonsoft.Json;
 using NodeWrapper = EVMENIX.Civil3D.Common.NodeWrapper;
 using Point3dWrapper = EVMENIX.Civil3D.Common.Wrappers.Point3dWrapper;
 
@@ -47,8 +48,21 @@ namespace Dtos
         public ElementType TestingElement { get; set; }
 
         /// <summary>
-        /// The dangling node the hang was measured from, when there is one.
+        /// The dangling node the hang was measured from, when there is one. The drawing's JSON
+        /// holds only its position (NakedNodePosition), not the node graph it belongs to.
         /// </summary>
+        [JsonIgnore]
         public NodeWrapper NakedNode { get; set; }
+
+        /// <summary>
+        /// The naked node's position as the drawing's JSON holds it; read back as a node at that
+        /// position, with no edges, for the review's hang fixes.
+        /// </summary>
+        [JsonProperty]
+        private Point3dWrapper NakedNodePosition
+        {
+            get => NakedNode?.OriginalPosition;
+            set => NakedNode = value == null ? null : new NodeWrapper(value);
+        }
     }
 }

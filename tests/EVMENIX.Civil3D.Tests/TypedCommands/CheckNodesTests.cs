@@ -2,10 +2,12 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Dtos;
 using EVMENIX.Civil3D.Common;
 using EVMENIX.Civil3D.Common.Dtos;
+using EVMENIX.Civil3D.Common.Core;
 using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.Models;
 using EVMENIX.Civil3D.Common.Processors;
+using EVMENIX.Civil3D.Common.Services;
 using EVMENIX.Civil3D.Common.Types;
 using EVMENIX.Civil3D.Common.Wrappers;
 using Xunit;
@@ -68,13 +70,58 @@ public class CheckNodesTests
             hangs.Select(h => Flag(doc, h.FlagHandleId)));
     }
 
-    /// <summary>The lot lines wrapped as the check's geometry processing wraps them.</summary>
-    private static BlockLotElements WrapLotLines(Autodesk.AutoCAD.ApplicationServices.Document doc, string layer)
+    [Fact]
+    public void AnUnderhangOnTheRightOfWayStaysReportedBesideAFarOverhangAndTheSavedResultsReadBack()
+    {
+        // 101 stops 0.5 short of the right of way 200; 480 units away 102 runs 0.5 past it.
+        var doc = Drawings.Open("""{ "name": "C-LL" }, { "name": "C-ROW" }""",
+            """
+            { "type": "Line", "handle": "200", "layer": "C-ROW", "start": [0, 0, 0], "end": [0, 600, 0] },
+            { "type": "Line", "handle": "101", "layer": "C-LL", "start": [10, 20, 0], "end": [0.5, 20, 0] },
+            { "type": "Line", "handle": "102", "layer": "C-LL", "start": [10, 500, 0], "end": [-0.5, 500, 0] }
+            """);
+        var elements = WrapLotLines(doc, "C-LL", "C-ROW");
+        new ComputeNodeAdjacencyHandler(elements).Execute();
+        // The 2D work's naked node extension (ExtendNakedNodesHelper), step by step.
+        var average = new ComputeExtensionAverageHandler(elements, null);
+        average.Execute();
+        new CollectExtensionDataHandler(elements, null, is2D: true) { ExtensionAverageLimit = average.ExtensionAverageLimit }.Execute();
+        new ExtendAndGetElevationHandler(elements, null, is2D: true) { ExtensionAverageLimit = average.ExtensionAverageLimit }.Execute();
+        var flags = new HighlightErrorHandler(doc.Editor, new LayerManager(doc.Database, doc.Editor),
+            new LabelManager(doc.Database, doc.Editor), elements.LotLines!.Value.Item1, displayFlags: true);
+        flags.Handle(ProcessType.Nodes);
+        flags.Execute();
+
+        // Each line keeps its own hang: the far overhang does not take the underhang's place.
+        var hangs = flags.GeometryBase.OfType<EdgeWrapperBase>()
+            .SelectMany(e => ((List<OperationResult>)e.Attributes.NodesResult.Value).Select(r => (e.HandleId, Hang: (PointDistanceError)r.Value)))
+            .Select(h => (h.HandleId, h.Hang.ErrorType, h.Hang.TestingCurveHandleId));
+        Assert.Equal(new[] { ("101", NodeErrorType.Underhang, "200"), ("102", NodeErrorType.Overhang, "200") }, hangs);
+
+        // The drawing's JSON, as the 2D work exports it, reads back with the hangs and their naked ends.
+        PersistentFileIdService.SetPersistentFileId(doc, Guid.NewGuid().ToString());
+        var saved = new Dictionary<string, List<GeometryWrapperBase>>();
+        new EventSetupService(null, null).SetupLotLinesEventsAndUpdateDictionary(ref elements, saved);
+        var files = new GradingFeatureLineFilesOperations(doc);
+        files.ExportToJson(saved);
+        var readBack = files.ReadFromJson()!.LotBlockElements[LayerManager.LOTLINE_JSON_NAME]
+            .SelectMany(e => ((List<OperationResult>)e.Attributes.NodesResult.Value).Select(r => (e.Handle, Hang: (PointDistanceError)r.Value)))
+            .Select(h => (h.Handle, h.Hang.ErrorType, h.Hang.NakedNode.OriginalPosition.X));
+        Assert.Equal(new[] { ("101", NodeErrorType.Underhang, 0.5), ("102", NodeErrorType.Overhang, -0.5) }, readBack);
+    }
+
+    /// <summary>The lot lines (and right of way) wrapped as the check's geometry processing wraps them.</summary>
+    private static BlockLotElements WrapLotLines(Autodesk.AutoCAD.ApplicationServices.Document doc, string layer, string? rightOfWay = null)
     {
         var layers = new Dictionary<string, List<LayerModel>>
         {
             [LayerManager.LOTLINE_JSON_NAME] = new() { new LayerModel(LayerManager.LOTLINE_JSON_NAME, layer) }
         };
+        if (rightOfWay != null)
+        {
+            layers[LayerManager.RIGHT_OF_WAY_JSON_NAME] = new() { new LayerModel(LayerManager.RIGHT_OF_WAY_JSON_NAME, rightOfWay) };
+        }
+
         var edges = new Dictionary<string, List<GeometryWrapperBase>>();
         var curves = new CurveProcessor();
         using (var tr = doc.Database.TransactionManager.StartTransaction())
@@ -82,7 +129,8 @@ public class CheckNodesTests
             var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
             foreach (ObjectId id in modelSpace)
             {
-                curves.ProcessCurve((Curve)tr.GetObject(id, OpenMode.ForRead), edges, true, LayerManager.LOTLINE_JSON_NAME);
+                var curve = (Curve)tr.GetObject(id, OpenMode.ForRead);
+                curves.ProcessCurve(curve, edges, true, curve.Layer == rightOfWay ? LayerManager.RIGHT_OF_WAY_JSON_NAME : LayerManager.LOTLINE_JSON_NAME);
             }
 
             tr.Commit();
@@ -90,7 +138,8 @@ public class CheckNodesTests
 
         var categories = new List<Dictionary<string, List<string>>>
         {
-            new LayerTableModel().TryGetLayerPatternsByElementType(layers, LayerManager.LOTLINE_JSON_NAME)
+            new LayerTableModel().TryGetLayerPatternsByElementType(layers, LayerManager.LOTLINE_JSON_NAME),
+            new LayerTableModel().TryGetLayerPatternsByElementType(layers, LayerManager.RIGHT_OF_WAY_JSON_NAME)
         };
         return new BlockLotElements(edges, categories);
     }

@@ -16,8 +16,8 @@ namespace EVMENIX.Civil3D.Commands.Standalone;
 
 /// <summary>
 /// Standalone check of the lot line nodes: splits the lot lines where they cross, builds the node
-/// graph and flags split failures and ends that meet no other line. Its ProcessSplits step is also
-/// run by the 2D and 3D line work.
+/// graph and flags split failures and ends that stop short of or run past another line. Its
+/// ProcessSplits step is also run by the 2D and 3D line work.
 /// </summary>
 internal class CheckNodesGradingCommand : BaseGradingCheckCommand
 {
@@ -87,7 +87,8 @@ internal class CheckNodesGradingCommand : BaseGradingCheckCommand
     /// Splits the lot lines at the points where they cross each other (and, with
     /// allowCrossLayerSplit, where the other layer groups cross them) and puts the split lines
     /// back in LotLines. With computeNodes or isRunCheckNodes the node graph is then built on the
-    /// split lines, and with isRunCheckNodes the unconnected ends are flagged.
+    /// split lines, and with isRunCheckNodes the ends that stop short of or run past another line
+    /// are flagged.
     /// </summary>
     public static void ProcessSplits(
         ref BlockLotElements blockLotElements,

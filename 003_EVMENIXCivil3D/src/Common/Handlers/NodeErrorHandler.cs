@@ -19,9 +19,9 @@ namespace EVMENIX.Civil3D.Common.Handlers
     /// <summary>
     /// Finds the hanging ends of the line work: each edge with a naked node is checked by the lot
     /// line strategy against the edges near it and by the right of way strategy against the
-    /// boundaries its extensions reach. The priority rules then keep one hang where several
-    /// compete, the kept hangs are flagged, and each edge's hangs are recorded on its NodesResult
-    /// as a list of results whose values are the PointDistanceErrors.
+    /// boundaries its extensions reach. The priority rules then keep one of the edge's own hangs
+    /// where several compete, the kept hangs are flagged, and each edge's hangs are recorded on its
+    /// NodesResult as a list of results whose values are the PointDistanceErrors.
     /// </summary>
     public class NodeErrorHandler : BaseErrorHandler
     {
@@ -65,11 +65,6 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
             double minExtension = DocumentManager.GlobalEqualPointTolerance;
             double maxExtension = DocumentManager.MaxIssueLengthToFlag;
-            // Boundary hangs are the valid ones; hangs against other lot lines give way to them.
-            var categorizedHangs = (rwOverhangsValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
-                llUnderhangsValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
-                rwOverhangsNotValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
-                llUnderhangsNotValid: new List<(EdgeWrapperBase edge, OperationResult hang)>());
             var validHangs = new Dictionary<EdgeWrapperBase, List<OperationResult>>();
             int failures = 0;
             var log = new StringBuilder();
@@ -113,6 +108,12 @@ namespace EVMENIX.Civil3D.Common.Handlers
                             }
                         }
 
+                        // Boundary hangs are the valid ones; hangs against other lot lines give way to
+                        // them. The rules weigh this edge's hangs only; a hang elsewhere never competes.
+                        var categorizedHangs = (rwOverhangsValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
+                            llUnderhangsValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
+                            rwOverhangsNotValid: new List<(EdgeWrapperBase edge, OperationResult hang)>(),
+                            llUnderhangsNotValid: new List<(EdgeWrapperBase edge, OperationResult hang)>());
                         // A hang found at another edge's naked node is left to that edge's own check.
                         foreach (var hang in hangs.Where(found => EdgeWrapperBase.DtoHandleMatchesEdge(found.CurrentCurveHandleId, edge)))
                         {
@@ -128,6 +129,8 @@ namespace EVMENIX.Civil3D.Common.Handlers
                                 : (valid ? categorizedHangs.llUnderhangsValid : categorizedHangs.llUnderhangsNotValid);
                             category.Add((edge, result));
                         }
+
+                        _priorityRulesHandler.ApplyPriorityRules(categorizedHangs, validHangs);
                     }
                     catch (Exception ex)
                     {
@@ -136,7 +139,6 @@ namespace EVMENIX.Civil3D.Common.Handlers
                     }
                 }
 
-                _priorityRulesHandler.ApplyPriorityRules(categorizedHangs, validHangs);
                 if (_displayFlags)
                 {
                     _hangLabelService.DrawLabelsForValidHangs(validHangs);
