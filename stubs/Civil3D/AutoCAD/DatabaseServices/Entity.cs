@@ -1,4 +1,4 @@
-// Stand-in for the Civil 3D / AutoCAD .NET API: a graphical object (layer, colour, line style, extents, transforms, intersections).
+// Stand-in for the Civil 3D / AutoCAD .NET API: a graphical object (layer, colour, extents, transforms, intersections).
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
@@ -63,7 +63,7 @@ public abstract class Entity : DBObject
     public void Highlight() { }
     public void Unhighlight() { }
 
-    /// <summary>Layer, colour, line type and weight from the current settings of the (working) database.</summary>
+    /// <summary>Layer and colour from the current settings of the (working) database.</summary>
     public void SetDatabaseDefaults() => SetDatabaseDefaults(DatabaseInternal ?? HostApplicationServices.WorkingDatabase);
 
     public void SetDatabaseDefaults(Database? database)

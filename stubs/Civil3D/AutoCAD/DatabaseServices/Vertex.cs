@@ -21,7 +21,7 @@ public class PolylineVertex3d : Vertex
     public PolylineVertex3d(Point3d point) : base(point) { }
 }
 
-/// <summary>A vertex of a <see cref="Polyline2d"/>: position in the polyline's plane (Z = elevation), bulge and widths.</summary>
+/// <summary>A vertex of a <see cref="Polyline2d"/>: position in the polyline's plane (Z = elevation) and bulge; widths are not kept.</summary>
 public class Vertex2d : Vertex
 {
     private double _bulge;
