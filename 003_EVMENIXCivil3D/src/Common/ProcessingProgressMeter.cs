@@ -399,7 +399,15 @@ namespace EVMENIX.Civil3D.Common
                 // Make sure we have a valid Web2ViewModel
                 if (_webView2ViewModel == null)
                 {
-                    // Reached when CanRun was false or initialization left the view model unset.
+                    // A step that cannot run gets no window: its own Execute ends at once and
+                    // raises ProcessingEnded.
+                    if (!_executingObject.CanRun())
+                    {
+                        _executingObject.Execute();
+                        return;
+                    }
+
+                    // Reached when initialization left the view model unset.
                     throw new InvalidOperationException("Failed to initialize WebView2ViewModel");
                 }
 
@@ -464,8 +472,8 @@ namespace EVMENIX.Civil3D.Common
         {
             _logger.LogMessage("ProcessingProgressMeter: Initializing UI components");
 
-            // When the object cannot run, no view model is created. Start then throws
-            // InvalidOperationException.
+            // When the object cannot run, no view model is created. Start then runs the object
+            // without a window.
             if (!_executingObject.CanRun())
             {
                 _logger.LogMessage("ProcessingProgressMeter: Processing object cannot run, skipping");
