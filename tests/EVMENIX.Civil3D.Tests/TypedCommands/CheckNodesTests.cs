@@ -17,8 +17,8 @@ namespace EVMENIX.Civil3D.Tests.TypedCommands;
 /// <summary>
 /// CHECK_NODES cannot run here: its [CommandMethod] shows the WPF progress palette; its Run gives
 /// CheckNodesGradingCommand.InitializeValues, whose layer check
-/// (GradingFeatureLinesLayerManager.CheckForLayerValidity) names WPF, so here it fails inside a
-/// task nobody awaits and Run returns having checked nothing; and the check's ExecuteAction stops
+/// (GradingFeatureLinesLayerManager.CheckForLayerValidity) names WPF, waits for the host's idle
+/// moment and fails there, so Run returns having checked nothing; and the check's ExecuteAction stops
 /// at the geometry wrapping (BlockLotElementsInitializationService, ProgressUiHelper.YieldToUi names
 /// WindowsBase). Below it, ProcessSplits' split steps run, but its node step
 /// (NodeAdjacencyHandler.ExecuteAction) and the node flags (HighlightErrorHandler.ExecuteAction)

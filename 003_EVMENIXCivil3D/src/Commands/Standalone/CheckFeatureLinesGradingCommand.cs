@@ -118,7 +118,7 @@ internal class CheckFeatureLinesGradingCommand : BaseGradingCheckCommand
             GradingFeatureLinesLogger.Debug($"\n=== Setting Up Lot Lines Events and Exporting JSON ===\n");
             
             // Step 7: Set up events for lot lines and update dictionary with displaySpecs
-            SetupLotLinesEventsAndUpdateDictionary(ref blockLotElements, contourLinesAttributes);
+            SetupLotLinesEventsAndUpdateDictionary(ref blockLotElements, tblAttributes);
 
             // Counts only lot lines; zero is logged as nothing processed but still reported as
             // Done.

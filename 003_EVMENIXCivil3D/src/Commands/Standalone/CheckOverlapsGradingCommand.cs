@@ -86,7 +86,7 @@ internal class CheckOverlapsGradingCommand : BaseGradingCheckCommand
             GradingFeatureLinesLogger.Debug($"\n=== Setting Up Lot Lines Events and Exporting JSON ===\n");
             
             // Step 4: Set up events for lot lines and update dictionary with displaySpecs
-            SetupLotLinesEventsAndUpdateDictionary(ref blockLotElements, contourLinesAttributes);
+            SetupLotLinesEventsAndUpdateDictionary(ref blockLotElements, tblAttributes);
 
             var totalLotLinesProcessed = blockLotElements?.LotLines?.Item1?.Count ?? 0;
             var totalRightOfWaysProcessed = blockLotElements?.RightOfAways?.Item1?.Count ?? 0;

@@ -37,14 +37,13 @@ namespace EVMENIX.Civil3D.Common.Core
         }
 
         /// <summary>
-        /// For a standalone check; 3D when any of its process types is a 3D check.
+        /// For a standalone check, reviewed as its own check: the last of its checks in execution
+        /// order, since the extensions check also runs the feature line steps.
         /// </summary>
         public GradingFeatureLinesPreparationReviewManager(BaseGradingCheckCommand checkCommand, Dictionary<string, List<GeometryWrapperBase>> blockLotObjectsDict)
         {
             _blockLotObjectsDict = blockLotObjectsDict;
-            _processType = checkCommand?.ProcessTypes != null && checkCommand.ProcessTypes.Any(ProcessTypeHelper.Is3D)
-                ? ProcessType.LineWork3D
-                : ProcessType.LineWork2D;
+            _processType = ProcessTypeHelper.GetCheckProcessTypesInOrder(checkCommand.ProcessTypes).Last();
             _projectName = checkCommand?.ProjectName ?? string.Empty;
             _labelManager = checkCommand?.LabelManager;
         }

@@ -601,6 +601,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // Close the dialog after command execution
                 await RunWindowCloseCleanupAsync(waitForPendingStatePublish: true, disposeIfWizard: false)
                     .ConfigureAwait(false);
+
+                // The review has closed; its own view closes after it.
+                await _owningUiDispatcher.InvokeAsync(() => (_webView?.DataContext as WebView2ViewModel)?.CloseWindow(false));
             }
             catch (System.Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
             {

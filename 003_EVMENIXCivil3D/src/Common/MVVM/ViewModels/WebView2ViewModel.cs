@@ -2162,6 +2162,13 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             HandleWebSave(dt.Object);
                             break;
                         case "Submit":
+                            // A review that is this view's own view model flushes its JSON,
+                            // starts the next command, and closes itself and then this view.
+                            if (_viewModel is GradingFeatureLinesReviewViewModel)
+                            {
+                                _viewModel.ProcessWebMessageFromHost(message);
+                                return;
+                            }
                             // If the originating form tab is already gone, skip the normal
                             // form-submit path and dispatch the form command directly.
                             if (string.IsNullOrEmpty(initialTitle) || !PaletteSetServices.TabExistsInPalette(initialTitle))
@@ -2305,6 +2312,13 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             _viewModel.Reset = !_viewModel.Reset;
                             break;
                         case "Reprocess":
+                            // A review that is this view's own view model queues its rerun
+                            // while it is alive. The view then closes, and the closing review
+                            // drops the message passed on below.
+                            if (_viewModel is GradingFeatureLinesReviewViewModel)
+                            {
+                                _viewModel.ProcessWebMessageFromHost(message);
+                            }
                             HandleWebClose(null);
                             WizardStateService.ClearWizardSession(doc);
                             PluginTelemetrySessionContextService.ClearActiveCommand(doc?.Name);
