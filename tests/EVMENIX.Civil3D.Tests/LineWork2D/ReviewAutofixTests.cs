@@ -55,6 +55,26 @@ public class ReviewAutofixTests
     }
 
     [Fact]
+    public void ClearingTheReviewsFlagsErasesSeparateFlagsButNotALotLineThatIsItsOwnFlag()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 0, 40),
+            Drawings.Line("101", 10, 20, 0.5, 20)));
+        var flags = new FlagManager();
+        var flag = flags.CreateFlag("2", "2", new Point3d(0.5, 20, 0), "101");
+        Assert.True(flag.Success);
+        // As the review registers a site or feature line failure: the issue points at the edge itself.
+        Assert.True(flags.RegisterExistingFlag("1", "100", Point3d.Origin, "100"));
+
+        Assert.Equal(2, flags.ClearAllFlagsInline());
+
+        Assert.NotNull(doc.Ends("100"));
+        Assert.True(ObjectHelpers.TryGetObjectIdFromHandle(flag.FlagId, out ObjectId flagId, null, null, null));
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        Assert.True(tr.GetObject(flagId, OpenMode.ForRead, true).IsErased);
+    }
+
+    [Fact]
     public void HangingEndAutofixExtendsAnUnderhangTrimsAnOverhangAndLeavesCurvesThatNeverMeet()
     {
         var doc = Drawings.Open(string.Join(",",

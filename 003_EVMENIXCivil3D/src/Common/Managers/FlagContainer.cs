@@ -16,7 +16,9 @@ namespace EVMENIX.Civil3D.Common.Managers
     /// <summary>
     /// One review flag in the drawing: the leader entity that marks an issue, its text, where it
     /// points and the edge it belongs to. <see cref="FlagManager"/> owns the containers; a container
-    /// creates, moves, relabels and erases its own entity in the active drawing.
+    /// creates, moves, relabels and erases its own entity in the active drawing. A flag that is the
+    /// edge itself (its <see cref="FlagId"/> is <see cref="EdgeWrapperHandleId"/>) has no entity of
+    /// its own: the container never moves, relabels or erases it.
     /// </summary>
     public class FlagContainer
     {
@@ -69,6 +71,10 @@ namespace EVMENIX.Civil3D.Common.Managers
 
         /// <summary>The edge end the flag is tied to.</summary>
         public Point3d? EdgeEndpoint { get; private set; }
+
+        /// <summary>True when the flag is the edge itself rather than a separate marker.</summary>
+        private bool IsEdgeItself => !string.IsNullOrWhiteSpace(FlagId)
+            && string.Equals(FlagId, EdgeWrapperHandleId, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Draws the flag as a leader at <see cref="Position"/> with the text 0.3 units up and to the
@@ -138,12 +144,12 @@ namespace EVMENIX.Civil3D.Common.Managers
         }
 
         /// <summary>
-        /// The handles of the entities that make up this flag.
+        /// The handles of the entities that make up this flag; the edge itself is not one of them.
         /// </summary>
         public IEnumerable<string> GetComponentIds()
         {
             var ids = new List<string>();
-            if (!string.IsNullOrWhiteSpace(FlagId))
+            if (!string.IsNullOrWhiteSpace(FlagId) && !IsEdgeItself)
                 ids.Add(FlagId);
             if (!string.IsNullOrWhiteSpace(TextId))
                 ids.Add(TextId);
@@ -172,7 +178,8 @@ namespace EVMENIX.Civil3D.Common.Managers
         }
 
         /// <summary>
-        /// Erases the flag's entities. A flag whose entities are already gone counts as deleted.
+        /// Erases the flag's entities. A flag whose entities are already gone, or that has none of its
+        /// own, counts as deleted.
         /// </summary>
         public async Task<FlagOperationResult> DeleteFlag(
             Action beforeEraseCallback = null,
@@ -318,7 +325,7 @@ namespace EVMENIX.Civil3D.Common.Managers
 
         private FlagOperationResult WithFlagEntity(Action<Entity> change)
         {
-            if (_deleted || string.IsNullOrWhiteSpace(FlagId))
+            if (_deleted || string.IsNullOrWhiteSpace(FlagId) || IsEdgeItself)
                 return FlagOperationResult.Fail("The flag has no entity.");
 
             var document = DocumentManager.ActiveDocument;
