@@ -114,7 +114,7 @@ namespace EVMENIX.Civil3D.Common
             // available.
             for (int i = 0; i < ribbonControl?.Tabs.Count; i++)
             {
-                if (ribbonControl.Tabs[i].Id.Equals(TabId))
+                if (string.Equals(ribbonControl.Tabs[i].Id, TabId, StringComparison.Ordinal))
                 {
                     ribbonControl?.Tabs.Remove(ribbonControl.Tabs[i]);
                     // Registry cleared with the tab so theme changes no longer touch removed
