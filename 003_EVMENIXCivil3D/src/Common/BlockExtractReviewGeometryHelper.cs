@@ -281,6 +281,7 @@ namespace EVMENIX.Civil3D.Common
 
                 // Transforming the whole polyline lets the bulges, normal and elevation follow the
                 // insert transform together.
+                dst.Closed = srcPl.Closed;
                 dst.TransformBy(definitionToWorld);
                 return dst;
             }
@@ -304,9 +305,9 @@ namespace EVMENIX.Civil3D.Common
                     return null;
                 }
 
-                // The rebuilt 3D polyline is simple and open. Closure and spline fit are not
-                // copied from the source.
-                return new Polyline3d(Poly3dType.SimplePoly, verts, false);
+                // The rebuilt 3D polyline is simple and keeps the source's closure. Spline fit is
+                // not copied from the source.
+                return new Polyline3d(Poly3dType.SimplePoly, verts, p3d.Closed);
             }
 
             if (c is Arc arc)
@@ -319,6 +320,9 @@ namespace EVMENIX.Civil3D.Common
                 // That keeps the new Arc constructor from getting a zero normal.
                 if (srcNormal.Length < 1e-12) srcNormal = Vector3d.ZAxis;
                 else srcNormal = srcNormal.GetNormal();
+                // A mirroring transform reverses the arc's sweep direction, so the normal is flipped to keep the same span.
+                if (Vector3d.XAxis.TransformBy(definitionToWorld).CrossProduct(Vector3d.YAxis.TransformBy(definitionToWorld))
+                        .DotProduct(Vector3d.ZAxis.TransformBy(definitionToWorld)) < 0) srcNormal = srcNormal.Negate();
 
                 // This vector lies in the arc's plane, perpendicular to its normal. Crossing with
                 // Z fails when the normal is parallel to Z, so Y is used instead.
