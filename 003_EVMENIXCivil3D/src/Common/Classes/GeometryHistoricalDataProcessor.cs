@@ -95,8 +95,10 @@ namespace EVMENIX.Civil3D.Common.Classes
                 // Execute callback if provided
                 completionCallback?.Invoke();
             }
-            catch (Autodesk.AutoCAD.Runtime.Exception)
+            catch (Autodesk.AutoCAD.Runtime.Exception ex)
             {
+                GradingFeatureLinesLogger.Debug("\nHistorical data processing failed: {0}\n", ex.Message);
+                throw;
             }
         }
         /// <summary>
