@@ -210,14 +210,14 @@ internal static class FeatureLineGeometryHelper
                     rawSweep = remainder + wraps * 2 * Math.PI;
                 else if (wraps < 0)
                 {
-                    // A single negative wrap short of a full literal turn keeps only the remainder;
+                    // A single negative wrap short of a full literal turn restores one clockwise turn;
                     // otherwise the full number of wraps is restored.
                     double literalDegrees = endAngleDeg.Value - startAngleDeg.Value;
                     // Example: 10°→-200° (literal -210°) gives remainder 5π/6 and wraps -1, so the
-                    // short counterclockwise 150° is kept; 0°→-360° is a full literal turn and
+                    // clockwise -210° is restored; 0°→-360° is a full literal turn and
                     // keeps -2π.
                     rawSweep = (wraps == -1 && literalDegrees > -359.999999)
-                        ? remainder
+                        ? remainder - 2 * Math.PI
                         : remainder + wraps * 2 * Math.PI;
                 }
                 else
