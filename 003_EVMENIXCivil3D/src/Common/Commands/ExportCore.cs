@@ -452,7 +452,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                 VerifyCount(
                     "drainage_objects",
                     blockLots.ExportSettings?.DrainageLabels == true,
-                    blockLots.DrainageCheck?.Count ?? 0,
+                    blockLots.DrainageCheck?.Count(point => point != null) ?? 0,
                     drainageObjectCount),
                 VerifyZoneArtifacts(blockLots),
                 VerifySurface(surfaceId, expectMainSurface)
