@@ -36,8 +36,8 @@ namespace EVMENIX.Civil3D.Common.Commands
                             {
                                 Polyline polyline = null;
                                 int vertexCount = 0;
-                                // Each break starts a new polyline, yet only the last one is
-                                // converted and erased below; earlier runs stay in model space.
+                                // Each break joins the next run to the previous one with a
+                                // straight edge, so the lot keeps a single polyline.
                                 bool startNewPolyline = true;
                                 foreach (var segment in lot.Elements.SetbackSegments)
                                 {
@@ -50,6 +50,12 @@ namespace EVMENIX.Civil3D.Common.Commands
 
                                     var startPos = segment.StartNode.Position;
                                     var endPos = segment.EndNode.Position;
+
+                                    if (startNewPolyline && polyline != null)
+                                    {
+                                        vertexCount = FeatureLineGeometryHelper.AddEndVertex(polyline, vertexCount, 0.0, startPos);
+                                        startNewPolyline = false;
+                                    }
 
                                     if (startNewPolyline)
                                     {
@@ -114,7 +120,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                                         // conversion worked; it only served as the source for the
                                         // feature line. Errors here are swallowed so one lot
                                         // cannot abort the transaction.
-                                        try { polyline.UpgradeOpen(); polyline.Erase(); } catch { }
+                                        try { if (!polyline.IsWriteEnabled) polyline.UpgradeOpen(); polyline.Erase(); } catch { }
                                     }
                                 }
                                 break;
@@ -157,7 +163,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                                 }
                                 finally
                                 {
-                                    try { pline3d.UpgradeOpen(); pline3d.Erase(); } catch { }
+                                    try { if (!pline3d.IsWriteEnabled) pline3d.UpgradeOpen(); pline3d.Erase(); } catch { }
                                 }
                                 break;
                             }
