@@ -37,7 +37,7 @@ namespace EVMENIX.Civil3D.Common.Commands
 
             // Limit-of-grade objects are excluded from labeling before any surface is built, so
             // later label passes do not pick them up.
-            gateway.ExcludeFromLabeling(request.BlockLots.LimitOfGradeHandles);
+            gateway.ExcludeFromLabeling(request.BlockLots?.LimitOfGradeHandles);
 
             // ---- MAIN SURFACE ----
             SurfaceHandle mainHandle = SurfaceHandle.Null;
@@ -65,7 +65,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                 if (runRoadTieIn)
                 {
                     log.Info($"\nSurface step: main-road-tie-in-breaklines-start.");
-                    gateway.AddRoadTieInBreaklines(mainHandle, request.RoadSurfaceHandles, mainSurfaceBoundary, request.FeatureLines, request.BlockLots.LimitOfGradeHandles);
+                    gateway.AddRoadTieInBreaklines(mainHandle, request.RoadSurfaceHandles, mainSurfaceBoundary, request.FeatureLines, request.BlockLots?.LimitOfGradeHandles);
                     log.Info($"\nSurface step: main-road-tie-in-breaklines-complete.");
                 }
 
@@ -73,7 +73,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                 gateway.AddBreaklines(mainHandle, request.FeatureLines);
                 log.Info($"\nSurface step: main-breaklines-complete.");
                 log.Info($"\nSurface step: main-limit-of-grade-breaklines-start.");
-                gateway.AddLimitOfGradeBreaklines(mainHandle, request.BlockLots.LimitOfGradeHandles, request.FeatureLines);
+                gateway.AddLimitOfGradeBreaklines(mainHandle, request.BlockLots?.LimitOfGradeHandles, request.FeatureLines);
                 log.Info($"\nSurface step: main-limit-of-grade-breaklines-complete.");
 
                 if (request.LotSetBoundary != null)
@@ -148,7 +148,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                     string currentBoundaryUuid = nonPondBoundaries[i].LotSetId ?? string.Empty;
                     // Falls back to a positional name when the boundary has no id in the name map,
                     // such as an empty or missing LotSetId.
-                    string surfaceName = zoneSurfaceNames.TryGetValue(currentBoundaryUuid, out string assignedName)
+                    string surfaceName = !string.IsNullOrEmpty(currentBoundaryUuid) && zoneSurfaceNames.TryGetValue(currentBoundaryUuid, out string assignedName)
                         ? assignedName
                         : $"{request.ZoneSurfaceName}_{i + 1}";
                     log.Info($"\nCreating zone surface: {surfaceName} (boundary {i + 1} of {nonPondBoundaries.Count})");
@@ -296,14 +296,14 @@ namespace EVMENIX.Civil3D.Common.Commands
             if (!mainHandle.IsNull && request.Settings.SurfaceElevationPoints)
             {
                 log.Info("\nSurface step: labels-spot-grading-limit-start.");
-                gateway.AddSpotElevationLabelsForHandles(mainHandle, request.BlockLots.LimitOfGradeHandles, styles.SpotLabel, styles.Marker, request.LotSetBoundary, null);
+                gateway.AddSpotElevationLabelsForHandles(mainHandle, request.BlockLots?.LimitOfGradeHandles, styles.SpotLabel, styles.Marker, request.LotSetBoundary, null);
                 log.Info("\nSurface step: labels-spot-grading-limit-complete.");
             }
 
             if (!mainHandle.IsNull && request.Settings.SurfaceSlopeLabels)
             {
                 log.Info("\nSurface step: labels-slope-grading-limit-start.");
-                gateway.AddSurfaceSlopeLabelsForHandles(mainHandle, request.BlockLots.LimitOfGradeHandles, styles.SlopeLabel, request.LotSetBoundary, null);
+                gateway.AddSurfaceSlopeLabelsForHandles(mainHandle, request.BlockLots?.LimitOfGradeHandles, styles.SlopeLabel, request.LotSetBoundary, null);
                 log.Info("\nSurface step: labels-slope-grading-limit-complete.");
             }
 
