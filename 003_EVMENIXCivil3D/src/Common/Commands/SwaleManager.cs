@@ -160,7 +160,8 @@ static class SwaleManager
             {
                 // The polyline was added in this transaction and may still be open for read;
                 // erasing needs write access.
-                poly.UpgradeOpen();
+                if (!poly.IsWriteEnabled)
+                    poly.UpgradeOpen();
                 poly.Erase();
             }
         }
