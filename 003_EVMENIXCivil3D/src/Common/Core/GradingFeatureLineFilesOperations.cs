@@ -351,7 +351,7 @@ namespace EVMENIX.Civil3D.Common.Core
                 data.SetMetadataKey("ContentHash", contentHash);
                 
                 // SubmitMode: "create" if no existing PersistentFileId, "update" if updating
-                var isUpdate = !string.IsNullOrEmpty(PersistentFileId);
+                var isUpdate = fileExists || !string.IsNullOrEmpty(existingData?.PersistentFileId);
                 data.SetMetadataKey("SubmitMode", isUpdate ? "update" : "create");
                 // Must run after the ContentHash and SubmitMode are known, because each stage
                 // context is stamped with those two values.
