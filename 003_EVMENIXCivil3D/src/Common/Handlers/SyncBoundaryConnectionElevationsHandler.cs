@@ -608,7 +608,7 @@ public class SyncBoundaryConnectionElevationsHandler : BaseFeatureLineHandler
             {
                 try
                 {
-                    closestPoint = featureLine.GetClosestPointTo(targetPoint, false);
+                    closestPoint = featureLine.GetClosestPointTo(targetPoint, Vector3d.ZAxis, false);
                     var dx = closestPoint.X - targetPoint.X;
                     var dy = closestPoint.Y - targetPoint.Y;
                     var dist = Math.Sqrt(dx * dx + dy * dy);

@@ -167,7 +167,7 @@ namespace EVMENIX.Civil3D.Common.Core.PreFileCheck
 
                     // extend: false keeps the closest point on the real curve, so an end lying
                     // near a curve's extension is still treated as free.
-                    var closest = curve.GetClosestPointTo(pt, extend: false);
+                    var closest = curve.GetClosestPointTo(pt, Autodesk.AutoCAD.Geometry.Vector3d.ZAxis, false);
                     // Z is dropped on both points before measuring, so only horizontal distance is
                     // compared against the tolerance.
                     if (new Autodesk.AutoCAD.Geometry.Point3d(closest.X, closest.Y, 0).DistanceTo(ptPlan) <= tol)
