@@ -132,6 +132,7 @@ namespace EVMENIX.Civil3D.Common
                 }
 
                 // Update modification type based on detection
+                ModifiedEventArgs.ModificationType = "Modified";
                 if (isRedoOperation)
                 {
                     // Change "Modified" to "Redo"
@@ -1165,7 +1166,9 @@ namespace EVMENIX.Civil3D.Common
                 var database = DocumentManager.ActiveDocument.Database;
 
                 // Convert handle to ObjectId using Database.GetObjectId
-                var handleLong = Convert.ToInt64(otherHandleId, 16);
+                var handleLong = otherHandleId.Contains("_")
+                    ? Convert.ToInt64(otherHandleId.Substring(otherHandleId.IndexOf('_') + 1))
+                    : Convert.ToInt64(otherHandleId, 16);
                 var otherHandle = new Handle(handleLong);
                 // GetObjectId with createIfNotFound false does not create an entry for an unknown
                 // handle.
