@@ -508,7 +508,7 @@ namespace EVMENIX.Civil3D.Common
             if (activeTransaction == null)
             {
                 lotLine.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
-                lotLine.Attributes.FeatureLineResult.Value = "Feature line creation failed (no transaction)";
+                lotLine.Attributes.FeatureLineResult.Error = "Feature line creation failed (no transaction)";
                 return;
             }
 
@@ -516,7 +516,7 @@ namespace EVMENIX.Civil3D.Common
                     out var temporaryBaseToErase))
             {
                 lotLine.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
-                lotLine.Attributes.FeatureLineResult.Value = "Feature line creation failed";
+                lotLine.Attributes.FeatureLineResult.Error = "Feature line creation failed";
                 return;
             }
 
@@ -542,7 +542,7 @@ namespace EVMENIX.Civil3D.Common
                     if (featureLineObjectId == ObjectId.Null)
                     {
                         lotLine.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
-                        lotLine.Attributes.FeatureLineResult.Value = "Feature line creation failed";
+                        lotLine.Attributes.FeatureLineResult.Error = "Feature line creation failed";
                         return;
                     }
 
@@ -594,7 +594,7 @@ namespace EVMENIX.Civil3D.Common
                     if (newFeatureLine == null)
                     {
                         lotLine.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
-                        lotLine.Attributes.FeatureLineResult.Value = "Feature line creation failed (unexpected object type)";
+                        lotLine.Attributes.FeatureLineResult.Error = "Feature line creation failed (unexpected object type)";
                         return;
                     }
 
@@ -616,7 +616,7 @@ namespace EVMENIX.Civil3D.Common
                 else
                 {
                     lotLine.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
-                    lotLine.Attributes.FeatureLineResult.Value = "Feature line creation failed: lot line is not a curve or could not be opened";
+                    lotLine.Attributes.FeatureLineResult.Error = "Feature line creation failed: lot line is not a curve or could not be opened";
                 }
             }
             finally

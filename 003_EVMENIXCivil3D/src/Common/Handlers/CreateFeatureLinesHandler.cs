@@ -158,7 +158,6 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
                             // A failed edge is marked Invalid with an empty HandleId, so later
                             // runs and reports can tell it from a created one.
-                            edge.Attributes.FeatureLineResult.Value = "Failed to create feature line";
                             edge.Attributes.FeatureLineResult.Error = ex.Message;
                             edge.Attributes.FeatureLineResult.HandleId = "";
                             edge.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
@@ -217,7 +216,6 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
                         if (edgeWrapper != null)
                         {
-                            edgeWrapper.Attributes.FeatureLineResult.Value = "Failed to create grading feature line";
                             edgeWrapper.Attributes.FeatureLineResult.Error = ex.Message;
                             edgeWrapper.Attributes.FeatureLineResult.HandleId = "";
                             edgeWrapper.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;

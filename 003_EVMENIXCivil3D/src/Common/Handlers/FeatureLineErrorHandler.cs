@@ -273,9 +273,9 @@ namespace EVMENIX.Civil3D.Common.Handlers
             }
 
             // Whatever the message, the result is marked Invalid and the message is stored as its
-            // value.
+            // error; the value keeps the feature line name a later run resumes.
             lotLine.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Invalid;
-            lotLine.Attributes.FeatureLineResult.Value = ex.Message;
+            lotLine.Attributes.FeatureLineResult.Error = ex.Message;
         }
     }
 }
