@@ -450,6 +450,7 @@ namespace EVMENIX.Civil3D.Common
             SiteModel selectedSiteModel)
         {
             using var profiler = new WorkflowProfiler("GradingFeatureLines3D", ProcessType.LineWork3D);
+            bool temporaryObjectsCleared = false;
 
             try
             {
@@ -1159,6 +1160,7 @@ namespace EVMENIX.Civil3D.Common
                     // Don't throw - cleanup failure shouldn't stop the plugin workflow
                 }
 
+                temporaryObjectsCleared = true;
                 profiler.TakeMemorySnapshot("AfterProcessing");
 
                 // Capturing locals before the closure so we can inspect the result after.
@@ -1227,6 +1229,22 @@ namespace EVMENIX.Civil3D.Common
             }
             finally
             {
+                // Remove temporary drawing objects when the run ended before the normal cleanup.
+                if (!temporaryObjectsCleared)
+                {
+                    try
+                    {
+                        var pendingSurfaceCleanup = _tempSurfaceCleanupAction;
+                        _tempSurfaceCleanupAction = null;
+                        pendingSurfaceCleanup?.Invoke();
+                        CurveProcessor.ClearTemporaryParcelSegmentCurves();
+                    }
+                    catch (Exception cleanupEx) when (cleanupEx is not OutOfMemoryException and not StackOverflowException and not ThreadAbortException)
+                    {
+                        _logger.LogError("CleanupTemporaryObjects.Error", "Failed to cleanup temporary objects after an incomplete run", cleanupEx);
+                    }
+                }
+
                 // Save timing report
                 profiler.SaveReportCsv();
             }
