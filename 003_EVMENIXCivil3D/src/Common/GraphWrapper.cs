@@ -701,7 +701,7 @@ namespace EVMENIX.Civil3D.Common
                     if (pointPairsOrdered.Count == 1)
                     {
                         var distance = pointPairsOrdered[0].Distance;
-                        if (distance <= DocumentManager.GlobalEqualPointTolerance && distance >= DocumentManager.GlobalEqualPointTolerance)
+                        if (distance <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             RemoveSubedgeAndRedraw(edge, parent);
                             continue;
@@ -716,13 +716,13 @@ namespace EVMENIX.Civil3D.Common
                     {
                         // Check the first point pair, then the last one
                         var dist1 = pointPairsOrdered[0].Distance;
-                        if (dist1 <= DocumentManager.GlobalEqualPointTolerance && dist1 >= DocumentManager.GlobalEqualPointTolerance)
+                        if (dist1 <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             RemoveSubedgeAndRedraw(edge, parent);
                             continue;
                         }
-                        var diff = Math.Abs(pointPairsOrdered[^1].Distance - pointPairsOrdered[^1].Distance);
-                        if (diff <= DocumentManager.GlobalEqualPointTolerance && diff >= DocumentManager.GlobalEqualPointTolerance)
+                        var diff = Math.Abs(pointPairsOrdered[^2].Distance - pointPairsOrdered[^1].Distance);
+                        if (diff <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             RemoveSubedgeAndRedraw(edge, parent);
                         }
@@ -739,7 +739,8 @@ namespace EVMENIX.Civil3D.Common
             }
 
             // Clear current graph and rebuild with all original edges
-            var allOriginalEdges = AdjacencyList.Values.SelectMany(edges => edges).Distinct().ToList();
+            var allOriginalEdges = AdjacencyList.Values.SelectMany(edges => edges)
+                .Select(e => e.Parent is IPolySubEdgeContainer ? e.Parent : e).Distinct().ToList();
             // All three lookup structures are cleared together so the rebuild cannot reuse stale
             // nodes.
             AdjacencyList.Clear();
@@ -885,13 +886,13 @@ namespace EVMENIX.Civil3D.Common
                     {
                         var mid = pointPairsOrdered[1];
                         var distance = mid.Distance;
-                        if (distance <= DocumentManager.GlobalEqualPointTolerance && distance >= DocumentManager.GlobalEqualPointTolerance)
+                        if (distance <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             UpdateSplittingPairs(edge, parent, mid);
                             continue;
                         }
                         var diff = Math.Abs(distance - pointPairsOrdered[^1].Distance);
-                        if (diff <= DocumentManager.GlobalEqualPointTolerance && diff >= DocumentManager.GlobalEqualPointTolerance)
+                        if (diff <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             UpdateSplittingPairs(edge, parent, mid);
                         }
@@ -901,14 +902,14 @@ namespace EVMENIX.Civil3D.Common
                         // Check the second point pair, then the second-to-last one
                         var one = pointPairsOrdered[1];
                         var dist1 = one.Distance;
-                        if (dist1 <= DocumentManager.GlobalEqualPointTolerance && dist1 >= DocumentManager.GlobalEqualPointTolerance)
+                        if (dist1 <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             UpdateSplittingPairs(edge, parent, one);
                             continue;
                         }
                         var beforeLast = pointPairsOrdered[^2];
                         var diff = Math.Abs(beforeLast.Distance - pointPairsOrdered[^1].Distance);
-                        if (diff <= DocumentManager.GlobalEqualPointTolerance && diff >= DocumentManager.GlobalEqualPointTolerance)
+                        if (diff <= DocumentManager.GlobalEqualPointTolerance)
                         {
                             UpdateSplittingPairs(edge, parent, beforeLast);
                         }
