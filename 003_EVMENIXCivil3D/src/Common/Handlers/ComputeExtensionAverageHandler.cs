@@ -273,6 +273,12 @@ namespace EVMENIX.Civil3D.Common.Handlers
                         UpdateProgressWithThrottling($"Completed averages batch {batchIndex + 1}/{totalBatches}");
                     }
 
+                    if (_cancel)
+                    {
+                        transactionContext.Complete();
+                        return;
+                    }
+
                     // Filter outliers before calculating average
                     var filteredDistances = FilterOutliers(allClosestDistances);
                     int outliersRemoved = allClosestDistances.Count - filteredDistances.Count;
