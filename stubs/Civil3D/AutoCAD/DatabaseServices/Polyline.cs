@@ -75,6 +75,20 @@ public class Polyline : Curve
     public double GetStartWidthAt(int index) { CheckIndex(index, _vertices.Count); return _vertices[index].StartWidth; }
     public double GetEndWidthAt(int index) { CheckIndex(index, _vertices.Count); return _vertices[index].EndWidth; }
 
+    public void SetStartWidthAt(int index, double width)
+    {
+        AssertWriteEnabled();
+        CheckIndex(index, _vertices.Count);
+        var v = _vertices[index]; v.StartWidth = width; _vertices[index] = v;
+    }
+
+    public void SetEndWidthAt(int index, double width)
+    {
+        AssertWriteEnabled();
+        CheckIndex(index, _vertices.Count);
+        var v = _vertices[index]; v.EndWidth = width; _vertices[index] = v;
+    }
+
     private int SegmentCount => _vertices.Count < 2 ? 0 : _closed ? _vertices.Count : _vertices.Count - 1;
 
     public SegmentType GetSegmentType(int index)

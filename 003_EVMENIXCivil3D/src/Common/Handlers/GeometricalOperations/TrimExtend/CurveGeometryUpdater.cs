@@ -260,6 +260,8 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             target.Elevation = source.Elevation;
             target.SetPointAt(0, source.GetPoint2dAt(0));
             target.SetBulgeAt(0, source.GetBulgeAt(0));
+            target.SetStartWidthAt(0, source.GetStartWidthAt(0));
+            target.SetEndWidthAt(0, source.GetEndWidthAt(0));
             for (int i = 1; i < source.NumberOfVertices; i++)
             {
                 target.AddVertexAt(i,

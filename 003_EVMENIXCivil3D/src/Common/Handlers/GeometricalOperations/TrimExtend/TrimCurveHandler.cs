@@ -973,9 +973,11 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                 {
                     currentPoly.RemoveVertexAt(currentPoly.NumberOfVertices - 1);
                 }
-                // Only the position of vertex 0 is copied; its bulge and widths stay as they were
-                // on the original.
+                // The position, bulge and widths of vertex 0 are copied from the kept piece.
                 currentPoly.SetPointAt(0, new Point2d(keepPoly.GetPoint2dAt(0).X, keepPoly.GetPoint2dAt(0).Y));
+                currentPoly.SetBulgeAt(0, keepPoly.GetBulgeAt(0));
+                currentPoly.SetStartWidthAt(0, keepPoly.GetStartWidthAt(0));
+                currentPoly.SetEndWidthAt(0, keepPoly.GetEndWidthAt(0));
 
                 for (int i = 1; i < keepPoly.NumberOfVertices; i++)
                 {
@@ -1013,7 +1015,7 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
         }
 
         /// <summary>
-        /// STEP 12D: Updates Polyline3d geometry by moving the first or last vertex onto the intersection point,
+        /// STEP 12D: Updates Polyline3d geometry by trimming the start or end side onto the intersection point,
         /// depending on which end of keepPoly3d lies at the intersection
         /// </summary>
         private bool UpdatePolyline3dGeometry(Polyline3d currentPoly3d, Polyline3d keepPoly3d, Point3d intersection, Transaction tr)
@@ -1026,11 +1028,12 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
 
             var keepStartDist = intersection.DistanceTo(keepPoly3d.StartPoint);
             var keepEndDist = intersection.DistanceTo(keepPoly3d.EndPoint);
-            // keepFromStart picks the end of the original 3D polyline to move; intermediate
-            // vertices of the original are not removed, only the chosen end vertex is relocated.
+            // keepFromStart picks which side of the original 3D polyline is trimmed; vertices on
+            // the discarded side are erased and the vertex next to the split is relocated.
             // For example, if the kept piece starts 0.0 from the intersection and ends 40.0 away,
-            // the first vertex moves.
+            // the start side is trimmed.
             var keepFromStart = keepStartDist <= keepEndDist;
+            var splitParam = currentPoly3d.GetParameterAtPoint(currentPoly3d.GetClosestPointTo(intersection, false));
 
             var vertexList = new System.Collections.Generic.List<ObjectId>();
             foreach (ObjectId vertexId in currentPoly3d)
@@ -1051,7 +1054,10 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
 
             if (keepFromStart)
             {
-                var firstVertexId = vertexList[0];
+                int moveIndex = (int)Math.Floor(splitParam);
+                for (int i = 0; i < moveIndex; i++)
+                    tr.GetObject(vertexList[i], OpenMode.ForWrite).Erase();
+                var firstVertexId = vertexList[moveIndex];
                 var firstVertex = tr.GetObject(firstVertexId, OpenMode.ForWrite) as PolylineVertex3d;
                 if (firstVertex != null)
                 {
@@ -1063,7 +1069,10 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             }
             else
             {
-                var lastVertexId = vertexList[vertexList.Count - 1];
+                int moveIndex = (int)Math.Ceiling(splitParam);
+                for (int i = moveIndex + 1; i < vertexList.Count; i++)
+                    tr.GetObject(vertexList[i], OpenMode.ForWrite).Erase();
+                var lastVertexId = vertexList[moveIndex];
                 var lastVertex = tr.GetObject(lastVertexId, OpenMode.ForWrite) as PolylineVertex3d;
                 if (lastVertex != null)
                 {
