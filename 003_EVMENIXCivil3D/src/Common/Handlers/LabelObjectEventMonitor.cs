@@ -592,10 +592,8 @@ public partial class LabelObjectEventMonitor
                             nodeResult.ActionResultType = ActionResultType.Valid;
                             nodeResult.Error = string.Empty;
 
-                            // This compares against the enum's default value. It does not check
-                            // for Valid. The edge becomes Valid once no node result holds the
-                            // default.
-                            var allNodesValid = nodeResults.All(n => n.ActionResultType != default(ActionResultType));
+                            // The edge becomes Valid once every node result is Valid.
+                            var allNodesValid = nodeResults.All(n => n.ActionResultType == ActionResultType.Valid);
                             if (allNodesValid)
                             {
                                 edge.Attributes.NodesResult.ActionResultType = ActionResultType.Valid;
@@ -627,15 +625,15 @@ public partial class LabelObjectEventMonitor
                         {
                             foreach (var extension in extensions)
                             {
-                                // This compares the parent ExtendResult handle, not each
-                                // extension's own handle. The else branch is reached only when
-                                // that comparison was already false.
+                                // An EdgeExtension records the handle of the edge it extends to, not a
+                                // flag; an extension's flag is recorded only on the parent's
+                                // FlagHandleId, which is compared above.
                                 if (edge.Attributes.ExtendResult.FlagHandleId == labelId.Handle.ToString())
                                 {
                                     extension.ActionResultType = ActionResultType.Valid;
                                     extension.Error = string.Empty;
 
-                                    var allExtensionsValid = extensions.All(ext => ext.ActionResultType != default(ActionResultType));
+                                    var allExtensionsValid = extensions.All(ext => ext.ActionResultType == ActionResultType.Valid);
                                     if (allExtensionsValid)
                                     {
                                         edge.Attributes.ExtendResult.ActionResultType = ActionResultType.Valid;
@@ -675,7 +673,7 @@ public partial class LabelObjectEventMonitor
                                     elevation.Error = string.Empty;
 
                                     var allElevationsValid =
-                                        elevations.All(elev => elev.ActionResultType != default(ActionResultType));
+                                        elevations.All(elev => elev.ActionResultType == ActionResultType.Valid);
                                     if (allElevationsValid)
                                     {
                                         edge.Attributes.ElevationResult.ActionResultType = ActionResultType.Valid;
