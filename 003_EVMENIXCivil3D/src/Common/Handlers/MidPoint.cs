@@ -217,11 +217,11 @@ namespace EVMENIX.Civil3D.Common.Handlers
 				paramEnd = temp;
 			}
 
-			// Calculate the middle parameter
-			double middleParam = (paramStart + paramEnd) * 0.5;
+			// Calculate the middle distance along the original curve
+			double middleDist = (originalCurve.GetDistanceAtParameter(paramStart) + originalCurve.GetDistanceAtParameter(paramEnd)) * 0.5;
 
-			// Get the point at the middle parameter on the original curve
-			Point3d midpointOnOriginal = originalCurve.GetPointAtParameter(middleParam);
+			// Get the point at the middle distance on the original curve
+			Point3d midpointOnOriginal = originalCurve.GetPointAtDist(middleDist);
 
 			// Return the closest point on the original curve to ensure accuracy
 			return originalCurve.GetClosestPointTo(midpointOnOriginal, false);
