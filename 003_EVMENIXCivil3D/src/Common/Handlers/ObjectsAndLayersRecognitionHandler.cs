@@ -79,9 +79,8 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
 
             sb.AppendLine("Sites:");
-            // The null check on _selectedSite does not cover the fallback branch, which still
-            // reads _selectedSite.Detection, so a null site throws here.
-            var SiteNameLayer = _selectedSite != null && _selectedSite.Detection == ObjectDetectionType.Detected && _selectedSite.Name is not null ? _selectedSite.Name : ObjectDetectionUtils.ConcatNoneDetected(_selectedSite.Detection);
+            // A null site is reported as not detected.
+            var SiteNameLayer = _selectedSite != null && _selectedSite.Detection == ObjectDetectionType.Detected && _selectedSite.Name is not null ? _selectedSite.Name : _selectedSite != null ? ObjectDetectionUtils.ConcatNoneDetected(_selectedSite.Detection) : "Not detected";
             sb.AppendLine($"Site Name: {SiteNameLayer}\n");
 
             sb.AppendLine("\nPlease double check relevant layers exist and match the expected recognized layer type.");
@@ -97,7 +96,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
             var firstFlag = _surfaces.Roads.Item2.Detection == ObjectDetectionType.Detected;
 
-            var otherFlags = _selectedSite.Detection == ObjectDetectionType.Detected;
+            var otherFlags = _selectedSite?.Detection == ObjectDetectionType.Detected;
 
             // Only the four required block-lot items, the road surface and the site decide
             // CanExecute; the edge of swale is reported as optional and never gates the step.
