@@ -76,11 +76,10 @@ public class OverlapErrorHandler : BaseErrorHandler
         {
             var transaction = DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction;
 
-            // A transaction is only started when none is open; when one already exists the whole
-            // detection block is skipped and only the log flush below runs.
-            if (transaction == null)
+            // A transaction is only started when none is open; when one already exists the
+            // detection runs inside it and leaves committing to its owner.
             {
-                using var tr = TransactionContext.StartTransaction(DocumentManager.ActiveDocument, "AddOverlapLabelsAction");
+                using var tr = transaction == null ? TransactionContext.StartTransaction(DocumentManager.ActiveDocument, "AddOverlapLabelsAction") : null;
 
                 // The top transaction is read again after starting one so the code below uses the
                 // transaction just opened.
@@ -372,7 +371,7 @@ public class OverlapErrorHandler : BaseErrorHandler
                 GradingFeatureLinesLogger.Debug(sb.ToString());
 
                 // Completing commits only when every step above ran without an uncaught exception.
-                tr.Complete();
+                tr?.Complete();
             }
 
             // Final logging flush
@@ -411,11 +410,11 @@ public class OverlapErrorHandler : BaseErrorHandler
         var result = edge.Attributes.OverlapResult;
         result.ActionResultType = ActionResultType.Invalid;
 
-        // An existing list is filtered before the new result is added, so entries without a flag
-        // handle or without an overlap value are removed each time another is attached.
+        // When flags are displayed, an existing list is filtered before the new result is added, so
+        // entries without a flag handle or without an overlap value are removed each time another is attached.
         if (result.Value is List<OperationResult> list)
         {
-            var existingList = ResetNullList(list);
+            var existingList = _displayFlags ? ResetNullList(list) : list;
 
             existingList.Add(operation);
             result.Value = existingList;
