@@ -267,9 +267,8 @@ namespace EVMENIX.Civil3D.Common.Helpers
                 }
                 catch (Exception ex)
                 {
-                    // On any failure the partial file is removed before reporting, so the user is
-                    // not left with a truncated file at the chosen path.
-                    TryDeletePartialFile(destinationPath);
+                    // A partial file written by this download is removed by the downloader before
+                    // reporting, so the user is not left with a truncated file at the chosen path.
                     PostDownloadNotification(() => NotifyDownloadInterrupted(ex.Message));
                 }
             });
@@ -335,7 +334,16 @@ namespace EVMENIX.Civil3D.Common.Helpers
                     bufferSize: 81920,
                     useAsync: true))
                 {
-                    await input.CopyToAsync(output).ConfigureAwait(false);
+                    try
+                    {
+                        await input.CopyToAsync(output).ConfigureAwait(false);
+                    }
+                    catch (Exception)
+                    {
+                        output.Dispose();
+                        TryDeletePartialFile(destinationPath);
+                        throw;
+                    }
                 }
             }
         }
