@@ -778,12 +778,11 @@ namespace EVMENIX.Civil3D.Common.MVVM
                         }
                     }
                 }
-                catch
+                catch when (layerConfig == null)
                 {
-                    // This is the fallback when the payload is not a LayerConfiguration, or when
-                    // any step in the try block throws, including the project ID and migration
-                    // calls. It reads the payload as a flat layer-name-to-values map. Settings
-                    // already applied in the try block stay applied.
+                    // This is the fallback when the payload is not a LayerConfiguration. It reads
+                    // the payload as a flat layer-name-to-values map. Errors from later steps in
+                    // the try block are not handled here and reach the outer catch.
                     SelectedLayersFromReact = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(responseJson, settings);
                 }
 
@@ -904,7 +903,8 @@ namespace EVMENIX.Civil3D.Common.MVVM
                 if (SelectedLayersFromReact.ContainsKey(LayerManager.SITE_JSON_NAME))
                 {
                     var siteNames = ProcessLayerSelection(LayerManager.SITE_JSON_NAME);
-                    SelectedSite = new SiteModel(siteNames.FirstOrDefault());
+                    var siteName = siteNames.FirstOrDefault();
+                    SelectedSite = siteName != null ? new SiteModel(siteName) : null;
                 }
 
                 // Add invalid layers dynamically

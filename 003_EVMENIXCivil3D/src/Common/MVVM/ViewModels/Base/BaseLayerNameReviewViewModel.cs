@@ -393,7 +393,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels.Base
                     }
                 }
             }
-            catch
+            catch when (layerConfig == null)
             {
                 // Fallback to old behavior if deserialization as LayerConfiguration fails
                 _selectedLayersFromReact = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(jsonString, settings);
@@ -470,8 +470,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels.Base
             {
                 var siteLayerNames = ProcessLayerSelection(LayerManager.SITE_JSON_NAME);
                 // The first non-empty site name is used. If the site entry holds only empty
-                // strings, the SiteModel is built from null.
-                SelectedSite = new SiteModel(siteLayerNames.FirstOrDefault());
+                // strings, no site is selected.
+                var siteName = siteLayerNames.FirstOrDefault();
+                SelectedSite = siteName != null ? new SiteModel(siteName) : null;
             }
 
             // Add invalid layers for specific commands
