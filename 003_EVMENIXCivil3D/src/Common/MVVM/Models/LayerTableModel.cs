@@ -272,7 +272,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.Models
             get
             {
                 _allSelectedLayerNames = new List<string>();
-                foreach (var layer in AllSelectedLayerNames)
+                foreach (var layer in AllSelectedLayers.Keys)
                 {
                     _allSelectedLayerNames.Add(layer);
                 }
