@@ -59,9 +59,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 return;
             }
 
-            // Every increment here is matched by exactly one decrement in the finally block of
-            // HandleReviewInteractionCommandAsync, including when the handler is skipped or
-            // faults.
+            // Every increment here is matched by exactly one decrement, either in the finally block of
+            // HandleReviewInteractionCommandAsync or when dispatch never runs the handler, including
+            // when the handler is skipped or faults.
             int pendingReviewEvents = Interlocked.Increment(ref _pendingReviewInteractionCount);
             RecordAutofixUiTraceEvent(
                 traceSessionId: null,
@@ -112,6 +112,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     // and the dispatcher running this work at Background priority.
                     if (IsReviewInteractionBlocked)
                     {
+                        ReleaseUndispatchedReviewInteraction(command);
                         completionSource.TrySetResult(null);
                         return;
                     }
@@ -137,17 +138,30 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             }
             catch (System.Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
             {
+                ReleaseUndispatchedReviewInteraction(command);
                 completionSource.TrySetException(ex);
             }
 
             return completionSource.Task;
         }
 
+        private void ReleaseUndispatchedReviewInteraction(ReviewInteractionCommand command)
+        {
+            // Mirrors the finally block of HandleReviewInteractionCommandAsync for commands whose
+            // handler never runs.
+            if (command?.Type == ReviewInteractionCommandType.AutoFix)
+            {
+                Interlocked.Exchange(ref _autofixRequestGate, 0);
+            }
+
+            Interlocked.Decrement(ref _pendingReviewInteractionCount);
+        }
+
         private bool TryReserveAutofixRequestSlot(object eventPayload)
         {
             // 0 means free and 1 means reserved. Only the caller that flips 0 to 1 wins; the gate
             // is cleared in the finally block of HandleReviewInteractionCommandAsync for AutoFix
-            // commands.
+            // commands, or when dispatch never runs the handler.
             if (Interlocked.CompareExchange(ref _autofixRequestGate, 1, 0) == 0)
             {
                 return true;
