@@ -1107,11 +1107,14 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 _webView.CoreWebView2.RemoveHostObjectFromScript(LOTLINETYPE);
             }
         }
+        private bool _disposeCalledOnce;
+
         public override void Dispose()
         {
-            // Setting _disposed at the start makes Dispose idempotent and makes concurrent
-            // publishers bail out before the teardown below.
-            if (_disposed) return;
+            // A dedicated flag makes Dispose idempotent, and setting _disposed at the start makes
+            // concurrent publishers bail out before the teardown below.
+            if (_disposeCalledOnce) return;
+            _disposeCalledOnce = true;
             _disposed = true;
             
             // Cancel any live autofocus retry work immediately so a document/modal close
