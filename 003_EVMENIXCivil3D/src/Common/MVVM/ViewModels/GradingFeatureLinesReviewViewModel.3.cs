@@ -431,8 +431,8 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
 
             foreach (var edge in candidateEdges)
             {
-                // An edge counts as deleted when its CAD object cannot be opened. This includes a
-                // failed probe, which also reports unavailable.
+                // An edge counts as deleted when its CAD object is erased or gone. A failed probe
+                // does not prove that, so the edge is kept.
                 if (IsEdgeCadObjectUnavailable(edge))
                 {
                     result.DeletedEdges.Add(edge);
@@ -676,9 +676,9 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 }
 
                 var document = DocumentManager.ActiveDocument;
-                if (document?.Database == null)
+                if (document?.Database == null || edge.ObjectId.Database != document.Database)
                 {
-                    return true;
+                    return false;
                 }
 
                 using (var transaction = TransactionContext.StartTransaction(document, "ReviewManualCommandEdgeProbe"))
@@ -695,16 +695,16 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             {
                 _logger.LogWarning(
                     "SimplifiedGradingReviewViewModel.IsEdgeCadObjectUnavailable",
-                    "Treating edge as unavailable after CAD probe failed",
+                    "Could not confirm edge availability after CAD probe failed",
                     new Dictionary<string, object>
                     {
                         { "EdgeId", edge.ObjectId.IsValid && !edge.ObjectId.IsNull ? edge.ObjectId.Handle.ToString() : string.Empty },
                         { "EdgeHandleId", edge.HandleId ?? string.Empty },
                         { "Message", ex.Message }
                     });
-                // Any non-critical failure counts as unavailable, so a probe error leads to the
-                // edge's issues being resolved as deleted.
-                return true;
+                // A non-critical failure does not prove the edge was erased, so the edge is kept
+                // and its issues stay active.
+                return false;
             }
         }
 
