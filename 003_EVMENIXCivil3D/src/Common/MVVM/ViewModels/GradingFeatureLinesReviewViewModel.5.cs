@@ -658,7 +658,16 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     {
                         ["LabelId"] = e.LabelId.Handle.ToString()
                     });
-                OnLabelRestored(null, e);
+                bool wasUpdatingFromEvent = _isUpdatingFromEvent;
+                _isUpdatingFromEvent = false;
+                try
+                {
+                    OnLabelRestored(null, e);
+                }
+                finally
+                {
+                    _isUpdatingFromEvent = wasUpdatingFromEvent;
+                }
             }
         }
 
