@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
+using System.Windows.Media;
 using System.Windows.Navigation;
 using Microsoft.Web.WebView2.Wpf;
 using WinForms = System.Windows.Forms;
@@ -159,7 +160,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.Views
             WinForms.Screen screen = WinForms.Screen.FromHandle(hwnd);
 
             // Get monitor resolution
-            var dpiScale = new DpiScale(1.0, 1.0);
+            var dpiScale = VisualTreeHelper.GetDpi(this);
             // Example: a 2560x1440 screen is treated as 1920x1080, giving scaleX 1.2 and scaleY
             // 1.2.
             double widthLimit = screen.Bounds.Width > 1920 ? 1920 : screen.Bounds.Width;
@@ -176,7 +177,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.Views
 
             // Compute final form sizes
             double finalWidth = (formWidth * scale) / dpiScale.DpiScaleX;
-            // The DPI scale is fixed at 1.0, so this division never changes the size.
+            // Dividing by the DPI scale converts the physical pixel size to device-independent units.
             double finalHeight = (formHeight * scale) / dpiScale.DpiScaleY;
 
             this.Width = finalWidth;
