@@ -186,7 +186,11 @@ namespace EVMENIX.Civil3D.Common.Managers
                     // container gets its own handlers, while the old lambdas stay attached to the
                     // same entity.
                     flagObject.Modified += (sender, e) => HandleFlagModified(sender, issueId, flagContainer, true);
-                    flagObject.Erased += (sender, e) => HandleFlagErased(sender, issueId, flagContainer, true);
+                    flagObject.Erased += (sender, e) =>
+                    {
+                        if (e.Erased)
+                            HandleFlagErased(sender, issueId, flagContainer, true);
+                    };
                     return true;
                 }
 
