@@ -163,14 +163,14 @@ namespace EVMENIX.Civil3D.Common.Managers
             else
                 decimalPlaces = 1;
 
-            // Rounding happens before formatting. Trailing zeros and then a bare dot are trimmed,
-            // so 1.0 becomes "1" and 1e-5 becomes "0".
+            // Rounding happens before formatting. Trailing zeros after the dot and then a bare dot
+            // are trimmed, so 1.0 becomes "1" and 1e-5 becomes "0".
             double roundFactor = Math.Pow(10, decimalPlaces);
             double roundedDistance = Math.Round(absoluteDistance * roundFactor) / roundFactor;
             string formatted = roundedDistance
-                .ToString($"F{decimalPlaces}", CultureInfo.InvariantCulture)
-                .TrimEnd('0')
-                .TrimEnd('.');
+                .ToString($"F{decimalPlaces}", CultureInfo.InvariantCulture);
+            if (decimalPlaces > 0)
+                formatted = formatted.TrimEnd('0').TrimEnd('.');
             return sign + formatted + " " + unit;
         }
 
