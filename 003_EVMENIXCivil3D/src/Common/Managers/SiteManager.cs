@@ -38,22 +38,18 @@ namespace EVMENIX.Civil3D.Common.Managers
         public Site SelectedSite 
         { 
             get => _selectedSite;
-            // The name and the id are checked separately, so only the one that is missing gets
-            // appended.
+            // The name and the id are appended together when the id is not yet listed, so the
+            // two lists keep the same index pairing.
             set
             {
                 _selectedSite = value;
 
-                // Update site names or site ids
-                if (_siteNames != null && !_siteNames.Any(sN => sN.Equals(value.Name)))
+                // Update site names and site ids
+                if (_siteNames != null && _siteIds != null && !_siteIds.Any(sN => sN.Equals(value.ObjectId)))
                 {
                     _siteNames.Add(value.Name);
-                }
-
-                if (_siteIds != null && !_siteIds.Any(sN => sN.Equals(value.ObjectId)))
-                {
                     _siteIds.Add(value.ObjectId);
-                };
+                }
             }
         }
 
