@@ -267,15 +267,15 @@ namespace EVMENIX.Civil3D.Common;
             try
             {
                 // Start with an automatically assigned name
-                cogoPoint = CivilApplication.ActiveDocument.CogoPoints
-                    .Add(position, description ?? "", true) // Auto-assign name initially
-                    .GetObject(OpenMode.ForWrite) as CogoPoint;
+                cogoPoint = tr.GetObject(CivilApplication.ActiveDocument.CogoPoints
+                    .Add(position, description ?? "", true), // Auto-assign name initially
+                    OpenMode.ForWrite) as CogoPoint;
         
                 // Set the RawDescription to avoid description parsing issues
                 cogoPoint.RawDescription = description;
 
-                // Add the new object to the transaction
-                tr.AddNewlyCreatedDBObject(cogoPoint, true);
+                // The collection has already added the point to the database and the transaction
+                // opened it above.
 
                 return true;
             }
@@ -285,7 +285,7 @@ namespace EVMENIX.Civil3D.Common;
                 GradingFeatureLinesLogger.Debug("\nError creating CogoPoint: " + ex.Message);
 
                 // Attempt to dispose of the created point only if it wasn't successfully added
-                if (cogoPoint != null)
+                if (cogoPoint != null && cogoPoint.ObjectId.IsNull)
                 {
                     cogoPoint.Dispose(); // Ensure cleanup in case of failure
                 }
