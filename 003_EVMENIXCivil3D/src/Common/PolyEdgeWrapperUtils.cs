@@ -950,6 +950,11 @@ namespace EVMENIX.Civil3D.Common
             // Calculate the arc angle from chord length and radius
             double sinHalfAngle = Math.Min(1.0, c / (2 * radius));
             double angle = 2 * Math.Asin(sinHalfAngle);
+            // An acute angle at the middle point means the arc covers more than a half circle.
+            if ((start - mid).DotProduct(end - mid) > 0)
+            {
+                angle = 2 * Math.PI - angle;
+            }
 
             // Apply the formula for AutoCAD bulge: tan(angle/4)
             double bulge = Math.Tan(angle / 4.0);
