@@ -91,9 +91,9 @@ public class BlockReferenceProcessor
 
         // Use Handle directly for recursion prevention (cheaper than ObjectId string)
         var handle = blockReference.Handle.ToString();
-        // A handle is never removed until Cleanup, so within one run each INSERT is expanded at
-        // most once, even when the same INSERT is reached through another path, and a block that
-        // contains itself cannot recurse forever.
+        // A top-level handle is kept until Cleanup, so within one run each placed INSERT is
+        // expanded at most once; a nested handle is held only while its expansion runs, so it is
+        // expanded under every placement, and a block that contains itself cannot recurse forever.
         if (_processedBlockHandles.Contains(handle))
         {
             return; // Already processed this block (recursion prevention)
@@ -237,6 +237,10 @@ public class BlockReferenceProcessor
             if (isTopLevelCall)
             {
                 _topLevelBlockInsertForLotEdges = ObjectId.Null;
+            }
+            else
+            {
+                _processedBlockHandles.Remove(handle);
             }
             _blockProcessDepth--;
         }
