@@ -334,7 +334,15 @@ namespace EVMENIX.Civil3D.Common.Processors
                 if (tempCurve is Polyline tempPolyline)
                 {
                     // For polylines, use the specialized processing method that groups segments together
-                    ProcessParcelSegmentPolyline(segment, tempPolyline, out _, edges, flatten, layerName);
+                    ProcessParcelSegmentPolyline(segment, tempPolyline, out EdgeWrapperBase parcelPolyWrapper, edges, flatten, layerName);
+                    if (parcelPolyWrapper != null && layerName.Equals(LayerManager.LOTLINE_JSON_NAME))
+                    {
+                        parcelPolyWrapper.Attributes = new EdgeAttributes(parcelPolyWrapper);
+                        if (attributes != null)
+                        {
+                            parcelPolyWrapper.Attributes = new EdgeAttributes(attributes, parcelPolyWrapper);
+                        }
+                    }
                     // Temporary curve will be cleaned up at the end of the stage
                 }
                 else
@@ -1564,9 +1572,9 @@ namespace EVMENIX.Civil3D.Common.Processors
             // and an end of π/2 give ((−π) % 2π + 2π) % 2π = π.
             double span = ((endAngle - startAngle) % twoPi + twoPi) % twoPi;
             // The arc constructor always sweeps counter-clockwise from the start angle. When that
-            // sweep does not match θ to within 1e-3 radians, the arc's natural direction runs from
-            // pt2 to pt1.
-            bool reverseSpan = (Math.Abs(span - centralAngle) > 1e-3);
+            // bulge is negative or that sweep does not match θ to within 1e-3 radians, the arc's
+            // natural direction runs from pt2 to pt1.
+            bool reverseSpan = bulge < 0 || (Math.Abs(span - centralAngle) > 1e-3);
             if (reverseSpan)
             {
                 double swap = startAngle;
