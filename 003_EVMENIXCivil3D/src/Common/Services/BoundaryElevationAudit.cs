@@ -452,9 +452,9 @@ namespace EVMENIX.Civil3D.Common.Services
             // derived curves.
             if (dbObject is FeatureLine featureLine)
             {
-                // Elevation points only, so the key set follows the feature line's elevation
-                // points and not its PI layout.
-                using (var points = featureLine.GetPoints(FeatureLinePointType.ElevationPoint))
+                // All points, PI and elevation points alike, so the key set covers every
+                // vertex whose elevation the feature line holds.
+                using (var points = featureLine.GetPoints(FeatureLinePointType.AllPoints))
                 {
                     for (int i = 0; i < points.Count; i++)
                     {

@@ -147,7 +147,7 @@ namespace EVMENIX.Civil3D.Common.Services
             // propagated to grading code.
             try
             {
-                var pts = featureLine.GetPoints(FeatureLinePointType.ElevationPoint);
+                var pts = featureLine.GetPoints(FeatureLinePointType.AllPoints);
                 if (pts == null || pts.Count < 2) return false;
 
                 var list = new List<Point3d>(pts.Count);
