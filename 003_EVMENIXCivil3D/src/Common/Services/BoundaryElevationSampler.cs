@@ -95,7 +95,8 @@ namespace EVMENIX.Civil3D.Common.Services
 
             // Tries the live Civil feature line first; its elevation points are preferred over the
             // cached node positions.
-            if (tr != null && propertyEdge.FeatureLineObjectId.HasValue)
+            if (tr != null && propertyEdge.FeatureLineObjectId.HasValue &&
+                propertyEdge.FeatureLineObjectId.Value.IsValid && !propertyEdge.FeatureLineObjectId.Value.IsErased)
             {
                 var fl = tr.GetObject(propertyEdge.FeatureLineObjectId.Value, OpenMode.ForRead) as FeatureLine;
                 if (fl != null && TrySampleFromCivilFeatureLine(fl, xy.X, xy.Y, includeClose, out elevation))
