@@ -328,6 +328,11 @@ namespace EVMENIX.Civil3D.Common.Services
                     fail++;
                     line = $"  P{i}: FAIL {ex.Message} at ({p.X:F2},{p.Y:F2})";
                 }
+                catch (ArgumentException ex)
+                {
+                    fail++;
+                    line = $"  P{i}: FAIL {ex.Message} at ({p.X:F2},{p.Y:F2})";
+                }
 
                 report.AppendLine(line);
             }
