@@ -63,7 +63,8 @@ namespace EVMENIX.Civil3D.Common
             var comparor = new CustomPoint3dComparer(tol);
 
             // A duplicate needs both a near distance and the same node position, so two nodes at
-            // the same distance but different points are both kept.
+            // nearly the same distance but different points are both kept. The distance is the
+            // key, so AddParameterPointPair keeps only the first at exactly the same distance.
             return ParameterPointPairs.Values.Any(ppp =>
                 Math.Abs(ppp.Distance - distance) <= tol &&
                 comparor.Equals(ppp.Node.OriginalPosition, nodePosition));
@@ -74,7 +75,7 @@ namespace EVMENIX.Civil3D.Common
         /// Uses the distance as the key for efficient storage and retrieval.
         /// </summary>
         /// <param name="pointDistancePair">The point distance pair to add</param>
-        /// <returns>True if the point was added, false if it already existed</returns>
+        /// <returns>True if the point was added, false if it already existed or its distance key is taken</returns>
         public bool AddParameterPointPair(PointDistancePair pointDistancePair)
         {
             // Ensure no nan values
@@ -91,7 +92,8 @@ namespace EVMENIX.Civil3D.Common
             double distance = pointDistancePair.Distance;
 
             // Check for duplicates using our helper method
-            if (ParameterPointPairExists(distance, pointDistancePair.Node.OriginalPosition))
+            if (ParameterPointPairExists(distance, pointDistancePair.Node.OriginalPosition)
+                || ParameterPointPairs.ContainsKey(distance))
             {
                 return false; // Point already exists
             }
