@@ -222,11 +222,12 @@ internal class SurfaceUtils : IDisposable
             // Find and erase any existing surface with the same name
             foreach (ObjectId id in doc.GetSurfaceIds())
             {
-                // Each surface is opened for write just to read its name, so this needs a
+                // Each surface is opened for read to check its name, so this needs a
                 // transaction that the caller provides.
-                if (id.GetObject(OpenMode.ForWrite) is TinSurface existingSurface &&
+                if (id.GetObject(OpenMode.ForRead) is TinSurface existingSurface &&
                     existingSurface.Name.Equals(surfaceName, StringComparison.OrdinalIgnoreCase))
                 {
+                    existingSurface.UpgradeOpen();
                     existingSurface.Erase();
                     _logger.LogOperation("CreateOrReplaceTinSurface.Deleted", $"Deleted existing surface '{surfaceName}'", new Dictionary<string, object>
                     {
