@@ -64,7 +64,7 @@ namespace EVMENIX.Civil3D.Common.Utils
 
                 var nonNakedEdges = path.Where(edge => !edge.StartNode.IsNaked && !edge.EndNode.IsNaked).ToList();
 
-                var startingEdges = new List<EdgeWrapperBase>();
+                var startingEdges = path.Where(edge => edge.StartNode.IsNaked || edge.EndNode.IsNaked).ToList();
 
                 if (nonNakedEdges.Any())
                 {
@@ -83,9 +83,8 @@ namespace EVMENIX.Civil3D.Common.Utils
                         {
                             SpineUtils.ExtendSpineWithNakedEdges(spineNodes!, path, visitedEdges);
                             continuousLines.Add(spineNodes.Item1); // Store spine
-                            // Except returns a new sequence and does not change the list, so this
-                            // line leaves startingEdges as it was.
-                            startingEdges.Except(spineNodes.Item1);
+                            // Drops the edges now held by this spine from the naked start edges.
+                            startingEdges = startingEdges.Except(spineNodes.Item1).ToList();
                         }
 
                         foreach (var e in spineNodes.Item1)
@@ -94,8 +93,7 @@ namespace EVMENIX.Civil3D.Common.Utils
                         }
                     }
 
-                    // On this branch startingEdges is always empty here, so this call adds
-                    // nothing.
+                    // Traces the naked edges that no spine extension attached.
                     ProcessNakedEdges(continuousLines, visitedEdges, path, startingEdges);
                 }
                 else
