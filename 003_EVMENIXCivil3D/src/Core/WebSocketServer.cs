@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,6 +33,7 @@ namespace Core
         private readonly List<WebSocket> _clients = new();
         private readonly object _clientsLock = new();
         private readonly object _startLock = new();
+        private readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new();
         private readonly ProgressEventThrottler _progressTelemetryThrottler =
             new ProgressEventThrottler(minimumPercentDelta: 10);
         private HttpListener? _listener;
@@ -134,9 +136,16 @@ namespace Core
 
                 if (ctx.Request.IsWebSocketRequest)
                 {
-                    // An exception here is not caught. It ends the accept loop, and the server
-                    // then accepts no further clients.
-                    var wsContext = await ctx.AcceptWebSocketAsync(subProtocol: null);
+                    // A failed upgrade drops only this request. The accept loop goes on.
+                    HttpListenerWebSocketContext wsContext;
+                    try
+                    {
+                        wsContext = await ctx.AcceptWebSocketAsync(subProtocol: null);
+                    }
+                    catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
+                    {
+                        continue;
+                    }
 
                     lock (_clientsLock)
                     {
@@ -149,7 +158,7 @@ namespace Core
                     try
                     {
                         // The client is in the list before the hello is sent. A concurrent
-                        // SendProgress may reach it first.
+                        // SendProgress may reach it first; sends to one socket run one at a time.
                         await SendProtocolHelloAsync(wsContext.WebSocket);
                     }
                     catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
@@ -183,7 +192,7 @@ namespace Core
                 ["protocolVersion"] = ProtocolVersion
             });
 
-            await SendToClientAsync(
+            await SendSerializedAsync(
                 client,
                 new ArraySegment<byte>(Encoding.UTF8.GetBytes(payload)),
                 CancellationToken.None);
@@ -250,7 +259,7 @@ namespace Core
             {
                 try
                 {
-                    await SendToClientAsync(client, new ArraySegment<byte>(data), CancellationToken.None);
+                    await SendSerializedAsync(client, new ArraySegment<byte>(data), CancellationToken.None);
                 }
                 catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
                 {
@@ -350,7 +359,7 @@ namespace Core
                 {
                     try
                     {
-                        await SendToClientAsync(
+                        await SendSerializedAsync(
                             client,
                             new ArraySegment<byte>(data),
                             sendCts.Token);
@@ -477,6 +486,20 @@ namespace Core
                 WebSocketMessageType.Text,
                 endOfMessage: true,
                 cancellationToken);
+
+        private async Task SendSerializedAsync(WebSocket client, ArraySegment<byte> payload, CancellationToken cancellationToken)
+        {
+            var gate = _sendLocks.GetValue(client, _ => new SemaphoreSlim(1, 1));
+            await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await SendToClientAsync(client, payload, cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
 
         /// <summary>
         /// Optional observer hook for progress payloads that could not be delivered.
