@@ -60,8 +60,9 @@ public class CurvesJoiner
                     {
                         if (reverse)
                         {
-                            // The source polyline is reversed in place, so the caller's Polyline
+                            // Both polylines are reversed in place, so the caller's Polyline
                             // objects can be left modified.
+                            current.ReverseCurve();
                             nextPoly.ReverseCurve();
                         }
 
@@ -108,10 +109,11 @@ public class CurvesJoiner
         if (pt1.DistanceTo(pt2) <= tolerance)
         {
             // Check angular difference to ensure collinearity
-            Vector3d dir1 = (poly1.GetPoint3dAt(poly1.NumberOfVertices - 2) - pt1).GetNormal();
+            bool atStart = pt1 != poly1.EndPoint;
+            Vector3d dir1 = (poly1.GetPoint3dAt(atStart ? 1 : poly1.NumberOfVertices - 2) - pt1).GetNormal();
             // Both directions need at least two vertices; a polyline with a single vertex would
             // make index 1 or NumberOfVertices - 2 invalid.
-            Vector3d dir2 = (pt2 - poly2.GetPoint3dAt(1)).GetNormal();
+            Vector3d dir2 = (pt2 - poly2.GetPoint3dAt(atStart ? poly2.NumberOfVertices - 2 : 1)).GetNormal();
 
             double dotProduct = dir1.DotProduct(dir2);
             double cosTolerance = Math.Cos(tolerance * (Math.PI / 180)); // Convert tolerance to radians for cosine
@@ -125,13 +127,12 @@ public class CurvesJoiner
     private void MergePolylines(Polyline target, Polyline source)
     {
         // Every source vertex is appended, including the first, which lies on the target's last
-        // point, and all bulges are set to zero, so arc segments from the source come out
-        // straight.
+        // point, and each vertex keeps its bulge and widths.
         int startVertex = target.NumberOfVertices;
         for (int i = 0; i < source.NumberOfVertices; i++)
         {
             Point2d point = source.GetPoint2dAt(i);
-            target.AddVertexAt(startVertex + i, point, 0, 0, 0);
+            target.AddVertexAt(startVertex + i, point, source.GetBulgeAt(i), source.GetStartWidthAt(i), source.GetEndWidthAt(i));
         }
     }
 }
