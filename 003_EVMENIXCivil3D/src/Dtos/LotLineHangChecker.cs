@@ -171,7 +171,7 @@ namespace Dtos
 
                 // A naked node that element intersections already pass through is connected, so it
                 // is not reported as a hang.
-                if (CheckElementsIntersections(bestNode, edgeWrapperA.Parent ?? edgeWrapperA))
+                if (edge != null && CheckElementsIntersections(bestNode, edge))
                     return null;
 
                 // IsMissed is set only after every dismissal check has passed.
@@ -371,7 +371,7 @@ namespace Dtos
             if (bestNode.IsOverlapping)
                 return null; // Overlap is valid; do not flag it
 
-            if (CheckElementsIntersections(bestNode, edgeWrapperA.Parent ?? edgeWrapperA))
+            if (edgeWrapperA != null && CheckElementsIntersections(bestNode, edgeWrapperA.Parent ?? edgeWrapperA))
                 return null; // Do not flag if this node is valid
 
             bestNode.IsMissed = true;
