@@ -263,20 +263,19 @@ namespace EVMENIX.Civil3D.Common
 
 		public EdgeAttributes(EdgeAttributes attributes, EdgeWrapperBase lotLine)
 		{
-			// This also rebinds the source instance to the new lot line, yet none of its results
-			// are copied and all eight start empty.
-			attributes._lotLine = lotLine;
+			// The source instance keeps its lot line. Its results are shared by reference, not
+			// cloned.
 			_lotLine = lotLine;
 			_objectId = lotLine.ObjectId;
 			_processAttributes = new List<OperationResult>();
-			SplitResult = new OperationResult(ProcessType.Splits);
-			ExtendResult = new OperationResult(ProcessType.Extensions);
-			FeatureLineResult = new OperationResult(ProcessType.FeatureLines);
-			SiteResult = new OperationResult(ProcessType.Site);
-			PiPointsResult = new OperationResult(ProcessType.PiPoints);
-			ElevationResult = new OperationResult(ProcessType.Elevations);
-			NodesResult = new OperationResult(ProcessType.Nodes);
-			OverlapResult = new OperationResult(ProcessType.Overlaps);
+			SplitResult = attributes.SplitResult;
+			ExtendResult = attributes.ExtendResult;
+			FeatureLineResult = attributes.FeatureLineResult;
+			SiteResult = attributes.SiteResult;
+			PiPointsResult = attributes.PiPointsResult;
+			ElevationResult = attributes.ElevationResult;
+			NodesResult = attributes.NodesResult;
+			OverlapResult = attributes.OverlapResult;
 		}
 
 		/// <summary>
