@@ -8,8 +8,8 @@ public class AngleUtils
 {
     /// <summary>
     /// The sign of the 2D cross product of center-to-start and center-to-end shows the turn
-    /// direction, but it measures only the chord angle, so an arc sweeping more than 180° gives the
-    /// opposite sign.
+    /// direction, but it measures only the chord angle, so for an arc sweeping more than 180° the
+    /// sign is read the other way round.
     /// </summary>
     public static bool IsClockwise(Arc arc)
     {
@@ -19,7 +19,7 @@ public class AngleUtils
         // Calculate the cross product of the vectors in the XOY plane (ignores Z component)
         double crossProduct = vectorStart.X * vectorEnd.Y - vectorStart.Y * vectorEnd.X;
 
-        return crossProduct < 0;
+        return arc.TotalAngle > Math.PI ? crossProduct > 0 : crossProduct < 0;
     }
 
     /// <summary>
@@ -35,9 +35,9 @@ public class AngleUtils
 
     public static double CalculateAngleAtParameter(Arc arc, double param)
     {
-        // The sine term is scaled by Radius and the cosine term is not, so the result equals param
-        // only when Radius is 1.
-        return Math.Atan2(arc.Radius * Math.Sin(param), Math.Cos(param));
+        // Both terms are scaled by Radius, so the result matches param (as an angle in (-π, π])
+        // for any Radius.
+        return Math.Atan2(arc.Radius * Math.Sin(param), arc.Radius * Math.Cos(param));
     }
 }
 }
