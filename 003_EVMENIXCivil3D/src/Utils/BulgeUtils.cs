@@ -23,13 +23,13 @@ namespace Utils
 
                 // Determine the angle span of the arc segment
                 double angleSpan = endAngle - startAngle;
-                // Wrapping into [-π, π] keeps the shorter sweep, so a sub-arc of more than 180°
-                // comes out as its complement with the opposite sign.
-                if (angleSpan > Math.PI)
+                // Wrapping follows the arc from start to end: the sweep is positive when the end lies
+                // further along the arc and negative when it lies before the start, so sweeps over 180° keep their size.
+                if (endParam < startParam && angleSpan > 0)
                 {
                     angleSpan -= 2 * Math.PI;
                 }
-                else if (angleSpan < -Math.PI)
+                else if (endParam >= startParam && angleSpan < 0)
                 {
                     angleSpan += 2 * Math.PI;
                 }
