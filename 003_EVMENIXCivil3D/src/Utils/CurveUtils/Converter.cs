@@ -76,13 +76,16 @@ public static class Converter
                 // Normal and elevation are set before vertices are added so the 2D vertex
                 // coordinates are read in the circle's plane.
                 poly.Normal = circle.Normal; // Inherit the circle's plane
-                poly.Elevation = startPt.Z;  // Inherit the circle's elevation point
+                Matrix3d toPlane = Matrix3d.WorldToPlane(circle.Normal);
+                Point3d startOcs = startPt.TransformBy(toPlane);
+                Point3d oppositeOcs = oppositePt.TransformBy(toPlane);
+                poly.Elevation = startOcs.Z;  // Inherit the circle's elevation point
 
                 // Vertex 1 (Start)
-                poly.AddVertexAt(0, new Point2d(startPt.X, startPt.Y), bulge, 0, 0);
+                poly.AddVertexAt(0, new Point2d(startOcs.X, startOcs.Y), bulge, 0, 0);
 
                 // Vertex 2 (Opposite)
-                poly.AddVertexAt(1, new Point2d(oppositePt.X, oppositePt.Y), bulge, 0, 0);
+                poly.AddVertexAt(1, new Point2d(oppositeOcs.X, oppositeOcs.Y), bulge, 0, 0);
 
                 // Closing adds the second semicircle from the opposite point back to the start,
                 // using the bulge on vertex 1.

@@ -66,6 +66,20 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
         });
     }
 
+    /// <summary>From world coordinates to the object coordinate system of the plane with <paramref name="normal"/> (the arbitrary-axis rule).</summary>
+    public static Matrix3d WorldToPlane(Vector3d normal)
+    {
+        var (u, v) = Autodesk.AutoCAD.DatabaseServices.GeoUtil.PlaneAxes(normal);
+        var n = u.CrossProduct(v);
+        return new Matrix3d(new double[]
+        {
+            u.X, u.Y, u.Z, 0,
+            v.X, v.Y, v.Z, 0,
+            n.X, n.Y, n.Z, 0,
+            0, 0, 0, 1,
+        });
+    }
+
     /// <summary>A uniform scaling by <paramref name="scaleAll"/> about <paramref name="center"/>.</summary>
     public static Matrix3d Scaling(double scaleAll, Point3d center)
     {
