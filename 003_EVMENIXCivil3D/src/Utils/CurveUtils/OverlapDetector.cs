@@ -415,10 +415,11 @@ namespace Utils.CurveUtils
                 // The abutment check runs only after the collinear path, and it ends the pair for
                 // every other geometry. Curves that touch end to end are never passed to the
                 // polyline solver.
-                bool curveAbut = EndpointsAbut(polyA, polyB, System.Math.Max(tolerance, OverlapCoincidenceTolerance));
+                double joinTolerance = System.Math.Max(tolerance, OverlapCoincidenceTolerance);
+                bool curveAbut = EndpointsAbut(polyA, polyB, joinTolerance) && !SharesBothEndpoints(polyA, polyB, joinTolerance);
                 JoinTicks += System.Diagnostics.Stopwatch.GetTimestamp() - phaseTimer;
 
-                // Curves that share an endpoint are joins, not overlaps; skip the full polyline solver.
+                // Curves that share only one endpoint are joins, not overlaps; skip the full polyline solver.
                 if (curveAbut)
                     return null;
 
@@ -1391,8 +1392,8 @@ namespace Utils.CurveUtils
             {
                 if (pline.GetPoint2dAt(pline.NumberOfVertices - 1).GetDistanceTo(endpoint) <= tolerance)
                 {
-                    // A two-vertex polyline returns 0 for both ends. GetTangentAtEndpoint then
-                    // treats the end as a start and returns a zero vector from vertex 1 to itself.
+                    // A two-vertex polyline returns 0 for both ends. GetTangentAtEndpoint tells
+                    // the two ends apart by position.
                     return pline.NumberOfVertices - 2; // Last segment index
                 }
             }
@@ -1408,7 +1409,7 @@ namespace Utils.CurveUtils
         {
             Point2d startPoint, endPoint;
             
-            if (segmentIndex == 0)
+            if (segmentIndex == 0 && pline.GetPoint2dAt(0).GetDistanceTo(endpoint) <= 1e-6)
             {
                 // Endpoint is at the start of polyline - tangent goes from start to next vertex
                 endPoint = pline.GetPoint2dAt(1);
@@ -1797,7 +1798,7 @@ namespace Utils.CurveUtils
                     var end = pline.GetPoint2dAt(i + 1);
                     // A negative bulge means the arc runs clockwise from vertex i to i+1.
                     bool isClockWise = bulge < 0;
-                    var arc2d = new CircularArc2d(start, end, bulge, isClockWise);
+                    var arc2d = new CircularArc2d(start, end, bulge, false);
                     arcSegments.Add(new ArcSegment(arc2d, pline, i));
                 }
             }
@@ -1936,13 +1937,15 @@ namespace Utils.CurveUtils
 
             if (arc.IsClockWise)
             {
-                // The angles are raw Atan2 results in (-pi, pi]. Arcs that cross the negative X
-                // axis wrap, and this range test can reject points that lie on them.
-                return ptAngle <= startAngle + tolerance && ptAngle >= endAngle - tolerance;
+                // Angles are measured clockwise from the start and wrapped into [0, 2pi), so
+                // arcs that cross the negative X axis are handled.
+                return NormalizeAngle(startAngle - ptAngle) <= NormalizeAngle(startAngle - endAngle) + tolerance ||
+                       NormalizeAngle(startAngle - ptAngle) >= 2 * System.Math.PI - tolerance;
             }
             else
             {
-                return ptAngle >= startAngle - tolerance && ptAngle <= endAngle + tolerance;
+                return NormalizeAngle(ptAngle - startAngle) <= NormalizeAngle(endAngle - startAngle) + tolerance ||
+                       NormalizeAngle(ptAngle - startAngle) >= 2 * System.Math.PI - tolerance;
             }
         }
 
@@ -1950,6 +1953,12 @@ namespace Utils.CurveUtils
         {
             Vector2d toPt = pt - arc.Center;
             return System.Math.Atan2(toPt.Y, toPt.X);
+        }
+
+        private static double NormalizeAngle(double angle)
+        {
+            double wrapped = angle % (2 * System.Math.PI);
+            return wrapped < 0 ? wrapped + 2 * System.Math.PI : wrapped;
         }
 
         /// <summary>
@@ -2005,6 +2014,13 @@ namespace Utils.CurveUtils
                     {
                         // Fallback to arc1 if points don't lie on either arc perfectly
                         referenceArc = arc1;
+                    }
+
+                    // The points are taken in the reference arc's direction, so the bulge sign
+                    // follows that direction whichever arc each point came from.
+                    if (referenceArc.GetParameterOf(point1) > referenceArc.GetParameterOf(point2))
+                    {
+                        (point1, point2) = (point2, point1);
                     }
 
                     var overlapSegment = CreateArcSegmentCurve(point1, point2, referenceArc.Center, referenceArc.Radius, referenceArc.IsClockWise);
@@ -2387,8 +2403,8 @@ namespace Utils.CurveUtils
             double chordLength = start.GetDistanceTo(end);
             
             // Calculate bulge using the correct formula
-            double bulge = (isClockwise ? radius - System.Math.Sqrt(radius * radius - chordLength * chordLength / 4) :
-                System.Math.Sqrt(radius * radius - chordLength * chordLength / 4) - radius) * 2 / chordLength;
+            double bulge = (isClockwise ? System.Math.Sqrt(radius * radius - chordLength * chordLength / 4) - radius :
+                radius - System.Math.Sqrt(radius * radius - chordLength * chordLength / 4)) * 2 / chordLength;
 
             Polyline pline = new Polyline();
             pline.AddVertexAt(0, start, bulge, 0, 0);
@@ -2601,6 +2617,23 @@ namespace Utils.CurveUtils
             }
         }
         
+        private static bool SharesBothEndpoints(Polyline polyA, Polyline polyB, double tolerance)
+        {
+            try
+            {
+                Point3d startA = polyA.StartPoint;
+                Point3d endA = polyA.EndPoint;
+                Point3d startB = polyB.StartPoint;
+                Point3d endB = polyB.EndPoint;
+                return (startA.DistanceTo(startB) <= tolerance && endA.DistanceTo(endB) <= tolerance) ||
+                       (startA.DistanceTo(endB) <= tolerance && endA.DistanceTo(startB) <= tolerance);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
         // Public method for utility function
         public static bool TryJoinPolylines(Polyline polyA, Polyline polyB, double tolerance)
         {
