@@ -334,7 +334,7 @@ namespace Utils.CurveUtils
                 var input = new Point3d(x, y, curve.StartPoint.Z);
                 // extend is false, so a point beyond the curve ends snaps to an end. That end is
                 // then rejected by the plan distance check or by the end test in the caller.
-                closestPoint = curve.GetClosestPointTo(input, extend: false);
+                closestPoint = curve.GetClosestPointTo(input, Vector3d.ZAxis, extend: false);
 
                 double planDx = closestPoint.X - x;
                 double planDy = closestPoint.Y - y;

@@ -138,8 +138,8 @@ namespace Utils.CurveUtils
                 }
 
                 // With extend false the projection stays on the real curve and never lands on its
-                // extension.
-                Point3d closestPoint = curve.GetClosestPointTo(point, extend: false);
+                // extension. The projection runs along Z, so the point found is closest in plan.
+                Point3d closestPoint = curve.GetClosestPointTo(point, Vector3d.ZAxis, extend: false);
                 var closestPlan = new Point3d(closestPoint.X, closestPoint.Y, 0);
                 var pointPlan = new Point3d(point.X, point.Y, 0);
                 if (closestPlan.DistanceTo(pointPlan) > tolerance)
