@@ -542,7 +542,7 @@ namespace Utils.CurveUtils
             else
             {
                 // Fall back to checking all boundary lines
-                candidateLinesEnumerable = boundaryLines.Cast<EdgeWrapperBase>();
+                candidateLinesEnumerable = boundaryLines.OfType<EdgeWrapperBase>();
             }
 
             // Materialize from the enumerable since candidateLines is used below (.Count, foreach)
