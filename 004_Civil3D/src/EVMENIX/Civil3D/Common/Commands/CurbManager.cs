@@ -167,7 +167,8 @@ namespace EVMENIX.Civil3D.Common.Commands
                                     // are swallowed so the loop can go on to the next lot.
                                     try
                                     {
-                                        curbPolyline.UpgradeOpen();
+                                        if (!curbPolyline.IsWriteEnabled)
+                                            curbPolyline.UpgradeOpen();
                                         curbPolyline.Erase();
                                     }
                                     catch { }
@@ -187,6 +188,9 @@ namespace EVMENIX.Civil3D.Common.Commands
                             Polyline? boundaryLine = null;
                             int vertexIndex = 0;
                             bool needsNewLine = true;
+                            bool afterGap = false;
+                            // The node elevation of each vertex of boundaryLine, in vertex order.
+                            var vertexElevations = new List<double>();
 
                             foreach (CurbSegmentModel segment in lot.Elements.RoadBoundarySegments)
                             {
@@ -195,14 +199,14 @@ namespace EVMENIX.Civil3D.Common.Commands
 
                                 if (start == null || end == null)
                                 {
-                                    needsNewLine = true;
+                                    afterGap = boundaryLine != null;
                                     continue;
                                 }
 
-                                // A segment with a missing start or end node sets needsNewLine, so
-                                // the next valid segment opens a fresh polyline. The earlier
-                                // polyline stays in model space because only the last one held in
-                                // boundaryLine is converted and erased.
+                                // A segment with a missing start or end node is skipped, and the
+                                // next valid segment continues the same polyline from a straight
+                                // edge to its start, so every valid segment of the lot ends up in
+                                // the one converted line.
                                 if (needsNewLine)
                                 {
                                     boundaryLine = new Polyline();
@@ -216,9 +220,20 @@ namespace EVMENIX.Civil3D.Common.Commands
                                     needsNewLine = false;
                                 }
 
+                                // After skipped segments a straight edge leads to this segment's
+                                // start, unless that start is already the last vertex.
+                                if (afterGap && !boundaryLine.GetPoint2dAt(vertexIndex - 1).IsEqualTo(new Point2d(start.X, start.Y)))
+                                {
+                                    vertexIndex = FeatureLineGeometryHelper.AddEndVertex(boundaryLine, vertexIndex, 0.0, start);
+                                    vertexElevations.Add(start.Z);
+                                }
+                                afterGap = false;
+
                                 // The helper returns the next vertex index, so the same counter
                                 // must thread through the start and end calls. The start vertex is
                                 // added only when the index shows the polyline is still empty.
+                                if (vertexIndex == 0)
+                                    vertexElevations.Add(start.Z);
                                 vertexIndex = FeatureLineGeometryHelper.AddStartVertexIfFirst(boundaryLine, vertexIndex, start);
 
                                 double bulge = 0.0;
@@ -233,6 +248,7 @@ namespace EVMENIX.Civil3D.Common.Commands
 
                                 // Add segment end vertex with appropriate bulge
                                 vertexIndex = FeatureLineGeometryHelper.AddEndVertex(boundaryLine, vertexIndex, bulge, end);
+                                vertexElevations.Add(end.Z);
                             }
 
                             // --- LOT COMPLETE: ADD A SINGLE, STANDALONE FEATURELINE ---
@@ -259,34 +275,15 @@ namespace EVMENIX.Civil3D.Common.Commands
                                             {
                                                 fLine.UpgradeOpen();
 
-                                                var planarSegments = lot.Elements.RoadBoundarySegments
-                                                    .Where(s => s.StartNode?.Position != null && s.EndNode?.Position != null)
-                                                    .ToList();
-
-                                                // Vertex i gets the start elevation of segment i
-                                                // only while the valid segments form one continuous
-                                                // line. Null-node segments are dropped from this
-                                                // list, but in the build loop they start a new
-                                                // polyline and only the last one is converted. After
-                                                // a gap the indices can point at vertices of an
-                                                // earlier piece or past the end; a throw is caught
-                                                // below and the feature line is still returned.
-                                                for (int i = 0; i < planarSegments.Count; i++)
+                                                // Vertex i gets the node elevation recorded for
+                                                // it when the polyline was built, so the skipped
+                                                // segments and the edges across their gaps are
+                                                // matched. A throw is caught below and the feature
+                                                // line is still returned.
+                                                for (int i = 0; i < vertexElevations.Count; i++)
                                                 {
-                                                    var seg = planarSegments[i];
-
-                                                    // Vertex i = start node of segment i
-                                                    double startElev = seg.StartNode!.Position!.Z;
-                                                    if (!double.IsNaN(startElev))
-                                                        fLine.SetPointElevation(i, startElev);
-
-                                                    // Last vertex = end node of last segment
-                                                    if (i == planarSegments.Count - 1)
-                                                    {
-                                                        double endElev = seg.EndNode!.Position!.Z;
-                                                        if (!double.IsNaN(endElev))
-                                                            fLine.SetPointElevation(i + 1, endElev);
-                                                    }
+                                                    if (!double.IsNaN(vertexElevations[i]))
+                                                        fLine.SetPointElevation(i, vertexElevations[i]);
                                                 }
                                             }
                                             catch (System.Exception ex)
@@ -307,9 +304,10 @@ namespace EVMENIX.Civil3D.Common.Commands
                                     // Clean up the temporary polyline
                                     try
                                     {
-                                        // This is reached only when boundaryLine is not null. Only
-                                        // the last polyline of the lot is erased here.
-                                        boundaryLine.UpgradeOpen();
+                                        // This is reached only when boundaryLine is not null. The
+                                        // lot's single polyline is erased here.
+                                        if (!boundaryLine.IsWriteEnabled)
+                                            boundaryLine.UpgradeOpen();
                                         boundaryLine.Erase();
                                     }
                                     catch { }
