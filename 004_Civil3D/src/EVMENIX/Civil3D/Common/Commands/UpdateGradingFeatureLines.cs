@@ -424,7 +424,7 @@ namespace EVMENIX.Civil3D.Common.Commands
                 {
                     // Reads through the top transaction opened just above instead of starting
                     // another one.
-                    featureLine = DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction.GetObject(featureLineId, OpenMode.ForRead) as FeatureLine;
+                    featureLine = DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction.GetObject(featureLineId, OpenMode.ForWrite) as FeatureLine;
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception ex)
                 {
