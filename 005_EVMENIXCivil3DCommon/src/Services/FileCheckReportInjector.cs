@@ -74,7 +74,7 @@ namespace EVMENIX.Civil3D.Common.Services
 
     /// <summary>COM host object exposing the latest file check report payload to page JS.</summary>
     [ComVisible(true)]
-    internal sealed class FileCheckReportHost
+    public sealed class FileCheckReportHost
     {
         private readonly string _payloadJson;
 
@@ -152,7 +152,7 @@ namespace EVMENIX.Civil3D.Common.Services
     /// <see cref="FileCheckReportHost"/>.
     /// </summary>
     [ComVisible(true)]
-    internal sealed class FileCheckGraphHost
+    public sealed class FileCheckGraphHost
     {
         private readonly string _payloadJson;
 
