@@ -130,6 +130,109 @@ public class LotZoneExportTests
     }
 
     [Fact]
+    public void SetbackSegmentsBrokenByAMissingNodeMakeOneWholeSetbackFeatureLineAndLeaveNoPolyline()
+    {
+        var (doc, lots) = LotSet(p =>
+        {
+            p["export_settings"]!["setbacks_in_2d"] = true;
+            p["elements"]![0]!["elements"]!["setback_segments"] = JArray.Parse("""
+                [{"start_node":{"position":{"x":5,"y":5,"z":0}},"end_node":{"position":{"x":25,"y":5,"z":0}}},
+                 {"start_node":{"position":{"x":25,"y":5,"z":0}},"end_node":{"position":{"x":25,"y":45,"z":0}}},
+                 {"start_node":{"position":{"x":25,"y":45,"z":0}},"end_node":{}},
+                 {"start_node":{"position":{"x":5,"y":45,"z":0}},"end_node":{"position":{"x":5,"y":5,"z":0}}}]
+                """);
+        });
+
+        var export = new UpdateGradingFeatureLines(lots, new SiteModel("GradingSite"));
+        export.Execute();
+        Application.RaiseIdle();
+
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var setback = ModelSpace<FeatureLine>(tr, doc.Database).Single(f => f.Name == ("Setback_" + LotUuid)[..32]);
+        Assert.Equal(new[] { (5.0, 5.0), (25.0, 5.0), (25.0, 45.0), (5.0, 45.0), (5.0, 5.0) },
+            Points(setback).Select(p => (Math.Round(p.X, 9), Math.Round(p.Y, 9))));
+        Assert.Empty(ModelSpace<Polyline>(tr, doc.Database));
+    }
+
+    [Fact]
+    public void AClockwiseSetbackArcGivenByItsAnglesKeepsItsClockwiseSweep()
+    {
+        // Centre (15, 25), radius 5, from 10° clockwise to -200° (= 160°): 210° below the chord.
+        double X(double deg) => 15 + 5 * Math.Cos(deg * Math.PI / 180);
+        double Y(double deg) => 25 + 5 * Math.Sin(deg * Math.PI / 180);
+        var (doc, lots) = LotSet(p =>
+        {
+            p["export_settings"]!["setbacks_in_2d"] = true;
+            p["elements"]![0]!["elements"]!["setback_segments"] = JArray.FromObject(new object[]
+            {
+                new
+                {
+                    start_node = new { position = new { x = X(10), y = Y(10), z = 0 } },
+                    end_node = new { position = new { x = X(160), y = Y(160), z = 0 } },
+                    center = new { x = 15, y = 25, z = 0 }, radius = 5, start_angle = 10, end_angle = -200
+                },
+                new
+                {
+                    start_node = new { position = new { x = X(160), y = Y(160), z = 0 } },
+                    end_node = new { position = new { x = X(10), y = Y(10), z = 0 } }
+                },
+            });
+        });
+
+        var export = new UpdateGradingFeatureLines(lots, new SiteModel("GradingSite"));
+        export.Execute();
+        Application.RaiseIdle();
+
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var setback = ModelSpace<FeatureLine>(tr, doc.Database).Single(f => f.Name == ("Setback_" + LotUuid)[..32]);
+        // The arc runs through its middle at -95°, below the chord, not through 85° above it.
+        var closest = setback.GetClosestPointTo(new Point3d(X(-95), Y(-95), 101.0), false);
+        Assert.Equal(0, new Point2d(closest.X, closest.Y).GetDistanceTo(new Point2d(X(-95), Y(-95))), 6);
+    }
+
+    [Fact]
+    public void ZonesWithoutAnIdEachGetTheirOwnZoneSurface()
+    {
+        var (doc, lots) = LotSet(p =>
+        {
+            ((JObject)p["elements"]![1]!["elements"]!["zone"]!).Remove("uuid");
+            p["elements"]![0]!["elements"]!["zone"] = JObject.Parse("""
+                {"zone_type":"lot","boundary":[[0,0,100.0],[30,0,100.2],[30,50,100.9],[0,50,100.6]]}
+                """);
+        });
+
+        var export = new UpdateGradingFeatureLines(lots, new SiteModel("GradingSite"));
+        export.Execute();
+        Application.RaiseIdle();
+
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        Assert.Equal(
+            new[] { "drtwrk_zonesurface_" + LotSetUuid + "_1", "drtwrk_zonesurface_" + LotSetUuid + "_2" },
+            ModelSpace<TinSurface>(tr, doc.Database).Select(s => s.Name).Where(n => n.StartsWith("drtwrk_zonesurface_")).Order());
+    }
+
+    [Fact]
+    public void ACurbSegmentWithoutANodeKeepsTheLotsOtherSegmentsInItsOneCurbWithTheirElevations()
+    {
+        var (doc, lots) = LotSet(p => p["elements"]![0]!["elements"]!["road_boundary_segments"] = JArray.Parse("""
+            [{"start_node":{"position":{"x":0,"y":-5,"z":99.5}},"end_node":{"position":{"x":10,"y":-5,"z":99.6}}},
+             {"start_node":null,"end_node":{"position":{"x":20,"y":-5,"z":99.7}}},
+             {"start_node":{"position":{"x":20,"y":-5,"z":99.7}},"end_node":{"position":{"x":30,"y":-5,"z":99.8}}}]
+            """));
+
+        var export = new UpdateGradingFeatureLines(lots, new SiteModel("GradingSite"));
+        export.Execute();
+        Application.RaiseIdle();
+
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var curb = ModelSpace<FeatureLine>(tr, doc.Database).Single(f => f.Name == ("Curb_" + LotUuid)[..32]);
+        Assert.Equal(new[] { (0.0, 99.5), (10.0, 99.6), (20.0, 99.7), (30.0, 99.8) },
+            Points(curb).Select(p => (Math.Round(p.X, 9), Math.Round(p.Z, 9))));
+        // No piece of the curb is left behind as a polyline.
+        Assert.Empty(ModelSpace<Polyline>(tr, doc.Database));
+    }
+
+    [Fact]
     public void ExportWithAnIncompleteIdentityIsRejectedAndDrawsNothing()
     {
         foreach (Action<JObject> stale in new Action<JObject>[]

@@ -1,11 +1,17 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using EVMENIX.Civil3D.Common;
 using EVMENIX.Civil3D.Common.Commands.Production;
 using EVMENIX.Civil3D.Common.Core.PreFileCheck;
+using EVMENIX.Civil3D.Common.Dtos;
+using EVMENIX.Civil3D.Common.Handlers;
 using EVMENIX.Civil3D.Common.Managers;
 using EVMENIX.Civil3D.Common.MVVM.Models;
+using EVMENIX.Civil3D.Common.Processors;
 using EVMENIX.Civil3D.Common.Services;
+using EVMENIX.Civil3D.Common.Types;
+using EVMENIX.Civil3D.Common.Wrappers;
 using Utils.CurveUtils;
 using Xunit;
 using GradingStateManager = Commands.Production.GradingStateManager;
@@ -131,6 +137,89 @@ public class LineWork2DTests
         Assert.Equal(10, enclosed.OverlapLength, 6);
 
         Assert.Null(OverlapDetector.CheckForOverlappingSegments(Curve("101"), Curve("103"), 0.01));
+    }
+
+    [Fact]
+    public void TheOverlapCheckWithoutFlagsKeepsEveryOverlapOfTheShorterLine()
+    {
+        // 100 overlaps the longer 101 over 0..4 and the longer 102 over 6..10.
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 10, 0),
+            Drawings.Line("101", -10, 0, 4, 0),
+            Drawings.Line("102", 6, 0, 20, 0)));
+        var edges = new List<GeometryWrapperBase>();
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            foreach (var handle in new[] { "100", "101", "102" })
+                edges.Add(new LineEdgeWrapper((Curve)tr.GetObject(doc.Id(handle), OpenMode.ForRead), false, "lot_line"));
+        }
+
+        // As the 2D and 3D works run it: no flags drawn.
+        var check = new HighlightErrorHandler(doc.Editor, new LayerManager(doc.Database, doc.Editor),
+            new LabelManager(doc.Database, doc.Editor), edges, displayFlags: false);
+        check.Handle(ProcessType.Overlaps);
+        check.Execute();
+
+        var shorter = check.GeometryBase.OfType<EdgeWrapperBase>().Single(e => e.HandleId == "100");
+        var overlaps = ((List<OperationResult>)shorter.Attributes.OverlapResult.Value)
+            .Select(r => ((global::Dtos.OverlapSegmentDto)r.Value).OverlapLength);
+        Assert.Equal(new[] { 4.0, 4.0 }, overlaps.Select(l => Math.Round(l, 6)));
+    }
+
+    [Fact]
+    public void AnOverlapOfOneHundredAndTwentyFeetIsLabelledWithItsWholeLength()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 300, 0),
+            Drawings.Line("101", 180, 0, 400, 0)));
+        List<GeometryWrapperBase> edges;
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+            edges = new() { new LineEdgeWrapper((Curve)tr.GetObject(doc.Id("100"), OpenMode.ForRead), false, "lot_line"),
+                            new LineEdgeWrapper((Curve)tr.GetObject(doc.Id("101"), OpenMode.ForRead), false, "lot_line") };
+
+        new OverlapErrorHandler(doc.Editor, new LayerManager(doc.Database, doc.Editor),
+            new LabelManager(doc.Database, doc.Editor), edges, displayFlags: true).Execute();
+
+        using var read = doc.Database.TransactionManager.StartTransaction();
+        var modelSpace = (BlockTableRecord)read.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
+        var label = Assert.Single(modelSpace.Cast<ObjectId>().Select(id => read.GetObject(id, OpenMode.ForRead)).OfType<MLeader>());
+        Assert.EndsWith("\\P120 ft", label.MText!.Contents);
+    }
+
+    [Fact]
+    public void AnArcOfMoreThanAHalfCircleKeepsItsSweepWhenRebuiltAsAPolyline()
+    {
+        var doc = Drawings.Open("""{ "type": "Arc", "handle": "100", "layer": "LOT LINES", "center": [0, 0, 0], "radius": 10, "startAngle": 0, "endAngle": 4.71238898038469 }""");
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var arc = (Curve)tr.GetObject(doc.Id("100"), OpenMode.ForRead);
+
+        var points = new List<Point3dWrapper> { Point3dWrapper.ToPoint3dWrapper(arc.StartPoint), Point3dWrapper.ToPoint3dWrapper(arc.EndPoint) };
+        using var polyline = PolyEdgeWrapperUtils.CreatePolylineFromPoints(points, arc, addToDatabase: false);
+
+        // A 270° sweep has bulge tan(270° / 4).
+        Assert.Equal(Math.Tan(3 * Math.PI / 8), polyline.GetBulgeAt(0), 6);
+    }
+
+    [Fact]
+    public void AClockwiseHalfCircleSpanIsRebuiltOnItsOwnSideOfTheChord()
+    {
+        // Bulge -1 from (0, 0) to (10, 0) runs clockwise over the top of the chord.
+        using var arc = CurveProcessor.CreateArcFromBulge(new Point2d(0, 0), new Point2d(10, 0), 0, 0, -1);
+        Assert.Equal(0, arc.StartPoint.X, 6);
+        Assert.Equal(5, arc.GetPointAtDist(arc.Length / 2).Y, 6);
+    }
+
+    [Fact]
+    public void AnArcLotLineDrawnTwiceIsReportedAsAnOverlapOverItsWholeLength()
+    {
+        const string arc = """{ "type": "Arc", "handle": "HANDLE", "layer": "LOT LINES", "center": [0, 0, 0], "radius": 10, "startAngle": 0, "endAngle": 1.5 }""";
+        var doc = Drawings.Open(string.Join(",", arc.Replace("HANDLE", "100"), arc.Replace("HANDLE", "101")));
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        Curve Curve(string handle) => (Curve)tr.GetObject(doc.Id(handle), OpenMode.ForRead);
+
+        var duplicate = OverlapDetector.CheckForOverlappingSegments(Curve("100"), Curve("101"), 0.01);
+        Assert.NotNull(duplicate);
+        Assert.Equal(15, duplicate.OverlapLength, 6);
     }
 }
 

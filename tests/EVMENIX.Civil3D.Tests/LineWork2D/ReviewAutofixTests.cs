@@ -104,6 +104,21 @@ public class ReviewAutofixTests
         Assert.Equal(TrimExtendResolutionVerdict.ReasonCommandFailed, verdict.Reason);
     }
 
+    [Fact]
+    public void OverhangAutofixOnA3DPolylineDropsTheVerticesPastTheBoundary()
+    {
+        var doc = Drawings.Open(string.Join(",",
+            Drawings.Line("100", 0, 0, 0, 40),
+            """{ "type": "Polyline3d", "handle": "101", "layer": "LOT LINES", "vertices": [ [10, 30, 0], [-1, 30, 0], [-1, 32, 0] ] }"""));
+
+        HangingIssueAutofixServiceResult(doc, "101", "overhang error for this lot line");
+
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var pl3 = (Polyline3d)tr.GetObject(doc.Id("101"), OpenMode.ForRead);
+        var kept = pl3.Cast<ObjectId>().Select(id => ((PolylineVertex3d)tr.GetObject(id, OpenMode.ForRead)).Position).ToList();
+        Assert.Equal(new[] { new Point3d(10, 30, 0), new Point3d(0, 30, 0) }, kept);
+    }
+
     /// <summary>
     /// The review's overlap autofix (InvokeOverlapResolution) hands the issue to
     /// OverlapIssueResolver.TryResolveOverlapIssue. After erasing a fully enclosed edge the
@@ -178,6 +193,46 @@ public class ReviewAutofixTests
             new List<ObjectId> { doc.Id(hanging), doc.Id("100") }, null, null, null, description);
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(PromptStatus.OK, result.Status);
+    }
+
+    /// <summary>
+    /// An undone edit of a lot line reaches the review as an undo; the next ordinary edit of the
+    /// line reaches it as a modification again, so its stale flags are cleaned up.
+    /// </summary>
+    [Fact]
+    public void AnEditAfterAnUndoneEditReachesTheReviewAsAModification()
+    {
+        var doc = Drawings.Open(Drawings.Line("100", 0, 0, 0, 40));
+        LineEdgeWrapper edge;
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            edge = new LineEdgeWrapper((Curve)tr.GetObject(doc.Id("100"), OpenMode.ForRead), false, "lot_line");
+            tr.Commit();
+        }
+
+        void Edit(double endY, bool keep)
+        {
+            using var tr = doc.Database.TransactionManager.StartTransaction();
+            ((Line)tr.GetObject(doc.Id("100"), OpenMode.ForWrite)).EndPoint = new Point3d(0, endY, 0);
+            if (keep) tr.Commit(); else tr.Abort();
+        }
+
+        var types = new List<string>();
+        EventHandler<EdgeModifiedEventArgs> record = (_, e) => types.Add(e.ModificationType);
+        EVMENIX.Civil3D.Common.Handlers.EdgeEventMonitor.RegisterEdge(edge);
+        EVMENIX.Civil3D.Common.Handlers.EdgeEventMonitor.EdgeModified += record;
+        try
+        {
+            Edit(50, keep: false);
+            Edit(60, keep: true);
+        }
+        finally
+        {
+            EVMENIX.Civil3D.Common.Handlers.EdgeEventMonitor.EdgeModified -= record;
+            EVMENIX.Civil3D.Common.Handlers.EdgeEventMonitor.UnregisterEdge(edge);
+        }
+
+        Assert.Equal(new[] { "Undo", "Modified" }, types);
     }
 
     [Fact]

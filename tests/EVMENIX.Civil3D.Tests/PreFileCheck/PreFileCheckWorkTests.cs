@@ -140,6 +140,25 @@ public class PreFileCheckWorkTests
     }
 
     /// <summary>
+    /// A lot line ending on a sloped 3D polyline in plan, though not at its elevation, touches it:
+    /// the end is not an open end of the graph, while its other end is.
+    /// </summary>
+    [Fact]
+    public void AnEndLyingOnASlopedCurveInPlanIsNotAnOpenEnd()
+    {
+        var doc = OpenDrawing(
+            """
+            { "type": "Polyline3d", "handle": "D0", "layer": "C-LOT", "vertices": [[0, 0, 0], [100, 0, 100]] },
+            { "type": "Line", "handle": "E0", "layer": "C-LOT", "start": [50, 50, 0], "end": [50, 0, 0] }
+            """);
+        Check(doc, (0xD0, "lot_line"), (0xE0, "lot_line"));
+
+        Assert.True(PreFileCheckWork.TryGetLastRun(doc, out _, out var graph));
+        Assert.False(Assert.Single(graph.Nodes, node => node.X == 50 && node.Y == 0).IsNaked);
+        Assert.True(Assert.Single(graph.Nodes, node => node.X == 50 && node.Y == 50).IsNaked);
+    }
+
+    /// <summary>
     /// The road spine rule counts its own components: a centre line apart from a connected
     /// chain of two is one disconnected section, reported on that line; the chain is the spine.
     /// </summary>
