@@ -42,21 +42,21 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             bool forceHostSpaceTrim = false)
         {
             var logger = _logger;
-            { var _lp5 = "ExtendCurveHandler.ExtendCurveToIntersection"; logger.LogOperation(_lp5, "=== STARTING EXTEND CURVE TO INTERSECTION ===", new Dictionary<string, object>
+            logger.LogOperation("ExtendCurveHandler.ExtendCurveToIntersection", "=== STARTING EXTEND CURVE TO INTERSECTION ===", new Dictionary<string, object>
             {
                 { "CurrentCurveId", currentCurveId.Handle.ToString() },
                 { "TestingCurveId", testingCurveId.Handle.ToString() },
                 { "EdgeWrapperNull", edgeWrapper == null },
                 { "EdgeWrapperHandleId", edgeWrapper?.HandleId ?? "null" }
-            }); };
+            });
 
             if (Database == null)
             {
-                { var _lp5 = "ExtendCurveHandler.ExtendCurveToIntersection"; logger.LogError(_lp5, "=== DATABASE IS NULL ===", null, new Dictionary<string, object>
+                logger.LogError("ExtendCurveHandler.ExtendCurveToIntersection", "=== DATABASE IS NULL ===", null, new Dictionary<string, object>
                 {
                     { "CurrentCurveId", currentCurveId.Handle.ToString() },
                     { "TestingCurveId", testingCurveId.Handle.ToString() }
-                }); };
+                });
                 return new TrimExtendResult
                 {
                     Success = false,
@@ -67,11 +67,11 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
 
             if (Database.TransactionManager == null)
             {
-                { var _lp5 = "ExtendCurveHandler.ExtendCurveToIntersection"; logger.LogError(_lp5, "=== TRANSACTION MANAGER IS NULL ===", null, new Dictionary<string, object>
+                logger.LogError("ExtendCurveHandler.ExtendCurveToIntersection", "=== TRANSACTION MANAGER IS NULL ===", null, new Dictionary<string, object>
                 {
                     { "CurrentCurveId", currentCurveId.Handle.ToString() },
                     { "TestingCurveId", testingCurveId.Handle.ToString() }
-                }); };
+                });
                 return new TrimExtendResult
                 {
                     Success = false,
@@ -100,11 +100,11 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                 }
 
                 // No live host transaction: start a temporary one for reading the boundary curve.
-                { var _lp5 = "ExtendCurveHandler.ExtendCurveToIntersection"; logger.LogOperation(_lp5, "Xref extend: no host TopTransaction — starting host transaction for boundary read", new Dictionary<string, object>
+                logger.LogOperation("ExtendCurveHandler.ExtendCurveToIntersection", "Xref extend: no host TopTransaction — starting host transaction for boundary read", new Dictionary<string, object>
                 {
                     { "CurrentCurveId", currentCurveId.Handle.ToString() },
                     { "TestingCurveId", testingCurveId.Handle.ToString() }
-                }); };
+                });
 
                 // This temporary host transaction is committed only when the xref extend succeeds.
                 // On failure it is aborted, which discards any host-side changes made through it,
@@ -131,11 +131,11 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             var hostTopExisting = Database.TransactionManager.TopTransaction;
             if (hostTopExisting == null)
             {
-                { var _lp5 = "ExtendCurveHandler.ExtendCurveToIntersection"; logger.LogOperation(_lp5, "No TopTransaction — starting document transaction for DRTWRK extend", new Dictionary<string, object>
+                logger.LogOperation("ExtendCurveHandler.ExtendCurveToIntersection", "No TopTransaction — starting document transaction for DRTWRK extend", new Dictionary<string, object>
                 {
                     { "CurrentCurveId", currentCurveId.Handle.ToString() },
                     { "TestingCurveId", testingCurveId.Handle.ToString() }
-                }); };
+                });
 
                 // With no outer transaction, this one owns the change and commits only on success.
                 // A failed extend therefore leaves the drawing untouched.
@@ -293,12 +293,12 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                 double shortestEndDist = Math.Min(
                     intersectionPoint.DistanceTo(currentCurve.StartPoint),
                     intersectionPoint.DistanceTo(currentCurve.EndPoint));
-                { var _lp5 = "ExtendCurveHandler.Coincidence"; _logger.LogOperation(_lp5, "Measured end coincidence after extend", new Dictionary<string, object>
+                _logger.LogOperation("ExtendCurveHandler.Coincidence", "Measured end coincidence after extend", new Dictionary<string, object>
                 {
                     { "Coincidence", shortestEndDist },
                     { "Threshold", DocumentManager.HangResolvedTolerance },
                     { "EndsMatched", shortestEndDist <= DocumentManager.HangResolvedTolerance }
-                }); };
+                });
 
                 return new TrimExtendResult
                 {
@@ -311,12 +311,12 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             }
             catch (System.Exception ex)
             {
-                { var _lp5 = "ExtendCurveHandler.ExtendCurveToIntersection"; _logger.LogError(_lp5, "=== ERROR IN EXTEND CURVE TO INTERSECTION ===", ex, new Dictionary<string, object>
+                _logger.LogError("ExtendCurveHandler.ExtendCurveToIntersection", "=== ERROR IN EXTEND CURVE TO INTERSECTION ===", ex, new Dictionary<string, object>
                 {
                     { "CurrentCurveId", currentCurveId.Handle.ToString() },
                     { "TestingCurveId", testingCurveId.Handle.ToString() },
                     { "ExceptionMessage", ex.Message }
-                }); };
+                });
                 Loggers.GradingFeatureLinesLogger.Debug($"\nError in ExtendCurveToIntersection: {ex.Message}");
 
                 return new TrimExtendResult
