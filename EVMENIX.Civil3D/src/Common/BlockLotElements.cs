@@ -71,7 +71,7 @@ namespace EVMENIX.Civil3D.Common
             set => SetLayerElement(LayerManager.LOTLINE_JSON_NAME, value);
         }
 
-        public BlockLotElementsStructure? RightOfAways
+        public BlockLotElementsStructure? RightOfWays
         {
             get => GetLayerElement(LayerManager.RIGHT_OF_WAY_JSON_NAME);
             set => SetLayerElement(LayerManager.RIGHT_OF_WAY_JSON_NAME, value);

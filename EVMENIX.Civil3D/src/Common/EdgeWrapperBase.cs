@@ -581,7 +581,7 @@ namespace EVMENIX.Civil3D.Common
             // Copied points are projected only when the mode zeroes elevation and the flattener
             // accepts this curve. Otherwise Z is kept exactly as drawn.
             _projectCopiedPoints = DrawingMutationScope.ZeroesCopiedElevation(AppliedFlattenMode)
-                                   && CurveUtils.Flattner.CanFlatten(curve);
+                                   && CurveUtils.Flattener.CanFlatten(curve);
             if (DrawingMutationScope.WritesToEntity(AppliedFlattenMode))
             {
                 FlattenEdge(curve);
@@ -1332,7 +1332,7 @@ namespace EVMENIX.Civil3D.Common
         /// </summary>
         public void FlattenEdge(Curve curve)
         {
-            CurveUtils.Flattner.Flatten(ref curve);
+            CurveUtils.Flattener.Flatten(ref curve);
         }
 
         #endregion

@@ -364,7 +364,7 @@ namespace EVMENIX.Civil3D.Common
             var db = DocumentManager.ActiveDocument.Database;
             // The curve is appended to the current space, which may be model space or paper space,
             // despite the variable name.
-            var paperSpaceBtr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+            var currentSpaceBtr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
 
             // Block/XREF definition curves are cloned into the current space and transformed to
             // world coordinates before being used as a feature line base. Only when the definition
@@ -378,7 +378,7 @@ namespace EVMENIX.Civil3D.Common
                     var tempCurve = (Curve)originalDefinitionCurve.Clone();
                     tempCurve.SetPropertiesFrom(originalDefinitionCurve);
                     tempCurve.TransformBy(lotLine.BlockDefinitionToWorld);
-                    paperSpaceBtr.AppendEntity(tempCurve);
+                    currentSpaceBtr.AppendEntity(tempCurve);
                     tr.AddNewlyCreatedDBObject(tempCurve, true);
                     // The layer is set after the append so the clone, which copied the source
                     // entity's properties, ends up on the feature line layer.
@@ -409,7 +409,7 @@ namespace EVMENIX.Civil3D.Common
                     tempLine = new Line(p1, p2);
                     tempLine.SetDatabaseDefaults();
                     tempLine.Layer = LayerManager.ValidFeatureLineLayerName;
-                    paperSpaceBtr.AppendEntity(tempLine);
+                    currentSpaceBtr.AppendEntity(tempLine);
                     tr.AddNewlyCreatedDBObject(tempLine, true);
                     appended = true;
                     temporaryBaseToErase = tempLine;
@@ -473,8 +473,8 @@ namespace EVMENIX.Civil3D.Common
                 trimmedBase.SetPropertiesFrom(originalCurve);
 
                 var db = DocumentManager.ActiveDocument.Database;
-                var paperSpaceBtr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-                paperSpaceBtr.AppendEntity(trimmedBase);
+                var currentSpaceBtr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                currentSpaceBtr.AppendEntity(trimmedBase);
                 tr.AddNewlyCreatedDBObject(trimmedBase, true);
                 trimmedBase.Layer = LayerManager.ValidFeatureLineLayerName;
 

@@ -26,7 +26,7 @@ using ApplicationServices = Autodesk.AutoCAD.ApplicationServices;
 
 namespace EVMENIX.Civil3D.Common
 {
-    internal class GradingFeatureLines3DWork : GradingFeaturesLinesWorkBase, IGradingFeatureLines3DWorkContract
+    internal class GradingFeatureLines3DWork : GradingFeatureLinesWorkBase, IGradingFeatureLines3DWorkContract
     {
         private readonly ValidationService _validationService;
         private readonly EventSetupService _eventSetupService;
@@ -954,17 +954,17 @@ namespace EVMENIX.Civil3D.Common
                 }
 
                 // Highlight overlaps for road lines
-                if (blockLotElements.RightOfAways != null)
+                if (blockLotElements.RightOfWays != null)
                 {
-                    var rightOfAwayStructure = blockLotElements.RightOfAways.Value;
-                    RemoveProcessAttributesWithoutFlagId(ref rightOfAwayStructure);
+                    var rightOfWayStructure = blockLotElements.RightOfWays.Value;
+                    RemoveProcessAttributesWithoutFlagId(ref rightOfWayStructure);
 
                     // Run overlap highlight for road lines
-                    _validationService.HighlightErrors(ref rightOfAwayStructure, ProcessType.RightOfWaysOverlaps, true, _errorHandler);
+                    _validationService.HighlightErrors(ref rightOfWayStructure, ProcessType.RightOfWaysOverlaps, true, _errorHandler);
 
-                    RemoveProcessAttributesWithoutFlagId(ref rightOfAwayStructure);
+                    RemoveProcessAttributesWithoutFlagId(ref rightOfWayStructure);
 
-                    blockLotElements.RightOfAways = rightOfAwayStructure; // Write back
+                    blockLotElements.RightOfWays = rightOfWayStructure; // Write back
                 }
                 }
 
@@ -1116,11 +1116,11 @@ namespace EVMENIX.Civil3D.Common
                     }
 
                     // Clean up processed data from road lines before export
-                    if (blockLotElements.RightOfAways != null)
+                    if (blockLotElements.RightOfWays != null)
                     {
-                        var rightOfAwayStructure = blockLotElements.RightOfAways.Value;
-                        RemoveProcessAttributesWithoutFlagId(ref rightOfAwayStructure);
-                        blockLotElements.RightOfAways = rightOfAwayStructure;
+                        var rightOfWayStructure = blockLotElements.RightOfWays.Value;
+                        RemoveProcessAttributesWithoutFlagId(ref rightOfWayStructure);
+                        blockLotElements.RightOfWays = rightOfWayStructure;
                     }
 
                     // Setup events and update dictionary with final geometry

@@ -27,7 +27,7 @@ namespace Core
     /// <summary>
     /// Handles the grading feature lines 2D operations.
     /// </summary>
-    public class GradingFeatureLines2DWork : GradingFeaturesLinesWorkBase, IGradingFeatureLines2DWorkContract
+    public class GradingFeatureLines2DWork : GradingFeatureLinesWorkBase, IGradingFeatureLines2DWorkContract
     {
         // Service dependencies
         private readonly ValidationService _validationService;
@@ -595,7 +595,7 @@ namespace Core
                 _logger.LogOperation("ProcessBlockLotElements.ClearLabels", "Clearing existing labels");
                 _labelManager.ClearLabels();
 
-                DocumentManager.WriteMessageToCommandLine("\nPreparing to process block lot elements for preparation check...\n");
+                DocumentManager.WriteDebugMessage("\nPreparing to process block lot elements for preparation check...\n");
 
                 // Lot lines are trimmed before the first adjacency pass, so the graph is built
                 // only from the trimmed geometry.
@@ -637,7 +637,7 @@ namespace Core
                 using (profiler.StartOperation("ProcessSplits"))
                 {
                     _logger.LogOperation("ProcessBlockLotElements.ProcessSplits", "Starting split operations at crossing objects");
-                    DocumentManager.WriteMessageToCommandLine("\nProcessing edge splits at crossing objects...\n");
+                    DocumentManager.WriteDebugMessage("\nProcessing edge splits at crossing objects...\n");
                     
                     // Delegate to the Check Nodes command; cross-layer splits are allowed here.
                     CheckNodesGradingCommand.ProcessSplits(ref blockLotElements, isRunCheckNodes: false, isPrepareLayers: false, isRun3DCheck: false, allowCrossLayerSplit: true);
@@ -716,7 +716,7 @@ namespace Core
                 profiler.ProfileOperation("ProcessFeatureLines", () =>
                 {
                     _logger.LogOperation("ProcessBlockLotElements.ProcessFeatureLines", "Processing feature lines");
-                    DocumentManager.WriteMessageToCommandLine("\nStarted Processing FeatureLines\n");
+                    DocumentManager.WriteDebugMessage("\nStarted Processing FeatureLines\n");
                     var site = _siteManager.GetSite(selectedSiteModel?.Name);
                     var featureLinesHandler = new FeatureLinesHandler(localBlockLotElements, site, _siteManager);
                     // Existing feature lines are fetched before any are created, so creation can
@@ -833,9 +833,9 @@ namespace Core
                         RemoveProcessAttributesWithoutFlagId(ref elements);
                         blockLotElements.LotLines = elements;
                     }
-                    if (blockLotElements.RightOfAways != null)
+                    if (blockLotElements.RightOfWays != null)
                     {
-                        var elements = blockLotElements.RightOfAways.Value;
+                        var elements = blockLotElements.RightOfWays.Value;
                         RemoveProcessAttributesWithoutFlagId(ref elements);
                         _validationService.HighlightErrors(
                             ref elements,
@@ -843,7 +843,7 @@ namespace Core
                             displayFlags: true,
                             _errorHandler);
                         RemoveProcessAttributesWithoutFlagId(ref elements);
-                        blockLotElements.RightOfAways = elements;
+                        blockLotElements.RightOfWays = elements;
                     }
                 }
 
@@ -907,11 +907,11 @@ namespace Core
                         RemoveProcessAttributesWithoutFlagId(ref elements);
                         blockLotElements.LotLines = elements;
                     }
-                    if (blockLotElements.RightOfAways != null)
+                    if (blockLotElements.RightOfWays != null)
                     {
-                        var elements = blockLotElements.RightOfAways.Value;
+                        var elements = blockLotElements.RightOfWays.Value;
                         RemoveProcessAttributesWithoutFlagId(ref elements);
-                        blockLotElements.RightOfAways = elements;
+                        blockLotElements.RightOfWays = elements;
                     }
                     
                     // Events and the object dictionary are updated only after all

@@ -85,7 +85,7 @@ namespace Dtos
             bool isCurrentParcelLineDangling = foundNodeA.IsNaked;
             // The band excludes minGap and includes maxGap; with minGap 0.01 and maxGap 0.5 a
             // distance of 0.01 is not flagged and 0.5 is.
-            bool isDistanceSufficiantToFlagOverHang = distance > minGap && distance <= maxGap;
+            bool isDistanceSufficientToFlagOverhang = distance > minGap && distance <= maxGap;
 
             // Current line is congested (both as on A and B at IP) but B end is missed
             // If the end node: foundNodeA is also at the endpoints of the curveA, and curveA is not staring at the same location as curveB
@@ -99,7 +99,7 @@ namespace Dtos
             }
 
             // Current line is dangling but B end is missed
-            if (isCurrentParcelLineDangling && isDistanceSufficiantToFlagOverHang && !curveIntersection && isOnCurveA)
+            if (isCurrentParcelLineDangling && isDistanceSufficientToFlagOverhang && !curveIntersection && isOnCurveA)
             {
                 // An overlapping node already belongs to another coincidence, so it is left
                 // unflagged and unmarked.

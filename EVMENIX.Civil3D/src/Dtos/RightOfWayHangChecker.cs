@@ -74,7 +74,7 @@ namespace Dtos
 
             bool isCurrentParcelLineDangling = foundNodeA.IsNaked;
             // The band excludes minGap and includes maxGap.
-            bool isDistanceSufficiantToFlagOverHang = distance > minGap && distance <= maxGap;
+            bool isDistanceSufficientToFlagOverhang = distance > minGap && distance <= maxGap;
 
             // Current line is congested (both as on A and B at IP) but B end is missed
             // If the end node: foundNodeA is also at the endpoints of the curveA, and curveA is not staring at the same location as curveB
@@ -88,7 +88,7 @@ namespace Dtos
             }
 
             // Current line is dangling but B end is missed
-            if (isCurrentParcelLineDangling && isDistanceSufficiantToFlagOverHang && !curveIntersection && isOnCurveA)
+            if (isCurrentParcelLineDangling && isDistanceSufficientToFlagOverhang && !curveIntersection && isOnCurveA)
             {
                 if (foundNodeA.IsOverlapping)
                     return noErrorObj;

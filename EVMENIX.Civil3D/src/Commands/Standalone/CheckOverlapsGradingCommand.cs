@@ -28,7 +28,7 @@ internal class CheckOverlapsGradingCommand : BaseGradingCheckCommand
 
     /// <summary>
     /// Lot overlaps and right-of-way overlaps are checked against separate collections, LotLines
-    /// and RightOfAways.
+    /// and RightOfWays.
     /// </summary>
     public override ProcessType[] ProcessTypes => new[] { 
         ProcessType.Overlaps,
@@ -74,11 +74,11 @@ internal class CheckOverlapsGradingCommand : BaseGradingCheckCommand
             HighlightErrors(ref lots, ProcessType.Overlaps);
             blockLotElements.LotLines = lots;
 
-            // Value throws if RightOfAways is null, and that exception is caught below, logged and
+            // Value throws if RightOfWays is null, and that exception is caught below, logged and
             // rethrown.
-            var rows = blockLotElements.RightOfAways.Value;
+            var rows = blockLotElements.RightOfWays.Value;
             HighlightErrors(ref rows, ProcessType.RightOfWaysOverlaps);
-            blockLotElements.RightOfAways = rows;
+            blockLotElements.RightOfWays = rows;
 
             GradingFeatureLinesLogger.Debug($"\nOverlap check completed successfully\n");
             SendProgress("Overlap Check Completed", 60);
@@ -89,7 +89,7 @@ internal class CheckOverlapsGradingCommand : BaseGradingCheckCommand
             SetupLotLinesEventsAndUpdateDictionary(ref blockLotElements, tblAttributes);
 
             var totalLotLinesProcessed = blockLotElements?.LotLines?.Item1?.Count ?? 0;
-            var totalRightOfWaysProcessed = blockLotElements?.RightOfAways?.Item1?.Count ?? 0;
+            var totalRightOfWaysProcessed = blockLotElements?.RightOfWays?.Item1?.Count ?? 0;
             
             GradingFeatureLinesLogger.Debug($"\n=== Overlap Check Results ===\n");
             GradingFeatureLinesLogger.Debug($"Total lot lines processed: {totalLotLinesProcessed}\n");

@@ -743,10 +743,10 @@ namespace EVMENIX.Civil3D.Common.Converters
                             // the type was handled. Block references never reach this call.
                             if (OnEntityWrapped != null && layerNames.Count > 0)
                             {
-                                string httoEntityLayer = (obj as Entity)?.Layer ?? string.Empty;
+                                string entityLayer = (obj as Entity)?.Layer ?? string.Empty;
                                 foreach (string layerName in layerNames)
                                 {
-                                    OnEntityWrapped(layerName, httoEntityLayer);
+                                    OnEntityWrapped(layerName, entityLayer);
                                 }
                             }
                         }

@@ -30,7 +30,7 @@ namespace EVMENIX.Civil3D.Common.Core
         private bool _resetMetadata = false;
         private ValidateFeatureLineToolViewModel _validateFeatureLineToolViewModel;
         private Web2ViewControl _webView2View;
-        private GradingFeaturesLinesWorkBase _gradingFeatureLinesBase;
+        private GradingFeatureLinesWorkBase _gradingFeatureLinesBase;
         private BaseGradingCheckCommand _baseCommand;
         private bool _canExecute = false;
         private bool _executed = false;
@@ -69,7 +69,7 @@ namespace EVMENIX.Civil3D.Common.Core
         /// Work base constructor. _baseCommand stays null, so the 2D/3D choice comes from the work
         /// base type.
         /// </summary>
-        public GradingFeatureLinesLayerManager(GradingFeaturesLinesWorkBase gradingFeatureLinesBase)
+        public GradingFeatureLinesLayerManager(GradingFeatureLinesWorkBase gradingFeatureLinesBase)
         {
             _layerTableModel = new LayerTableModel();
             _selectedLayers = new Dictionary<string, List<LayerModel>>();
@@ -465,7 +465,7 @@ namespace EVMENIX.Civil3D.Common.Core
                         _canExecute = true;
 
                         // New feature lines path can defer layer review to explicitly opened wizard.
-                        GradingFeaturesLinesWorkBase workBase = _gradingFeatureLinesBase;
+                        GradingFeatureLinesWorkBase workBase = _gradingFeatureLinesBase;
                         // When the work base asks for the wizard, _executed stays false. A later
                         // requirements change can therefore still reach the review path.
                         if (workBase != null && workBase.OpenWizardInsteadOfLayerNameReview)

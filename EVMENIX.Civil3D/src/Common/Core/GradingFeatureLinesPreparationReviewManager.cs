@@ -28,7 +28,7 @@ namespace EVMENIX.Civil3D.Common.Core
         /// <summary>
         /// For a line work run; blockLotObjectsDict may be null before the run has produced geometry.
         /// </summary>
-        public GradingFeatureLinesPreparationReviewManager(GradingFeaturesLinesWorkBase workBase, Dictionary<string, List<GeometryWrapperBase>> blockLotObjectsDict)
+        public GradingFeatureLinesPreparationReviewManager(GradingFeatureLinesWorkBase workBase, Dictionary<string, List<GeometryWrapperBase>> blockLotObjectsDict)
         {
             _blockLotObjectsDict = blockLotObjectsDict;
             _processType = workBase is global::Core.GradingFeatureLines2DWork ? ProcessType.LineWork2D : ProcessType.LineWork3D;

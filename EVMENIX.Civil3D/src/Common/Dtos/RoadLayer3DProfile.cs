@@ -79,8 +79,8 @@ namespace EVMENIX.Civil3D.Common.Dtos
         public static readonly RoadLayer3DProfile RightOfWay = new(
             "RW",
             LayerManager.RIGHT_OF_WAY_JSON_NAME,
-            elements => elements.RightOfAways?.Item1,
-            CreateSetter(e => e.RightOfAways, (e, s) => e.RightOfAways = s));
+            elements => elements.RightOfWays?.Item1,
+            CreateSetter(e => e.RightOfWays, (e, s) => e.RightOfWays = s));
 
         /// <summary>
         /// Sidewalk layer profile.

@@ -134,7 +134,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
             var layers = new (string, List<GeometryWrapperBase>)[]
             {
                 (LayerManager.CURB_JSON_NAME, _blockLotElements?.Curbs?.Item1),
-                (LayerManager.RIGHT_OF_WAY_JSON_NAME, _blockLotElements?.RightOfAways?.Item1),
+                (LayerManager.RIGHT_OF_WAY_JSON_NAME, _blockLotElements?.RightOfWays?.Item1),
                 (LayerManager.EDGE_OF_PAVEMENT_JSON_NAME, _blockLotElements?.EdgeOfPavements?.Item1),
                 (LayerManager.ROAD_CENTER_LINE_JSON_NAME, _blockLotElements?.RoadCL?.Item1)
             };

@@ -72,7 +72,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
             var logBuilder = new StringBuilder();
 
             var lotLines = _blockLotElements.LotLines?.Item1;
-            var rightOfWays = _blockLotElements.RightOfAways?.Item1;
+            var rightOfWays = _blockLotElements.RightOfWays?.Item1;
             var roadCenterLines = _blockLotElements.RoadCL?.Item1;
             var propertyLines = _blockLotElements.PropertyLines?.Item1;
             var pondTopOfBanks = _blockLotElements.PondTopOfBanks?.Item1;
@@ -403,7 +403,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
             var logBuilder = new StringBuilder();
 
             var lotLines = _blockLotElements.LotLines?.Item1;
-            var rightOfWays = _blockLotElements.RightOfAways?.Item1;
+            var rightOfWays = _blockLotElements.RightOfWays?.Item1;
             var sidewalks = _blockLotElements.Sidewalks?.Item1;
             var curbs = _blockLotElements.Curbs?.Item1;
             var edgeOfPavements = _blockLotElements.EdgeOfPavements?.Item1;

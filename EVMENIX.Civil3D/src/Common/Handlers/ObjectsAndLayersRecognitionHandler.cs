@@ -57,8 +57,8 @@ namespace EVMENIX.Civil3D.Common.Handlers
             var LotLineLayer = _blockLotElements.LotLines?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.LotLines?.Item2.Name is not null ? _blockLotElements.LotLines?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.LotLines?.Item2.Detection!);
             sb.AppendLine($"Lot Line Layer: {LotLineLayer}");
 
-            var RightOfAwaysLayer = _blockLotElements.RightOfAways?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfAways?.Item2.Name is not null ? _blockLotElements.RightOfAways?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.RightOfAways?.Item2.Detection!);
-            sb.AppendLine($"Right Of Ways Layer: {RightOfAwaysLayer}");
+            var RightOfWaysLayer = _blockLotElements.RightOfWays?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfWays?.Item2.Name is not null ? _blockLotElements.RightOfWays?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.RightOfWays?.Item2.Detection!);
+            sb.AppendLine($"Right Of Ways Layer: {RightOfWaysLayer}");
 
             var CurbLayer = _blockLotElements.Curbs?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.Curbs?.Item2.Name is not null ? _blockLotElements.Curbs?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.Curbs?.Item2.Detection!);
             sb.AppendLine($"Curb Layer: {CurbLayer}");
@@ -91,7 +91,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
             // The ?. comparisons are false when an item is null, so a missing item blocks the step
             // instead of throwing.
-            var flag = _blockLotElements.LotLines?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfAways?.Item2.Detection == ObjectDetectionType.Detected &&
+            var flag = _blockLotElements.LotLines?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfWays?.Item2.Detection == ObjectDetectionType.Detected &&
             _blockLotElements.EdgeOfPavements?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RoadCL?.Item2.Detection == ObjectDetectionType.Detected;
 
             var firstFlag = _surfaces.Roads.Item2.Detection == ObjectDetectionType.Detected;

@@ -573,7 +573,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
                 : $"Download saved to: {filePath}";
 
             WebView2InitLogger.Instance.LogMessage(message);
-            Managers.DocumentManager.WriteMessageToCommandLine($"\n[Autograder] {message}\n");
+            Managers.DocumentManager.WriteDebugMessage($"\n[Autograder] {message}\n");
         }
 
         private static void NotifyDownloadInterrupted(string reason)
@@ -582,7 +582,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
                 (string.IsNullOrWhiteSpace(reason) ? "." : $": {reason}");
 
             WebView2InitLogger.Instance.LogMessage(message);
-            Managers.DocumentManager.WriteMessageToCommandLine($"\n[Autograder] {message}\n");
+            Managers.DocumentManager.WriteDebugMessage($"\n[Autograder] {message}\n");
         }
     }
 }

@@ -53,7 +53,7 @@ namespace EVMENIX.Civil3D.Common.MVVM
         private string _newSiteName;
         private string _siteExistsMessage;
         private bool _isSiteNameTextBoxEnabled;
-        private GradingFeaturesLinesWorkBase _gradingFeatureLinesWorkBase;
+        private GradingFeatureLinesWorkBase _gradingFeatureLinesWorkBase;
         private bool _allowCreateNewSite;
 
         private readonly GradingFeatureLinesLogger _logger = GradingFeatureLinesLogger.Instance;
@@ -62,7 +62,7 @@ namespace EVMENIX.Civil3D.Common.MVVM
         public Dictionary<string, List<string>> SelectedLayersFromReact = new Dictionary<string, List<string>>();
         private double _trimTolerance = 1.2;
 
-        public LayerNameReviewViewModel(GradingFeaturesLinesWorkBase gradingFeatureLinesWorkBase, List<LayerModel> layers, List<LayerModel> surfaces, List<LayerModel> corridorFeatureLineLayers, List<LayerModel> existingBlockReferencesLayers, List<SiteModel> sites)
+        public LayerNameReviewViewModel(GradingFeatureLinesWorkBase gradingFeatureLinesWorkBase, List<LayerModel> layers, List<LayerModel> surfaces, List<LayerModel> corridorFeatureLineLayers, List<LayerModel> existingBlockReferencesLayers, List<SiteModel> sites)
         {
             _logger.LogOperation("LayerNameReviewViewModel.Constructor", "Initializing LayerNameReviewViewModel with work base", new Dictionary<string, object> { { "LayersCount", layers?.Count ?? 0 }, { "SurfacesCount", surfaces?.Count ?? 0 }, { "CorridorFeatureLineLayersCount", corridorFeatureLineLayers?.Count ?? 0 }, { "ExistingBlockReferencesCount", existingBlockReferencesLayers?.Count ?? 0 }, { "SitesCount", sites?.Count ?? 0 } });
 

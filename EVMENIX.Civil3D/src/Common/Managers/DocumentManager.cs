@@ -109,10 +109,10 @@ namespace EVMENIX.Civil3D.Common.Managers
         public static Autodesk.AutoCAD.EditorInput.Editor? DocumentEditor => ActiveDocument?.Editor;
 
         /// <summary>
-        /// Despite its name, this writes the message to the debug log. Any logging failure is
-        /// swallowed so callers are never interrupted.
+        /// Writes the message to the debug log. Any logging failure is swallowed so callers are
+        /// never interrupted.
         /// </summary>
-        public static void WriteMessageToCommandLine(string message)
+        public static void WriteDebugMessage(string message)
         {
             if (string.IsNullOrEmpty(message))
             {

@@ -189,7 +189,7 @@ namespace EVMENIX.Civil3D.Common.Services
                     "Block lot elements initialized successfully",
                     new Dictionary<string, object> {
                         { "LotLinesCount", blockLotElements?.LotLines?.Item1?.Count ?? 0 },
-                        { "RightOfWaysCount", blockLotElements?.RightOfAways?.Item1?.Count ?? 0 }
+                        { "RightOfWaysCount", blockLotElements?.RightOfWays?.Item1?.Count ?? 0 }
                     });
 
                 _progressService.SendProgress("Initialization Complete", 60);

@@ -226,7 +226,7 @@ namespace EVMENIX.Civil3D.Common.Services
             if (data == null || blockLotElements == null)
                 return;
 
-            AppendLayer(data, LayerManager.RIGHT_OF_WAY_JSON_NAME, blockLotElements.RightOfAways);
+            AppendLayer(data, LayerManager.RIGHT_OF_WAY_JSON_NAME, blockLotElements.RightOfWays);
             AppendLayer(data, LayerManager.CURB_JSON_NAME, blockLotElements.Curbs);
             AppendLayer(data, LayerManager.EDGE_OF_PAVEMENT_JSON_NAME, blockLotElements.EdgeOfPavements);
             AppendLayer(data, LayerManager.SIDEWALK_JSON_NAME, blockLotElements.Sidewalks);

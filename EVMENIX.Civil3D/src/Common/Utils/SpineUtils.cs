@@ -49,10 +49,10 @@ namespace EVMENIX.Civil3D.Common.Utils
                 var edgeVector = VectorUtils.GetEdgeVector(edge, node);
                 if (edgeVector.HasValue)
                 {
-                    double dotProduct = VectorUtils.GetAngleBetweenVectors(referenceVector.Value, edgeVector.Value);
-                    if (dotProduct > bestAngle)
+                    double angleDegrees = VectorUtils.GetAngleBetweenVectors(referenceVector.Value, edgeVector.Value);
+                    if (angleDegrees > bestAngle)
                     {
-                        bestAngle = dotProduct;
+                        bestAngle = angleDegrees;
                         bestEdge = edge;
                     }
                 }
@@ -190,12 +190,12 @@ namespace EVMENIX.Civil3D.Common.Utils
                 var candidateVector = VectorUtils.GetEdgeVector(edge, currentNode);
                 if (!candidateVector.HasValue) continue;
 
-                double dotProduct = VectorUtils.GetAngleBetweenVectors(currentEdgeVector.Value, candidateVector.Value);
+                double angleDegrees = VectorUtils.GetAngleBetweenVectors(currentEdgeVector.Value, candidateVector.Value);
                 // Penalize more orthogonal connections
-                double score = 180 - System.Math.Abs(180 - dotProduct); // This gives higher scores to angles closer to 180
+                double score = 180 - System.Math.Abs(180 - angleDegrees); // This gives higher scores to angles closer to 180
 
                 // Penalize connections that would be too orthogonal (around 90 degrees)
-                if (System.Math.Abs(90 - dotProduct) < 5) continue;
+                if (System.Math.Abs(90 - angleDegrees) < 5) continue;
 
                 // Adds 20 when both ends of the candidate still touch an unvisited edge, per this
                 // call's visited set. Adjacent edges absent from the path also count here.

@@ -37,7 +37,7 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
         protected Dictionary<string, List<LayerModel>> _selectedLayers = new Dictionary<string, List<LayerModel>>();
         protected List<SimplifiedEdgeAttributes> Attributes = new List<SimplifiedEdgeAttributes>();
         protected Dictionary<string, List<GeometryWrapperBase>> _blockLotObjectsDict = new Dictionary<string, List<GeometryWrapperBase>>();
-        protected GradingFeatureLinesLayerManager _gradingFeatureLineslayerManager;
+        protected GradingFeatureLinesLayerManager _gradingFeatureLinesLayerManager;
         protected GradingFeatureLinesPreparationReviewManager _preparationManager;
         protected GradingFeatureLineFilesOperations _fileOperations;
         protected LabelManager _labelManager;
@@ -102,7 +102,7 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
             _errorHandler = new GradingFeatureLinesErrorHandler(_document.Editor, _document.Database);
             _errorHandler.SetSyncLabelManager(_labelManager);
             _fileOperations = new GradingFeatureLineFilesOperations(_document);
-            _gradingFeatureLineslayerManager = new GradingFeatureLinesLayerManager(this);
+            _gradingFeatureLinesLayerManager = new GradingFeatureLinesLayerManager(this);
             _validationService = new ValidationService(_progressService);
             _eventSetupService = new EventSetupService(_progressService, new JsonOperationsService(_document));
             _initializationService = new BlockLotElementsInitializationService(_document.Editor, _document, _progressService);
@@ -151,7 +151,7 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
 
         public void CheckForLayersRequirements()
         {
-            _gradingFeatureLineslayerManager.CheckForLayerValidity();
+            _gradingFeatureLinesLayerManager.CheckForLayerValidity();
         }
 
         /// <summary>
@@ -161,10 +161,10 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
         {
             try
             {
-                if (_gradingFeatureLineslayerManager.CanExecute)
+                if (_gradingFeatureLinesLayerManager.CanExecute)
                 {
-                    _gradingFeatureLineslayerManager.ValidateFeatureLineToolViewModel = null;
-                    var asyncTask = new AsyncTask(_gradingFeatureLineslayerManager.InitializeLayersReviewModal);
+                    _gradingFeatureLinesLayerManager.ValidateFeatureLineToolViewModel = null;
+                    var asyncTask = new AsyncTask(_gradingFeatureLinesLayerManager.InitializeLayersReviewModal);
                     return asyncTask.OnStartOperationWithUIAsync();
                 }
             }
@@ -202,7 +202,7 @@ namespace EVMENIX.Civil3D.Common.Commands.Base
         /// </summary>
         public void CollectSelectedLayersFromViewModal()
         {
-            _gradingFeatureLineslayerManager.LayerNameReviewViewModel.GetSelectedLayers(out _selectedLayers, out _resetMetadata);
+            _gradingFeatureLinesLayerManager.LayerNameReviewViewModel.GetSelectedLayers(out _selectedLayers, out _resetMetadata);
         }
 
         /// <summary>

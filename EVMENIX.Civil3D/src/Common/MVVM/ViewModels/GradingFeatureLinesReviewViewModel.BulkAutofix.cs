@@ -215,7 +215,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             _trimExtendAutofixChunkDepth++;
                             try
                             {
-                                EvmenixComandPipe_ExtendingFeaturesToAlignment(ctx, commandByIssue: chunkCommandByIssue);
+                                EvmenixCommandPipe_ExtendingFeaturesToAlignment(ctx, commandByIssue: chunkCommandByIssue);
                             }
                             finally
                             {
@@ -395,7 +395,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// command planned for it, issues no longer active are skipped, and every item result is
         /// applied to the issue state as it finishes.
         /// </summary>
-        private void EvmenixComandPipe_ExtendingFeaturesToAlignment(
+        private void EvmenixCommandPipe_ExtendingFeaturesToAlignment(
             EvmenixExtendingFeaturesToAlignmentContext ctx,
             IReadOnlyDictionary<GradingElementPreparationStatus, string> commandByIssue)
         {

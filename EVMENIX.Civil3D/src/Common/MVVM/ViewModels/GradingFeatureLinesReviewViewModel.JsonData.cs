@@ -230,7 +230,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 }
 
                 // Use persistent file ID service to ensure consistent file naming
-                var iocDataPath = Path.Combine(
+                var dataFolderPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "LORDETEC",
                     "Civil3D",
@@ -241,7 +241,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // so each drawing always maps to the same JSON file.
                 var uniqueFileId = PersistentFileIdService.GetOrCreatePersistentFileId(document);
                 var fileName = $"{uniqueFileId}_unclassified.json";
-                var jsonFilePath = Path.Combine(iocDataPath, fileName);
+                var jsonFilePath = Path.Combine(dataFolderPath, fileName);
                 
                 try
                 {
@@ -286,7 +286,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                             ["RightOfWays"] = rightOfWayList.Count
                         });
                     // Ensure directory exists
-                    Directory.CreateDirectory(iocDataPath);
+                    Directory.CreateDirectory(dataFolderPath);
                     
                     // Always create new data with preserved CreatedDate from existing file
                     GradingFeatureLineData oldData = null;
@@ -378,7 +378,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     var writer = new JsonServices<GradingFeatureLineData>(
                        document.Editor,
                        Path.GetFileName(jsonFilePath),
-                       iocDataPath,
+                       dataFolderPath,
                        _blockLotElements,
                        data,
                        JsonServiceProcessType.Serialize);

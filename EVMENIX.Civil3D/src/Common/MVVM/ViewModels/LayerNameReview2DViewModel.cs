@@ -39,7 +39,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         }
         
         public LayerNameReview2DViewModel(
-            GradingFeaturesLinesWorkBase gradingFeatureLinesWorkBase,
+            GradingFeatureLinesWorkBase gradingFeatureLinesWorkBase,
             List<Models.LayerModel> layers,
             List<Models.LayerModel> surfaces,
             List<Models.LayerModel> corridorFeatureLineLayers,

@@ -33,7 +33,7 @@ public class LayerNameReview3DViewModel : BaseLayerNameReviewViewModel
 
     // Constructor for GradingFeatureLinesWorkBase
     public LayerNameReview3DViewModel(
-        GradingFeaturesLinesWorkBase gradingFeatureLinesWorkBase,
+        GradingFeatureLinesWorkBase gradingFeatureLinesWorkBase,
         List<LayerModel> layers,
         List<LayerModel> surfaces,
         List<LayerModel> corridorFeatureLineLayers,

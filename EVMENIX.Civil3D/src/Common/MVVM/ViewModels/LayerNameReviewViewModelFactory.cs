@@ -28,7 +28,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// check command.
         /// </summary>
         public static LayerNameReview2DViewModel Create2D(
-            GradingFeaturesLinesWorkBase workBase,
+            GradingFeatureLinesWorkBase workBase,
             List<LayerModel> layers,
             List<LayerModel> surfaces,
             List<LayerModel> corridorFeatureLineLayers,
@@ -69,7 +69,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
         /// Same arguments as the 2D work-base overload; only the resulting view model type differs.
         /// </summary>
         public static LayerNameReview3DViewModel Create3D(
-            GradingFeaturesLinesWorkBase workBase,
+            GradingFeatureLinesWorkBase workBase,
             List<LayerModel> layers,
             List<LayerModel> surfaces,
             List<LayerModel> corridorFeatureLineLayers,

@@ -183,13 +183,13 @@ public sealed class RoadSpineRule : IPreFileCheckRule
 
             var edgeCount = 0;
             var representative = start;
-            // Despite its name this is a queue, so the traversal is breadth-first; the order does
-            // not change which component a node belongs to.
-            var stack = new Queue<string>();
-            stack.Enqueue(start);
-            while (stack.Count > 0)
+            // The traversal is breadth-first; the order does not change which component a node
+            // belongs to.
+            var queue = new Queue<string>();
+            queue.Enqueue(start);
+            while (queue.Count > 0)
             {
-                var id = stack.Dequeue();
+                var id = queue.Dequeue();
                 degreeByNode.TryGetValue(id, out var deg);
                 // The representative is the ordinal-smallest node that starts an edge, which makes
                 // it a node with an attached edge for the handle lookup.
@@ -204,7 +204,7 @@ public sealed class RoadSpineRule : IPreFileCheckRule
                 {
                     if (visited.Add(neighbour))
                     {
-                        stack.Enqueue(neighbour);
+                        queue.Enqueue(neighbour);
                     }
                 }
             }

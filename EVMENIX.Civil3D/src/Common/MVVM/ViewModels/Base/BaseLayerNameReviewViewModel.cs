@@ -30,7 +30,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels.Base
         protected List<LayerModel> _corridorFeatureLineLayers;
         protected List<LayerModel> _existingBlockReferenceLayers;
         protected List<SiteModel> _sites;
-        protected GradingFeaturesLinesWorkBase _gradingFeatureLinesWorkBase;
+        protected GradingFeatureLinesWorkBase _gradingFeatureLinesWorkBase;
         protected EVMENIX.Civil3D.Common.Commands.Base.BaseGradingCheckCommand _baseGradingCheckCommand;
         protected Dictionary<string, List<string>> _selectedLayersFromReact = new();
         protected bool _autoTrimOverhangingLotlines;
@@ -200,7 +200,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels.Base
                 }
                 else if (_gradingFeatureLinesWorkBase != null)
                 {
-                    // For GradingFeaturesLinesWorkBase (Work command) - only FeatureLines check available
+                    // For GradingFeatureLinesWorkBase (Work command) - only FeatureLines check available
                     availableProcessTypes = new[] { ProcessType.FeatureLines };
                 }
 
@@ -415,7 +415,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels.Base
                 // Handle the appropriate work object type
                 if (_gradingFeatureLinesWorkBase != null)
                 {
-                    // For GradingFeaturesLinesWorkBase (used by Grading Work)
+                    // For GradingFeatureLinesWorkBase (used by Grading Work)
                     _gradingFeatureLinesWorkBase.ProjectId = layerConfig.ProjectId;
                     _gradingFeatureLinesWorkBase.ProjectName = layerConfig.ProjectName;
                     // A single chosen surface becomes a one-item list. An empty choice clears the

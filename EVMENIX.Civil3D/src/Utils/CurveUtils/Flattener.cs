@@ -8,7 +8,7 @@ namespace Utils.CurveUtils
     /// Flattens Line, Arc and Polyline entities to zero elevation in place; other curve types pass
     /// through unchanged.
     /// </summary>
-    public class Flattner
+    public class Flattener
     {
         // Flatten Z axis to 0 for curve.
         public static bool CanFlatten(Curve curve)

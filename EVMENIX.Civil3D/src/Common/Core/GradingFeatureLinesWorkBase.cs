@@ -26,7 +26,7 @@ namespace EVMENIX.Civil3D.Common.Core
     /// Implements both command execution and work operation patterns with shared utilities
     /// for site management, layer management, and geometry processing workflows.
     /// </summary>
-    public abstract class GradingFeaturesLinesWorkBase : IExecuteCommand, IGradingFeatureLinesCommonWorkContract
+    public abstract class GradingFeatureLinesWorkBase : IExecuteCommand, IGradingFeatureLinesCommonWorkContract
     {
         #region IFIELDS
 
@@ -35,8 +35,8 @@ namespace EVMENIX.Civil3D.Common.Core
         protected SiteManager _siteManager;
         protected bool _resetMetadata = false;
         protected SurfaceElements _projectionElements;
-        protected GradingFeatureLinesPreparationReviewManager _preperationManager;
-        protected GradingFeatureLinesLayerManager _gradingFeatureLineslayerManager;
+        protected GradingFeatureLinesPreparationReviewManager _preparationManager;
+        protected GradingFeatureLinesLayerManager _gradingFeatureLinesLayerManager;
         protected BlockLotElements _blockLotElementsProcessed;
         protected Dictionary<string, List<GeometryWrapperBase>> _blockLotObjectsDict;
         protected List<SimplifiedEdgeAttributes> Attributes;
@@ -70,7 +70,7 @@ namespace EVMENIX.Civil3D.Common.Core
         /// <summary>
         /// Creates the managers, label handling and file operations used by the grading feature lines workflow.
         /// </summary>
-        protected GradingFeaturesLinesWorkBase(Document document, List<SettingModel> settings)
+        protected GradingFeatureLinesWorkBase(Document document, List<SettingModel> settings)
         {
             // The active document is used here, while every manager below is built from the
             // document parameter, so the two can differ.
@@ -78,15 +78,15 @@ namespace EVMENIX.Civil3D.Common.Core
             _settings = settings;
             // The validation manager is constructed but no reference is kept.
             new GradingFeatureLinesValidationManager(document);
-            _preperationManager = new GradingFeatureLinesPreparationReviewManager(this, null);
-            _gradingFeatureLineslayerManager = new GradingFeatureLinesLayerManager(this);
+            _preparationManager = new GradingFeatureLinesPreparationReviewManager(this, null);
+            _gradingFeatureLinesLayerManager = new GradingFeatureLinesLayerManager(this);
             _siteManager = new SiteManager();
             _labelManager = new LabelManager(document.Database, document.Editor);
             _errorHandler = new GradingFeatureLinesErrorHandler(document.Editor, document.Database);
             _errorHandler.SetSyncLabelManager(_labelManager);
             // This reads the LabelManager property, so _labelManager must be assigned first.
             GradingFeatureLinesLogger.Instance.LogMessage(
-                $"[GradingFeaturesLinesWorkBase] Set sync LabelManager. Work class LabelManager: {LabelManager.GetLabels().Count} labels initially.",
+                $"[GradingFeatureLinesWorkBase] Set sync LabelManager. Work class LabelManager: {LabelManager.GetLabels().Count} labels initially.",
                 LogLevel.Info);
             _fileOperations = new GradingFeatureLineFilesOperations(document);
             _blockLotObjectsDict = new Dictionary<string, List<GeometryWrapperBase>>();
@@ -122,7 +122,7 @@ namespace EVMENIX.Civil3D.Common.Core
         /// Gets whether the layer manager has determined that the operation can execute.
         /// Used as a guard to check required layers exist and are valid before running operations.
         /// </summary>
-        public bool CanExecuteAfterValidation => _gradingFeatureLineslayerManager?.CanExecute ?? false;
+        public bool CanExecuteAfterValidation => _gradingFeatureLinesLayerManager?.CanExecute ?? false;
 
         /// <summary>
         /// Gets or sets whether to open the wizard UI instead of just showing a modal after validation.
@@ -212,7 +212,7 @@ namespace EVMENIX.Civil3D.Common.Core
                     {
                         ["SelectedLayersCount"] = _selectedLayers?.Count ?? 0,
                         ["ResetMetadata"] = _resetMetadata,
-                        ["HasLayerManager"] = _gradingFeatureLineslayerManager != null,
+                        ["HasLayerManager"] = _gradingFeatureLinesLayerManager != null,
                         ["ExecutionContext"] = "UI Task"
                     });
 
@@ -257,10 +257,10 @@ namespace EVMENIX.Civil3D.Common.Core
             try
             {
                 // With no successful validation, nothing opens and a completed task is returned.
-                if (_gradingFeatureLineslayerManager.CanExecute)
+                if (_gradingFeatureLinesLayerManager.CanExecute)
                 {
                     // Clear the flag first since validation already completed
-                    _gradingFeatureLineslayerManager.ValidateFeatureLineToolViewModel = null;
+                    _gradingFeatureLinesLayerManager.ValidateFeatureLineToolViewModel = null;
 
                     var asyncTask = new AsyncTask(InitializeLayerNameReview);
                     return asyncTask.OnStartOperationWithUIAsync();
@@ -290,8 +290,8 @@ namespace EVMENIX.Civil3D.Common.Core
             {
                 // The review manager is rebuilt on each call so that it sees the current block-lot
                 // dictionary; the constructor's instance had none.
-                _preperationManager = new GradingFeatureLinesPreparationReviewManager(this, _blockLotObjectsDict);
-                var asyncTask = new AsyncTask(_preperationManager.InitializeReviewViewModel);
+                _preparationManager = new GradingFeatureLinesPreparationReviewManager(this, _blockLotObjectsDict);
+                var asyncTask = new AsyncTask(_preparationManager.InitializeReviewViewModel);
                 return asyncTask.OnStartOperationWithUIAsync();
             }
             catch (Exception e)
@@ -452,13 +452,13 @@ namespace EVMENIX.Civil3D.Common.Core
             {
                 _logger.LogOperation("CheckForLayersRequirements.ValidityCheck",
                     "Executing layer validity checks through layer manager");
-                _gradingFeatureLineslayerManager.CheckForObjectsLayerValidity();
+                _gradingFeatureLinesLayerManager.CheckForObjectsLayerValidity();
 
                 _logger.LogOperation("CheckForLayersRequirements.Complete",
                     "Layer requirements validation completed successfully",
                     new Dictionary<string, object>
                     {
-                        ["LayerManagerHasViewModel"] = (object)(_gradingFeatureLineslayerManager.LayerNameReviewViewModel != null),
+                        ["LayerManagerHasViewModel"] = (object)(_gradingFeatureLinesLayerManager.LayerNameReviewViewModel != null),
                         ["ValidationStatus"] = "Success"
                     });
             }
@@ -483,7 +483,7 @@ namespace EVMENIX.Civil3D.Common.Core
         /// </summary>
         private void InitializeLayerNameReview()
         {
-            _gradingFeatureLineslayerManager.InitializeLayersReviewModal();
+            _gradingFeatureLinesLayerManager.InitializeLayersReviewModal();
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace EVMENIX.Civil3D.Common.Core
         /// </summary>
         public void CollectSelectedLayersFromViewModal()
         {
-            _gradingFeatureLineslayerManager.LayerNameReviewViewModel.GetSelectedLayers(out _selectedLayers, out _resetMetadata);
+            _gradingFeatureLinesLayerManager.LayerNameReviewViewModel.GetSelectedLayers(out _selectedLayers, out _resetMetadata);
         }
 
         /// <summary>
@@ -1799,7 +1799,7 @@ namespace EVMENIX.Civil3D.Common.Core
             }
             catch (Exception ex)
             {
-                _logger.LogError("GradingFeaturesLinesWorkBase.HighlightCrossLayerLotLineOverlaps",
+                _logger.LogError("GradingFeatureLinesWorkBase.HighlightCrossLayerLotLineOverlaps",
                     "Cross-layer lot-line overlap pass failed",
                     ex,
                     new Dictionary<string, object> { ["DocumentName"] = _document?.Name });
