@@ -503,7 +503,7 @@ namespace EVMENIX.Civil3D.Common
         public bool SkipDatabaseCurveEventSubscription { get; set; }
 
         /// <summary>
-        /// Trimmed geometry chain from overlap resolution (Phase 4.9).
+        /// Trimmed geometry chain from overlap resolution.
         /// When set, this becomes the authoritative geometry for export and analysis
         /// instead of the original curve endpoints.
         /// </summary>

@@ -146,7 +146,7 @@ namespace EVMENIX.Civil3D.Common.Processors
         }
 
         /// <summary>
-        /// Stage 9 block extract only: detach a transient *clone* host curve from <see cref="EdgeWrapperBase.Curve"/> on all edges
+        /// Block extract only: detach a transient *clone* host curve from <see cref="EdgeWrapperBase.Curve"/> on all edges
         /// (leaf + <see cref="IPolySubEdgeContainer"/> subs) before the clone is disposed. The model definition curve is never passed here.
         /// </summary>
         public static void ReleaseTransientBlockExtractHostCurve(Curve hostClone, Dictionary<string, List<GeometryWrapperBase>> edges)
@@ -193,7 +193,7 @@ namespace EVMENIX.Civil3D.Common.Processors
         }
 
         /// <summary>
-        /// Stage 9 block extract: source handles are nested <c>AcDbCurve</c> in the definition.
+        /// Block extract: source handles are nested <c>AcDbCurve</c> in the definition.
         /// </summary>
         private static void ApplyBlockExtractMetadata(EdgeWrapperBase edgeWrapper, BlockExtractContext ctx)
         {

@@ -110,7 +110,7 @@ namespace EVMENIX.Civil3D.Common.Services
                     resetMetadata,
                     deferCorridorProcessing);
 
-                // #1900: Hook the bounded foreground-yield seam (null by default = no behavior
+                // Hook the bounded foreground-yield seam (null by default = no behavior
                 // change for non-wrap callers). Preview wraps supply a throttled callback.
                 geometryProcessor.OnEntityWrapped = onEntityWrapped;
 
@@ -270,7 +270,7 @@ namespace EVMENIX.Civil3D.Common.Services
                     resetMetadata,
                     deferCorridorProcessing);
 
-                // #1900: wire the (already-throttled) foreground-yield callback into the
+                // Wire the (already-throttled) foreground-yield callback into the
                 // entity-construction seam, and enable preview mode (batched tolerance attach).
                 geometryProcessor.OnEntityWrapped = onEntityWrapped;
                 // PreviewMode is set after the processor is built and before ExecuteAction runs,
@@ -280,7 +280,7 @@ namespace EVMENIX.Civil3D.Common.Services
                 _progressService.SendProgress("Processing Geometry", 30);
                 ProgressUiHelper.YieldToUi();
 
-                // #1900: throttle the forwarded per-edge progress through a wall-clock gate so the
+                // Throttle the forwarded per-edge progress through a wall-clock gate so the
                 // foreground callback (YieldToUi above) is bounded regardless of element count.
                 RunGeometryProcessing(geometryProcessor, throttleUiProgress: true);
 
@@ -307,14 +307,14 @@ namespace EVMENIX.Civil3D.Common.Services
                 if (throttle != null && !throttle.ShouldEmit("geometry"))
                     return;
 
-                // Map 0–100% within-step progress into the 30–60% band (#1899 follow-up):
+                // Map 0–100% within-step progress into the 30–60% band:
                 // large blocks can hold the long processing action open well past the initial
                 // 2s notify delay while entities accumulate, which previously left the
                 // "Processing Geometry" label static at 30% with only the scrolling detail
                 // line animating — indistinguishable from a hang.
                 int geometryPct = 30;
                 string detail = e?.ProgressDescription ?? "";
-                // Observed Civil 3D format: "Processing 1 of 35 Alignments" (#1899).
+                // Observed Civil 3D format: "Processing 1 of 35 Alignments".
                 var match = Regex.Match(detail, @"(\d+)\s+of\s+(\d+)", RegexOptions.IgnoreCase);
                 if (match.Success
                     && int.TryParse(match.Groups[2].Value, out int total) && total > 0

@@ -8,7 +8,7 @@ namespace EVMENIX.Civil3D.Common.Services
 {
     /// <summary>
     /// Bound the immediate CEF/ExecuteScript boundary. This is not a grading
-    /// scale tier; #2151 owns chunked streaming/paging and lifting the cap.
+    /// scale tier.
     /// </summary>
     public static class LotBlockHandoffPolicy
     {

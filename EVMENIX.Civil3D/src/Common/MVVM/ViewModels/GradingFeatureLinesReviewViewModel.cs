@@ -386,7 +386,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 return;
             }
 
-            // BUG #3 FIX: Only auto-focus if no current focus exists
+            // Only auto-focus if no current focus exists
             // This prevents user toggling AutoFocus from hijacking focus from dimension clicks
             if (!string.IsNullOrEmpty(_currentFocusedIssueId))
             {
