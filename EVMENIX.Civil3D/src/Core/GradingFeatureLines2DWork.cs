@@ -125,7 +125,7 @@ namespace Core
                         new Dictionary<string, object>
                         {
                             ["PayloadChars"] = cachedToken?.Length ?? 0,
-                            ["RevisionCounter"] = (long)curveRevisionCounter
+                            ["RevisionCounter"] = curveRevisionCounter
                         });
 
                     // A cache hit re-pushes the stored payload under its original stream id. No
@@ -139,7 +139,7 @@ namespace Core
                     {
                         ["Forced"] = forceRewrap,
                         ["RevisionEpochTracked"] = !string.IsNullOrEmpty(curveRevisionEpoch),
-                        ["RevisionCounter"] = (long)curveRevisionCounter
+                        ["RevisionCounter"] = curveRevisionCounter
                     });
 
                 this._logger.LogOperation("WrapSelectedGeometryForPreview.Selection", "Wrapping selected geometry for layer preview",

@@ -169,8 +169,7 @@ internal static class FeatureLineGeometryHelper
         }
 
         // Create and add the new feature line in one step
-        var newId = FeatureLine.Create(name, sourceId, siteId);
-        return newId;
+        return FeatureLine.Create(name, sourceId, siteId);
     }
 
     /// <summary>Per-segment bulge with explicit direction.</summary>

@@ -85,7 +85,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
             // The format string is cloned before formatting, so the stored template is left
             // unchanged.
-            var message = string.Format(_addingMessage.Clone() as string, ProcessType.ToString());
+            var message = string.Format(_addingMessage, ProcessType.ToString());
             OnProcessingStarted(message, lotLines.Count, true);
 
             var logBuffer = new StringBuilder();

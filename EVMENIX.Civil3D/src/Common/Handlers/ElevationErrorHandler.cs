@@ -40,7 +40,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
         {
             // The template is cloned before formatting so the shared field stays unchanged; it
             // takes the process type as argument {0}.
-            string addingMessage = (string)_addingMessage.Clone();
+            string addingMessage = _addingMessage;
             var message = string.Format(addingMessage, ProcessType.Elevations.ToString());
 
             // With nothing runnable or a cancel already requested, processing still ends through

@@ -61,7 +61,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
         {
             // The shared message template is cloned before formatting so the base field itself is
             // never passed to string.Format.
-            string startMessage = (string)_addingMessage.Clone();
+            string startMessage = _addingMessage;
             var actionName = string.Format(startMessage, ProcessType.Extensions.ToString());
 
             // Returning early still raises the processing-ended event, so listeners are released

@@ -61,7 +61,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
         /// </summary>
         private void AddFeatureLineLabelsAction()
         {
-            string startMessage = (string)_addingMessage.Clone();
+            string startMessage = _addingMessage;
             var actionName = string.Format(startMessage, ProcessType.FeatureLines.ToString());
 
             if (!_canRun || _cancel)

@@ -51,7 +51,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
         private void AddNodeLabelsAction()
         {
-            string message = string.Format((string)_addingMessage.Clone(), ProcessType.Nodes.ToString());
+            string message = string.Format(_addingMessage, ProcessType.Nodes.ToString());
 
             if (!_canRun || _cancel)
             {

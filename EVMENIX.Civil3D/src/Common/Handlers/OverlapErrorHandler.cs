@@ -45,7 +45,7 @@ public class OverlapErrorHandler : BaseErrorHandler
     private void AddOverlapLabelsAction()
     {
         // Clone the base message and insert the ProcessType.
-        string addingMessage = string.Format((string)_addingMessage.Clone(), ProcessType);
+        string addingMessage = string.Format(_addingMessage, ProcessType);
 
         // When the handler cannot run or was cancelled, the UI is still told processing ended so
         // it does not wait.

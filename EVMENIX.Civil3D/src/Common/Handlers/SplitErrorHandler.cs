@@ -39,7 +39,7 @@ namespace EVMENIX.Civil3D.Common.Handlers
 
         private void AddSplitLabelsAction()
         {
-            string message = string.Format(_addingMessage.Clone() as string, ProcessType.Splits.ToString());
+            string message = string.Format(_addingMessage, ProcessType.Splits.ToString());
 
             // Returns before any transaction opens, but still raises the end event so listeners
             // can reset.

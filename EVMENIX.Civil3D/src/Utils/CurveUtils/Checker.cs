@@ -74,7 +74,7 @@ public class Checker
         {
             // The same tolerance that matches points also sets the minimum length, so a curve
             // shorter than one point tolerance counts as degenerate.
-            double epsilon = (double)EVMENIX.Civil3D.Common.Managers.DocumentManager.GlobalEqualPointTolerance;
+            double epsilon = EVMENIX.Civil3D.Common.Managers.DocumentManager.GlobalEqualPointTolerance;
 
             // Check if the curve is degenerate by checking distance between parameters
             // If param start and end are the same, the geometry is a point.
@@ -233,7 +233,7 @@ public class Checker
     {
         // Boxes are padded by the point tolerance, so boxes touching or gapped by less than it
         // count as overlapping.
-        double epsilon = (double)EVMENIX.Civil3D.Common.Managers.DocumentManager.GlobalEqualPointTolerance;
+        double epsilon = EVMENIX.Civil3D.Common.Managers.DocumentManager.GlobalEqualPointTolerance;
 
         return extents1.MinPoint.X <= extents2.MaxPoint.X + epsilon &&
                extents1.MaxPoint.X >= extents2.MinPoint.X - epsilon &&

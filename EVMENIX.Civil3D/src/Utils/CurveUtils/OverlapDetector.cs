@@ -2190,8 +2190,7 @@ namespace Utils.CurveUtils
             }
             
             // Enhanced detection: check for endpoint coincidence with tangent matching
-            var enhancedOverlap = GetLineSegmentOverlapByEndpointCoincidence(seg1, seg2, tolerance);
-            return enhancedOverlap;
+            return GetLineSegmentOverlapByEndpointCoincidence(seg1, seg2, tolerance);
         }
 
         /// <summary>

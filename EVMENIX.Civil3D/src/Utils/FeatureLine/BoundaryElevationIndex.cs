@@ -91,8 +91,8 @@ namespace Utils.FeatureLine
             // Along-edge planview interpolation for points that match no recorded node.
             foreach (var edgeBase in _edges)
             {
-                // This on-edge test uses a fixed 0.001 plan tolerance instead of _tolerance.
-                if (!BoundaryElevationSampler.IsPointOnEdgeInPlan(edgeBase, target, 0.001)) continue;
+                // This on-edge test uses the sampler's fixed plan tolerance instead of _tolerance.
+                if (!BoundaryElevationSampler.IsPointOnEdgeInPlan(edgeBase, target, BoundaryElevationSampler.OnEdgePlanTolerance)) continue;
 
                 // Edges are tried in insertion order, pond top-of-bank first, then limit of grade,
                 // then limit of exclusion, and the first successful interpolation wins.

@@ -122,7 +122,7 @@ public partial class GradingFeatureLinesReviewViewModel
                     pendingStatePublish.TraceSessionId ?? effectiveTraceSessionId,
                     "state_publish_ui_complete",
                     "state_publish",
-                    (long)autofixUiStopwatch.ElapsedMilliseconds,
+                    autofixUiStopwatch.ElapsedMilliseconds,
                     "completed",
                     metadata: _statePublisher.BuildTraceMetadata(pendingStatePublish));
             }
@@ -133,7 +133,7 @@ public partial class GradingFeatureLinesReviewViewModel
                     pendingStatePublish.TraceSessionId ?? effectiveTraceSessionId,
                     "state_publish_ui_fault",
                     "state_publish",
-                    (long)autofixUiStopwatch.ElapsedMilliseconds,
+                    autofixUiStopwatch.ElapsedMilliseconds,
                     "faulted",
                     ex,
                     _statePublisher.BuildTraceMetadata(pendingStatePublish));

@@ -339,7 +339,7 @@ public static class BulkTrimExtendExecutor
           ? originalEnd.DistanceTo(finalEndpoint)
           : double.NaN,
         EqualPointTolerance = DocumentManager.GlobalEqualPointTolerance,
-        VerySmallNodeIssueLength = 0.001,
+        VerySmallNodeIssueLength = DocumentManager.VerySmallNodeIssueLengthToFlag,
       });
 
     stopwatch.Stop();

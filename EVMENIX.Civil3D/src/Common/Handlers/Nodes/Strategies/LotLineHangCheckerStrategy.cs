@@ -26,7 +26,7 @@ public class LotLineHangCheckerStrategy : IHangCheckerStrategy
             double d = error.Value.Distance;
             bool r = HangDistancePolicy.IsReportable(
                 d, maxExtension, DocumentManager.GlobalEqualPointTolerance,
-                DocumentManager.MinIssueLengthToFlag, 0.001);
+                DocumentManager.MinIssueLengthToFlag, DocumentManager.VerySmallNodeIssueLengthToFlag);
             // Tracing happens before the reportability filter so rejected hangs are logged with
             // their distance too.
             WatchedHangTracer.Record(currentEdge, otherEdge,

@@ -76,7 +76,7 @@ public class RightOfWayHangCheckerStrategy : IHangCheckerStrategy
                 {
                     if (HangDistancePolicy.IsReportable(
                             error.Value.Distance, maxExtension, DocumentManager.GlobalEqualPointTolerance,
-                            DocumentManager.MinIssueLengthToFlag, 0.001)
+                            DocumentManager.MinIssueLengthToFlag, DocumentManager.VerySmallNodeIssueLengthToFlag)
                         && !IsDuplicateBoundaryHang(results, error.Value))
                     {
                         results.Add(error.Value);
