@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using EnvironmentHelpers = System.Environment;
 
 namespace Resolvers
 {
@@ -74,7 +73,7 @@ namespace Resolvers
                 // Appends to erase-trace.log under the local application data folder; if the
                 // folder is missing or the write fails, the catch swallows it.
                 var tlog = System.IO.Path.Combine(
-                    EnvironmentHelpers.GetFolderPath(EnvironmentHelpers.SpecialFolder.LocalApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "LORDETEC", "Civil3D", "Logs", "erase-trace.log");
                 System.IO.File.AppendAllText(tlog,
                     $"[{DateTime.Now:HH:mm:ss.fff}] OVERLAP " +
@@ -82,7 +81,7 @@ namespace Resolvers
                     $"current={overlapDto?.CurrentCurveHandleId} " +
                     $"partner={overlapDto?.TestingCurveHandleId} " +
                     $"partnerExists={partnerExists} " +
-                    $"overlapLen={overlapDto?.OverlapLength:F4}{EnvironmentHelpers.NewLine}");
+                    $"overlapLen={overlapDto?.OverlapLength:F4}{Environment.NewLine}");
             }
             catch { /* trace is best-effort */ }
         }

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.Colors;
 using Alignment = Autodesk.Civil.DatabaseServices.Alignment;
 using AcErrors = Autodesk.AutoCAD.Runtime.ErrorStatus;
 using RuntimeException = Autodesk.AutoCAD.Runtime.Exception;
-using CADException = Autodesk.AutoCAD.Runtime.Exception;
 using Exception = System.Exception;
 using Autodesk.AutoCAD.EditorInput;
 using System;

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-using Civil3D = Autodesk.Civil.ApplicationServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
