@@ -83,7 +83,7 @@ namespace EVMENIX.Civil3D.Common
         /// Only for deserializing JSON.  We're converting from JSON as if it is a
         /// plugin-wide entity.
         /// </summary>
-        private void GetJsonParser()
+        private void DeserializeJsonFile()
         {
             // Serialize runs only when there are objects to parse. Deserialize always passes this
             // check.
@@ -615,7 +615,7 @@ namespace EVMENIX.Civil3D.Common
                     SimplifyAndParseJson();
                     return;
                 case JsonServiceProcessType.Deserialize:
-                    GetJsonParser();
+                    DeserializeJsonFile();
                     return;
             }
         }

@@ -96,7 +96,7 @@ namespace EVMENIX.Civil3D.Common.Converters
             {
                 if (includeAlignments)
                 {
-                    GetAllAlgnments();
+                    GetAllAlignments();
                 }
                 if (!_deferCorridorProcessing)
                 {
@@ -212,7 +212,7 @@ namespace EVMENIX.Civil3D.Common.Converters
 
 
         #region get methods
-        private void GetAllAlgnments()
+        private void GetAllAlignments()
         {
             AlignmentIds = CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().ToList();
         }

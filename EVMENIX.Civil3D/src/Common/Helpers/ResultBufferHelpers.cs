@@ -36,7 +36,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
         /// Registers the application name in the active drawing when it is not registered yet.
         /// Does nothing when no drawing is open.
         /// </summary>
-        public static void CheckRegisteredApp()
+        public static void EnsureRegisteredApp()
         {
             var document = DocumentManager.ActiveDocument;
             var database = document?.Database;

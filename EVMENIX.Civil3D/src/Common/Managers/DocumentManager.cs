@@ -98,7 +98,7 @@ namespace EVMENIX.Civil3D.Common.Managers
         /// </summary>
         public DocumentManager(Document _doc)
         {
-            ResultBufferHelpers.CheckRegisteredApp();
+            ResultBufferHelpers.EnsureRegisteredApp();
             TransientManager = Autodesk.AutoCAD.GraphicsInterface.TransientManager.CurrentTransientManager;
         }
 
