@@ -14,7 +14,7 @@ using Xunit;
 namespace EVMENIX.Civil3D.Tests.Grading3D;
 
 /// <summary>
-/// Job 8, lot and zone grading export: the web app's UpdateGradingFeatureLines payload builds the
+/// Lot and zone grading export: the web app's UpdateGradingFeatureLines payload builds the
 /// grading in the drawing. (The ack and progress go over the loopback WebSocket server.)
 /// </summary>
 public class LotZoneExportTests

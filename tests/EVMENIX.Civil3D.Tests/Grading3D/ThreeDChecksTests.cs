@@ -16,7 +16,7 @@ using Xunit;
 namespace EVMENIX.Civil3D.Tests.Grading3D;
 
 /// <summary>
-/// Job 7, 3D checks: lot line elevations from the road surface (through the curb), from the
+/// 3D checks: lot line elevations from the road surface (through the curb), from the
 /// boundary they meet, and the flag for a lot line end no surface reaches.
 /// GradingFeatureLines3DWork cannot run here: its geometry processing
 /// (GeometryObjectsProcessor.Execute) pumps a WPF dispatcher frame and every handler's

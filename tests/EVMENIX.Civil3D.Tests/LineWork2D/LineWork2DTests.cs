@@ -19,7 +19,7 @@ using GradingStateManager = Commands.Production.GradingStateManager;
 namespace EVMENIX.Civil3D.Tests.LineWork2D;
 
 /// <summary>
-/// 2D checks (job 4). The command's own entry, ExecuteGradingFeatureLinesCommand, goes through
+/// 2D checks. The command's own entry, ExecuteGradingFeatureLinesCommand, goes through
 /// BaseCommand.ExecuteCommand, whose body names System.Windows.MessageBox, so the tests start at
 /// the command's Run (the web <c>Run2D</c> direct path); only the entry's pre-file-check gate, which
 /// returns before ExecuteCommand, is driven through the entry itself. Below it, the work's layer check

@@ -17,7 +17,7 @@ using Xunit;
 namespace EVMENIX.Civil3D.Tests.LineWork2D;
 
 /// <summary>
-/// The rules the review's Dismiss and AutoFix rest on (job 5), below the review view model, which
+/// The rules the review's Dismiss and AutoFix rest on, below the review view model, which
 /// lives in a WebView and cannot run here.
 /// </summary>
 [Collection(LineWork2DCollection.Name)]

@@ -15,8 +15,8 @@ using Xunit;
 namespace EVMENIX.Civil3D.Tests.PreFileCheck;
 
 /// <summary>
-/// The pre file check (job 1) from the collected line work on, and the gate that reads its recorded
-/// verdict before 2D work (job 2). Collecting the line work goes through the WPF progress window.
+/// The pre file check from the collected line work on, and the gate that reads its recorded
+/// verdict before 2D work. Collecting the line work goes through the WPF progress window.
 /// </summary>
 public class PreFileCheckWorkTests
 {
