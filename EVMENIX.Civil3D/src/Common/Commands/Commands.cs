@@ -205,22 +205,9 @@ internal static class FeatureLineGeometryHelper
                 // 5π/2.
                 double remainder = Math.IEEERemainder(rawSweep, 2 * Math.PI);
                 int wraps = (int)Math.Round((rawSweep - remainder) / (2 * Math.PI), MidpointRounding.AwayFromZero);
-                if (wraps > 0)
-                    rawSweep = remainder + wraps * 2 * Math.PI;
-                else if (wraps < 0)
-                {
-                    // A single negative wrap short of a full literal turn restores one clockwise turn;
-                    // otherwise the full number of wraps is restored.
-                    double literalDegrees = endAngleDeg.Value - startAngleDeg.Value;
-                    // Example: 10°→-200° (literal -210°) gives remainder 5π/6 and wraps -1, so the
-                    // clockwise -210° is restored; 0°→-360° is a full literal turn and
-                    // keeps -2π.
-                    rawSweep = (wraps == -1 && literalDegrees > -359.999999)
-                        ? remainder - 2 * Math.PI
-                        : remainder + wraps * 2 * Math.PI;
-                }
-                else
-                    rawSweep = remainder;
+                // Example: 10°→-200° (literal -210°) gives remainder 5π/6 and wraps -1, so the
+                // clockwise -210° is restored; 0°→-360° keeps -2π.
+                rawSweep = remainder + wraps * 2 * Math.PI;
                 rawSigned = rawSweep; // may be near-zero; guarded below
             }
         }

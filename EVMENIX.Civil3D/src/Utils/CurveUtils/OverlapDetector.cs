@@ -1796,8 +1796,7 @@ namespace Utils.CurveUtils
                 {
                     var start = pline.GetPoint2dAt(i);
                     var end = pline.GetPoint2dAt(i + 1);
-                    // A negative bulge means the arc runs clockwise from vertex i to i+1.
-                    bool isClockWise = bulge < 0;
+                    // The bulge carries the direction: a negative one runs clockwise from vertex i to i+1.
                     var arc2d = new CircularArc2d(start, end, bulge, false);
                     arcSegments.Add(new ArcSegment(arc2d, pline, i));
                 }
