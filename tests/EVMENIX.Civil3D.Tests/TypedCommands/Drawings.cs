@@ -5,11 +5,11 @@ namespace EVMENIX.Civil3D.Tests.TypedCommands;
 /// <summary>Small stand-in drawings for the typed command tests, and the editor's output.</summary>
 internal static class Drawings
 {
-    /// <summary>Opens a drawing (stand-in JSON: layers and entities) as the active document.</summary>
-    internal static Document Open(string layers, string entities)
+    /// <summary>Opens a drawing (stand-in JSON: layers, entities and block definitions) as the active document.</summary>
+    internal static Document Open(string layers, string entities, string blocks = "")
     {
         string path = Path.Combine(TestMachine.LocalApplicationData, "typed-" + Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(path, $$"""{ "layers": [ {{layers}} ], "entities": [ {{entities}} ] }""");
+        File.WriteAllText(path, $$"""{ "layers": [ {{layers}} ], "blocks": [ {{blocks}} ], "entities": [ {{entities}} ] }""");
         return Application.DocumentManager.Open(path);
     }
 

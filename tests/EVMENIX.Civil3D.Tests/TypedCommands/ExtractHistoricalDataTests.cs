@@ -49,4 +49,27 @@ public class ExtractHistoricalDataTests
         Assert.Contains("nothing was extracted", Drawings.EditorOutput(() => nothing.RunDirect(plain)));
         Assert.False(File.Exists(nothing.JsonPath));
     }
+
+    [Fact]
+    public void TheLineWorkOfAMovedAndTurnedBlockIsWrittenWhereTheBlockStandsAndOnlyItsGradingLayers()
+    {
+        string bundle = Path.Combine(TestMachine.LocalApplicationData, "bundle-" + Guid.NewGuid().ToString("N"), "Contents");
+        var doc = Drawings.Open("""{ "name": "C-LL" }, { "name": "NOTES" }""",
+            """{ "type": "BlockReference", "handle": "200", "layer": "NOTES", "block": "LOT", "position": [100, 50, 0], "rotation": 1.5707963267948966 }""",
+            """
+            { "name": "LOT", "entities": [
+                { "type": "Line", "handle": "100", "layer": "C-LL", "start": [0, 0, 0], "end": [10, 0, 0] },
+                { "type": "Line", "handle": "101", "layer": "NOTES", "start": [0, 5, 0], "end": [10, 5, 0] } ] }
+            """);
+        var command = new ExtractCommand(bundle);
+
+        command.RunDirect(doc);
+
+        var lotLine = Assert.Single((JArray)JObject.Parse(File.ReadAllText(command.JsonPath))["LotBlockElements"]!["lot_line"]!);
+        Assert.Equal((100.0, 50.0), Position(lotLine["StartNode"]!));
+        Assert.Equal((100.0, 60.0), Position(lotLine["EndNode"]!));
+    }
+
+    private static (double X, double Y) Position(JToken node) =>
+        (Math.Round((double)node["Position"]!["X"]!, 6), Math.Round((double)node["Position"]!["Y"]!, 6));
 }

@@ -82,12 +82,14 @@ namespace EVMENIX.Civil3D.Common.Classes
                         else if (dbObject is BlockReference blockReference)
                         {
                             // The viewport and contour flags are never changed here, so every call
-                            // receives false.
+                            // receives false. The selected layers, keyed here by JSON name as the
+                            // block walk reads them, give each curve of the block its JSON names, so
+                            // a reference stored under several names is walked once.
                             ProcessBlockReference(activeTransaction,
                                                   blockReference,
                                                   alreadyCheckedForViewports,
                                                   selectedContoursProperly,
-                                                  layerJsonName);
+                                                  SelectedLayers.Values.SelectMany(models => models).GroupBy(model => model.Name).ToDictionary(group => group.Key, group => group.ToList()));
                         }
                     }
                 }
@@ -158,22 +160,15 @@ namespace EVMENIX.Civil3D.Common.Classes
                 if (entity is BlockReference blockReference)
                 {
                     var blockTableRecord = (BlockTableRecord)doc.TransactionManager.TopTransaction.GetObject(blockReference.BlockTableRecord, OpenMode.ForRead);
-                    var blockTransform = blockReference.BlockTransform;
 
                     // Only the block's direct children are inspected. Nested blocks are not
-                    // expanded.
+                    // expanded. The block reference itself is stored, so processing places its
+                    // curves where the reference stands.
                     foreach (ObjectId id in blockTableRecord)
                     {
                         var objectInBlock = doc.TransactionManager.TopTransaction.GetObject(id, OpenMode.ForRead);
                         if (objectInBlock is Autodesk.AutoCAD.DatabaseServices.Curve curveInBlock)
                         {
-                            // Apply the block reference's transformation to the curve
-                            if (blockTransform != Matrix3d.Identity)
-                            {
-                                curveInBlock = curveInBlock.Clone() as Curve;
-                                curveInBlock.TransformBy(blockTransform);
-                            }
-
                             var layerName = curveInBlock.Layer;
                             // Layer matching is on the in-block curve's own layer, not the block
                             // reference's layer.
@@ -188,9 +183,9 @@ namespace EVMENIX.Civil3D.Common.Classes
                                     {
                                         objectIdsDictionary[layerModel.Name] = [];
                                     }
-                                    if (!objectIdsDictionary[layerModel.Name].Contains(objectInBlock.ObjectId))
+                                    if (!objectIdsDictionary[layerModel.Name].Contains(objectId))
                                     {
-                                        objectIdsDictionary[layerModel.Name].Add(objectInBlock.ObjectId);
+                                        objectIdsDictionary[layerModel.Name].Add(objectId);
                                     }
                                 }
                             }
