@@ -57,14 +57,9 @@ public static class WebViewInitializer
         var browserExecutableFolder = TryResolveBundledBrowserExecutableFolder();
         var userDataFolder = WebView2ProfileManager.GetUserDataFolder(securityMode);
 
-        // The web-security and file-access flags are added only for LegacyInterop; SecureHosted
-        // gets no extra arguments.
-        var options = new CoreWebView2EnvironmentOptions
-        {
-            AdditionalBrowserArguments = securityMode == WebViewSecurityMode.LegacyInterop
-                ? "--disable-web-security --allow-file-access-from-files"
-                : null
-        };
+        // Neither mode gets extra browser arguments, so the same-origin policy and file access
+        // checks stay on for every page.
+        var options = new CoreWebView2EnvironmentOptions();
 
         try
         {

@@ -423,24 +423,21 @@ namespace EVMENIX.Civil3D.Common.Helpers
             }
         }
 
-        private static CoreWebView2EnvironmentOptions CreateEnvironmentOptions(WebViewSecurityMode securityMode)
+        /// <summary>
+        /// No mode switches off the same-origin policy or the file access checks; the arguments
+        /// here are the GPU and debugging ones alone.
+        /// </summary>
+        private static CoreWebView2EnvironmentOptions CreateEnvironmentOptions()
         {
             var options = new CoreWebView2EnvironmentOptions();
-
-            if (securityMode == WebViewSecurityMode.LegacyInterop)
-            {
-                // These arguments apply only to the LegacyInterop profile. The secure hosted
-                // environment never gets them.
-                options.AdditionalBrowserArguments = "--disable-web-security --allow-file-access-from-files";
-            }
 
             // Force software rendering when the emulated graphics environment asks for it
             // (see EmulatedGraphicsEnvironment for the decision logic).
             if (EmulatedGraphicsEnvironment.ShouldForceSoftwareRendering)
             {
                 const string disableGpuArgs = "--disable-gpu --disable-gpu-compositing";
-                // Arguments are appended with a space, so the LegacyInterop flags, GPU flags and
-                // debug port can all be present together.
+                // Arguments are appended with a space, so the GPU flags and debug port can be
+                // present together.
                 options.AdditionalBrowserArguments = string.IsNullOrWhiteSpace(options.AdditionalBrowserArguments)
                     ? disableGpuArgs
                     : options.AdditionalBrowserArguments + " " + disableGpuArgs;
@@ -513,7 +510,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
 
         private static async Task<CoreWebView2Environment> CreateSharedCoreWebView2EnvironmentAsync(WebViewSecurityMode securityMode)
         {
-            CoreWebView2EnvironmentOptions options = CreateEnvironmentOptions(securityMode);
+            CoreWebView2EnvironmentOptions options = CreateEnvironmentOptions();
             string userDataFolder = WebView2ProfileManager.GetUserDataFolder(securityMode);
             string? bundledFolder = TryResolveBundledBrowserExecutableFolder();
 
