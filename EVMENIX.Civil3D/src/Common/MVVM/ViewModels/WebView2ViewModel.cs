@@ -325,6 +325,10 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // are no longer dropped as "closed".
                 _isClosed = false;
 
+                // Wired before initialization, because the event is raised while the core is
+                // being created inside InitializeAsync.
+                _webView.CoreWebView2InitializationCompleted += WebView_CoreWebView2InitializationCompleted;
+
                 // Initialize the WebView2 control first
                 await _webViewInitializer.InitializeAsync(_modal, _initializationCancellation.Token);
 
@@ -336,9 +340,6 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                     _logger.LogMessage("Skipping post-initialization navigation because the WebView2 view was closed");
                     return;
                 }
-
-                // Now wire the event handler after initialization is confirmed
-                _webView.CoreWebView2InitializationCompleted += WebView_CoreWebView2InitializationCompleted;
 
                 _logger.LogMessage($"Navigating to URI: {_currentUri}");
 
