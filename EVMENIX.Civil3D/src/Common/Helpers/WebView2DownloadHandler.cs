@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -20,9 +21,10 @@ namespace EVMENIX.Civil3D.Common.Helpers
     {
         /// <summary>
         /// One client is shared by every managed download for the life of the process, so each
-        /// download does not open its own connections.
+        /// download does not open its own connections. It keeps no cookies of its own; each
+        /// request carries the browser session's.
         /// </summary>
-        private static readonly HttpClient ManagedDownloadClient = new HttpClient();
+        private static readonly HttpClient ManagedDownloadClient = new HttpClient(new HttpClientHandler { UseCookies = false });
 
         /// <summary>
         /// Wraps the AutoCAD main window handle so the save dialog can be owned by it and stay in
@@ -101,8 +103,8 @@ namespace EVMENIX.Civil3D.Common.Helpers
                 var downloadUri = GetDownloadUri(e);
 
                 // For http and https, WebView2's download is cancelled and the file is fetched
-                // here instead. The prompt is queued rather than shown inline, so the deferral is
-                // completed without waiting on the user.
+                // here instead, with the session's cookies. The prompt is queued rather than shown
+                // inline, so the deferral is completed without waiting on the user.
                 if (CanUseManagedDownload(downloadUri))
                 {
                     e.Cancel = true;
@@ -222,7 +224,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
             }
         }
 
-        private void PromptAndQueueManagedDownload(string downloadUri, string suggestedFileName)
+        private async void PromptAndQueueManagedDownload(string downloadUri, string suggestedFileName)
         {
             try
             {
@@ -233,7 +235,10 @@ namespace EVMENIX.Civil3D.Common.Helpers
                     return;
                 }
 
-                QueueManagedDownload(downloadUri, destinationPath);
+                // The cookies are read on the UI thread, as the browser's cookie store requires, so
+                // a download that needs the sign-in is fetched as the page would fetch it.
+                var cookies = await _webView.CoreWebView2.CookieManager.GetCookiesAsync(downloadUri);
+                QueueManagedDownload(downloadUri, destinationPath, string.Join("; ", cookies.Select(cookie => cookie.Name + "=" + cookie.Value)));
                 WebView2InitLogger.Instance.LogMessage($"Download handed off to managed downloader: {destinationPath}");
             }
             catch (ObjectDisposedException ex)
@@ -254,7 +259,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
             }
         }
 
-        private void QueueManagedDownload(string downloadUri, string destinationPath)
+        private void QueueManagedDownload(string downloadUri, string destinationPath, string cookieHeader)
         {
             // Fire-and-forget: every exception is caught inside, so a failed download never
             // surfaces as an unobserved task fault.
@@ -262,7 +267,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
             {
                 try
                 {
-                    await DownloadFileWithHttpClientAsync(downloadUri, destinationPath).ConfigureAwait(false);
+                    await DownloadFileWithHttpClientAsync(downloadUri, destinationPath, cookieHeader).ConfigureAwait(false);
                     PostDownloadNotification(() => NotifyDownloadCompleted(destinationPath));
                 }
                 catch (Exception ex)
@@ -305,7 +310,7 @@ namespace EVMENIX.Civil3D.Common.Helpers
             }
         }
 
-        private static async Task DownloadFileWithHttpClientAsync(string downloadUri, string destinationPath)
+        private static async Task DownloadFileWithHttpClientAsync(string downloadUri, string destinationPath, string cookieHeader)
         {
             // A path with no directory part, such as a bare file name, gives an empty or null
             // directory and skips creation.
@@ -315,10 +320,12 @@ namespace EVMENIX.Civil3D.Common.Helpers
                 Directory.CreateDirectory(directory);
             }
 
+            using var request = new HttpRequestMessage(HttpMethod.Get, downloadUri);
+            request.Headers.TryAddWithoutValidation("Cookie", cookieHeader);
             // ResponseHeadersRead streams the body to disk without buffering the whole file in
             // memory first.
-            using (var response = await ManagedDownloadClient.GetAsync(
-                downloadUri,
+            using (var response = await ManagedDownloadClient.SendAsync(
+                request,
                 HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
             {
                 // Non-success status codes throw here, before the destination file is created, so
