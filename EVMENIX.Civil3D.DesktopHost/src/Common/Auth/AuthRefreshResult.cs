@@ -8,5 +8,11 @@ namespace EVMENIX.Civil3D.Common.Auth
         public bool Succeeded { get; set; }
         public string AccessToken { get; set; }
         public string RefreshToken { get; set; }
+
+        /// <summary>
+        /// The refresh did not reach an answer (no network, a timeout or a cancelled call), so the
+        /// refresh token was not rejected and is kept.
+        /// </summary>
+        public bool Transient { get; set; }
     }
 }

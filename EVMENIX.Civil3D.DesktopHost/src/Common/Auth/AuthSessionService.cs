@@ -206,7 +206,12 @@ namespace EVMENIX.Civil3D.Common.Auth
 
             if (refreshResult == null || !refreshResult.Succeeded || string.IsNullOrWhiteSpace(refreshResult.AccessToken))
             {
-                AuthTokenStore.ClearToken();
+                // A refresh that got no answer keeps the stored refresh token for the next call.
+                if (refreshResult?.Transient != true)
+                {
+                    AuthTokenStore.ClearToken();
+                }
+
                 return await TryRestoreFromWebViewProfileAsync(cancellationToken).ConfigureAwait(false);
             }
 

@@ -100,13 +100,12 @@ namespace EVMENIX.Civil3D.Common.Auth
             }
             catch (OperationCanceledException)
             {
-                // Caller cancellation is also turned into a plain failure, so callers cannot tell
-                // it apart from a rejected token.
-                return new AuthRefreshResult { Succeeded = false };
+                // A timeout or the caller's cancellation says nothing of the token itself.
+                return new AuthRefreshResult { Succeeded = false, Transient = true };
             }
             catch (HttpRequestException)
             {
-                return new AuthRefreshResult { Succeeded = false };
+                return new AuthRefreshResult { Succeeded = false, Transient = true };
             }
             catch (ObjectDisposedException)
             {

@@ -198,7 +198,12 @@ namespace EVMENIX.Civil3D.Common.Auth
             var refreshResult = await _tokenRefreshService.TryRefreshAsync(stored.RefreshToken, cancellationToken).ConfigureAwait(false);
             if (refreshResult == null || !refreshResult.Succeeded || string.IsNullOrWhiteSpace(refreshResult.AccessToken))
             {
-                AuthTokenStore.ClearToken();
+                // A refresh that got no answer keeps the stored refresh token for the next call.
+                if (refreshResult?.Transient != true)
+                {
+                    AuthTokenStore.ClearToken();
+                }
+
                 return await TryRestoreFromWebViewProfileAsync(cancellationToken).ConfigureAwait(false);
             }
 
