@@ -855,10 +855,6 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                         if (edgeWrapper != null)
                             CurveGeometryUpdater.UpdateEdgeWrapperFromXrefDefinitionCurve(edgeWrapper, extCurve, defToWorld);
 
-                        // The commit comes before coincidence is measured. extCurve is still read
-                        // afterwards, inside the same using block.
-                        tr.Commit();
-
                         double extensionDistance = currentSearchPoint.DistanceTo(intersectionPointInDef);
 
                         Loggers.GradingFeatureLinesLogger.Debug(
@@ -869,6 +865,9 @@ namespace EVMENIX.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                         var shortestEndDist = Math.Min(
                             snapWorld.DistanceTo(extCurve.StartPoint.TransformBy(defToWorld)),
                             snapWorld.DistanceTo(extCurve.EndPoint.TransformBy(defToWorld)));
+
+                        // The commit comes after extCurve is last read, while it is still open.
+                        tr.Commit();
 
                         return new TrimExtendResult
                         {
