@@ -1000,9 +1000,9 @@ namespace Utils.CurveUtils
             // cached trimmed polyline are not touched.
             curvePolyline?.Dispose();
 
-            // The new polyline is disposed at the end of this block, yet with addToDb it becomes
-            // edgeWrapper.Curve. Nothing that runs later should need it to still be usable.
-            using (newPolyline)
+            // The new polyline is disposed at the end of this block, unless with addToDb it
+            // becomes edgeWrapper.Curve and so must stay usable.
+            using (addToDb ? null : newPolyline)
             {
                 newPolyline.SetPropertiesFrom(curve);
 
