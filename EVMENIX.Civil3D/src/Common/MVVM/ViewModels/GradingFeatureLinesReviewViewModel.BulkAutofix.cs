@@ -86,10 +86,10 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             try
             {
                 _bulkAutofixInProgress = true;
-                // The prior autofocus setting is captured here.
+                // The prior autofocus setting is captured here and put back in finally.
                 wasAutoFocusEnabled = _autoFocusEnabled;
                 // Autofocus-follow is switched off for the batch. The
-                // suspend entry just records what it interrupted.
+                // suspend entry records what it interrupted.
                 _autoFocusEnabled = false;
                 _pendingAutofixAutofocusAnchor = null;
                 RecordAutofixTraceEvent(
@@ -363,6 +363,7 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // The bulk flag is cleared before pending autofocus work is cancelled a second
                 // time, catching anything queued during the run.
                 _bulkAutofixInProgress = false;
+                _autoFocusEnabled = wasAutoFocusEnabled;
                 CancelPendingAutofocusWork(
                     "OnAutoFixAllItems.End",
                     traceSessionId: traceSessionId);

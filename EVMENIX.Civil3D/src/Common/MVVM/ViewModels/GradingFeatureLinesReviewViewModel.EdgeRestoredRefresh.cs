@@ -47,7 +47,8 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
             }
 
             // Re-entrancy guard: an edge event that arrives while another is being handled is
-            // dropped, not queued. The flag is reset in finally even if the update throws.
+            // dropped, not queued. It covers the adding alone and is reset in finally before the
+            // UI update is awaited, so the next edge restored by the same cancel is still added.
             if (_isUpdatingFromEvent) return;
             _isUpdatingFromEvent = true;
 
@@ -62,21 +63,21 @@ namespace EVMENIX.Civil3D.Common.MVVM.ViewModels
                 // Edge exists but was hidden (editing to dangling properties)
                 // Labels will be restored by their individual events
                 AddEdgeToCollection(e.Edge);
-
-                // ConfigureAwait(true) resumes on the captured context. The handler is async void,
-                // so the awaited update lets close cleanup run in between.
-                await UpdateJsonDataAsync("OnEdgeRestored").ConfigureAwait(true);
-
-                // Checked again after the await because the window may have closed while the JSON
-                // update was pending.
-                if (_disposed) return;
-
-                RefreshUI("Edge restored");
             }
             finally
             {
                 _isUpdatingFromEvent = false;
             }
+
+            // ConfigureAwait(true) resumes on the captured context. The handler is async void,
+            // so the awaited update lets close cleanup run in between.
+            await UpdateJsonDataAsync("OnEdgeRestored").ConfigureAwait(true);
+
+            // Checked again after the await because the window may have closed while the JSON
+            // update was pending.
+            if (_disposed) return;
+
+            RefreshUI("Edge restored");
         }
 
         private async Task RefreshUIAsync(string operation, string? traceSessionId = null)
